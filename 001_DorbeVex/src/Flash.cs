@@ -1,0 +1,134 @@
+using System;
+using WelreLor;
+using ZenvoRia;
+using ZalroRio;
+using IntelHex;
+using DorbeVex.flashing.DeviceModbus;
+
+
+namespace DorbeVex
+
+{
+    public class ResetHelper
+    {
+      /// <summary>
+      /// Reads the reset parameter, sets bit 2 (save), clears the bits of the request, and writes
+      /// the result back.
+      /// </summary>
+      public static void ReadAndSendResetRquest(TORLERIOComPort torlerioCom, IInverterInfo info, ResetRequest request)
+      {
+        ParameterNode reset = new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false);
+        reset.ModbusID = ParameterFunction.Reset.ModbusId;
+        reset.ModbusType = ModbusType.Modbus;
+        reset.Min = 0;
+        reset.Max = 0xFFFF;
+        torlerioCom.ReadParameters(reset, info);
+
+        // Bit 2 is forced on first, so a request that includes bit 2 still ends with it cleared.
+        ushort val = (ushort)reset.GetRealValue(info.Protocol);
+
+        //always add save param flag - this will save all changes
+        val = (ushort)(val | 2);
+        //... and then remove the flag we want to be active
+        val = (ushort)(val & ~(ushort)request);
+
+        reset.SetRealValue(info.Protocol, val);
+        torlerioCom.SetParameter(reset, info, false);
+      }
+
+      ///<returns>true == ok, false == fail</returns> 
+      public static bool WaitForFirmwareUpdateStatus(IWelreLor torlerioCom, IInverterInfo info, FwImgStatus status, int timeout = 10) //timeout should be enough, but just in casse. Since we have a new inverter fw running
+      {
+        ParameterNode psOkToDisconnect = new ParameterNode("E0122", "FwUpdStatus", "", "", 0, "", true);
+        psOkToDisconnect.ModbusID = ParameterFunction.FwUpdStatus.ModbusId;
+
+        DateTime now = DateTime.Now;
+
+        while (true)
+        {
+          try
+          {
+            torlerioCom.ReadParameters(psOkToDisconnect, info);
+            // The timer restarts on every successful read, so timeout only counts time since the
+            // last good read; while reads keep working and the bit stays clear, the loop never
+            // ends.
+            now = DateTime.Now;
+
+            if ((psOkToDisconnect.Value & (int)status) > 0)
+              return true;
+          }
+          catch { }
+
+          TimeSpan ttl = (DateTime.Now - now);
+          if (ttl.TotalSeconds >= timeout)
+            return false;
+        }
+      }
+    }
+
+    public class WorkerThreads
+    {
+
+        public static void workThreadFlashG3_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            FlashG3ParameterArgs args = (FlashG3ParameterArgs)e.Argument;
+            IWelreLor commPort = args.COMPort;
+            // Result is set before work starts, so the args, with any error text, always reach the
+            // completion handler.
+            e.Result = args;
+            if (commPort != null)
+            {
+                STM32F3 stm32f3 = new STM32F3();
+
+                stm32f3.DoWork(sender, args);
+            }
+            else
+            {
+                args.ErrorCaption = "Invalid COM port";
+                args.ErrorText = "Invalid COM port specified\r\nPlease check connection setting for inverter!";
+            }
+        }
+
+        public static void workThreadFlashCop_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+          FlashCopParameterArgs args = (FlashCopParameterArgs)e.Argument;
+          // An unknown CopType gives null, and then nothing is flashed and no error text is set.
+          copFlash cop = flashing.Factory.CreateCopFlash(Globals.CopType);
+          if(cop != null) 
+            cop.DoWork(sender, args);
+          e.Result = args;
+        }
+
+        public static void workThreadFlashDSP_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            FlashDSPParameterArgs args = (FlashDSPParameterArgs)e.Argument;
+            IWelreLor commPort = args.COMPort;
+            e.Result = args;
+            if (commPort != null)
+            {
+                TexasDSP dsp = new TexasDSP();
+
+                dsp.DoWork(sender, args);
+                // The port is closed a second time here after TexasDSP.DoWork, which also closes
+                // it on both of its paths.
+                args.COMPort.Close();
+            }
+            else
+            {
+                args.ErrorCaption = "Invalid COM port";
+                args.ErrorText = "Invalid COM port specified\r\nPlease check connection setting for inverter!";
+            }
+
+        }
+    }
+
+    public class FlashParameterArgs
+    {
+        public IWelreLor COMPort { get; set; }
+        public bool Synced { get; set; }
+        public bool Success { get; set; }
+
+        public string ErrorCaption = "";
+        public string ErrorText = "";
+    }
+}

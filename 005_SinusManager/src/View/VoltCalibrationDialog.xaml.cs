@@ -1,0 +1,43 @@
+using WelreLor;
+using SinusManager.Resources;
+using SinusManager.ViewModel;
+using System.Windows;
+using System.Windows.Input;
+
+namespace SinusManager.View
+{
+    public partial class VoltCalibrationDialog : Window
+    {
+        public bool IsClosed = false;
+
+        public VoltCalibrationDialog()
+        {
+            InitializeComponent();
+        }
+
+        private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
+        {
+            // Text that matches DecimalRegex is marked handled and therefore rejected.
+            e.Handled = Generic.DecimalRegex.IsMatch(e.Text);
+        }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            // Clearing the owner while closing stops the owner window from being affected when
+            // this dialog closes.
+            this.Owner = null;
+        }
+
+        private void Window_Closed(object sender, System.EventArgs e)
+        {
+            // IsClosed lets callers tell whether this instance has closed and a new one is needed.
+            IsClosed = true;
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            IsClosed = false;
+        }
+    }
+}
