@@ -3,7 +3,6 @@ using WelreLor;
 using System.ComponentModel;
 using ZalroRio;
 using System.Xml.Serialization; 
-using TORLERIO_Data;
 using DorteVik;
 
 namespace ZenvoRia
@@ -21,7 +20,7 @@ namespace ZenvoRia
 		public virtual string Name { get; set; }
 		#endregion
 		#region XMLIgnore
-		private BasicInverterInfo basic = null;
+		private IInverterInfo basic = null;
         [XmlIgnore()]
         public virtual IInverterInfo Inverterinfo
         {
@@ -34,8 +33,8 @@ namespace ZenvoRia
                 if (node is IInverterInfo) return node as IInverterInfo; else
                     if (basic != null) return basic; else { basic = new BasicInverterInfo(); return basic; }
             }
-            // Assignments are ignored here; TORLERIOSinus overrides this to copy the settings.
-            set { }
+            // Kept for a node without an inverter root; TORLERIOSinus overrides this to copy the settings.
+            set { basic = value; }
         }
         [XmlIgnore()]
         public virtual bool Error { get; set; }

@@ -1,7 +1,6 @@
 using System.IO.Ports;
 using System.Reflection;
 
-using TORLERIO_Data;
 using DorteVik;
 using ZalroRio;
 
@@ -34,7 +33,7 @@ namespace ZenvoRia
             ComDataBits = 7;
             ComStopBits = StopBits.One;
             ComParity = Parity.Even;
-            Protocol = DorteVik.Protocol.HW;
+            Protocol = DorteVik.Protocol.TORLERIO_SERIAL;
             ModbusCapable = true;
         }
 

@@ -22,7 +22,6 @@ namespace ZenvoRia
             {
                 case ControlMode.FREQUE:
                     sourceSetpoint = inverter.GetParameter<ParameterRef>(ParameterFunction.FrqSet);
-                    digitalSetpoint.Unit = sourceSetpoint.Unit;
                     break;
                 case ControlMode.PIREG:
                     // PIREG alone skips the early unit copy; the unit is still copied below.
@@ -30,11 +29,9 @@ namespace ZenvoRia
                     break;
                 case ControlMode.SPEED:
                     sourceSetpoint = inverter.GetParameter<ParameterRef>(ParameterFunction.SpdSet);
-                    digitalSetpoint.Unit = sourceSetpoint.Unit;
                     break;
                 case ControlMode.TORQUE:
                     sourceSetpoint = inverter.GetParameter<ParameterRef>(ParameterFunction.TrqSet);
-                    digitalSetpoint.Unit = sourceSetpoint.Unit;
                     break;
             }
             // Modes outside the four cases, or a missing reference, leave the digital setpoint

@@ -14,7 +14,7 @@ namespace ZenvoRia
             ComDataBits = 8;
             ComStopBits = StopBits.One;
             ComParity = Parity.Even;
-            Protocol = DorteVik.Protocol.RS485;
+            Protocol = DorteVik.Protocol.MODBUS_RTU;
             ModbusCapable = true;
         }
     }

@@ -4,7 +4,6 @@ using WelreLor;
 using System.ComponentModel;
 using ZalroRio;
 using System.Xml.Serialization; 
-using TORLERIO_Data;
 using DorteVik;
 using System.IO.Ports;
 

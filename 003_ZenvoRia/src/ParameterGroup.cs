@@ -32,7 +32,7 @@ namespace ZenvoRia
                 if (Childs == null)
                     return null;
 
-                ZalroRio.INode root = RootNode;
+                INode root = RootNode;
                 
                 if (root is TORLERIOSinus && !Globals.SaveCompatibility)
 	            {
@@ -63,11 +63,13 @@ namespace ZenvoRia
                 inverterid = value;
                 foreach (var item in Groups)
                 {
+                    item.Parent = this;
                     item.InverterID = value;
                 }
 
                 foreach (var item in Childs)
                 {
+                    item.Parent = this;
                     item.InverterID = value;
                 }
             }
@@ -100,16 +102,16 @@ namespace ZenvoRia
         }
 
         [XmlIgnore]
-        public override ZalroRio.INode Parent
+        public override INode Parent
         {
             get;
             set;
         }
 
         [XmlIgnore]
-        public override ZalroRio.INode RootNode
+        public override INode RootNode
         {
-            get { return Parent != null ? Parent.RootNode : (ZalroRio.INode)this; }
+            get { return Parent != null ? Parent.RootNode : (INode)this; }
         }
 
         /// <summary>
@@ -190,6 +192,11 @@ namespace ZenvoRia
 
             return list;
         }
+
+        // A group holds no value of its own.
+        public override bool Supported(DorteVik.Protocol protocol) { return true; }
+        public override double GetRealValue(DorteVik.Protocol protocol) { return 0; }
+        public override void SetRealValue(DorteVik.Protocol protocol, double value) { }
 
         //Always valid
         [XmlIgnore]

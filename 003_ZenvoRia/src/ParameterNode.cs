@@ -34,7 +34,7 @@ namespace ZenvoRia
                 // non-numeric text.
                 if(string.IsNullOrEmpty(MinXML))
                 {
-                    if (Inverterinfo.Protocol == Protocol.TORLERIO1)
+                    if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                     {
                         if (Format != NumberFormat.DECIMAL)
                             return 0;
@@ -63,7 +63,7 @@ namespace ZenvoRia
                 // to uint gives 4294967295.
                 if (string.IsNullOrEmpty(MaxXML))
                 {
-                    if (Inverterinfo.Protocol == Protocol.TORLERIO1)
+                    if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                     {
                         if (Format == NumberFormat.DECIMAL)
                             return string.IsNullOrEmpty(nextID) ? 32767 : int.MaxValue;
@@ -168,7 +168,7 @@ namespace ZenvoRia
                 if(!spec24bit)
                     return 0;
 
-                if (Inverterinfo.Protocol == Protocol.TORLERIO1)
+                if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                     return (ushort)((Value & 0xFF000000) >> 24);
                 else
                     return ModbusData == null ? (ushort)0 : (ushort)(ModbusData[1] >> 8);
@@ -221,7 +221,7 @@ namespace ZenvoRia
         [DefaultValue(0)]
         public int ModbusDecimals { get; set; }
        
-        [DefaultValue(ModbusType.U16)]
+        [DefaultValue(ModbusType.UINT16)]
          public ModbusType ModbusType { get; set; }
         
         [DefaultValue(null)]
@@ -244,7 +244,7 @@ namespace ZenvoRia
             this.Unit = Unit;
             this.ReadOnly = ReadOnly;
         }
-        public ParameterNode(ZalroRio.INode f)
+        public ParameterNode(INode f)
             : this()
         {
             // For null or a node of another type, the defaults are kept.
@@ -310,7 +310,7 @@ namespace ZenvoRia
             Description = "";
             ModbusID = 0;
             ModbusDecimals = 0;
-            ModbusType = ModbusType.U16;
+            ModbusType = ModbusType.UINT16;
         }
 
         /// <summary>
@@ -327,9 +327,9 @@ namespace ZenvoRia
                 FWRange = other.FWRange;
             if (!string.IsNullOrWhiteSpace(other.nextID))
                 nextID = other.nextID;
-            if (other.MaxXML != "32767")
+            if (other.MaxXML != null && other.MaxXML != "32767")
                 MaxXML = other.MaxXML;
-            if (other.MinXML != "-32768")
+            if (other.MinXML != null && other.MinXML != "-32768")
                 MinXML = other.MinXML;
             if (other.Step != 1)
                 Step = other.Step;
@@ -436,8 +436,8 @@ namespace ZenvoRia
             if (index >= ParameterOptions.Count)
                 index = 0;
 
-            SetRealValue(Protocol.TORLERIO1, ParameterOptions[index].Value);
-            SetRealValue(Protocol.ModbusTCP, ParameterOptions[index].Value);
+            SetRealValue(Protocol.TORLERIO_SERIAL, ParameterOptions[index].Value);
+            SetRealValue(Protocol.MODBUS_RTU, ParameterOptions[index].Value);
         }
 
         public void PrevOption()
@@ -447,8 +447,8 @@ namespace ZenvoRia
             if (index < 0)
                 index = ParameterOptions.Count - 1;
 
-            SetRealValue(Protocol.TORLERIO1, ParameterOptions[index].Value);
-            SetRealValue(Protocol.ModbusTCP, ParameterOptions[index].Value);
+            SetRealValue(Protocol.TORLERIO_SERIAL, ParameterOptions[index].Value);
+            SetRealValue(Protocol.MODBUS_RTU, ParameterOptions[index].Value);
         }
 
         public ParameterOption CurrentOption()
@@ -490,8 +490,8 @@ namespace ZenvoRia
                 double newValue = RealValue + ScaleValue(Step);
                 if (newValue <= RealMax && newValue >= RealMin)
                 {
-                    SetRealValue(Protocol.TORLERIO1, newValue);
-                    SetRealValue(Protocol.ModbusTCP, newValue);
+                    SetRealValue(Protocol.TORLERIO_SERIAL, newValue);
+                    SetRealValue(Protocol.MODBUS_RTU, newValue);
                 }
             }
         }
@@ -504,8 +504,8 @@ namespace ZenvoRia
                 double newValue = RealValue - ScaleValue(Step);
                 if (newValue <= RealMax && newValue >= RealMin)
                 {
-                    SetRealValue(Protocol.TORLERIO1, newValue);
-                    SetRealValue(Protocol.ModbusTCP, newValue);
+                    SetRealValue(Protocol.TORLERIO_SERIAL, newValue);
+                    SetRealValue(Protocol.MODBUS_RTU, newValue);
                 }
             }
         }
@@ -518,8 +518,8 @@ namespace ZenvoRia
                 double newValue = RealValue + ScaleValue(StepFast);
                 if (newValue <= RealMax && newValue >= RealMin)
                 {
-                    SetRealValue(Protocol.TORLERIO1, newValue);
-                    SetRealValue(Protocol.ModbusTCP, newValue);
+                    SetRealValue(Protocol.TORLERIO_SERIAL, newValue);
+                    SetRealValue(Protocol.MODBUS_RTU, newValue);
                 }
             }
         }
@@ -532,8 +532,8 @@ namespace ZenvoRia
                 double newValue = RealValue - ScaleValue(StepFast);
                 if (newValue <= RealMax && newValue >= RealMin)
                 {
-                    SetRealValue(Protocol.TORLERIO1, newValue);
-                    SetRealValue(Protocol.ModbusTCP, newValue);
+                    SetRealValue(Protocol.TORLERIO_SERIAL, newValue);
+                    SetRealValue(Protocol.MODBUS_RTU, newValue);
                 }
             }
         }
@@ -548,8 +548,8 @@ namespace ZenvoRia
             }
             set 
             {
-                SetRealValue(Protocol.TORLERIO1, value);
-                SetRealValue(Protocol.ModbusTCP, value);
+                SetRealValue(Protocol.TORLERIO_SERIAL, value);
+                SetRealValue(Protocol.MODBUS_RTU, value);
             }
         }
 
@@ -558,7 +558,7 @@ namespace ZenvoRia
         {
             get
             {
-                if (Inverterinfo.Protocol == Protocol.TORLERIO1)
+                if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                     return Digits;
                 else return ModbusDecimals;
             }
@@ -587,7 +587,7 @@ namespace ZenvoRia
         {
             get 
             {
-                if (Inverterinfo.Protocol == Protocol.TORLERIO1)
+                if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                 {
                     // A nextID means the value spans two 16-bit words. Unlisted Modbus types count
                     // as 32 bits.
@@ -599,12 +599,12 @@ namespace ZenvoRia
                 {
                     switch (ModbusType)
                     {
-                        case ModbusType.U16:
-                        case ModbusType.S16:
+                        case ModbusType.UINT16:
+                        case ModbusType.SINT16:
                             return 16;
-                        case ModbusType.U8:
+                        case ModbusType.UINT8:
                             return 8;
-                        case ModbusType.F24:
+                        case ModbusType.UINT24:
                             return 24;
                         default:
                             return 32;
@@ -641,16 +641,17 @@ namespace ZenvoRia
         }
 
         private bool modified;
+        private bool error;
 
         [XmlIgnore]
         public override bool Error
         {
             get
             {
-                // Computed from the current value. Assignments are discarded.
-                return !IsValueInRange;
+                // Set by a failed read or write, or computed from the current value.
+                return error || !IsValueInRange;
             }
-            set { }
+            set { error = value; }
         }
         #endregion
 
@@ -669,16 +670,16 @@ namespace ZenvoRia
         }
 
         [XmlIgnore]
-        public override ZalroRio.INode Parent
+        public override INode Parent
         {
             get;
             set;
         }
 
         [XmlIgnore]
-        public override ZalroRio.INode RootNode
+        public override INode RootNode
         {
-            get { return Parent != null ? Parent.RootNode : (ZalroRio.INode)this; }
+            get { return Parent != null ? Parent.RootNode : (INode)this; }
         }
 
         public override List<T> GetParameters<T>(bool excludeHidden, bool includeErrorLog)
@@ -705,6 +706,16 @@ namespace ZenvoRia
             return list;
         }
 
+        public override List<T> GetParameters<T>(int modbusID)
+        {
+            List<T> list = new List<T>();
+
+            if (this is T && ModbusID == modbusID)
+                list.Add((T)(object)this);
+
+            return list;
+        }
+
         public override List<T> GetAllParameters<T>()
         {
             List<T> list = new List<T>();            
@@ -724,13 +735,13 @@ namespace ZenvoRia
             bool valid = false;
             switch (protocol)
             {
-                case Protocol.ModbusTCP:
-                case Protocol.Modbus:
+                case Protocol.MODBUS_RTU:
+                case Protocol.MODBUS_ASCII:
                     // Modbus needs a positive register ID, and TORLERIO1 needs a five-character
                     // ID. Any other protocol reports unsupported.
                     valid = ModbusID > 0;
                     break;
-                case Protocol.TORLERIO1:
+                case Protocol.TORLERIO_SERIAL:
                     valid = !string.IsNullOrEmpty(ID) && ID.Length == 5;
                     break;
                 default:
@@ -745,7 +756,7 @@ namespace ZenvoRia
             // DefaultValue is returned if the Modbus conversion throws.
             double value = DefaultValue;
 
-            if (protocol == Protocol.TORLERIO1)
+            if (protocol == Protocol.TORLERIO_SERIAL)
             {
                 // With spec24bit the top byte is excluded. 0x01000064 with Digits 1 gives 0x64 =
                 // 100, then 10.0.
@@ -779,10 +790,10 @@ namespace ZenvoRia
         {
             // The guard reads Inverterinfo.Protocol, not the protocol argument. Under TORLERIO1,
             // "E02" IDs are therefore skipped for both representations. ID must not be null.
-            if (!ID.StartsWith("E02") || Inverterinfo.Protocol != Protocol.TORLERIO1) //Don't modify ELG-values
+            if (!ID.StartsWith("E02") || Inverterinfo.Protocol != Protocol.TORLERIO_SERIAL) //Don't modify ELG-values
             {
 
-                if (protocol == Protocol.TORLERIO1)
+                if (protocol == Protocol.TORLERIO_SERIAL)
                 {
                     // Scales to raw units: 12.34 with Digits 2 gives 1234. Math.Round rounds
                     // halves to even. With spec24bit the top byte is kept: Value 0x05000000 set to
@@ -805,7 +816,7 @@ namespace ZenvoRia
             if (!spec24bit)
                 return;
            
-            if (protocol == Protocol.TORLERIO1)
+            if (protocol == Protocol.TORLERIO_SERIAL)
                 Value = (Value & 0x00FFFFFF) + (val << 24);
             else
             {
@@ -823,7 +834,7 @@ namespace ZenvoRia
         private double ScaleValue(double value)
         {
             // Uses Digits for the serial protocol and ModbusDecimals for Modbus.
-            return Inverterinfo.Protocol == Protocol.TORLERIO1 ? value / Math.Pow(10, Digits) : value / Math.Pow(10, ModbusDecimals);
+            return Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL ? value / Math.Pow(10, Digits) : value / Math.Pow(10, ModbusDecimals);
         }
 
         #endregion

@@ -37,8 +37,8 @@ namespace ZenvoRia
                 // otherwise the value is ignored.
                 if (Supported(Inverterinfo.Protocol))
                 {
-                    SetRealValue(Protocol.Modbus, value);
-                    SetRealValue(Protocol.Nuri, value);
+                    SetRealValue(Protocol.MODBUS_RTU, value);
+                    SetRealValue(Protocol.TORLERIO_SERIAL, value);
                 }
             }
         }

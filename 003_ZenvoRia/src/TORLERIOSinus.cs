@@ -4,7 +4,6 @@ using WelreLor;
 using System.ComponentModel;
 using ZalroRio;
 using System.Xml.Serialization; 
-using TORLERIO_Data;
 using DorteVik;
 using System.IO.Ports;
 
@@ -35,7 +34,7 @@ namespace ZenvoRia
         public string AppVersion { get; set; }
 
         [XmlAttributeAttribute()]
-		[DefaultValueAttribute(DorteVik.Protocol.HW)]
+		[DefaultValueAttribute(DorteVik.Protocol.TORLERIO_SERIAL)]
         public Protocol Protocols { get; set; }
         /// <summary>
         /// Each read builds a new Version from Fw and Protocols; a null assignment is ignored.
@@ -91,6 +90,7 @@ namespace ZenvoRia
                 inverterid = value; 
                 foreach (ParameterGroup group in Groups) 
                 { 
+                    group.Parent = this;
                     group.InverterID = inverterid;  
                 } 
             } 
@@ -142,7 +142,7 @@ namespace ZenvoRia
 			Groups = new List<ParameterGroup>();
 			Inverterinfo = Globals.Default;
 			Description = "";
-			Protocols = Protocol.HW;
+			Protocols = Protocol.TORLERIO_SERIAL;
             SaveFormat = SaveFormats.SINUS2;
 		}
         #endregion
@@ -179,7 +179,7 @@ namespace ZenvoRia
         {
             foreach (Version v in SelectableVersion) if (v.Fw == fw) { SelectedVersion = v; return; }
 
-            SelectedVersion = new Version() { Fw = fw, Protocols = (fw >= 428 ? Protocol.HW | Protocol.RS485 | Protocol.RS485_9600 : Protocol.HW) };
+            SelectedVersion = new Version() { Fw = fw, Protocols = (fw >= 428 ? Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII : Protocol.TORLERIO_SERIAL) };
         }
 		/// <summary>
 		/// Returns null when Versions is unset or has no entry for fw.
@@ -281,7 +281,7 @@ namespace ZenvoRia
                 // Skips invalid groups always, and hidden groups only when excludeHidden is set.
                 if (group.Hidden & excludeHidden || !group.Valid) continue;
                 if (group is T) result.Add((T)(object)group);
-                result.AddRange(group.GetParameters<T>());
+                result.AddRange(group.GetParameters<T>(excludeHidden, includeErrorLog));
             }
             return result;
         }

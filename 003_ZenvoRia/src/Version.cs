@@ -7,7 +7,7 @@ namespace ZenvoRia
 {
     public class Version : IVersion
     {
-        [XmlAttribute, DefaultValue(Protocol.Modbus)]
+        [XmlAttribute, DefaultValue(Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII)]
         public Protocol Protocols
         {
             get;
@@ -24,7 +24,7 @@ namespace ZenvoRia
         {
             // Matches the DefaultValue attribute, so Modbus is left out of the XML and still comes
             // back on load.
-            Protocols = Protocol.Modbus;
+            Protocols = Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII;
         }
 
         public override string ToString()

@@ -28,7 +28,7 @@ namespace WelreLor
         /// <summary>
         /// True for either RS485 protocol variant; HW and any other protocol count as non-Modbus.
         /// </summary>
-        public static bool UsingModbus { get { return Protocol == DorteVik.Protocol.RS485 || Protocol == DorteVik.Protocol.RS485_9600; } }
+        public static bool UsingModbus { get { return Protocol == DorteVik.Protocol.MODBUS_RTU || Protocol == DorteVik.Protocol.MODBUS_ASCII; } }
 		public static string OptimalCopFile;
 		public static string CopFile;
 		public static bool CopVerifyData = true;
@@ -48,7 +48,7 @@ namespace WelreLor
 		public static bool OldGui = false;
 
 //		Global com variables
-		public static DorteVik.Protocol Protocol = DorteVik.Protocol.HW;
+		public static DorteVik.Protocol Protocol = DorteVik.Protocol.TORLERIO_SERIAL;
 		/// <summary>
 		/// Default serial framing is 9600 baud, even parity, 7 data bits and 1 stop bit, matching
 		/// BasicInverterInfo's constructor.

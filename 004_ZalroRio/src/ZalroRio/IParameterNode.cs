@@ -12,7 +12,7 @@ namespace ZalroRio
     /// runtime state and never reach the file, and each DefaultValue attribute keeps a matching
     /// value out of the XML.
     /// </summary>
-    public interface IParameterNode : IModbusParameter
+    public interface IParameterNode : INode, IModbusParameter
     {
         /// <summary>
         /// Inverter ID (status poll) is sent in the first parameter that is polled in Status class (Monitoring). 

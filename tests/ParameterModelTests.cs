@@ -1,0 +1,104 @@
+using System.Collections.Generic;
+using System.IO;
+using DorteVik;
+using WelreLor;
+using Xunit;
+using ZalroRio;
+using ZenvoRia;
+
+namespace Tests
+{
+    public class ParameterModelTests
+    {
+        internal static TORLERIOSinus Definition()
+        {
+            var inverter = new TORLERIOSinus { Fw = 430, Protocols = Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU };
+            var motor = new ParameterGroup("Motor");
+            motor.Childs.Add(new ParameterNode("E0100", "Speed", "", "", 1, "rpm", false) { ModbusID = 0x100, ModbusDecimals = 1, Value = 15 });
+            motor.Childs.Add(new ParameterNode("E0101", "Energy", "", "", 0, "kWh", false) { ModbusID = 0x101, ModbusType = ModbusType.SINT32, nextID = "E0102" });
+            var sub = new ParameterGroup("Limits");
+            sub.Childs.Add(new ParameterNode("E0103", "Torque", "", "", 0, "%", false) { ModbusID = 0x103, FWRange = "400-0" });
+            motor.Groups.Add(sub);
+            inverter.Groups.Add(motor);
+            inverter.InverterID = 1;
+            return inverter;
+        }
+
+        private static TORLERIOSinus SaveAndLoad(TORLERIOSinus inverter, bool compatibility)
+        {
+            string path = Path.GetTempFileName();
+            Globals.SaveCompatibility = compatibility;
+            try
+            {
+                ObjectXMLSerializer<TORLERIOSinus>.Save(inverter, path);
+                TORLERIOSinus loaded = ObjectXMLSerializer<TORLERIOSinus>.Load(path);
+                loaded.InverterID = loaded.InverterID;
+                return loaded;
+            }
+            finally { Globals.SaveCompatibility = false; File.Delete(path); }
+        }
+
+        [Fact]
+        public void FullFileKeepsValuesAndParents()
+        {
+            TORLERIOSinus inverter = Definition();
+            inverter.GetParameter("E0101").Value = -70000;
+            TORLERIOSinus loaded = SaveAndLoad(inverter, true);
+
+            List<ParameterNode> nodes = loaded.GetParameters<ParameterNode>();
+            Assert.Equal(new[] { "E0103", "E0100", "E0101" }, nodes.ConvertAll(n => n.ID));
+            Assert.All(nodes, n => Assert.Same(loaded, n.RootNode));
+            Assert.Equal(-70000, loaded.GetParameter("E0101").Value);
+            Assert.Equal(1.5, loaded.GetParameter("E0100").RealValue);
+            Assert.Equal("Motor", loaded.GetParameter("E0100").Parent.Name);
+        }
+
+        [Fact]
+        public void CompactFileMergesIntoItsDefinitionByID()
+        {
+            TORLERIOSinus inverter = Definition();
+            inverter.GetParameter("E0100").Value = 27;
+            TORLERIOSinus loaded = SaveAndLoad(inverter, false);
+            Assert.Equal("", loaded.GetParameter("E0100").Unit);
+
+            TORLERIOSinus merged = Definition();
+            merged.CopyValues(loaded, false);
+            ParameterNode speed = merged.GetParameter("E0100");
+            Assert.Equal(27, speed.Value);
+            Assert.Equal("rpm", speed.Unit);
+            Assert.Same(merged, speed.RootNode);
+        }
+
+        [Fact]
+        public void ParametersOutsideTheFirmwareRangeAreNotFound()
+        {
+            TORLERIOSinus inverter = Definition();
+            inverter.Fw = 300;
+            Assert.Null(inverter.GetParameters<ParameterNode>().Find(n => n.ID == "E0103"));
+            Assert.NotNull(inverter.GetParameter("E0100"));
+        }
+
+        [Fact]
+        public void SetVersionPicksAKnownVersionElseFallsBackByFirmware()
+        {
+            TORLERIOSinus inverter = Definition();
+            inverter.SelectableVersion = new List<ZenvoRia.Version> { new ZenvoRia.Version { Fw = 420, Protocols = Protocol.MODBUS_RTU } };
+            inverter.SetVersion(420);
+            Assert.Equal(Protocol.MODBUS_RTU, inverter.Protocols);
+            inverter.SetVersion(428);
+            Assert.Equal(Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII, inverter.Protocols);
+            inverter.SetVersion(427);
+            Assert.Equal(Protocol.TORLERIO_SERIAL, inverter.Protocols);
+        }
+
+        [Fact]
+        public void FailedReadErrorIsKeptUntilCleared()
+        {
+            ParameterNode node = Definition().GetParameter("E0100");
+            node.Error = true;
+            Assert.True(node.Error);
+            node.Error = false;
+            Assert.False(node.Error);
+        }
+    }
+}
