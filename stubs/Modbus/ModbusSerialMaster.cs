@@ -1,7 +1,7 @@
 // Stands in for NModbus (not served on NuGet): a Modbus RTU / ASCII serial master with the
 // members the program calls (CreateRtu, CreateAscii, Transport, ReadHoldingRegisters,
 // WriteMultipleRegisters).
-using System;
+using System.IO;
 using System.IO.Ports;
 
 namespace Modbus.Device
@@ -34,12 +34,29 @@ namespace Modbus.Device
 
         public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
         {
-            throw new NotImplementedException();
+            byte[] answer = Transport.UnicastMessage(slaveAddress, new byte[] { 3, (byte)(startAddress >> 8), (byte)startAddress, (byte)(numberOfPoints >> 8), (byte)numberOfPoints });
+            if (answer[1] != 2 * numberOfPoints)
+                throw new IOException("Answer holds " + answer[1] + " bytes for " + numberOfPoints + " registers");
+            ushort[] registers = new ushort[numberOfPoints];
+            for (int i = 0; i < numberOfPoints; i++)
+                registers[i] = (ushort)(answer[2 + 2 * i] << 8 | answer[3 + 2 * i]);
+            return registers;
         }
 
         public void WriteMultipleRegisters(byte slaveAddress, ushort startAddress, ushort[] data)
         {
-            throw new NotImplementedException();
+            byte[] pdu = new byte[6 + 2 * data.Length];
+            pdu[0] = 16;
+            pdu[1] = (byte)(startAddress >> 8);
+            pdu[2] = (byte)startAddress;
+            pdu[4] = (byte)data.Length;
+            pdu[5] = (byte)(2 * data.Length);
+            for (int i = 0; i < data.Length; i++)
+            {
+                pdu[6 + 2 * i] = (byte)(data[i] >> 8);
+                pdu[7 + 2 * i] = (byte)data[i];
+            }
+            Transport.UnicastMessage(slaveAddress, pdu);
         }
     }
 }
