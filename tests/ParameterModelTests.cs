@@ -8,6 +8,7 @@ using ZenvoRia;
 
 namespace Tests
 {
+    [Collection("Globals")]
     public class ParameterModelTests
     {
         internal static TORLERIOSinus Definition()

@@ -60,6 +60,7 @@ namespace ZenvoRia
         /// An instance-specific list takes priority; while none is set, the shared static Versions
         /// list is used.
         /// </summary>
+        [XmlIgnore]
         public List<Version> SelectableVersion
         {
             get
@@ -75,6 +76,9 @@ namespace ZenvoRia
                 selectableVersion = value;
             }
         }
+        // The file's own list: read and written apart from the Versions fallback above, so loading a file never adds to Versions.
+        [XmlArray("SelectableVersion")]
+        public List<Version> SelectableVersionXML { get { return selectableVersion; } set { selectableVersion = value; } }
         public Protocol Protocol { get; set; }
         [XmlIgnore]
         private int inverterid = 1;
@@ -322,7 +326,7 @@ namespace ZenvoRia
                         // E02/E04 IDs, or copyModbusdata, take the raw Modbus data. Other IDs
                         // re-encode from the target's real value, so the target's scaling is used.
                         if (copyModbusdata || (!string.IsNullOrEmpty(targetNode.ID) && (targetNode.ID.Substring(0,3) == "E02" || targetNode.ID.Substring(0, 3) == "E04"))) targetNode.ModbusData = sourceNode.ModbusData;
-                        else targetNode.ModbusData = TORLERIOModBus.ValueToArray(targetNode, targetNode.RealValue);
+                        else targetNode.ModbusData = TORLERIOModBus.ValueToArray(targetNode, targetNode.GetRealValue(Protocol.TORLERIO_SERIAL));
                         // Only the first target with a matching ID is updated.
                         break;
                     }
@@ -366,7 +370,7 @@ namespace ZenvoRia
         public bool ShouldSerializeTuneCommands() { return Globals.SaveCompatibility; }
         public bool ShouldSerializeStopCommands() { return Globals.SaveCompatibility; }
         private List<Version> selectableVersion = null;
-        public bool ShouldSerializeSelectableVersion() { return Globals.SaveCompatibility; }
+        public bool ShouldSerializeSelectableVersionXML() { return Globals.SaveCompatibility; }
         public bool ShouldSerializeProtocol() { return Globals.SaveCompatibility; }
         public bool ShouldSerializeComPort() { return Globals.SaveCompatibility; }
         public bool ShouldSerializeComParity() { return Globals.SaveCompatibility; }
