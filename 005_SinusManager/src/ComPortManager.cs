@@ -1,10 +1,8 @@
 using Microsoft.Win32;
 using WelreLor;
-using WelreLor.Objects;
 using ZenvoRia;
-using ZenvoRia.Objects;
 using ZalroRio;
-using DorteVik.SIProtocol;
+using static DorteVik.SIProtocol;
 using SinusManager.Model;
 using SinusManager.View;
 using SinusManager.ViewModel;
@@ -26,12 +24,12 @@ namespace SinusManager
 {
     internal static class ComPortManager
     {
-        private static List<NFOComPort> comPorts = new List<NFOComPort>();
+        private static List<TORLERIOComPort> comPorts = new List<TORLERIOComPort>();
 
         private static ComPortPanelVM comPortPanel;
-        private static Dictionary<NFOSinus, InverterInfoPanelVM> inverterInfoPanels = new Dictionary<NFOSinus, InverterInfoPanelVM>();
-        private static Dictionary<NFOSinus, ParamTabBarVM> paramTabBars = new Dictionary<NFOSinus, ParamTabBarVM>();
-        private static Dictionary<NFOComPort, LogDialogVM> logDialogs = new Dictionary<NFOComPort, LogDialogVM>();
+        private static Dictionary<TORLERIOSinus, InverterInfoPanelVM> inverterInfoPanels = new Dictionary<TORLERIOSinus, InverterInfoPanelVM>();
+        private static Dictionary<TORLERIOSinus, ParamTabBarVM> paramTabBars = new Dictionary<TORLERIOSinus, ParamTabBarVM>();
+        private static Dictionary<TORLERIOComPort, LogDialogVM> logDialogs = new Dictionary<TORLERIOComPort, LogDialogVM>();
 
         private static InverterBaseVM currentInverterVM;
 
@@ -67,16 +65,16 @@ namespace SinusManager
 
         #region Properties
 
-        public static List<NFOComPort> ComPorts
+        public static List<TORLERIOComPort> ComPorts
         {
             get { return comPorts; }
         }
-        public static Dictionary<NFOSinus, ParamTabBarVM> ParamTabBars 
+        public static Dictionary<TORLERIOSinus, ParamTabBarVM> ParamTabBars 
         { 
             get { return paramTabBars; } 
         }
 
-        public static NFOSinus CurrentInverter
+        public static TORLERIOSinus CurrentInverter
         {
             get
             {
@@ -89,20 +87,20 @@ namespace SinusManager
                 else return null;
             }
         }
-        public static NFOComPort CurrentLogDialog
+        public static TORLERIOComPort CurrentLogDialog
         {
             get
             {
                 if (CurrentInverterVM == null)
                     return null;
-                else if (CurrentInverterVM.nfoComPort != null)
-                    return CurrentInverterVM.nfoComPort;
+                else if (CurrentInverterVM.torlerioComPort != null)
+                    return CurrentInverterVM.torlerioComPort;
                 else
                     return null;
             }
         }
 
-        public static Dictionary<NFOComPort, LogDialogVM> LogDialogs
+        public static Dictionary<TORLERIOComPort, LogDialogVM> LogDialogs
         {
             get { return logDialogs; }
             set { logDialogs = value; }
@@ -179,7 +177,7 @@ namespace SinusManager
                 inverterInfoPanels[CurrentInverter] = value;
             }
         }
-        public static InverterInfoPanelVM GetInverterInfoPanel(NFOSinus inverter)
+        public static InverterInfoPanelVM GetInverterInfoPanel(TORLERIOSinus inverter)
         {
             if (!inverterInfoPanels.ContainsKey(inverter))
                 return null;
@@ -244,11 +242,11 @@ namespace SinusManager
             dataManager = new DataManager();
 
             string[] ports = GetSerialPortNames();
-            NFOComPort[] portNames = new NFOComPort[ports.Length];
+            TORLERIOComPort[] portNames = new TORLERIOComPort[ports.Length];
 
             for (int i = 0; i < ports.Length; i++)
             {
-                portNames[i] = new NFOComPort(ports[i]);
+                portNames[i] = new TORLERIOComPort(ports[i]);
                 ComPorts.Add(portNames[i]);
             }
 
@@ -286,11 +284,11 @@ namespace SinusManager
                 BasicInverterInfo info = Globals.Default;
                 // Saved settings for the port override the defaults. The port name is always
                 // forced to this port.
-                if (DataManager.ComPortData.ContainsKey(comPort.nfoComPort.Name))
+                if (DataManager.ComPortData.ContainsKey(comPort.torlerioComPort.Name))
                 {
-                    info = DataManager.ComPortData[comPort.nfoComPort.Name].GetBasicInverterInfo();
+                    info = DataManager.ComPortData[comPort.torlerioComPort.Name].GetBasicInverterInfo();
                 }
-                info.ComPort = comPort.nfoComPort.Name;
+                info.ComPort = comPort.torlerioComPort.Name;
                 StartBackgroundIdentifyPort(new IdentifyArgs(info, comPort, Globals.IdentifyStart));
             }
             else if (comSlot is InverterVM && !((InverterVM)comSlot).IsComplete)
@@ -308,8 +306,8 @@ namespace SinusManager
                 {
                     info = DataManager.ComPortData[comSlot.Port].GetBasicInverterInfo();
                 }
-                if (inverter.ComPort.nfoComPort != null)
-                    info.ComPort = inverter.ComPort.nfoComPort.Name;
+                if (inverter.ComPort.torlerioComPort != null)
+                    info.ComPort = inverter.ComPort.torlerioComPort.Name;
                 info.InverterID = inverter.InverterID;
                 reader.RunWorkerAsync(new ReadParameterArgs(info, comSlot, false, false));
             }
@@ -332,7 +330,7 @@ namespace SinusManager
         {
             if (ComPorts.Count == 0)
                 return null;
-            foreach (NFOComPort n in ComPorts)
+            foreach (TORLERIOComPort n in ComPorts)
             {
                 if (name == n.Name) return n;
             }
@@ -430,7 +428,7 @@ namespace SinusManager
         {
             try
             {
-                NFOSinus inverter = FileManager.GetNFOSinus(name, name, version);
+                TORLERIOSinus inverter = FileManager.GetNFOSinus(name, name, version);
                 InverterFileVM inverterFile;
                 // A new file starts with every parameter modified and at its default value, so the
                 // whole set is written or saved later. The firmware field takes the first
@@ -451,7 +449,7 @@ namespace SinusManager
             }
             catch (Exception e)
             {
-                MessageBoxNFO.Show(e.Message, (string)Application.Current.FindResource("MsgXMLParseErr"), NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show(e.Message, (string)Application.Current.FindResource("MsgXMLParseErr"), NFOBoxButton.OK, true);
                 return;
             }
         }
@@ -574,7 +572,7 @@ namespace SinusManager
                 }
             }
             else
-                MessageBoxNFO.Show((String)Application.Current.FindResource("MsgNoCopyDesc"), (String)Application.Current.FindResource("MsgNoCopy"), NFOBoxButton.OK, false);
+                MessageBoxTORLERIO.Show((String)Application.Current.FindResource("MsgNoCopyDesc"), (String)Application.Current.FindResource("MsgNoCopy"), NFOBoxButton.OK, false);
             return null;
         }
         /// <summary>
@@ -612,7 +610,7 @@ namespace SinusManager
             // ID 95 cannot be read, so the request is refused with a message instead.
             if (((InverterVM)CurrentInverterVM).InverterID == 95)
             {
-                MessageBoxNFO.Show(MainWindow.instance,
+                MessageBoxTORLERIO.Show(MainWindow.instance,
                     (String)Application.Current.FindResource("MsgNoReadBroadCast"),
                     (String)Application.Current.FindResource("MsgComError"), NFOBoxButton.OK, true);
                 return;
@@ -746,11 +744,11 @@ namespace SinusManager
         public static void ChangeFW(InverterBaseVM inverter, ZenvoRia.Version vers)
         {
             if (inverter == null) inverter = CurrentInverterVM;
-            // Only file inverters can change firmware. The NFOSinus object is replaced, so the
+            // Only file inverters can change firmware. The TORLERIOSinus object is replaced, so the
             // dictionaries keyed by the old object are emptied and rebuilt for the new one.
             if (!(inverter is InverterFileVM)) return;
-            NFOSinus oldInverter = inverter.Inverter;
-            NFOSinus newInverter = FileManager.GetNFOSinus("", "", vers);
+            TORLERIOSinus oldInverter = inverter.Inverter;
+            TORLERIOSinus newInverter = FileManager.GetNFOSinus("", "", vers);
             inverter.Inverter = newInverter;
             ((BaseNode)inverter.Inverter).Modified = true;
             CurrentInverterVM = inverter;
@@ -793,9 +791,9 @@ namespace SinusManager
                         if (CurrentInverterVM == inverter) remove = true;
 
                         ComPortPanel.RemovePort(inverter);
-                        if (inverter is InverterVM && ((InverterVM)inverter).nfoComPort != null)
+                        if (inverter is InverterVM && ((InverterVM)inverter).torlerioComPort != null)
                         {
-                            ((InverterVM)inverter).nfoComPort.Close();
+                            ((InverterVM)inverter).torlerioComPort.Close();
                         }
                     }
                 }
@@ -813,9 +811,9 @@ namespace SinusManager
         {
             if (n == null)
             {
-                if (a.ComSlot is InverterVM && ((InverterVM)a.ComSlot).nfoComPort != null)
+                if (a.ComSlot is InverterVM && ((InverterVM)a.ComSlot).torlerioComPort != null)
                 {
-                    ((InverterVM)a.ComSlot).nfoComPort.Log((String)Application.Current.FindResource("MsgInvalidPortText"), a.InverterInfo, Globals.LogType.DEBUG);
+                    ((InverterVM)a.ComSlot).torlerioComPort.Log((String)Application.Current.FindResource("MsgInvalidPortText"), a.InverterInfo, Globals.LogType.DEBUG);
                 }
                 return true;
             }
@@ -838,7 +836,7 @@ namespace SinusManager
         {
             // The factory reset runs only after the user confirms it, and only if the model has a
             // Reset parameter.
-            if (MessageBoxNFO.Show(MainWindow.instance,
+            if (MessageBoxTORLERIO.Show(MainWindow.instance,
                 String.Format((String)Application.Current.FindResource("MsgFactoryResetText"),
                     inverter.Name, inverter.Port, inverter.InverterID),
                 (String)Application.Current.FindResource("MsgFactoryReset"), NFOBoxButton.YesNo, false) == MessageBoxResult.No) return;
@@ -858,7 +856,7 @@ namespace SinusManager
             // user is asked to clear the error first.
             if (inverterInfoPanels[((InverterVM)arg.ComSlot).Inverter].StatusNode.ToString().Contains("Fail"))
             {
-                MessageBoxNFO.Show((string)Application.Current.FindResource("MsgFixErrorTryAgain"), (string)Application.Current.FindResource("MsgInverterNotReady"),
+                MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgFixErrorTryAgain"), (string)Application.Current.FindResource("MsgInverterNotReady"),
                     NFOBoxButton.OK, false);
             }
             else
@@ -898,9 +896,9 @@ namespace SinusManager
             if (e != null && !_workers.ContainsKey(e))
             {
                 _workers.Add(e, new WorkerStruct() { ComPort = comSlot, Text = workerName});
-                if (comSlot != null && comSlot.nfoComPort != null)
+                if (comSlot != null && comSlot.torlerioComPort != null)
                 {
-                    comSlot.nfoComPort.WorkersRunning++;
+                    comSlot.torlerioComPort.WorkersRunning++;
                 }
                 WorkersRunning++;
                 // The cursor timer is started only when the caller asked for the loading cursor,
@@ -919,8 +917,8 @@ namespace SinusManager
                 // The global count and the per-port count are both decreased. When the last worker
                 // is gone, the count is clamped at 0 and the cursor is reset on the UI thread.
                 WorkersRunning--;
-                if (_workers[e].ComPort != null && _workers[e].ComPort.nfoComPort != null)
-                    _workers[e].ComPort.nfoComPort.WorkersRunning--;
+                if (_workers[e].ComPort != null && _workers[e].ComPort.torlerioComPort != null)
+                    _workers[e].ComPort.torlerioComPort.WorkersRunning--;
                 _workers.Remove(e);
                 if (WorkersRunning <= 0)
                 {
@@ -949,13 +947,13 @@ namespace SinusManager
             try
             {
                 nfoCom.SetParameter(a.Target, a.InverterInfo, !Globals.ShowHiddenParameters);
-                nfoCom.Status = ComStatus.OK;
+                nfoCom.Status = ComStatus.DONE;
                 a.Success = true;
             }
             catch (Exception ex)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogComFailed"), a.InverterInfo, Globals.LogType.ERROR);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogComFailed"), a.InverterInfo, Globals.LogType.ERROR);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
             }
         }
 
@@ -989,7 +987,7 @@ namespace SinusManager
                 // loop is skipped entirely.
                 while (wait && a.CommandType == CommandType.TUNE)
                 {
-                    if (!(a.ComSlot.nfoComPort.SerialPort.IsOpen && !comPort.HasDisconnected && !comPort.NoPower) || comPort.UsbDisconnected)
+                    if (!(a.ComSlot.torlerioComPort.SerialPort.IsOpen && !comPort.HasDisconnected && !comPort.NoPower) || comPort.UsbDisconnected)
                     {
                         wait = false;
                     }
@@ -1006,14 +1004,14 @@ namespace SinusManager
             }
             catch (DorteVik.UnexpectedResponseException ex)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogStartCmdFail"), inverter.Inverter, Globals.LogType.ERROR);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogStartCmdFail"), inverter.Inverter, Globals.LogType.ERROR);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
                 return;
             }
             catch (Exception ex)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogCantSend") + ": " + ex.Message, inverter.Inverter, Globals.LogType.DEBUG);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogCantSend") + ": " + ex.Message, inverter.Inverter, Globals.LogType.DEBUG);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
             }
         }
 
@@ -1033,14 +1031,14 @@ namespace SinusManager
             try
             {
                 nfoCom.GoToMode(a.InverterInfo, (MODE)a.CommandToSend.value);
-                nfoCom.Status = ComStatus.OK;
+                nfoCom.Status = ComStatus.DONE;
 
                 a.Success = true;
             }
             catch (Exception ex)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogComFailed"), inverter.Inverter, Globals.LogType.DEBUG);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogComFailed"), inverter.Inverter, Globals.LogType.DEBUG);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
             }
         }
 
@@ -1106,7 +1104,7 @@ namespace SinusManager
             // elsewhere. The scan then stops right here, without trying the remaining IDs.
             if (!nfoCom.SerialPort.IsOpen)
             {
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
                 RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
                 a.ComSlot.IsBusy = false;
             }
@@ -1146,8 +1144,8 @@ namespace SinusManager
                             // A COP version of 0 falls back to the first known version. In that
                             // case the inverter ID is taken from the parameter held in the loaded
                             // set, not from the scan ID.
-                            a.InverterInfo.Fw = a.COPVersion.RealValue == 0 ? NFOSinus.Versions[0].Fw : a.COPVersion.Value;
-                            NFOSinus i = FileManager.GetNFOSinus("", "", NFOSinus.GetVersion(a.COPVersion.Value), a.InverterInfo);
+                            a.InverterInfo.Fw = a.COPVersion.RealValue == 0 ? TORLERIOSinus.Versions[0].Fw : a.COPVersion.Value;
+                            TORLERIOSinus i = FileManager.GetNFOSinus("", "", TORLERIOSinus.GetVersion(a.COPVersion.Value), a.InverterInfo);
                             if (a.COPVersion.RealValue == 0)
                                 i.Inverterinfo.InverterID = (int)i.GetParameter(ParameterFunction.InverterId).RealValue;
                             var HWC = i.GetParameter(ParameterFunction.HWConfig);
@@ -1164,17 +1162,17 @@ namespace SinusManager
                                 // power. Every other failure is only written to the operation log.
                                 if (ex is Modbus.SlaveException || ex is TimeoutException)
                                 {
-                                    a.ComSlot.nfoComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
+                                    a.ComSlot.torlerioComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
                                     a.ComSlot.NoPower = true;
                                 }
-                                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
                             }
                         }
                     }
                 }
                 if (a.ID >= Globals.IdentifyStop)
                 {
-                    a.ComSlot.nfoComPort.Log(String.Format((String)Application.Current.FindResource("LogIdentifyComplete"), Globals.IdentifyStart, Globals.IdentifyStop), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.INFORMATION);
+                    a.ComSlot.torlerioComPort.Log(String.Format((String)Application.Current.FindResource("LogIdentifyComplete"), Globals.IdentifyStart, Globals.IdentifyStop), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.MESSAGE);
                     if (a.Identified.Count > 0)
                     {
                         string s = "";
@@ -1182,7 +1180,7 @@ namespace SinusManager
                         // identified.
                         if (a.Identified.Count > 1)
                             s = "s";
-                        a.ComSlot.nfoComPort.Log(string.Format((string)Application.Current.FindResource("LogIdentiedSlaves"), s, String.Join(", ", a.Identified)), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.INFORMATION);
+                        a.ComSlot.torlerioComPort.Log(string.Format((string)Application.Current.FindResource("LogIdentiedSlaves"), s, String.Join(", ", a.Identified)), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.MESSAGE);
                     }
                     if (a.Found.Count > 0)
                     {
@@ -1206,15 +1204,15 @@ namespace SinusManager
                         }
                         if (r != "")
                         {
-                            a.ComSlot.nfoComPort.Log(string.Format((string)Application.Current.FindResource("LogSlaveNoResponse"), s, r), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.ERROR);
+                            a.ComSlot.torlerioComPort.Log(string.Format((string)Application.Current.FindResource("LogSlaveNoResponse"), s, r), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.ERROR);
                         }
                     }
                     else if (a.Identified.Count == 0)
                     {
                         // When no slave in the whole range answered, the port is closed again so
                         // it is not left held open.
-                        a.ComSlot.nfoComPort.Close();
-                        a.ComSlot.nfoComPort.Log(String.Format((String)Application.Current.FindResource("LogNoInverters"), Globals.IdentifyStart, Globals.IdentifyStop), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.ERROR);
+                        a.ComSlot.torlerioComPort.Close();
+                        a.ComSlot.torlerioComPort.Log(String.Format((String)Application.Current.FindResource("LogNoInverters"), Globals.IdentifyStart, Globals.IdentifyStop), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.ERROR);
                     }
                     a.ComSlot.IsBusy = false;
                     RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
@@ -1243,17 +1241,17 @@ namespace SinusManager
             {
                 foreach (InverterVM i in ComPortPanel.PortGroup[comPort.Port])
                 {
-                    if (DataManager.ComPortData.ContainsKey(i.nfoComPort.Name))
+                    if (DataManager.ComPortData.ContainsKey(i.torlerioComPort.Name))
                     {
-                        info = DataManager.ComPortData[i.nfoComPort.Name].GetBasicInverterInfo();
+                        info = DataManager.ComPortData[i.torlerioComPort.Name].GetBasicInverterInfo();
                     }
-                    info.ComPort = (i.nfoComPort).Name;
+                    info.ComPort = (i.torlerioComPort).Name;
                     // A port is reconnected only when its stored settings differ from the current
                     // ones.
-                    if (i.nfoComPort.IsSettingsDifferent(info))
+                    if (i.torlerioComPort.IsSettingsDifferent(info))
                     {
-                        i.nfoComPort.ConnectForReading(info);
-                        i.nfoComPort.OpenCOMPort(true);
+                        i.torlerioComPort.ConnectForReading(info);
+                        i.torlerioComPort.OpenCOMPort(true);
                     }
                 }
             }
@@ -1331,11 +1329,11 @@ namespace SinusManager
 
             if (a.ComSlot != null)
             {
-                if (a.ComSlot.nfoComPort != null)
+                if (a.ComSlot.torlerioComPort != null)
                 {
-                    if (!a.ComSlot.nfoComPort.SerialPort.IsOpen)
+                    if (!a.ComSlot.torlerioComPort.SerialPort.IsOpen)
                     {
-                        a.ComSlot.nfoComPort.OpenCOMPort(false);
+                        a.ComSlot.torlerioComPort.OpenCOMPort(false);
                     }
                 }
             }
@@ -1362,7 +1360,7 @@ namespace SinusManager
                 // Hidden parameters are included when identifying or when the user chose to show
                 // them. Reads of only unmodified values pass false for the last two flags.
                 nfoCom.ReadParameters(a.Target, a.InverterInfo, data, !a.OnlyUnmodified, !a.OnlyUnmodified);
-                nfoCom.Status = ComStatus.OK;
+                nfoCom.Status = ComStatus.DONE;
                 a.Success = true;
             }
             catch( Exception ex)
@@ -1381,20 +1379,20 @@ namespace SinusManager
                         {
                             if (ex is Modbus.SlaveException || ex is TimeoutException)
                             {
-                                a.ComSlot.nfoComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
+                                a.ComSlot.torlerioComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
                                 a.ComSlot.NoPower = true;
                             } else if (ex is InvalidOperationException)
                             {
-                                a.ComSlot.nfoComPort.Log(Application.Current.FindResource("LogDisconnected")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
+                                a.ComSlot.torlerioComPort.Log(Application.Current.FindResource("LogDisconnected")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
                                 a.ComSlot.HasDisconnected = true;
                             } else
                             {
-                                a.ComSlot.nfoComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
+                                a.ComSlot.torlerioComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.DEBUG);
                                 a.ComSlot.HasDisconnected = true;
                             }
                         });
                     }
-                    a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                    a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
                 }
             }
             Globals.LogClearBeforeStart = clearLog;
@@ -1415,11 +1413,11 @@ namespace SinusManager
             InverterVM inverter = (InverterVM)a.ComSlot;
             if (a.ComSlot != null)
             {
-                if (a.ComSlot.nfoComPort != null)
+                if (a.ComSlot.torlerioComPort != null)
                 {
-                    if(!a.ComSlot.nfoComPort.SerialPort.IsOpen)
+                    if(!a.ComSlot.torlerioComPort.SerialPort.IsOpen)
                     {
-                        a.ComSlot.nfoComPort.OpenCOMPort(false);
+                        a.ComSlot.torlerioComPort.OpenCOMPort(false);
                     }
                 }
             }
@@ -1446,8 +1444,8 @@ namespace SinusManager
             {
                 // If the COP read fails, the new inverter is abandoned before anything is changed.
                 cop.InverterID = 0;
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
                 return;
             }
             dsp.InverterID = cop.InverterID;
@@ -1459,14 +1457,14 @@ namespace SinusManager
             }
             catch (Exception ex)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("MsgIdentifyFailed"), a.InverterInfo, Globals.LogType.ERROR);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgIdentifyFailed"), a.InverterInfo, Globals.LogType.ERROR);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
                 return;
             }
 
             if (inverter.Inverter != null)
             {
-                NFOSinus nfoSinus = inverter.Inverter;
+                TORLERIOSinus nfoSinus = inverter.Inverter;
                 // A COP version of 0 falls back to the first selectable version, and the ID is
                 // then read from the loaded parameter set.
                 if(cop.RealValue == 0d)
@@ -1485,22 +1483,22 @@ namespace SinusManager
                 if (dspNode != null)
                     dspNode.RealValue = dsp.RealValue;
 
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogCOPVersion") + cop.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogDSPVersion") + dsp.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingHW"), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogCOPVersion") + cop.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.MESSAGE);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogDSPVersion") + dsp.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.MESSAGE);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingHW"), nfoSinus.Inverterinfo, Globals.LogType.MESSAGE);
 
                 try
                 {
                     nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.HWConfig) as ParameterNode);
 
-                    ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingStatus"), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
+                    ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingStatus"), nfoSinus.Inverterinfo, Globals.LogType.MESSAGE);
 
                     nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.Status) as ParameterNode);
                 }
                 catch (Exception ex)
                 {
-                    a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
-                    a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                    a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
+                    a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
                     return;
                 }
 
@@ -1516,7 +1514,7 @@ namespace SinusManager
             // the "no matching settings" message.
             if (a.Target == null)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("MsgFoundNoMatchSett") + a.InverterInfo.InverterID.ToString()
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgFoundNoMatchSett") + a.InverterInfo.InverterID.ToString()
                     + ".\r\n" + (String)Application.Current.FindResource("MsgIfRecentlyFlashed"), a.InverterInfo, Globals.LogType.ERROR);
                 return;
             }
@@ -1529,7 +1527,7 @@ namespace SinusManager
             Globals.LogClearBeforeStart = clearLog;
             if (a.Success)
             {
-                NFOSinus i = a.Target as NFOSinus;
+                TORLERIOSinus i = a.Target as TORLERIOSinus;
                 // Success means the full read finished. Only then is the version applied and the
                 // model marked as an unsaved, modified inverter under the slot name.
                 i.SetVersion(a.InverterInfo.Fw);
@@ -1569,7 +1567,7 @@ namespace SinusManager
             e.Result = a;
             if (nfoCom == null)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("MsgInvalidPortText"), a.InverterInfo, Globals.LogType.ERROR);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgInvalidPortText"), a.InverterInfo, Globals.LogType.ERROR);
                 return;
             }
 
@@ -1588,20 +1586,20 @@ namespace SinusManager
                 // parameters again.
                 t.SetRealValue(a.InverterInfo.Protocol, t.DefaultValue);
                 Thread.Sleep(1000);
-                nfoCom.Status = ComStatus.OK;
+                nfoCom.Status = ComStatus.DONE;
                 a.Success = true;
             }
             catch (Exception ex)
             {
-                a.ComSlot.nfoComPort.Log((String)Application.Current.FindResource("LogComFailed"), a.InverterInfo, Globals.LogType.ERROR);
-                a.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.OPERATION);
+                a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogComFailed"), a.InverterInfo, Globals.LogType.ERROR);
+                a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
             }
         }
 
         private static void Background_DoStatusMonitoring(object sender, DoWorkEventArgs e)
         {
-            List<NFOSinus> disconnectedInverters = new List<NFOSinus>();
-            Dictionary<NFOSinus, MonitorNode> MonitorNodes = new Dictionary<NFOSinus, MonitorNode>();
+            List<TORLERIOSinus> disconnectedInverters = new List<TORLERIOSinus>();
+            Dictionary<TORLERIOSinus, MonitorNode> MonitorNodes = new Dictionary<TORLERIOSinus, MonitorNode>();
             // The loop runs until checkStatus turns false. While Globals.RefreshStatus is off, it
             // only sleeps.
             while (checkStatus)
@@ -1636,11 +1634,11 @@ namespace SinusManager
                             }
                             if (invV != null)
                             {
-                                if (invV.nfoComPort != null)
+                                if (invV.torlerioComPort != null)
                                 {
-                                    if (!invV.nfoComPort.SerialPort.IsOpen)
+                                    if (!invV.torlerioComPort.SerialPort.IsOpen)
                                     {
-                                        invV.nfoComPort.OpenCOMPort(false);
+                                        invV.torlerioComPort.OpenCOMPort(false);
                                         // After a port is reopened for an inverter already known
                                         // to be disconnected, the poll skips it for this pass
                                         // instead of querying it right away.
@@ -1674,7 +1672,7 @@ namespace SinusManager
                             {
                                 continue;
                             }
-                            int newStatus = invV.nfoComPort.MonitoringStatus(MonitorNodes[inverterInfoPanel.Key], oldStatus);
+                            int newStatus = invV.torlerioComPort.MonitoringStatus(MonitorNodes[inverterInfoPanel.Key], oldStatus);
                             // The flags are touched only when the code changes. State 0 clears all
                             // three disconnect flags and drops the inverter from the disconnected
                             // list.
@@ -1809,7 +1807,7 @@ namespace SinusManager
                             // log changed.
                             if (args.ComSlot is InverterBaseVM)
                             {
-                                if (args.ComSlot.nfoComPort.ErrorLogHasUpdated)
+                                if (args.ComSlot.torlerioComPort.ErrorLogHasUpdated)
                                 {
                                     ((InverterBaseVM)args.ComSlot).UpdateErrorLog();
                                 }
@@ -1834,9 +1832,9 @@ namespace SinusManager
 
                     args.ParamNodeVM.GetFromInverter(args.OnlyUnmodified);
                 }
-                else if(ParamTabBars[(NFOSinus)args.InverterInfo] != null)
+                else if(ParamTabBars[(TORLERIOSinus)args.InverterInfo] != null)
                 {
-                    ParamTabBars[(NFOSinus)args.InverterInfo].GetAllFromInverter();
+                    ParamTabBars[(TORLERIOSinus)args.InverterInfo].GetAllFromInverter();
                 }
             }
 
@@ -1909,20 +1907,20 @@ namespace SinusManager
             for (int j = 0; j < t.Count; j++)
             {
                 bool add = true;
-                // A port name that is not yet in comPorts gets a new NFOComPort.
-                foreach (NFOComPort n in comPorts)
+                // A port name that is not yet in comPorts gets a new TORLERIOComPort.
+                foreach (TORLERIOComPort n in comPorts)
                 {
                     if (t[j] == n.Name) add = false;
                 }
                 if (add)
                 {
-                    comPorts.Add(new NFOComPort(t[j]));
+                    comPorts.Add(new TORLERIOComPort(t[j]));
                 }
             }
 
             for (int i = 0; i < comPorts.Count; i++)
             {
-                NFOComPort n1 = comPorts[i];
+                TORLERIOComPort n1 = comPorts[i];
 
                 if (n1 == null) continue;
 

@@ -103,7 +103,7 @@ namespace SinusManager.Model
             public StopBits stopBits = StopBits.One;
             public int dataBits = 7;
             public int baudRate = 9600;
-            public DorteVik.Protocol protocol = DorteVik.Protocol.AUTO;
+            public DorteVik.Protocol protocol = DorteVik.Protocol.TORLERIO_SERIAL;
 
             public ComSettingsXML() { }
             public ComSettingsXML(string port, ComSettingsVM comSettingsVM)
@@ -212,7 +212,7 @@ namespace SinusManager.Model
             }
             catch (Exception e)
             {
-                MessageBoxNFO.Show(e.Message, "LoadRecentFileList failed", NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show(e.Message, "LoadRecentFileList failed", NFOBoxButton.OK, true);
             }
         }
 
@@ -434,7 +434,7 @@ namespace SinusManager.Model
                 }
                 else
                 {
-                    MessageBoxNFO.Show(e.Message, "LoadInverterNames failed", NFOBoxButton.OK, true);
+                    MessageBoxTORLERIO.Show(e.Message, "LoadInverterNames failed", NFOBoxButton.OK, true);
                 }
             }
         }
@@ -530,7 +530,7 @@ namespace SinusManager.Model
             }
             catch (Exception e)
             {
-                MessageBoxNFO.Show(e.Message, "LoadComSettings failed", NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show(e.Message, "LoadComSettings failed", NFOBoxButton.OK, true);
             }
         }
 

@@ -1,7 +1,4 @@
-using WelreLor.Port;
 using ZenvoRia;
-using ZalroRio.Info;
-using DorteVik.Commands;
 using OxyPlot.Annotations;
 using SinusManager.View;
 using SinusManager.ViewModel;

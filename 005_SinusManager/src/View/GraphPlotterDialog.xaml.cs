@@ -1,7 +1,6 @@
-using TORLERIO_Interface.Resources.Generic;
 using OxyPlot;
 using OxyPlot.Axes;
-using SinusManager.Resources.Generic;
+using static SinusManager.Resources.Generic;
 using SinusManager.ViewModel;
 using System;
 using System.Collections.Generic;

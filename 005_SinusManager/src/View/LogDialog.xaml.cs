@@ -33,11 +33,11 @@ namespace SinusManager.View
         public static bool LogFilter(object item)
         {
             LogEntry logItem = (LogEntry)item;
-            if ((logItem.LogType == Globals.LogType.Read || logItem.LogType == Globals.LogType.Write) && Globals.HideReadWrite)
+            if ((logItem.LogType == Globals.LogType.READWRITE || logItem.LogType == Globals.LogType.READWRITE) && Globals.HideReadWrite)
             {
                 return false;
             }
-            else if (logItem.LogType == Globals.LogType.Exception && !Globals.ShowExceptions)
+            else if (logItem.LogType == Globals.LogType.EXCEPTION && !Globals.ShowExceptions)
             {
                 return false;
             }

@@ -15,7 +15,7 @@ namespace SinusManager.View
         {
             public string Title { get; set; }
             public string Text { get; set; }
-            public TORLERIOBoxButton ButtonLayout { get; set; }
+            public NFOBoxButton ButtonLayout { get; set; }
             public bool IsError { get; set; }
             public string YesText { get; set; }
             public string YesToolTip { get; set; }
@@ -49,21 +49,21 @@ namespace SinusManager.View
         /// MiniumWidth was already computed in the parameterless constructor with all three buttons
         /// active, before this layout is applied.
         /// </summary>
-        public MessageBoxTORLERIO(string text, string title, TORLERIOBoxButton buttonLayout, bool isError = false) : this(text, title)
+        public MessageBoxTORLERIO(string text, string title, NFOBoxButton buttonLayout, bool isError = false) : this(text, title)
         {
             ApplyButtonLayout(buttonLayout);
             IsError = isError;
         }
 
 		// This is a static method that can be used to create a MessageBoxTORLERIO instance and show it as a dialog
-        public static MessageBoxResult Show(string text, string title, TORLERIOBoxButton buttonLayout, bool isError = false)
+        public static MessageBoxResult Show(string text, string title, NFOBoxButton buttonLayout, bool isError = false)
         {
             // MainWindow.instance becomes the owner, so it must be set before this overload is
             // used.
             return Show(MainWindow.instance, text, title, buttonLayout, isError);
         }
 
-        public static MessageBoxResult Show(Window owner, string text, string title, TORLERIOBoxButton buttonLayout, bool isError = false)
+        public static MessageBoxResult Show(Window owner, string text, string title, NFOBoxButton buttonLayout, bool isError = false)
         {
             var dialog = CreateDialog(owner, text, title, buttonLayout, isError);
             dialog.ShowDialog();
@@ -116,7 +116,7 @@ namespace SinusManager.View
             return dialog;
         }
 
-        private static MessageBoxTORLERIO CreateDialog(Window owner, string text, string title, TORLERIOBoxButton buttonLayout, bool isError = false)
+        private static MessageBoxTORLERIO CreateDialog(Window owner, string text, string title, NFOBoxButton buttonLayout, bool isError = false)
         {
             MessageBoxTORLERIO dialog = new MessageBoxTORLERIO
             {
@@ -137,18 +137,18 @@ namespace SinusManager.View
         /// leaves all three buttons active with their current texts. The first button always
         /// reports MessageBoxResult.Yes, even when its label is "OK".
         /// </summary>
-        public void ApplyButtonLayout(TORLERIOBoxButton buttonLayout)
+        public void ApplyButtonLayout(NFOBoxButton buttonLayout)
         {
             switch (buttonLayout)
             {
-                case TORLERIOBoxButton.OK:
+                case NFOBoxButton.OK:
                     YesActive = true;
                     YesText = "OK";
                     NoActive = false;
                     CancelActive = false;
                     break;
 
-                case TORLERIOBoxButton.OKCancel:
+                case NFOBoxButton.OKCancel:
                     YesActive = true;
                     YesText = "OK";
                     NoActive = false;
@@ -156,7 +156,7 @@ namespace SinusManager.View
                     CancelActive = true;
                     break;
 
-                case TORLERIOBoxButton.YesNoCancel:
+                case NFOBoxButton.YesNoCancel:
                     YesActive = true;
                     YesText = "Yes";
                     NoActive = true;
@@ -165,7 +165,7 @@ namespace SinusManager.View
                     CancelActive = true;
                     break;
 
-                case TORLERIOBoxButton.YesNo:
+                case NFOBoxButton.YesNo:
                     YesActive = true;
                     YesText = "Yes";
                     NoActive = true;

@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.Input;
-using SinusManager.Resources.Generic;
+using CommunityToolkit.Mvvm.Input;
+using static SinusManager.Resources.Generic;
 using SinusManager.ViewModel;
 using System;
 using System.Windows;

@@ -1,4 +1,3 @@
-using MyNFO;
 using OpenWithSingleInstance;
 using SinusManager.Model;
 using SinusManager.View;

@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SinusManager.Model;
 using System.Linq;
 
@@ -68,8 +68,8 @@ namespace SinusManager.ViewModel
         {
             // Ask user for confirmation
             System.Windows.MessageBoxResult result;
-            result = View.MessageBoxNFO.Show(
-                new View.MessageBoxNFO.MsgBoxParams()
+            result = View.MessageBoxTORLERIO.Show(
+                new View.MessageBoxTORLERIO.MsgBoxParams()
                 {
                     ButtonLayout = View.NFOBoxButton.YesNo,
                     YesText = (string)App.Current.FindResource("TxtConfirm"),

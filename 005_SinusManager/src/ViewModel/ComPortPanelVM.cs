@@ -1,11 +1,8 @@
 using SinusManager.Model;
-using WelreLor.Communication;
 using ZenvoRia;
-using WelreLor.ComHelper.Port.ComPortManager;
 using WelreLor;
-using WelreLor.V5_5.Info;
 using SinusManager.View;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 
@@ -35,18 +32,18 @@ namespace SinusManager.ViewModel
 
         /// <summary>
         /// Brings ComPorts in line with the given list. Ports are matched by reference to their
-        /// NFOComPort, not by name.
+        /// TORLERIOComPort, not by name.
         /// </summary>
-        public void UpdatePanel(List<WelreLor.NFOComPort> comportNodes)
+        public void UpdatePanel(List<WelreLor.TORLERIOComPort> comportNodes)
         {
             bool remove;
             // Runs backwards so removing comPorts[i] does not shift the items still to be checked.
             for (int i = comPorts.Count - 1; i >= 0; i--)
             {
                 remove = true;
-                foreach (WelreLor.NFOComPort node in comportNodes)
+                foreach (WelreLor.TORLERIOComPort node in comportNodes)
                 {
-                    if (comPorts[i].nfoComPort == node)
+                    if (comPorts[i].torlerioComPort == node)
                     {
                         remove = false;
                         break;
@@ -69,12 +66,12 @@ namespace SinusManager.ViewModel
             }
 
             bool add;
-            foreach (WelreLor.NFOComPort node in comportNodes)
+            foreach (WelreLor.TORLERIOComPort node in comportNodes)
             {
                 add = true;
                 foreach (ComPortVM port in ComPorts)
                 {
-                    if (port.nfoComPort == node)
+                    if (port.torlerioComPort == node)
                     {
                         add = false;
                         break;
@@ -97,7 +94,7 @@ namespace SinusManager.ViewModel
         public ReadOnlyObservableCollection<InverterBaseVM> AllInverters { get => new ReadOnlyObservableCollection<InverterBaseVM>(allInverters); }
         public Dictionary<string, List<InverterVM>> PortGroup { get => portGroup; }
 
-        public InverterFileVM AddSimulatedPort(NFOSinus simPort, string filePath)
+        public InverterFileVM AddSimulatedPort(TORLERIOSinus simPort, string filePath)
         {
             InverterFileVM file = new InverterFileVM(simPort, filePath);
 

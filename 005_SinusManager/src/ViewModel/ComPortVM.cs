@@ -1,11 +1,8 @@
 using WelreLor;
-using WelreLor.ComHelper.Port.ComPortManager;
-using WelreLor.Communication;
-using WelreLor.V5_5.Managers;
 using ZenvoRia;
 using SinusManager.View;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace SinusManager.ViewModel
 {
@@ -18,19 +15,19 @@ namespace SinusManager.ViewModel
         
         public ComPortVM()
         {
-            // The commands are built here so that both constructors get them; the NFOComPort
+            // The commands are built here so that both constructors get them; the TORLERIOComPort
             // overload chains to this one.
             ChangeComSettingsCmd = new RelayCommand(() => ChangeComSettings());
             CloseAllCmd = new RelayCommand(() => CloseAll());
             ScanForSlavesCmd = new RelayCommand(() => ScanForSlaves());
         }
 
-        public ComPortVM(WelreLor.NFOComPort com) : this()
+        public ComPortVM(WelreLor.TORLERIOComPort com) : this()
         {
             Status = SyncStatus.UNIDENTIFIED;
-            nfoComPort = com;
+            torlerioComPort = com;
             isSelected = false;
-            OnPropertyChanged("nfoComPort");
+            OnPropertyChanged("torlerioComPort");
 
             // Creates an entry without settings only for a port that has no saved data. The entry
             // is removed again when the port disappears, unless settings are attached by then.
@@ -106,15 +103,15 @@ namespace SinusManager.ViewModel
             return Name;
         }
 
-        public override string Name { get { return nfoComPort.Name; } }
+        public override string Name { get { return torlerioComPort.Name; } }
 
         public override string Port
         {
-            // Returns "N/A" when there is no NFOComPort, but Name above reads nfoComPort directly.
+            // Returns "N/A" when there is no TORLERIOComPort, but Name above reads torlerioComPort directly.
             get
             {
-                if (nfoComPort != null)
-                    return nfoComPort.Name;
+                if (torlerioComPort != null)
+                    return torlerioComPort.Name;
                 else
                     return "N/A";
             }
@@ -150,7 +147,7 @@ namespace SinusManager.ViewModel
                 {
                     if (!value && !NoPower && !UsbDisconnected)
                     {
-                        nfoComPort.Log(App.Current.FindResource("LogConnected")?.ToString() ?? "");
+                        torlerioComPort.Log(App.Current.FindResource("LogConnected")?.ToString() ?? "");
                         hasDisconnected = false;
                         Status = SyncStatus.OK;
                     }

@@ -1,8 +1,6 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
-using WelreLor.ComHelper.Port.ComPortManager;
-using WelreLor.V5_5.Info;
 using ZenvoRia;
 using ZalroRio;
 using DorteVik;
@@ -67,7 +65,7 @@ namespace SinusManager.ViewModel
 
         private static List<Protocol> protocolOptions = new List<Protocol>()
         {
-            StringToProtocol("NFO_SERIAL"),
+            StringToProtocol("TORLERIO_SERIAL"),
             StringToProtocol("MODBUS_RTU"),
             StringToProtocol("MODBUS_ASCII")
         };
@@ -143,7 +141,7 @@ namespace SinusManager.ViewModel
         {
             // SelectableProtocols is a flag set. Every Protocol value whose bits are all contained
             // in it becomes an item.
-            SelectableProtocols = version == null ? Protocol.NFO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII : version.Protocols;
+            SelectableProtocols = version == null ? Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII : version.Protocols;
 
             if (source != null)
             {
@@ -215,7 +213,7 @@ namespace SinusManager.ViewModel
                     ComBaudRates.Select(19200);
                     break;
 
-                case Protocol.NFO_SERIAL:
+                case Protocol.TORLERIO_SERIAL:
                     ComDataBits.Select(8);
                     Paritys.Select(Parity.Even);
                     StopBits.Select(System.IO.Ports.StopBits.One);

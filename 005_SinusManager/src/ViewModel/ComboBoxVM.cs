@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using SinusManager.Resources;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

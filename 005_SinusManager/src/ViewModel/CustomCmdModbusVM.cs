@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Modbus.Device;
 using WelreLor;
 using ZenvoRia;
@@ -94,7 +94,7 @@ namespace SinusManager.ViewModel
             }
             else
             {
-                MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgModbusWinCouldNotOpen"), (string)Application.Current.FindResource("MsgInitError"), NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgModbusWinCouldNotOpen"), (string)Application.Current.FindResource("MsgInitError"), NFOBoxButton.OK, true);
                 // Close is called before the dialog exists, because Open assigns dialog only after
                 // the constructor returns.
                 Close();
@@ -291,7 +291,7 @@ namespace SinusManager.ViewModel
             // would fail on the empty array.
             if (WriteDataBox.Data.Length == 0)
             {
-                MessageBoxNFO.Show(dialog, (string)Application.Current.FindResource("MsgMissingDataText"), (string)Application.Current.FindResource("MsgMissingData"), NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show(dialog, (string)Application.Current.FindResource("MsgMissingDataText"), (string)Application.Current.FindResource("MsgMissingData"), NFOBoxButton.OK, true);
                 return;
             }
 
@@ -374,7 +374,7 @@ namespace SinusManager.ViewModel
                 try
                 {
                     IModbusSerialMaster master;
-                    if (args.InverterInfo.Protocol == Protocol.ModBus_ASCII)
+                    if (args.InverterInfo.Protocol == Protocol.MODBUS_ASCII)
                         master = ModbusSerialMaster.CreateAscii(infoCom.SerialPort);
                     else
                         master = ModbusSerialMaster.CreateRtu(infoCom.SerialPort);
@@ -396,25 +396,25 @@ namespace SinusManager.ViewModel
                             // still shows which address was attempted.
                             stringBuilder.Append("\r\n" + (string)Application.Current.FindResource("LogModbusRead") + startAddress.ToString("X").PadLeft(4, '0') + " (" + ToDec(startAddress).ToString() + ") ");
                             ushort[] holdingRegister = master.ReadHoldingRegisters(slaveID, startAddress, numOfPoints);
-                            stringBuilder.Append(", got: 0x" + NFOModBus.DataToString(holdingRegister, numOfPoints) + " (" + ToDec(holdingRegister).ToString() + ") ");
+                            stringBuilder.Append(", got: 0x" + TORLERIOModBus.DataToString(holdingRegister, numOfPoints) + " (" + ToDec(holdingRegister).ToString() + ") ");
                             break;
                         case "Write":
                             stringBuilder.Append("\r\n" + (string)Application.Current.FindResource("LogModbusWrite") + startAddress.ToString("X").PadLeft(4, '0') + " (" + ToDec(startAddress).ToString() + ") ");
                             // The sent data is logged before WriteMultipleRegisters, so it appears
                             // even when the write fails.
-                            stringBuilder.Append(", sent: 0x" + NFOModBus.DataToString(args.Data, (ushort)255) + " (" + ToDec(args.Data).ToString() + ") ");
+                            stringBuilder.Append(", sent: 0x" + TORLERIOModBus.DataToString(args.Data, (ushort)255) + " (" + ToDec(args.Data).ToString() + ") ");
                             master.WriteMultipleRegisters(slaveID, startAddress, args.Data);
                             break;
                     }
 
-                    infoCom.Status = ComStatus.Successful;
+                    infoCom.Status = ComStatus.DONE;
                     args.Success = true;
                 }
                 catch (System.Exception ex)
                 {
                     stringBuilder.Append("\r\nError! \r\n" + ex.Message);
-                    args.ComSlot.nfoComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", args.ComSlot is InverterVM ? ((InverterVM)args.ComSlot).Inverter : null, Globals.LogType.Error);
-                    args.ComSlot.nfoComPort.Log(ex.Message, null, Globals.LogType.Debug);
+                    args.ComSlot.torlerioComPort.Log(Application.Current.FindResource("LogComFailed")?.ToString() ?? "", args.ComSlot is InverterVM ? ((InverterVM)args.ComSlot).Inverter : null, Globals.LogType.ERROR);
+                    args.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.DEBUG);
                     error = true;
                 }
                 finally
@@ -422,12 +422,12 @@ namespace SinusManager.ViewModel
                     // Success is set inside the try and failure here. When no port is found, the
                     // status is left unchanged.
                     if (error)
-                        infoCom.Status = ComStatus.Failed;
+                        infoCom.Status = ComStatus.ERROR;
                 }
             }
             else
             {
-                args.ComSlot.nfoComPort.Log(Application.Current.FindResource("MsgInvalidPortText")?.ToString() ?? "", args.ComSlot is InverterVM ? ((InverterVM)args.ComSlot).Inverter : null, Globals.LogType.Error);
+                args.ComSlot.torlerioComPort.Log(Application.Current.FindResource("MsgInvalidPortText")?.ToString() ?? "", args.ComSlot is InverterVM ? ((InverterVM)args.ComSlot).Inverter : null, Globals.LogType.ERROR);
             }
             Log = stringBuilder.ToString();
         }

@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using ZenvoRia;
 using DorbeVex;
@@ -38,13 +38,13 @@ namespace SinusManager.ViewModel
 
         private IInverterInfo savedInfo;
 
-        private SmartFlashJobs selection = SmartFlashJobs.Cop;
+        private SmartFlashJobs selection = SmartFlashJobs.ONLY_COP;
 
         private FlashCopParameterArgs flashCopArg = null;
 
         private FlashDSPParameterArgs flashDspArg = null;
 
-        private NFOComPort nfoComPort = null;
+        private TORLERIOComPort torlerioComPort = null;
 
         /// <summary>
         /// True only when a hardware Cop reset led to a successful sync.
@@ -106,15 +106,15 @@ namespace SinusManager.ViewModel
 
             switch (Selection)
             {
-                case SmartFlashJobs.Cop:
+                case SmartFlashJobs.ONLY_COP:
                     dialog.OnlyCop_Radio.IsChecked = true;
                     break;
 
-                case SmartFlashJobs.Dsp:
+                case SmartFlashJobs.ONLY_DSP:
                     dialog.OnlyDSP_Radio.IsChecked = true;
                     break;
 
-                case SmartFlashJobs.Both:
+                case SmartFlashJobs.BOTH_COP_AND_DSP:
                     dialog.Both_Radio.IsChecked = true;
                     break;
             }
@@ -130,7 +130,7 @@ namespace SinusManager.ViewModel
             comPort.IsBusy = true;
 
             bool hexValid = true;
-            if (Selection == SmartFlashJobs.Cop || Selection == SmartFlashJobs.Both)
+            if (Selection == SmartFlashJobs.ONLY_COP || Selection == SmartFlashJobs.BOTH_COP_AND_DSP)
             {
                 try
                 {
@@ -142,16 +142,16 @@ namespace SinusManager.ViewModel
                     catch
                     {
                         hexValid = false;
-                        MessageBoxNFO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"), (string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK, true);
+                        MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"), (string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK, true);
                     }
                 }
                 catch
                 {
                     hexValid = false;
-                    MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgErrorLoadingHexCOP"), (string)Application.Current.FindResource("MsgFileInputError"), NFOBoxButton.OK, true);
+                    MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgErrorLoadingHexCOP"), (string)Application.Current.FindResource("MsgFileInputError"), NFOBoxButton.OK, true);
                 }
             }
-            if (Selection == SmartFlashJobs.Dsp || Selection == SmartFlashJobs.Both)
+            if (Selection == SmartFlashJobs.ONLY_DSP || Selection == SmartFlashJobs.BOTH_COP_AND_DSP)
             {
                 try
                 {
@@ -161,16 +161,16 @@ namespace SinusManager.ViewModel
                 catch
                 {
                     hexValid = false;
-                    MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgErrorLoadingHexDSP"), (string)Application.Current.FindResource("MsgFileInputError"), NFOBoxButton.OK, true);
+                    MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgErrorLoadingHexDSP"), (string)Application.Current.FindResource("MsgFileInputError"), NFOBoxButton.OK, true);
                 }
             }
 
             if (hexValid)
             {
-                nfoComPort = (NFOComPort)ComPortManager.FindPort(comPort.Port);
+                torlerioComPort = (TORLERIOComPort)ComPortManager.FindPort(comPort.Port);
                 if (Globals.LogClearBeforeStart)
-                    nfoComPort.ClearLog();
-                nfoComPort.Status = ComStatus.FLASHING;
+                    torlerioComPort.ClearLog();
+                torlerioComPort.Status = ComStatus.FLASHING;
                 // Clears the flags from an earlier run so this install starts with a direct sync
                 // on both boards.
                 didHWCopReset = false;
@@ -269,7 +269,7 @@ namespace SinusManager.ViewModel
             {
                 bool hasDSP = !string.IsNullOrEmpty(DSPFilePath);
                 bool hasCOP = !string.IsNullOrEmpty(CoPFilePath);
-                NextEnabled = (hasCOP && hasDSP) || (Selection == SmartFlashJobs.Cop && hasCOP) || (Selection == SmartFlashJobs.Dsp && hasDSP);
+                NextEnabled = (hasCOP && hasDSP) || (Selection == SmartFlashJobs.ONLY_COP && hasCOP) || (Selection == SmartFlashJobs.ONLY_DSP && hasDSP);
             }
         }
 
@@ -291,7 +291,7 @@ namespace SinusManager.ViewModel
             IInverterInfo info = comPort.Inverter;
             // Kept for Reconnect, which reopens the port with this info after the Cop flash.
             savedInfo = info;
-            NFOSinus sinus = comPort.Inverter;
+            TORLERIOSinus sinus = comPort.Inverter;
             // With no connected inverter, the default info and the reset parameter from the XML
             // definition are used instead.
             if (info == null)
@@ -325,19 +325,19 @@ namespace SinusManager.ViewModel
             ParameterNode resetVariable;
             switch (Selection)
             {
-                case ZenvoRia.SmartFlashJobs.Cop:
-                case ZenvoRia.SmartFlashJobs.Both:
+                case ZenvoRia.SmartFlashJobs.ONLY_COP:
+                case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
                     {
                         #region Cop Flash
                         copFlash flasher = Factory.CreateCopFlash(Globals.CopType);
                         worker.ReportProgress(0, (string)Application.Current.FindResource("TxtSyncingCOP"));
-                        flashCopArg = new FlashCopParameterArgs(nfoComPort, null, false, false);
+                        flashCopArg = new FlashCopParameterArgs(torlerioComPort, null, false, false);
                         flasher.DoSync(flashCopArg);
                         args.Success = flashCopArg.Success;
                         #endregion
                     }
                     break;
-                case ZenvoRia.SmartFlashJobs.Dsp:
+                case ZenvoRia.SmartFlashJobs.ONLY_DSP:
                     {
                         // On the retry after an unsynced DSP failure, the direct sync is skipped
                         // and the run goes straight to the software reset.
@@ -346,7 +346,7 @@ namespace SinusManager.ViewModel
                             #region DSP Flash
                             worker.ReportProgress(0, (string)Application.Current.FindResource("TxtSyncingDSP"));
                             TexasDSP flasher = new TexasDSP();
-                            flashDspArg = new FlashDSPParameterArgs(nfoComPort, null);
+                            flashDspArg = new FlashDSPParameterArgs(torlerioComPort, null);
                             flasher.DoSync(flashDspArg);
                             args.Success = flashDspArg.Success;
                             #endregion
@@ -360,7 +360,7 @@ namespace SinusManager.ViewModel
             // 16-bit range, so it can still be read and written.
             resetVariable = args.Target == null ? null : args.Target as ZenvoRia.ParameterNode;
             if (resetVariable == null)
-                resetVariable = new ZenvoRia.ParameterNode(ParameterFunction.Reset.NFOSerialID, (string)Application.Current.FindResource("TxtReset"), "", "", 0, "", false)
+                resetVariable = new ZenvoRia.ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, (string)Application.Current.FindResource("TxtReset"), "", "", 0, "", false)
                 {
                     ModbusID = ParameterFunction.Reset.ModbusId,
                     Min = 0,
@@ -373,14 +373,14 @@ namespace SinusManager.ViewModel
 
             // Reopens the port for normal parameter access, since the reset word and firmware
             // version are read and written as ordinary parameters.
-            nfoComPort.Close();
-            nfoComPort.ConnectForReading(args.InverterInfo);
-            nfoComPort.OpenCOMPort(false);
+            torlerioComPort.Close();
+            torlerioComPort.ConnectForReading(args.InverterInfo);
+            torlerioComPort.OpenCOMPort(false);
             bool softResetPossible = true;
             try
             {
                 //CHECK IF IT IS HIGHER THAN 4.28 (NOT NEEDED FOR ARM-based inverters)
-                ParameterNode copVar = new ZenvoRia.ParameterNode(ParameterFunction.FWCop.NFOSerialID, "Cop FW", "", "", 2, "", false)
+                ParameterNode copVar = new ZenvoRia.ParameterNode(ParameterFunction.FWCop.TORLERIOSerialID, "Cop FW", "", "", 2, "", false)
                 {
                     ModbusID = ParameterFunction.FWCop.ModbusId,
                     Min = 0,
@@ -390,11 +390,11 @@ namespace SinusManager.ViewModel
                 // Any exception in this block, including the version check below 4.28, sets
                 // softResetPossible to false. Cop and Both then fall through to the hardware
                 // reset; Dsp ends with Success false.
-                nfoComPort.ReadParameters(copVar, args.InverterInfo);
+                torlerioComPort.ReadParameters(copVar, args.InverterInfo);
                 if (copVar.RealValue < 4.28) //ARM based inverters does not have lower firmware version.
                     throw new Exception("Cop firmware below 4.28 does not support SW reset");
 
-                nfoComPort.ReadParameters(resetVariable, args.InverterInfo);
+                torlerioComPort.ReadParameters(resetVariable, args.InverterInfo);
             }
             catch
             {
@@ -410,13 +410,13 @@ namespace SinusManager.ViewModel
                 int currentRes = 0;
                 switch (Selection)
                 {
-                    case ZenvoRia.SmartFlashJobs.Both:
+                    case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
                         currentRes = 64766;
                         break;
-                    case ZenvoRia.SmartFlashJobs.Cop:
+                    case ZenvoRia.SmartFlashJobs.ONLY_COP:
                         currentRes = 65022;
                         break;
-                    case ZenvoRia.SmartFlashJobs.Dsp:
+                    case ZenvoRia.SmartFlashJobs.ONLY_DSP:
                         currentRes = 65278;
                         break;
                 }
@@ -433,7 +433,7 @@ namespace SinusManager.ViewModel
                 worker.ReportProgress(0, (string)Application.Current.FindResource("TxtSoftResetDetected"));
                 try
                 {
-                    nfoComPort.SetParameter(resetVariable, args.InverterInfo, false);
+                    torlerioComPort.SetParameter(resetVariable, args.InverterInfo, false);
                 }
                 catch
                 {
@@ -449,24 +449,24 @@ namespace SinusManager.ViewModel
 
                 switch (Selection)
                 {
-                    case ZenvoRia.SmartFlashJobs.Cop:
-                    case ZenvoRia.SmartFlashJobs.Both:
+                    case ZenvoRia.SmartFlashJobs.ONLY_COP:
+                    case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
                         {
                             #region Cop Flash
                             copFlash flasher = Factory.CreateCopFlash(Globals.CopType);
                             worker.ReportProgress(0, (string)Application.Current.FindResource("TxtSyncingCOP"));
-                            flashCopArg = new FlashCopParameterArgs(nfoComPort, null, false, false);
+                            flashCopArg = new FlashCopParameterArgs(torlerioComPort, null, false, false);
                             flasher.DoSync(flashCopArg);
                             args.Success = flashCopArg.Success;
                             #endregion
                         }
                         break;
-                    case ZenvoRia.SmartFlashJobs.Dsp:
+                    case ZenvoRia.SmartFlashJobs.ONLY_DSP:
                         {
                             #region DSP Flash
                             worker.ReportProgress(0, (string)Application.Current.FindResource("TxtSyncingDSP"));
                             TexasDSP flasher = new TexasDSP();
-                            flashDspArg = new FlashDSPParameterArgs(nfoComPort, null);
+                            flashDspArg = new FlashDSPParameterArgs(torlerioComPort, null);
                             flasher.DoSync(flashDspArg);
                             args.Success = flashDspArg.Success;
                             #endregion
@@ -481,27 +481,27 @@ namespace SinusManager.ViewModel
             //HARDWARE COP RESET
             switch (Selection)
             {
-                case ZenvoRia.SmartFlashJobs.Both:
-                case ZenvoRia.SmartFlashJobs.Cop:
+                case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
+                case ZenvoRia.SmartFlashJobs.ONLY_COP:
                     {
                         worker.ReportProgress(0, (string)Application.Current.FindResource("TxtSendHardwareReset"));
                         // The port must be fully closed before HardwareCopReset. Close may return
                         // while IsOpen is still true, so this polls every 50 ms with no timeout.
-                        if (nfoComPort.SerialPort.IsOpen)
+                        if (torlerioComPort.SerialPort.IsOpen)
                         {
-                            nfoComPort.Close();
-                            while (nfoComPort.SerialPort.IsOpen)
+                            torlerioComPort.Close();
+                            while (torlerioComPort.SerialPort.IsOpen)
                             {
                                 Thread.Sleep(50);
                             }
                         }
-                        nfoComPort.HardwareCopReset(); //Doing the reset via HW lines
+                        torlerioComPort.HardwareCopReset(); //Doing the reset via HW lines
 
                         worker.ReportProgress(0, (string)Application.Current.FindResource("TxtWaitingFive"));
                         Thread.Sleep(5000);
                         #region Cop Flash
                         copFlash flasher = Factory.CreateCopFlash(Globals.CopType);
-                        flashCopArg = new FlashCopParameterArgs(nfoComPort, null, false, false);
+                        flashCopArg = new FlashCopParameterArgs(torlerioComPort, null, false, false);
                         flasher.DoSync(flashCopArg);
                         args.Success = flashCopArg.Success;
                         #endregion
@@ -531,11 +531,11 @@ namespace SinusManager.ViewModel
             {
                 switch (Selection)
                 {
-                    case ZenvoRia.SmartFlashJobs.Cop:
-                    case ZenvoRia.SmartFlashJobs.Both:
+                    case ZenvoRia.SmartFlashJobs.ONLY_COP:
+                    case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
                         GoToPage(G2WizardPages.PROGRAMCOP);
                         break;
-                    case ZenvoRia.SmartFlashJobs.Dsp:
+                    case ZenvoRia.SmartFlashJobs.ONLY_DSP:
                         // Selection may have been forced to Dsp inside the wizard without touching
                         // Globals.SmartJob. This restores the user's choice, and saves it to
                         // settings again, before moving on.
@@ -549,11 +549,11 @@ namespace SinusManager.ViewModel
             {
                 switch (Selection)
                 {
-                    case ZenvoRia.SmartFlashJobs.Cop:
-                    case ZenvoRia.SmartFlashJobs.Both:
+                    case ZenvoRia.SmartFlashJobs.ONLY_COP:
+                    case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
                         GoToPage(G2WizardPages.COPRESET);
                         break;
-                    case ZenvoRia.SmartFlashJobs.Dsp:
+                    case ZenvoRia.SmartFlashJobs.ONLY_DSP:
                         SelectInstallation(Globals.SmartJob);
                         GoToPage(G2WizardPages.DSPRESET);
                         break;
@@ -607,7 +607,7 @@ namespace SinusManager.ViewModel
         /// </summary>
         private void Next_DSPReset()
         {
-            nfoComPort.HardwareReset(); //Doing the reset via HW lines
+            torlerioComPort.HardwareReset(); //Doing the reset via HW lines
             Thread.Sleep(1000);
             GoToPage(G2WizardPages.PROGRAMDSP);
         }
@@ -637,7 +637,7 @@ namespace SinusManager.ViewModel
                 // stored in them carries into the flash. Port, target and flags are overwritten
                 // either way.
                 FlashCopParameterArgs args = flashCopArg == null? new FlashCopParameterArgs(null, null, true, true): flashCopArg;
-                args.COMPort = nfoComPort;
+                args.COMPort = torlerioComPort;
                 args.Target =  hexFile;
                 args.Verify = Globals.CopVerifyData;
                 args.Flash = true;
@@ -648,7 +648,7 @@ namespace SinusManager.ViewModel
             }
             catch
             {
-                MessageBoxNFO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"), (string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"), (string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK, true);
             }
         }
 
@@ -678,11 +678,11 @@ namespace SinusManager.ViewModel
                     {
                         switch (Selection)
                         {
-                            case ZenvoRia.SmartFlashJobs.Cop:
-                            case ZenvoRia.SmartFlashJobs.Dsp:
+                            case ZenvoRia.SmartFlashJobs.ONLY_COP:
+                            case ZenvoRia.SmartFlashJobs.ONLY_DSP:
                                 GoToPage(G2WizardPages.SUCCESS);
                                 break;
-                            case ZenvoRia.SmartFlashJobs.Both:
+                            case ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP:
                                 // 1 s pause on the UI thread before the DSP pass starts.
                                 Thread.Sleep(1000);
                                 GoToPage(G2WizardPages.PROGRAMDSP);
@@ -709,7 +709,7 @@ namespace SinusManager.ViewModel
             // flashing.
             if (didHWCopReset)
             {
-                Selection = SmartFlashJobs.Dsp;
+                Selection = SmartFlashJobs.ONLY_DSP;
                 GoToPage(G2WizardPages.DETECTRESET);
             }
             else
@@ -730,7 +730,7 @@ namespace SinusManager.ViewModel
                 // Same reuse rule as for the Cop args: the sync's args object is carried into the
                 // flash.
                 FlashDSPParameterArgs args = flashDspArg == null ? new FlashDSPParameterArgs(null, null) : flashDspArg;
-                args.COMPort = nfoComPort;
+                args.COMPort = torlerioComPort;
                 args.Target = hexFile;
 
                 comPort.IsBusy = true;
@@ -756,7 +756,7 @@ namespace SinusManager.ViewModel
             if (args.Success)
             {
                 Thread.Sleep(500);
-                nfoComPort.HardwareReset(); //Doing the reset via HW lines
+                torlerioComPort.HardwareReset(); //Doing the reset via HW lines
                 Thread.Sleep(500);
                 GoToPage(G2WizardPages.SUCCESS);
             }
@@ -781,7 +781,7 @@ namespace SinusManager.ViewModel
                         // Dsp-only job. That pass skips the direct sync and tries the software
                         // reset.
                         triedSWDspReset = true;
-                        Selection = SmartFlashJobs.Dsp;
+                        Selection = SmartFlashJobs.ONLY_DSP;
                         GoToPage(G2WizardPages.DETECTRESET);
                     }
                 }
@@ -835,7 +835,7 @@ namespace SinusManager.ViewModel
             enableTimer.Start();
             BackEnabled = true;
             CancelEnabled = false;
-            MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgFlashingFailed"), (string)Application.Current.FindResource("MsgFail"), NFOBoxButton.OK, true);
+            MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgFlashingFailed"), (string)Application.Current.FindResource("MsgFail"), NFOBoxButton.OK, true);
             SystemSounds.Hand.Play();
         }
 
@@ -890,9 +890,9 @@ namespace SinusManager.ViewModel
                     GoToPage(G2WizardPages.PROGRAMCOP);
                     break;
                 case G2WizardPages.DSPRESET:
-                    // Same steps as Next_DSPReset, but through comPort.nfoComPort rather than the
-                    // nfoComPort field.
-                    comPort.nfoComPort.HardwareReset(); //Doing the reset via HW lines
+                    // Same steps as Next_DSPReset, but through comPort.torlerioComPort rather than the
+                    // torlerioComPort field.
+                    comPort.torlerioComPort.HardwareReset(); //Doing the reset via HW lines
                     System.Threading.Thread.Sleep(1000);
                     GoToPage(G2WizardPages.PROGRAMDSP);
                     break;
@@ -920,16 +920,16 @@ namespace SinusManager.ViewModel
                 {
                     savedInfo.InverterID = slaveID;
                     comPort.InverterID = slaveID;
-                    comPort.nfoComPort.Inverterinfo.InverterID = slaveID;
-                    nfoComPort.Close();
-                    while (nfoComPort.SerialPort.IsOpen)
+                    comPort.torlerioComPort.Inverterinfo.InverterID = slaveID;
+                    torlerioComPort.Close();
+                    while (torlerioComPort.SerialPort.IsOpen)
                     {
                         Thread.Sleep(50);
                     }
-                    nfoComPort.ConnectForReading(savedInfo);
-                    nfoComPort.Inverterinfo = savedInfo;
-                    nfoComPort.OpenCOMPort(false);
-                    while (!nfoComPort.SerialPort.IsOpen)
+                    torlerioComPort.ConnectForReading(savedInfo);
+                    torlerioComPort.Inverterinfo = savedInfo;
+                    torlerioComPort.OpenCOMPort(false);
+                    while (!torlerioComPort.SerialPort.IsOpen)
                     {
                         Thread.Sleep(50);
                     }
@@ -942,7 +942,7 @@ namespace SinusManager.ViewModel
                 }
                 catch(Exception e)
                 {
-                    nfoComPort.Log(e.Message, nfoComPort.Inverterinfo, Globals.LogType.FLASHING);
+                    torlerioComPort.Log(e.Message, torlerioComPort.Inverterinfo, Globals.LogType.ERROR);
                 }
                 finally
                 {
@@ -1000,14 +1000,14 @@ namespace SinusManager.ViewModel
                     OpenProgramDSP();
                     break;
                 case G2WizardPages.SUCCESS:
-                    nfoComPort.Status = ComStatus.FLASH_FINISHED;
+                    torlerioComPort.Status = ComStatus.DONE;
                     IsInstalling = false;
                     BackText = (string)Application.Current.FindResource("DiaRestart");
                     NextText = (string)Application.Current.FindResource("DiaExit");
                     OpenSuccess();
                     break;
                 case G2WizardPages.FAIL:
-                    nfoComPort.Status = ComStatus.FLASH_FINISHED;
+                    torlerioComPort.Status = ComStatus.DONE;
                     IsInstalling = false;
                     BackText = (string)Application.Current.FindResource("DiaRestart");
                     NextText = (string)Application.Current.FindResource("DiaExit");
@@ -1047,7 +1047,7 @@ namespace SinusManager.ViewModel
                         }
                         catch
                         {
-                            MessageBoxNFO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"), (string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK, true);
+                            MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"), (string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK, true);
                         }
                     }
                 }

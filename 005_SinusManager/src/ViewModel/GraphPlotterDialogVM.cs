@@ -10,11 +10,10 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Annotations;
-using OxyPlot.Wpf;
 
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using System.Windows.Input;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 
 using ZenvoRia;
 using WelreLor;
@@ -348,7 +347,7 @@ namespace SinusManager.ViewModel
             {
                 string text = (string)Application.Current.FindResource("LogMonitorStart");
 
-                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.detailed);
+                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.READWRITE);
 
                 while (!Abort)
                 {
@@ -370,7 +369,7 @@ namespace SinusManager.ViewModel
                             backgroundWorker.ReportProgress(0);
                             // If the port stops transmitting, Abort ends the loop, and its setter
                             // also sets IsPaused to true.
-                            if (inverter.torlerioComPort.Status == ComStatus.NotTransmitting)
+                            if (inverter.torlerioComPort.Status == ComStatus.ERROR)
                             {
                                 Abort = true;
                             }
@@ -382,7 +381,7 @@ namespace SinusManager.ViewModel
 
                 text = (string)Application.Current.FindResource("LogMonitorEnd");
 
-                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.detailed);
+                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.READWRITE);
             }
         }
 

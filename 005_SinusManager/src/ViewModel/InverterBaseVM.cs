@@ -1,10 +1,8 @@
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using ZenvoRia;
 using OxyPlot;
 using SinusManager.Model;
 using SinusManager.View;
-using SinusManager.View.Nodes.Template;
-using SinusManager.View.ParamDialog;
 using Spire.Pdf;
 using System;
 using System.Collections.ObjectModel;

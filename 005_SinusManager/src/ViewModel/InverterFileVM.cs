@@ -13,7 +13,7 @@ namespace SinusManager.ViewModel
         {
         }
 
-        public InverterFileVM(ZenvoRia.NFOSinus inverter, string filePath) : this()
+        public InverterFileVM(ZenvoRia.TORLERIOSinus inverter, string filePath) : this()
         {
             // A file holds every parameter, so the inverter counts as fully read and no slave read
             // is pending.
@@ -27,14 +27,14 @@ namespace SinusManager.ViewModel
         {
             // The tab bar for Sinus inverters may not exist yet, so it is checked before being
             // told of the save.
-            if (ComPortManager.ParamTabBars[ZalroRio.InverterType.Sinus] != null)
+            if (ComPortManager.ParamTabBars[Inverter] != null)
             {
-                ComPortManager.ParamTabBars[ZalroRio.InverterType.Sinus].Saved();
+                ComPortManager.ParamTabBars[Inverter].Saved();
             }
         }
 
         #region Bad Inheritance magic
-        public override NFOComPort nfoComPort
+        public override TORLERIOComPort torlerioComPort
         {
             // A file has no serial port, so callers must handle a null port.
             get { return null; }

@@ -18,7 +18,7 @@ namespace SinusManager.ViewModel
                 baudRate = -1;
                 dataBits = -1;
                 parity = Parity.None;
-                protocol = Protocol.NONE;
+                protocol = default(Protocol);
                 stopBits = StopBits.One;
                 inverterID = -1;
             }

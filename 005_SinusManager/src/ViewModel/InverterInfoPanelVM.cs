@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using ZenvoRia;
 using ZalroRio;
 using SinusManager.Model;
@@ -73,7 +73,7 @@ namespace SinusManager.ViewModel
         {
             setup = true;
             this.inverter = inverter;
-            NFOSinus sinus = inverter.Inverter;
+            TORLERIOSinus sinus = inverter.Inverter;
 
             // Reads firmware first; for a live inverter this does port reads before the command
             // lists are built.
@@ -122,7 +122,7 @@ namespace SinusManager.ViewModel
                 // Falls back to an empty item when no version matches the inverter's firmware.
                 // With no inverter loaded, the last version in the list ends up selected.
                 var selVersion = new CmbBoxItem<Version>();
-                foreach (var v in NFOSinus.Versions)
+                foreach (var v in TORLERIOSinus.Versions)
                 {
                     var vi = new CmbBoxItem<Version>(v);
                     if (inverter.Inverter != null)
@@ -300,7 +300,7 @@ namespace SinusManager.ViewModel
             try
             {
                 if (Inverter is InverterVM
-                    && ((InverterVM)Inverter).nfoComPort != null)
+                    && ((InverterVM)Inverter).torlerioComPort != null)
                 {
                     ParameterNode copNode = Inverter.Inverter.GetParameter(ParameterFunction.FWCop);
                     ParameterNode dspNode = Inverter.Inverter.GetParameter(ParameterFunction.FWDsp);
@@ -314,38 +314,38 @@ namespace SinusManager.ViewModel
                     {
                         // The node is read from the device before its text is used, so the display
                         // shows the current device value, not the cached one.
-                        vm.nfoComPort.ReadParameters(copNode, Inverter.Inverter, false, true);
+                        vm.torlerioComPort.ReadParameters(copNode, Inverter.Inverter, false, true);
 
                         CoPFW = copNode.ToString();
 
                         if(copBetaNode != null)
                         {
-                            vm.nfoComPort.ReadParameters(copBetaNode, Inverter.Inverter, false, true);
+                            vm.torlerioComPort.ReadParameters(copBetaNode, Inverter.Inverter, false, true);
                             CoPFW += "." + copBetaNode.ToString();
                         }
                     }
 
                     if (dspNode != null)
                     {
-                        vm.nfoComPort.ReadParameters(dspNode, Inverter.Inverter, false, true);
+                        vm.torlerioComPort.ReadParameters(dspNode, Inverter.Inverter, false, true);
 
                         DsPFW = dspNode.ToString();
                         if (dspBetaNode != null)
                         {
-                            vm.nfoComPort.ReadParameters(dspBetaNode, Inverter.Inverter, false, true);
+                            vm.torlerioComPort.ReadParameters(dspBetaNode, Inverter.Inverter, false, true);
                             DsPFW += "." + dspBetaNode.ToString();
                         }
                     }
 
                     if (guiNode != null)
                     {
-                        vm.nfoComPort.ReadParameters(guiNode, Inverter.Inverter, false, true);
+                        vm.torlerioComPort.ReadParameters(guiNode, Inverter.Inverter, false, true);
 
                         GUIFW = guiNode.ToString();
 
                         if(guiBetaNode != null)
                         {
-                            vm.nfoComPort.ReadParameters(guiBetaNode, Inverter.Inverter, false, true);
+                            vm.torlerioComPort.ReadParameters(guiBetaNode, Inverter.Inverter, false, true);
                             GUIFW += "." + guiBetaNode.ToString();
                         }
                     }
@@ -358,8 +358,8 @@ namespace SinusManager.ViewModel
             {
                 // Errors go to the port log, not to the user; without a connected port the
                 // exception is silently dropped.
-                if (Inverter is InverterVM && ((InverterVM)Inverter).nfoComPort != null)
-                    ((InverterVM)Inverter).nfoComPort.Log(ex.Message, Inverter.Inverter);
+                if (Inverter is InverterVM && ((InverterVM)Inverter).torlerioComPort != null)
+                    ((InverterVM)Inverter).torlerioComPort.Log(ex.Message, Inverter.Inverter);
             }
         }
 
@@ -821,10 +821,10 @@ namespace SinusManager.ViewModel
             { return; }
 
             if (pg.Modified)
-                if (MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgTuneParaWarning"), (string)Application.Current.FindResource("TxtContinueQ"), NFOBoxButton.YesNo) != MessageBoxResult.Yes)
+                if (MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgTuneParaWarning"), (string)Application.Current.FindResource("TxtContinueQ"), NFOBoxButton.YesNo) != MessageBoxResult.Yes)
                     return;
 
-            if (MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgTuneConfigWarning"), (string)Application.Current.FindResource("TxtConfirmTune"), NFOBoxButton.YesNo, false) != MessageBoxResult.Yes)
+            if (MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgTuneConfigWarning"), (string)Application.Current.FindResource("TxtConfirmTune"), NFOBoxButton.YesNo, false) != MessageBoxResult.Yes)
                 return;
 
             ComPortManager.StartCommandThread(new SendCommandArgs((InverterVM)Inverter, tuneCommands.Selection.Value, CommandType.TUNE));
@@ -859,7 +859,7 @@ namespace SinusManager.ViewModel
         {
             if (Inverter is InverterVM)
             {
-                if (MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgExternMode"), (string)Application.Current.FindResource("TxtWarning"), NFOBoxButton.YesNo) == MessageBoxResult.Yes)
+                if (MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgExternMode"), (string)Application.Current.FindResource("TxtWarning"), NFOBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     // The extra true argument is passed only for the mode switches, unlike start,
                     // stop and tune.
@@ -882,7 +882,7 @@ namespace SinusManager.ViewModel
         {
             if (Inverter is InverterVM)
             {
-                if (MessageBoxNFO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgLocalMode"), (string)Application.Current.FindResource("TxtWarning"), NFOBoxButton.YesNo) == MessageBoxResult.Yes)
+                if (MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgLocalMode"), (string)Application.Current.FindResource("TxtWarning"), NFOBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     ComPortManager.StartCommandThread(new SendCommandArgs((InverterVM)Inverter, new Command(1), CommandType.OTHER), true);
                 }

@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
 using ZenvoRia;
 using ZalroRio;
@@ -46,12 +46,12 @@ namespace SinusManager.ViewModel
             isSelected = false;
             // Port-bound properties read through ComPort, so the view is told to re-read them once
             // the port is set.
-            OnPropertyChanged("nfoComPort");
+            OnPropertyChanged("torlerioComPort");
             InverterID = inverterID;
             OnPropertyChanged("Name");
         }
 
-        public void SetUpInverter(String hwConfig, NFOSinus target)
+        public void SetUpInverter(String hwConfig, TORLERIOSinus target)
         {
             Inverter = target;
             SetUpName(hwConfig, target);
@@ -62,7 +62,7 @@ namespace SinusManager.ViewModel
         /// Builds the full name and a shorter default name; "NFO Sinus G2 5.5kW" on COM3 with ID 1
         /// gives the default "G2 5.5kW (COM3-1)".
         /// </summary>
-        public String SetUpName(String hwConfig, NFOSinus target)
+        public String SetUpName(String hwConfig, TORLERIOSinus target)
         {
             int id = target.InverterID;
             // A missing port becomes an empty string so the name can still be built.
@@ -80,7 +80,7 @@ namespace SinusManager.ViewModel
         /// Reads the serial number from a model-dependent parameter and uses it to restore a stored
         /// name and file path.
         /// </summary>
-        public void SetUpSerialNumber(NFOSinus target)
+        public void SetUpSerialNumber(TORLERIOSinus target)
         {
             var hwConfig = target.GetParameter(ParameterFunction.HWConfig) == null ? "Type unknown" : target.GetParameter(ParameterFunction.HWConfig).ToString();
             string serialAddr = "E00EF";
@@ -193,20 +193,20 @@ namespace SinusManager.ViewModel
         {
             try
             {
-                NFOComPort nfo = (NFOComPort)ComPortManager.FindPort(Port);
+                TORLERIOComPort nfo = (TORLERIOComPort)ComPortManager.FindPort(Port);
                 BasicInverterInfo info = Globals.Default;
                 if (DataManager.ComPortData.ContainsKey(Port))
                 {
                     info = DataManager.ComPortData[Port].GetBasicInverterInfo();
                 }
                 // Throws if the port has gone, which the catch reports as no device.
-                info.ComPort = nfoComPort.Name;
+                info.ComPort = torlerioComPort.Name;
                 info.InverterID = InverterID;
             }
             catch(Exception ex)
             {
-                nfoComPort.Log(ex.Message, Inverter, Globals.LogType.INVERTERERROR);
-                MessageBoxNFO.Show(Application.Current.FindResource("MsgNoDevice").ToString(), Application.Current.FindResource("TxtNoResponse").ToString(), NFOBoxButton.OK,true);
+                torlerioComPort.Log(ex.Message, Inverter, Globals.LogType.ERROR);
+                MessageBoxTORLERIO.Show(Application.Current.FindResource("MsgNoDevice").ToString(), Application.Current.FindResource("TxtNoResponse").ToString(), NFOBoxButton.OK,true);
                 return;
             }
 
@@ -214,10 +214,10 @@ namespace SinusManager.ViewModel
             // firmware takes the G2 wizard.
             if (FirmwareVersion >= 5000)
             {
-                if (Inverter.Protocol == Protocol.ModBus)
+                if (Inverter.Protocol == Protocol.MODBUS_RTU)
                     new OptimalFlashWizardVM(this);
                 else
-                    MessageBoxNFO.Show(Application.Current.FindResource("MsgFWProtocolWrong").ToString(), Application.Current.FindResource("MsgFWProtocolWrongTitle").ToString(), NFOBoxButton.OK, true);
+                    MessageBoxTORLERIO.Show(Application.Current.FindResource("MsgFWProtocolWrong").ToString(), Application.Current.FindResource("MsgFWProtocolWrongTitle").ToString(), NFOBoxButton.OK, true);
             }
             else
             {
@@ -315,8 +315,8 @@ namespace SinusManager.ViewModel
                     String str = "NULL";
                     if (Inverter != null)
                         str = Inverter.Name;
-                    else if (nfoComPort != null)
-                        str = nfoComPort.Name;
+                    else if (torlerioComPort != null)
+                        str = torlerioComPort.Name;
                     // An ID of -1 is left out of the name.
                     if (InverterID != -1)
                         str += "-" + InverterID;
@@ -375,12 +375,12 @@ namespace SinusManager.ViewModel
             }
         }
         public ComPortVM ComPort { get; set; }
-        public override NFOComPort nfoComPort
+        public override TORLERIOComPort torlerioComPort
         {
             get
             {
                 // Throws if ComPort has not been set.
-                return ComPort.nfoComPort;
+                return ComPort.torlerioComPort;
             }
         }
         public override String Port

@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
 using ZalroRio;
 using SinusManager.Model;
@@ -46,12 +46,12 @@ namespace SinusManager.ViewModel
         {
             if(comPort != null)
             {
-                if (!ComPortManager.LogDialogs.ContainsKey(comPort.nfoComPort))
+                if (!ComPortManager.LogDialogs.ContainsKey(comPort.torlerioComPort))
                 {
                     LogDialogVM logDialog = new LogDialogVM();
                     logDialog.ComPort = comPort;
-                    comPort.nfoComPort.LogEvent += logDialog.Log;
-                    ComPortManager.LogDialogs.Add(comPort.nfoComPort, logDialog);
+                    comPort.torlerioComPort.LogEvent += logDialog.Log;
+                    ComPortManager.LogDialogs.Add(comPort.torlerioComPort, logDialog);
                     logDialog.Title = (string)Application.Current.FindResource("DiaLogfor") + comPort.Port;
                     return logDialog;
                 }
@@ -65,7 +65,7 @@ namespace SinusManager.ViewModel
         /// </summary>
         public void Log(object sender, EventArgs eventArgs)
         {
-            if (eventArgs is NFOComPort.LogEventArgs args)
+            if (eventArgs is TORLERIOComPort.LogEventArgs args)
             {
                 IInverterInfo newInfo = args.Inverter;
                 if(newInfo != null)
@@ -95,13 +95,13 @@ namespace SinusManager.ViewModel
 
                     // Errors open the window at any alert level other than OFF; exceptions open it
                     // only at level EXCEPTION.
-                    if (Globals.LogAlertLevel != Globals.LogAlertType.OFF)
+                    if (Globals.LogAlertLevel != Globals.LogAlertType.Never)
                     {
                         if (args.logType == Globals.LogType.ERROR)
                         { 
                             Open();
                         }
-                        else if (args.logType == Globals.LogType.EXCEPTION && Globals.LogAlertLevel == Globals.LogAlertType.EXCEPTION)
+                        else if (args.logType == Globals.LogType.EXCEPTION && Globals.LogAlertLevel == Globals.LogAlertType.Warnings)
                         {
                             Open();
                         }
@@ -109,7 +109,7 @@ namespace SinusManager.ViewModel
 
                     // Clearing happens before the add, so the entry that requests the clear is
                     // kept.
-                    if (((NFOComPort.LogEventArgs)eventArgs).ClearLog)
+                    if (((TORLERIOComPort.LogEventArgs)eventArgs).ClearLog)
                         ClearLog();
 
                     LogEntries.Add(entry);

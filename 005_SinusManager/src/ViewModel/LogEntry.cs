@@ -70,7 +70,7 @@ namespace SinusManager.ViewModel
                     case LogType.READWRITEWARNING: return "Read/write warning";
                     case LogType.WARNING: return "Warning";
                     case LogType.ERROR: return "Error!";
-                    case LogType.EXCEPTIONERROR: return "Exception error message";
+                    case LogType.EXCEPTION: return "Exception error message";
                     // Reached by any LogType value not listed above.
                     default: return "NULL";
                 }

@@ -137,7 +137,7 @@ namespace SinusManager.ViewModel
                 };
                 currentPage = new LogPrintPage();
                 ComPortData comPort = Model.DataManager.GetComPortData(logDialog.ComPort.Port);
-                IInverterInfo info = logDialog.ComPort.nfoComPort.Inverterinfo;
+                IInverterInfo info = logDialog.ComPort.torlerioComPort.Inverterinfo;
                 currentPage.PageIndex = pageIndex;
                 currentPage.PageTitle = "Log for " + logDialog.ComPort.Name + " | " + comPort.ComSettings.ComBaudRates.Selection.ToString() + " baud "
                                                                                     + comPort.ComSettings.ComDataBits.Selection.ToString() + "d "

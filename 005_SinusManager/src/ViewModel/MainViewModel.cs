@@ -6,8 +6,8 @@ using SinusManager.Properties;
 using System.IO;
 using ZenvoRia;
 using WelreLor;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System.Windows.Threading;
 using System.Windows;
 using System.Reflection;
@@ -120,7 +120,7 @@ namespace SinusManager.ViewModel
                 catch (Exception ex)
                 {
                     MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgFileError") + "\r\n" + ex.Message,
-                       (string)Application.Current.FindResource("MsgFileOpenError"), TORLERIOBoxButton.OK, true);
+                       (string)Application.Current.FindResource("MsgFileOpenError"), NFOBoxButton.OK, true);
                 }
             }
         }

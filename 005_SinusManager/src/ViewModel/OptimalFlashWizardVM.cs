@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -261,7 +261,7 @@ namespace SinusManager.ViewModel
                     {
                         ComPortName = comPort.Port,
                         SourceFile1 = CoPFilePath,
-                        Type = JobType.COP
+                        Type = JobType.FlashCopMain
                     };
                     break;
                 case WizardInstallationOption.DSP:
@@ -269,14 +269,14 @@ namespace SinusManager.ViewModel
                     job = new FirmwareJobDescription
                     {
                         ComPortName = comPort.Port,
-                        Type = JobType.DSP
+                        Type = JobType.FlasDsp
                     };
                     break;
                 case WizardInstallationOption.GUI:
                     job = new FirmwareJobDescription
                     {
                         ComPortName = comPort.Port,
-                        Type = JobType.GUI
+                        Type = JobType.FlashCopGui
                     };
                     break;
             }
@@ -498,11 +498,11 @@ namespace SinusManager.ViewModel
             port.ConnectForReading(Inverter);
             port.OpenCOMPort(false);
 
-            if (description.Type == JobType.GUI)
+            if (description.Type == JobType.FlashCopGui)
             {
                 worker.ReportProgress(0, (string)Application.Current.FindResource("LogStartCopGUIUpgrade")+"\r\n");
             }
-            else if (description.Type == JobType.DSP)
+            else if (description.Type == JobType.FlasDsp)
             {
                 worker.ReportProgress(0, (string)Application.Current.FindResource("LogStartDSPUpgrade")+"\r\n");
             }
@@ -521,14 +521,14 @@ namespace SinusManager.ViewModel
                 worker.ReportProgress(0, (string)Application.Current.FindResource("LogDSPVersion") + q.Value.ToString());
                 port.ReadParameters(r, Inverter);
                 worker.ReportProgress(0, (string)Application.Current.FindResource("LogReset") + ((ushort)r.Value).ToString("X"));
-                if (description.Type == JobType.GUI)
+                if (description.Type == JobType.FlashCopGui)
                 {
                     worker.ReportProgress(0, (string)Application.Current.FindResource("LogFlashSendGuiFw"));
                     // After this request, progress is read from the port buffer in the loop below
                     // as EINFO and EERRO entries.
                     ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.EnterToGuiUpdated);
                 }
-                else if (description.Type == JobType.DSP)
+                else if (description.Type == JobType.FlasDsp)
                 {
                     worker.ReportProgress(0, (string)Application.Current.FindResource("LogFlashSendDspFw"));
                     ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.EnterToDSPUpdated);
@@ -572,9 +572,9 @@ namespace SinusManager.ViewModel
                     // value 100 ends the loop.
                     if (raw.Value == 100)
                     {
-                        if (description.Type == JobType.GUI)
+                        if (description.Type == JobType.FlashCopGui)
                             worker.ReportProgress(100, "\r\n"+(string)Application.Current.FindResource("LogProgramGUIComplete"));
-                        else if (description.Type == JobType.DSP)
+                        else if (description.Type == JobType.FlasDsp)
                             worker.ReportProgress(100, "\r\n"+(string)Application.Current.FindResource("LogProgramDSPComplete"));
                         break; // done!
                     }
@@ -593,7 +593,7 @@ namespace SinusManager.ViewModel
                     break;
                 }
             }
-            if (description.Type == JobType.DSP)
+            if (description.Type == JobType.FlasDsp)
             {
                 // DSP gets an extra second before the restart wait.
                 System.Threading.Thread.Sleep(1000);
@@ -634,7 +634,7 @@ namespace SinusManager.ViewModel
 
         private void ShowErrorAndAbort(string error)
         {
-            MessageBoxTORLERIO.Show(MainWindow.instance, error, Application.Current.FindResource("MsgError") as string, TORLERIOBoxButton.OK);
+            MessageBoxTORLERIO.Show(MainWindow.instance, error, Application.Current.FindResource("MsgError") as string, NFOBoxButton.OK);
             isFinished = false;
             IsInstalling = false;
             Cancel();
@@ -676,7 +676,7 @@ namespace SinusManager.ViewModel
                         }
                         catch
                         {
-                            MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"),(string)Application.Current.FindResource("MsgInvalidFile"), TORLERIOBoxButton.OK);
+                            MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgInvalidHexFile"),(string)Application.Current.FindResource("MsgInvalidFile"), NFOBoxButton.OK);
                         }
                     }
                 }

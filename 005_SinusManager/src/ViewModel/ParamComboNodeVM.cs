@@ -5,8 +5,8 @@ using SinusManager.Model;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
 
 namespace SinusManager.ViewModel
@@ -34,9 +34,9 @@ namespace SinusManager.ViewModel
             Modified = false;
             Status = SyncStatus.OK;
             // Parameter E000A on a Sinus inverter gets an extra binding to the inverter's unit.
-            if ((node as ParameterNode).ID == "E000A" && node.Inverterinfo is NFOSinus)
+            if ((node as ParameterNode).ID == "E000A" && node.Inverterinfo is TORLERIOSinus)
             {
-                BindingManager.CreateRegUnitBinding(this, (NFOSinus)node.Inverterinfo);
+                BindingManager.CreateRegUnitBinding(this, (TORLERIOSinus)node.Inverterinfo);
             }
         }
 
@@ -127,7 +127,7 @@ namespace SinusManager.ViewModel
             if (SelectedItem.Value is ParameterOption)
             {
                 (NodeM as ParameterNode).RealValue = ((ParameterOption)SelectedItem.Value).Value;
-                (NodeM as ParameterNode).ModbusData = NFOModBus.ValueToArray((NodeM as ParameterNode), (NodeM as ParameterNode).RealValue);
+                (NodeM as ParameterNode).ModbusData = TORLERIOModBus.ValueToArray((NodeM as ParameterNode), (NodeM as ParameterNode).RealValue);
             }
         }
         public override void GetFromInverter(bool onlyUnmodified)

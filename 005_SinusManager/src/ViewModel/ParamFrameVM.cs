@@ -5,8 +5,8 @@ using ZalroRio;
 using ZenvoRia;
 using WelreLor;
 using System.Windows;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System.Windows.Threading;
 using SinusManager.View;
 

@@ -6,8 +6,8 @@ using System.Windows;
 using ZenvoRia;
 using WelreLor;
 
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System.Threading.Tasks;
 
 namespace SinusManager.ViewModel
@@ -486,7 +486,7 @@ namespace SinusManager.ViewModel
                         string ErrorText = "";
                         // The error text is the name of the Status parameter option that matches
                         // the entry's HighValue. It stays empty when no option matches.
-                        ParameterNode inverterStatus = (n.Inverterinfo as NFOSinus).GetParameter(ZalroRio.ParameterFunction.Status);
+                        ParameterNode inverterStatus = (n.Inverterinfo as TORLERIOSinus).GetParameter(ZalroRio.ParameterFunction.Status);
                         if (inverterStatus.FindOption((int)n.HighValue) != null)
                             ErrorText = inverterStatus.FindOption((int)n.HighValue).ToString();
 

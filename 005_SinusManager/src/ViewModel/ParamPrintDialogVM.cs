@@ -24,7 +24,7 @@ namespace SinusManager.ViewModel
         {
             bool includeElog = true;
             // Yes keeps the error log, No leaves it out, and Cancel aborts the report entirely.
-            MessageBoxResult mbr = MessageBoxNFO.Show((string)Application.Current.FindResource("MsgIncludeErrorLog"), (string)Application.Current.FindResource("MsgIncludeErrorLogTitle"), NFOBoxButton.YesNo, false);
+            MessageBoxResult mbr = MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgIncludeErrorLog"), (string)Application.Current.FindResource("MsgIncludeErrorLogTitle"), NFOBoxButton.YesNo, false);
             if (mbr == MessageBoxResult.No) includeElog = false;
             else if (mbr == MessageBoxResult.Cancel) return;
 

@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
 using SinusManager.Properties;
 using System;
@@ -25,7 +25,7 @@ namespace SinusManager.ViewModel
         public static ComboBoxVM<string> copTypes;
 
         public static ComboBoxVM<LogAlertType> logAlertLevels;
-        private static List<LogAlertType> logAlertOptions = new List<LogAlertType> { LogAlertType.DEBUG, LogAlertType.WARNING, LogAlertType.ERROR };
+        private static List<LogAlertType> logAlertOptions = new List<LogAlertType> { LogAlertType.Warnings, LogAlertType.Errors, LogAlertType.Never };
 
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace SinusManager.ViewModel
             }
             Globals.UseSerialName = Settings.Default.UseSerialName;
             Globals.KeepParamGroup = Settings.Default.KeepParamGroup;
-            LogAlertType logLevel = LogAlertType.DEBUG;
+            LogAlertType logLevel = LogAlertType.Warnings;
             // TryParse writes its out value even when parsing fails, so an unknown stored name
             // leaves the enum's default value in logLevel rather than the DEBUG assigned above.
             Enum.TryParse<LogAlertType>(Settings.Default.LogAlertLevel, out logLevel);
@@ -314,7 +314,7 @@ namespace SinusManager.ViewModel
             {
                 if (View.MessageBoxTORLERIO.Show((string)Application.Current.FindResource("DiaWantToSave"),
                     (string)Application.Current.FindResource("DiaSaveSettings"),
-                    View.TORLERIOBoxButton.YesNo, true) == MessageBoxResult.Yes)
+                    View.NFOBoxButton.YesNo, true) == MessageBoxResult.Yes)
                 {
                     SaveSettings();
                 }

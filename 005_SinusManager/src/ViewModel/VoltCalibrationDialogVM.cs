@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
 using ZenvoRia;
 using ZalroRio;
@@ -78,7 +78,7 @@ namespace SinusManager.ViewModel
 
             try
             {
-                nfoCom = inverter.nfoComPort;
+                nfoCom = inverter.torlerioComPort;
 
                 // All reads below need an open serial port. Any failure here goes to the error
                 // box.
@@ -112,7 +112,7 @@ namespace SinusManager.ViewModel
             }
             catch (Exception e)
             {
-                MessageBoxNFO.Show(MainWindow.instance, e.Message, (string)Application.Current.FindResource("MsgInitError"), NFOBoxButton.OK, true);
+                MessageBoxTORLERIO.Show(MainWindow.instance, e.Message, (string)Application.Current.FindResource("MsgInitError"), NFOBoxButton.OK, true);
                 Close();
             }
         }
@@ -178,7 +178,7 @@ namespace SinusManager.ViewModel
             // cancellation, then closes the window. When no run is active nothing happens here.
             if (backgroundWorker.IsBusy)
             {
-                if (MessageBoxNFO.Show(
+                if (MessageBoxTORLERIO.Show(
                     MainWindow.instance,
                     (string)Application.Current.FindResource("MsgStopCalibration"),
                     (string)Application.Current.FindResource("MsgCalibrationNotStopped"),
@@ -315,8 +315,8 @@ namespace SinusManager.ViewModel
                 // calls finish.
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    ComPort.nfoComPort.Log((string)Application.Current.FindResource("LogVoltNoStart"), ComPort.Inverter, WelreLor.Globals.LogType.Information);
-                    ComPort.nfoComPort.Log(ex.Message, ComPort.Inverter, WelreLor.Globals.LogType.Error);
+                    ComPort.torlerioComPort.Log((string)Application.Current.FindResource("LogVoltNoStart"), ComPort.Inverter, WelreLor.Globals.LogType.MESSAGE);
+                    ComPort.torlerioComPort.Log(ex.Message, ComPort.Inverter, WelreLor.Globals.LogType.ERROR);
                 }));
                 error = true;
             }
@@ -369,8 +369,8 @@ namespace SinusManager.ViewModel
                     error = true;
                     System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        ComPort.nfoComPort.Log((string)Application.Current.FindResource("LogVoltNoAccess"), ComPort.Inverter, WelreLor.Globals.LogType.Information);
-                        ComPort.nfoComPort.Log(ex.Message, ComPort.Inverter, WelreLor.Globals.LogType.Error);
+                        ComPort.torlerioComPort.Log((string)Application.Current.FindResource("LogVoltNoAccess"), ComPort.Inverter, WelreLor.Globals.LogType.MESSAGE);
+                        ComPort.torlerioComPort.Log(ex.Message, ComPort.Inverter, WelreLor.Globals.LogType.ERROR);
                     }));
                 }
                 // Reported on every pass, including the one where an error occurred.
@@ -392,7 +392,7 @@ namespace SinusManager.ViewModel
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    ComPort.nfoComPort.Log(ex.Message, ComPort.Inverter, WelreLor.Globals.LogType.Information);
+                    ComPort.torlerioComPort.Log(ex.Message, ComPort.Inverter, WelreLor.Globals.LogType.MESSAGE);
                 }));
             }
             
@@ -515,7 +515,7 @@ namespace SinusManager.ViewModel
         /// <summary>
         /// The inverter handled by the dialog.
         /// </summary>
-        public NFOSinus Inverter
+        public TORLERIOSinus Inverter
         {
             set
             {

@@ -1,5 +1,5 @@
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using System;
 using System.IO;
@@ -101,7 +101,7 @@ namespace SinusManager.ViewModel.Dialogs
                     MainWindow win = MainWindow.instance;
                     // The message shows the localized text, then the exception message and its
                     // full details.
-                    MessageBoxNFO.Show(win, Application.Current.FindResource("MsgFileError")?.ToString() + " \r\n" + ex.Message + " || " + ex, (string)Application.Current.FindResource("MsgError"), NFOBoxButton.OK, true);
+                    MessageBoxTORLERIO.Show(win, Application.Current.FindResource("MsgFileError")?.ToString() + " \r\n" + ex.Message + " || " + ex, (string)Application.Current.FindResource("MsgError"), NFOBoxButton.OK, true);
                 }
             }
         }
