@@ -517,7 +517,7 @@ namespace SinusManager
         /// <param name="text">The text to dsiplay</param>
         /// <param name="inverter">The inverter copied from</param>
         /// <param name="paramFrame">The parameter frame to copy, or null for all</param>
-        public static InverterBaseVM CopyDialog(string text, InverterBaseVM inverter, ParamFrameVM paramFrame)
+        public static InverterBaseVM CopyDialog(string text, InverterBaseVM inverter, ParamFrameVM paramFrame = null)
         {
             CopyParametersDialog copyDialog = new CopyParametersDialog();
             copyDialog.Owner = MainWindow.instance;
@@ -673,7 +673,7 @@ namespace SinusManager
             // the local Mode. The value is read back first, and if it changed, the command is
             // aborted with a message. The read has already updated the local value, so a retry
             // will pass. The digital setpoint is written before the command is sent.
-            if (a.CommandToSend.value == (int)TUNE.Precise_Stator_Resistance)
+            if (a.CommandToSend.value == (int)Commands.DigitalSetpoint)
             {
                 ParameterNode mode = a.Inverter.GetParameter(ParameterFunction.Mode);
                 if (mode == null) throw new Exception("Can't find parameter Mode!");
@@ -691,7 +691,7 @@ namespace SinusManager
             n.ReadParameters(a.Inverter.GetParameter(ParameterFunction.Status) as ParameterNode, a.InverterInfo, false, true, true);
             // After an E-logg clear, the error log group is read again so the view shows that it
             // was emptied.
-            if (a.CommandToSend.value == (int)TUNE.E_logg_Clear_All)
+            if (a.CommandToSend.value == (int)Commands.EraseElogg)
                 n.ReadParameters(a.Inverter.GetNodeByName<ParameterGroup>("E-logg"), a.InverterInfo, false, true, true);
         }
 
@@ -769,7 +769,7 @@ namespace SinusManager
             inverterInfoPanels[inverter.Inverter].SetUp(inverter);
         }
 
-        public static bool CloseInverter(InverterBaseVM inverter, bool askForSave)
+        public static bool CloseInverter(InverterBaseVM inverter = null, bool askForSave = true)
         {
             bool success = false;
             if (inverter == null) inverter = CurrentInverterVM;
@@ -849,7 +849,7 @@ namespace SinusManager
             resetter.RunWorkerCompleted += FactoryReset_RunWorkerCompleted;
             resetter.RunWorkerAsync(new ReadParameterArgs(inverter.Inverter, CurrentInverterVM, reset, false, false));
         }
-        public static void StartCommandThread(SendCommandArgs arg, bool changeMode)
+        public static void StartCommandThread(SendCommandArgs arg, bool changeMode = false)
         {
             
             // A command is refused while the status text of the inverter contains "Fail", and the
@@ -1733,7 +1733,7 @@ namespace SinusManager
                 }
                 else
                 {
-                    if (a.CommandToSend.value == (int)TUNE.E_logg_Clear_All)
+                    if (a.CommandToSend.value == (int)Commands.EraseElogg)
                     {
                         BaseNode b = a.Inverter as BaseNode;
                         var node = b.GetNodeByName<ParameterGroup>("E-logg");

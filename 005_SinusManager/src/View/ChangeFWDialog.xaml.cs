@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using ZenvoRia;
 using SinusManager.ViewModel;
 using System;
+using Version = ZenvoRia.Version;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Dynamic;

@@ -6,7 +6,6 @@ using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using UtilityClasses;
 
 namespace SinusManager.ViewModel
 {

@@ -108,7 +108,7 @@ namespace SinusManager.ViewModel
                 if (!PlotModel.Series.Contains(GraphLineItems[i].line))
                 {
                     PlotModel.Series.Add(GraphLineItems[i].line);
-                    paramNodes[GraphLineItems[i].line].NodeM.MonitorEnabled = true;
+                    ((ParameterNode)paramNodes[GraphLineItems[i].line].NodeM).MonitorEnabled = true;
                 }
             }
 
@@ -188,7 +188,7 @@ namespace SinusManager.ViewModel
         
         public void AddParameter(ParamNodeVM node)
         {
-            ParameterNode paramNode = node.NodeM;
+            ParameterNode paramNode = (ParameterNode)node.NodeM;
 
             // At most 10 lines are drawn, one for each colour in the palette. A further request is
             // ignored with no error.
@@ -232,7 +232,7 @@ namespace SinusManager.ViewModel
             PlotModel.Series.Remove(graphLine.line);
             // This must run before paramNodes.Remove, which drops the only link from the line to
             // its node.
-            paramNodes[graphLine.line].NodeM.MonitorEnabled = false;
+            ((ParameterNode)paramNodes[graphLine.line].NodeM).MonitorEnabled = false;
             paramNodes.Remove(graphLine.line);
             
         }
@@ -287,7 +287,7 @@ namespace SinusManager.ViewModel
                 LineSeries line = (LineSeries) PlotModel.Series[i];
                 
                 double x = t3;
-                double y = paramNodes[line].NodeM.RealValue;
+                double y = ((ParameterNode)paramNodes[line].NodeM).RealValue;
                 
                 line.Points.Add(new DataPoint(OxyPlot.Axes.Axis.ToDouble(x), y));
 
@@ -556,7 +556,7 @@ namespace SinusManager.ViewModel
             Abort = true;
             foreach(KeyValuePair<LineSeries, ParamNodeVM> pair in paramNodes)
             {
-                pair.Value.NodeM.MonitorEnabled = false;
+                ((ParameterNode)pair.Value.NodeM).MonitorEnabled = false;
             }
 
             ClearGraph(false);

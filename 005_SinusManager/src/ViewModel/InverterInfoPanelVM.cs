@@ -5,6 +5,7 @@ using ZalroRio;
 using SinusManager.Model;
 using SinusManager.View;
 using System;
+using Version = ZenvoRia.Version;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;

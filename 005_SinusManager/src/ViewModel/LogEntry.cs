@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using static WelreLor.Globals;
 using System;
 using System.Text;
@@ -8,7 +9,7 @@ namespace SinusManager.ViewModel
     /// Log line with the serial link settings it was produced under; Message is read from the
     /// StringBuilder each time, so later appends to it show up after a Message change is raised.
     /// </summary>
-    public class LogEntry : PropertyChangedBase
+    public class LogEntry : ObservableObject
     {
         private StringBuilder str;
 
