@@ -50,7 +50,7 @@ namespace DorbeVex
         /// </summary>
         protected override void DoFlash(FlashCopParameterArgs e)
         {
-            e.COMPort.Status = ComStatus.Writing;
+            e.COMPort.Status = ComStatus.FLASHING;
             // Index of the last 128-byte block, also used as the progress denominator. Example:
             // 300 bytes gives ceil(2.34) - 1 = 2, so blocks 0, 1 and 2. Exactly 128 bytes gives 0,
             // and the progress division below becomes 0/0.
@@ -59,7 +59,7 @@ namespace DorbeVex
 
             for (int addr = 0; addr < e.Target.RawData.Count; addr += 128)
             {
-                (e.COMPort as TORLERIOComPort).Log("Flashing block " + addr.ToString("X").PadLeft(5, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Write);
+                (e.COMPort as TORLERIOComPort).Log("Flashing block " + addr.ToString("X").PadLeft(5, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
                 // Sends a page switch whenever the block crosses a 64 KB boundary. At addr 0, (0 -
                 // 128) >> 16 is -1, so the page-0 pointer is always set first. Only pages 0 and 1
                 // produce a record; a higher page makes SetPageAddrCommand return an empty string.
@@ -75,7 +75,7 @@ namespace DorbeVex
                 // Counts blocks sent, not bytes, to match TotalBytes set above.
                 e.COMPort.BytesSent = addr / 128;
 
-                ReportProgress((int)(((double)addr / 128.0) / ((double)maxAddr) * 100.0), "Flashing");
+                ReportProgress((int)(((double)addr / 128.0) / ((double)Math.Max(maxAddr, 1)) * 100.0), "Flashing");
             }
         }
 
@@ -84,7 +84,7 @@ namespace DorbeVex
         /// </summary>
         protected override void DoVerify(FlashCopParameterArgs e)
         {
-            e.COMPort.Status = ComStatus.Verifying;
+            e.COMPort.Status = ComStatus.VERIFYING;
             // Verify works in 1 KB blocks, so its block count differs from the one used for
             // flashing.
             int maxAddr = (int)Math.Ceiling(e.Target.RawData.Count / 1024.0) - 1;
@@ -92,7 +92,7 @@ namespace DorbeVex
 
             for (int addr = 0; addr < e.Target.RawData.Count; addr += 0x400)
             {
-                (e.COMPort as TORLERIOComPort).Log("\r\nVerifying block " + addr.ToString("X").PadLeft(5, '0') + " to " + (addr + 0x3ff).ToString("X").PadLeft(5, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
+                (e.COMPort as TORLERIOComPort).Log("\r\nVerifying block " + addr.ToString("X").PadLeft(5, '0') + " to " + (addr + 0x3ff).ToString("X").PadLeft(5, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
                 // Same page-switch rule as in DoFlash, using a 0x400 step.
                 if (addr >> 16 != (addr - 0x400) >> 16)
                 {
@@ -104,7 +104,7 @@ namespace DorbeVex
                 this.Send(this.VerifyCommand(e.Target.RawData, addr, addr + 0x400), this.VerifyResponse(e.Target.RawData, addr, addr + 0x400), 10.0);
                 e.COMPort.BytesSent = addr / 1024;
 
-                ReportProgress((int)(((double)addr / 1024.0) / ((double)maxAddr) * 100.0), "Verifying");
+                ReportProgress((int)(((double)addr / 1024.0) / ((double)Math.Max(maxAddr, 1)) * 100.0), "Verifying");
             }
         }
 
@@ -150,9 +150,9 @@ namespace DorbeVex
             // Restores space 0 so that the erase and write records that follow act on code memory.
             Send(":020000040000FA", ".xx", 1.0);  
 
-            (e.COMPort as TORLERIOComPort).Log("Signature bytes: " + Manuf_code.ToString("X").PadLeft(2, '0') + Family_code.ToString("X").PadLeft(2, '0') + Product_name.ToString("X").PadLeft(2, '0') + Product_rev.ToString("X").PadLeft(2, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
-            (e.COMPort as TORLERIOComPort).Log("Device boot ids: " + Boot_id1.ToString("X").PadLeft(2, '0') + Boot_id2.ToString("X").PadLeft(2, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
-            (e.COMPort as TORLERIOComPort).Log("Bootloader ver.: " + Boot_rev.ToString("X").PadLeft(2, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
+            (e.COMPort as TORLERIOComPort).Log("Signature bytes: " + Manuf_code.ToString("X").PadLeft(2, '0') + Family_code.ToString("X").PadLeft(2, '0') + Product_name.ToString("X").PadLeft(2, '0') + Product_rev.ToString("X").PadLeft(2, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
+            (e.COMPort as TORLERIOComPort).Log("Device boot ids: " + Boot_id1.ToString("X").PadLeft(2, '0') + Boot_id2.ToString("X").PadLeft(2, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
+            (e.COMPort as TORLERIOComPort).Log("Bootloader ver.: " + Boot_rev.ToString("X").PadLeft(2, '0'), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace DorbeVex
         /// </summary>
         protected override void PostFlash(FlashCopParameterArgs e)
         {
-            (e.COMPort as TORLERIOComPort).Log("Setting FCB to 0x87 (X1 mode, 111 boot vector)", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
+            (e.COMPort as TORLERIOComPort).Log("Setting FCB to 0x87 (X1 mode, 111 boot vector)", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
             // Selects the FCB space, then writes the byte 0x87 as the log line above states. This
             // runs only after DoFlash has succeeded.
             Send(":020000040800F2", ".xx", 1.0);
@@ -182,25 +182,25 @@ namespace DorbeVex
         /// </summary>
         protected override void PreFlash(FlashCopParameterArgs e)
         {
-            e.COMPort.Status = ComStatus.Erasing;
+            e.COMPort.Status = ComStatus.LOADING_ERASE;
             // Initialize must run before the erase because it syncs the baud rate that every later
             // record depends on.
             Initialize(e);
             TORLERIOComPort mComPort = (e.COMPort as TORLERIOComPort);
 
-            mComPort.Log("Erasing memory!", mComPort.Inverterinfo, Globals.LogType.Verify);
+            mComPort.Log("Erasing memory!", mComPort.Inverterinfo, Globals.LogType.READWRITE);
             Send(":020000040000FA", ".xx", EraseCommandTimeout); 
             // Mass erase. It gets the long EraseTimeout.
             Send(":0500000400FF000002F6", ".xx", EraseTimeout);
 
             //Blank Check
-            mComPort.Log("Blank checking addr 0x00000 to 0x0FFFF", mComPort.Inverterinfo, Globals.LogType.Verify);
+            mComPort.Log("Blank checking addr 0x00000 to 0x0FFFF", mComPort.Inverterinfo, Globals.LogType.READWRITE);
             // Sets the page pointer to 0x0000 before the blank check of the first 64 KB.
             Send(":020000020000FC", ".xx", EraseCommandTimeout);
             Send(":050000040000FFFF01F8", ".xx", EraseTimeout);
 
             //Blank Check
-            mComPort.Log("Blank checking addr 0x10000 to 0x1FFFF", mComPort.Inverterinfo, Globals.LogType.Verify);
+            mComPort.Log("Blank checking addr 0x10000 to 0x1FFFF", mComPort.Inverterinfo, Globals.LogType.READWRITE);
             // Sets the page pointer to 0x10000 so the same blank-check record covers the second 64
             // KB.
             Send(":020000021000EC", ".xx", EraseCommandTimeout);
@@ -215,7 +215,7 @@ namespace DorbeVex
         {
             // Reports the Erasing status even though nothing is erased here. Only sync and
             // identification run.
-            e.COMPort.Status = ComStatus.Erasing;
+            e.COMPort.Status = ComStatus.LOADING_ERASE;
             Initialize(e);
         }
 
@@ -228,7 +228,7 @@ namespace DorbeVex
         {
             try
             {
-                (e.COMPort as TORLERIOComPort).Log("Sending device start command..", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
+                (e.COMPort as TORLERIOComPort).Log("Sending device start command..", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
                 // I think the device needs a moment to prepare for the start command. Sometimes it doesn't work without the sleep call.
                 System.Threading.Thread.Sleep(500);
                 // An empty expected mask means Send does not wait for a reply. Any failure is only
@@ -237,7 +237,7 @@ namespace DorbeVex
             }
             catch
             {
-                (e.COMPort as TORLERIOComPort).Log("Error sending start device commando.", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Error);
+                (e.COMPort as TORLERIOComPort).Log("Error sending start device commando.", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.ERROR);
             }
         }
 
@@ -272,11 +272,11 @@ namespace DorbeVex
             // session.
             if (!e.Synced)
             {
-                (e.COMPort as TORLERIOComPort).Log("Sending baud sync...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
+                (e.COMPort as TORLERIOComPort).Log("Sending baud sync...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
                 // "U" (0x55) lets the bootloader measure the baud rate. It echoes the character
                 // back.
                 Send("U", "U", 1.0);
-                (e.COMPort as TORLERIOComPort).Log("Baud synced OK...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Verify);
+                (e.COMPort as TORLERIOComPort).Log("Baud synced OK...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.READWRITE);
                 e.Synced = true;
             }
         }

@@ -3,7 +3,6 @@ using WelreLor;
 using ZenvoRia;
 using ZalroRio;
 using IntelHex;
-using DorbeVex.flashing.DeviceModbus;
 
 
 namespace DorbeVex
@@ -19,7 +18,7 @@ namespace DorbeVex
       {
         ParameterNode reset = new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false);
         reset.ModbusID = ParameterFunction.Reset.ModbusId;
-        reset.ModbusType = ModbusType.Modbus;
+        reset.ModbusType = ModbusType.UINT16;
         reset.Min = 0;
         reset.Max = 0xFFFF;
         torlerioCom.ReadParameters(reset, info);
@@ -130,5 +129,42 @@ namespace DorbeVex
 
         public string ErrorCaption = "";
         public string ErrorText = "";
+    }
+
+    public class FlashCopParameterArgs : FlashParameterArgs
+    {
+        public IntelHEX Target { get; set; }
+        public bool Flash { get; set; }
+        public bool Verify { get; set; }
+        public bool StartDevice { get; set; }
+
+        public FlashCopParameterArgs(IWelreLor comPort, IntelHEX target, bool flash, bool verify)
+        {
+            COMPort = comPort;
+            Target = target;
+            Flash = flash;
+            Verify = verify;
+        }
+    }
+
+    public class FlashDSPParameterArgs : FlashParameterArgs
+    {
+        public System.Collections.Generic.List<HexData> Target { get; set; }
+
+        public FlashDSPParameterArgs(IWelreLor comPort, System.Collections.Generic.List<HexData> target)
+        {
+            COMPort = comPort;
+            Target = target;
+        }
+    }
+
+    public class FlashG3ParameterArgs : FlashParameterArgs
+    {
+        public IInverterInfo InverterInfo { get; set; }
+        public G3FlashState flashState;
+        public string CopFwFile { get; set; }
+        public string CopGuiFwFile { get; set; }
+        public string DspFwFile { get; set; }
+        public string DspKernelFile { get; set; }
     }
 }

@@ -43,6 +43,23 @@ namespace DorbeVex
 
     public delegate void FirmwareUpdateProgressEventHandler(object sender, FirmwareUpdateProgressEventArgs e);
 
+    public class FirmwareUpdateProgressEventArgs : EventArgs
+    {
+        public bool Failed { get; set; }
+        public double Percentage { get; set; }
+        public string Message { get; set; }
+    }
+
+    /// <summary>
+    /// One firmware job of the update wizard: the port of the inverter, the file, and what it is.
+    /// </summary>
+    public class FirmwareJobDescription
+    {
+        public string ComPortName { get; set; }
+        public string SourceFile1 { get; set; }
+        public JobType Type { get; set; }
+    }
+
     /// <summary>
     /// Numbers are explicit; keep them if they are exchanged with other code.
     /// </summary>

@@ -97,7 +97,7 @@ namespace DorbeVex
             Send(":020000050701F1", ":020000050701F1ooxxx", 2.0, ref manID);
             Send(":030000030600FFF5", ":030000030600FFF5xxx", 2.0);
 
-            ((TORLERIOComPort)e.COMPort).Log("Erasing chip!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+            ((TORLERIOComPort)e.COMPort).Log("Erasing chip!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             // The whole-chip erase gets a 20 second echo timeout, while ordinary records get 2
             // seconds.
             Send(":0100000307F5", ":0100000307F5xxx", 20.0);
@@ -129,7 +129,7 @@ namespace DorbeVex
                 if ( (i >> 4) != lastBlock)
                 {
                     lastBlock = (i >> 4); 
-                    ((TORLERIOComPort)e.COMPort).Log("Flashing block " + lastBlock.ToString("X").PadLeft(2, '0') + "00", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Debug);
+                    ((TORLERIOComPort)e.COMPort).Log("Flashing block " + lastBlock.ToString("X").PadLeft(2, '0') + "00", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.DEBUG);
                 }
 
 
@@ -148,15 +148,15 @@ namespace DorbeVex
 
                 // Records are sent from sDataCommands, while the loop bound and progress count use
                 // DataCommands.
-                Send(e.Target.sDataCommands[i], e.Target.sDataCommands[i] + "xxx", 2.0);
-                this.ReportProgress((i * 100)/total, "Flashing");
+                Send(e.Target.DataCommands[i], e.Target.DataCommands[i] + "xxx", 2.0);
+                this.ReportProgress((i * 100)/Math.Max(total, 1), "Flashing");
             }
         }
 
         protected override void DoVerify(FlashCopParameterArgs e)
         {
             TORLERIOComPort cPort = (TORLERIOComPort)e.COMPort;
-            cPort.Log("Verifying CoProsessor...", cPort.Inverterinfo, Globals.LogType.Info);
+            cPort.Log("Verifying CoProsessor...", cPort.Inverterinfo, Globals.LogType.MESSAGE);
             int total = e.Target.RawData.Count;
             e.COMPort.TotalBytes = total;
 
@@ -166,7 +166,7 @@ namespace DorbeVex
             for (int i = 0; i < e.Target.RawData.Count; i += 256)
             {
                 e.COMPort.BytesSent = i;
-                cPort.Log("\r\nVerifying address " + i.ToString("X").PadLeft(6, '0')+" to " + (i+255).ToString("X").PadLeft(6, '0'), cPort.Inverterinfo, Globals.LogType.Info);
+                cPort.Log("\r\nVerifying address " + i.ToString("X").PadLeft(6, '0')+" to " + (i+255).ToString("X").PadLeft(6, '0'), cPort.Inverterinfo, Globals.LogType.MESSAGE);
                 Send(VerifyCommand(i, i + 255), VerifyCommand(i, i + 255) + 'x' + VerifyResponse(i, i + 255, e.Target), 10.0 );
                 this.ReportProgress((i * 100) / total, "Verifying");
             }
@@ -216,12 +216,12 @@ namespace DorbeVex
             if (e.Synced == false)
             {
                 TORLERIOComPort cPort = (TORLERIOComPort)e.COMPort;
-                cPort.Log("Sending baud sync...", cPort.Inverterinfo, Globals.LogType.Info);
+                cPort.Log("Sending baud sync...", cPort.Inverterinfo, Globals.LogType.MESSAGE);
 
                 // The expected echo of each "U" is a single "U".
                 Send("U", "U", 2.0);
                 Send("U", "U", 2.0);
-                cPort.Log("Baud synced OK...", cPort.Inverterinfo, Globals.LogType.Info);
+                cPort.Log("Baud synced OK...", cPort.Inverterinfo, Globals.LogType.MESSAGE);
                 e.Synced = true;
             }
         }
@@ -229,7 +229,7 @@ namespace DorbeVex
         protected override void RestartDevice(FlashCopParameterArgs e)
         {
           TORLERIOComPort cPort = (TORLERIOComPort)e.COMPort;
-          cPort.Log("RestartDevice not implemented for this device!", cPort.Inverterinfo, Globals.LogType.Warning);
+          cPort.Log("RestartDevice not implemented for this device!", cPort.Inverterinfo, Globals.LogType.WARNING);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace DorbeVex
                 // is skipped and the flash starts straight away.
                 if (firmwareUpdate.FindDevice(HID_VID, HID_PID))
                 {
-                    e.flashState = G3FlashState.Flashing;
+                    e.flashState = G3FlashState.FLASHSTATE_COP;
                     ReportProgress(0, "Flashing CoProcessor program");
                     FlashWithDfu(e.CopFwFile);
                     // 100 is passed here as the "done" percentage.
@@ -124,7 +124,7 @@ namespace DorbeVex
             {
                 
                 inverter = e.InverterInfo;
-                e.flashState = G3FlashState.Prepare;
+                e.flashState = G3FlashState.FLASHSTATE_PREPARING;
                 percentage = 0;
                 ReportProgress(percentage, "Preparing");
                 // Asks the inverter to restart into coprocessor firmware update mode. The sleep
@@ -144,7 +144,7 @@ namespace DorbeVex
         protected virtual void Flash(FlashG3ParameterArgs e)
         {
             inverter = e.InverterInfo;
-            e.flashState = G3FlashState.Flashing;
+            e.flashState = G3FlashState.FLASHSTATE_COP;
             ReportProgress(0, "Flashing CoProcessor program");
             FlashWithDfu(e.CopFwFile);
             ReportProgress(DspProgrammingTimeout, "Flash CoProcessor Succeeded");
@@ -179,7 +179,7 @@ namespace DorbeVex
             var dspTimeout = 0;
             var dspPercentage = false;
             var dspErrorCount = 0;
-            e.flashState = G3FlashState.DspProgramming;
+            e.flashState = G3FlashState.FLASHSTATE_DSP;
 
             ReportProgress(0, "Flashing DSP program");
 
@@ -192,7 +192,7 @@ namespace DorbeVex
                 "FwDspProgress", "", "", 0, "", false)
                 {
                     ModbusID = ParameterFunction.FwDspProgress.ModbusId,
-                    ModbusType = ModbusType.Unsigned,
+                    ModbusType = ModbusType.UINT16,
                     Min = 0,
                     Max = 1000
                 };
@@ -237,7 +237,7 @@ namespace DorbeVex
 
             var guiTimeoutLimit = 20;
             var guiErrorCount = 0;
-            e.flashState = G3FlashState.GuiProgramming;
+            e.flashState = G3FlashState.FLASHSTATE_GUI;
 
             ReportProgress(0, "Flashing GUI program");
 
@@ -249,7 +249,7 @@ namespace DorbeVex
                                                   "", false)
                 {
                     ModbusID = ParameterFunction.FwGuiProgress.ModbusId,
-                    ModbusType = ModbusType.Unsigned,
+                    ModbusType = ModbusType.UINT16,
                     Min = 0,
                     Max = 1000
                 };

@@ -47,8 +47,8 @@ namespace DorbeVex
           e.Success = false;
           e.ErrorText = exc.Message+"\r\nCheck log for more details.";
           e.ErrorCaption = "Flash error!";
-          ((TORLERIOComPort)e.COMPort).Log("Failed to detect DSP sync!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-          ((TORLERIOComPort)e.COMPort).Log(exc.Message, null, Globals.LogType.Error);
+          ((TORLERIOComPort)e.COMPort).Log("Failed to detect DSP sync!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+          ((TORLERIOComPort)e.COMPort).Log(exc.Message, null, Globals.LogType.ERROR);
         }
       }
 
@@ -65,7 +65,7 @@ namespace DorbeVex
           if (!HexContainer.Loaded)
           {
             e.Success = false;
-            ((TORLERIOComPort)e.COMPort).Log("One or more files needed for flashing the DSP is missing from the hex\\required folder. Please correct and restart program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+            ((TORLERIOComPort)e.COMPort).Log("One or more files needed for flashing the DSP is missing from the hex\\required folder. Please correct and restart program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
           }
           else
           {
@@ -77,8 +77,8 @@ namespace DorbeVex
               this.ProgramDSPProcessor(e);
 
               TimeSpan timespent = DateTime.Now - start;
-              ((TORLERIOComPort)e.COMPort).Log("DSP flashed OK!, time spent: " + timespent.Minutes + ":" + timespent.Seconds.ToString("00") + ":" + timespent.Milliseconds.ToString("000"), ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-              e.COMPort.Status = ComStatus.OK;
+              ((TORLERIOComPort)e.COMPort).Log("DSP flashed OK!, time spent: " + timespent.Minutes + ":" + timespent.Seconds.ToString("00") + ":" + timespent.Milliseconds.ToString("000"), ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+              e.COMPort.Status = ComStatus.DONE;
               e.COMPort.Close();
             }
             catch (Exception exc)
@@ -88,9 +88,9 @@ namespace DorbeVex
               e.Success = false;
               e.ErrorText = exc.Message+"\r\nCheck log for more details.";
               e.ErrorCaption = "Flash error!";
-              ((TORLERIOComPort)e.COMPort).Log("DSP Processor flash FAIL!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
-              ((TORLERIOComPort)e.COMPort).Log(exc.Message, null, Globals.LogType.Error);
-              e.COMPort.Status = ComStatus.Fail;
+              ((TORLERIOComPort)e.COMPort).Log("DSP Processor flash FAIL!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
+              ((TORLERIOComPort)e.COMPort).Log(exc.Message, null, Globals.LogType.ERROR);
+              e.COMPort.Status = ComStatus.ERROR;
             }
         }
       }
@@ -113,7 +113,7 @@ namespace DorbeVex
 
       if (t >= delay)
       {
-        ((TORLERIOComPort)torlerioCom).Log("Time out waiting.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.Warning);
+        ((TORLERIOComPort)torlerioCom).Log("Time out waiting.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
         throw new Exception("Time out waiting.. Check if COM settings are correct.");
       }
 
@@ -123,7 +123,7 @@ namespace DorbeVex
       {
         if (inBuffer[i] != b[i])
         {
-          ((TORLERIOComPort)torlerioCom).Log("Transmission error got: " + inBuffer[i] + "\r\nShould be:" + b[i], ((INode)torlerioCom).Inverterinfo, Globals.LogType.Warning);
+          ((TORLERIOComPort)torlerioCom).Log("Transmission error got: " + inBuffer[i] + "\r\nShould be:" + b[i], ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
           throw new Exception("Transmission error");
         }
       }
@@ -149,7 +149,7 @@ namespace DorbeVex
 
       if ((t >= delay) && (inBuffer.Count == 0))
       {
-        ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.Warning);
+        ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
         return false;
       }
 
@@ -160,7 +160,7 @@ namespace DorbeVex
       }
 
       byte error = inBuffer[0];
-      ((TORLERIOComPort)torlerioCom).Log("Transmission error, didn't get echo.. got:" + error.ToString("X").PadLeft(2, '0') + "\r\nShould be:" + b.ToString("X").PadLeft(2, '0'), ((INode)torlerioCom).Inverterinfo, Globals.LogType.Warning);
+      ((TORLERIOComPort)torlerioCom).Log("Transmission error, didn't get echo.. got:" + error.ToString("X").PadLeft(2, '0') + "\r\nShould be:" + b.ToString("X").PadLeft(2, '0'), ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
       return false;
     }
 
@@ -176,15 +176,15 @@ namespace DorbeVex
     {
       if (e.Synced)
       {
-        ((TORLERIOComPort)e.COMPort).Log("DSP already synced sync. Skipping sync process.", ((INode)e.COMPort).Inverterinfo, Globals.LogType.Info);
+        ((TORLERIOComPort)e.COMPort).Log("DSP already synced sync. Skipping sync process.", ((INode)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
         return;
       }
 
-      e.COMPort.Status = ComStatus.SyncDsp;
+      e.COMPort.Status = ComStatus.SYNCING;
       e.COMPort.ClearCom();
 
-      ((TORLERIOComPort)e.COMPort).Log("Starting Baud sync.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-      ((TORLERIOComPort)e.COMPort).Log("Waiting for 0xAA from DSP...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+      ((TORLERIOComPort)e.COMPort).Log("Starting Baud sync.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+      ((TORLERIOComPort)e.COMPort).Log("Waiting for 0xAA from DSP...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
 
       byte[] syncByte = new byte[] { 13 };
       int cc = 0;
@@ -218,12 +218,12 @@ namespace DorbeVex
       
       if (cc > 20)
       {
-          ((TORLERIOComPort)e.COMPort).Log("No response from DSP.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-          e.COMPort.Status = ComStatus.Fail;
+          ((TORLERIOComPort)e.COMPort).Log("No response from DSP.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+          e.COMPort.Status = ComStatus.ERROR;
           throw new Exception("No response from DSP.");
       }
 
-      ((TORLERIOComPort)e.COMPort).Log("\r\nLocked Baud rate at " + cc + "th byte.\r\n\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+      ((TORLERIOComPort)e.COMPort).Log("\r\nLocked Baud rate at " + cc + "th byte.\r\n\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
       // The pause lets late sync bytes arrive so they can be cleared and are not taken as the
       // first echo.
       System.Threading.Thread.Sleep(100);
@@ -242,7 +242,7 @@ namespace DorbeVex
         protected void ProgramDSPProcessor(FlashDSPParameterArgs e)
         {
             List<HexData> lb = e.Target;
-            ((TORLERIOComPort)e.COMPort).Log("Start flashing DSP on " + e.COMPort.Name + "...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+            ((TORLERIOComPort)e.COMPort).Log("Start flashing DSP on " + e.COMPort.Name + "...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.BytesSent = 0;
             blockCnt = 0;
 
@@ -266,98 +266,98 @@ namespace DorbeVex
             byte[] carriage = new byte[] { 0x0D };
             byte[] carriages = new byte[1];
 
-            ((TORLERIOComPort)e.COMPort).Log("Loading Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-            e.COMPort.Status = ComStatus.Kernel;
+            ((TORLERIOComPort)e.COMPort).Log("Loading Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+            e.COMPort.Status = ComStatus.LOADING_KERNEL;
             this.ReportProgress(0, "Loading kernel program");
             if (SendProgram(HexContainer.TIKernel[0], false))
             {
                 e.COMPort.Write(wallOfText, 0, 1);
                 byte b = 0;
-                GetByte(ref b, 3000);
+                GetByte(ref b, 3);
                 if (b != 0x00)
                 {
-                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                     throw new Exception("Error waiting for Kernel Program.");
                 }
-                ((TORLERIOComPort)e.COMPort).Log("Program OK!" + e.COMPort.Name + "...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+                ((TORLERIOComPort)e.COMPort).Log("Program OK!" + e.COMPort.Name + "...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             }
             else
             {
-                ((TORLERIOComPort)e.COMPort).Log("Error sending Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                ((TORLERIOComPort)e.COMPort).Log("Error sending Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Error sending Kernel Program.");
             }
 
-            ((TORLERIOComPort)e.COMPort).Log("Loading Clear Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-            e.COMPort.Status = ComStatus.Clear;
+            ((TORLERIOComPort)e.COMPort).Log("Loading Clear Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+            e.COMPort.Status = ComStatus.LOADING_CLEAR;
             this.ReportProgress(0, "Loading clear program");
             if (SendProgram(HexContainer.TIClear[0], false))
             {
                 e.COMPort.Write(wallOfText, 0, 1);
                 byte b = 0;
-                GetByte(ref b, 3000);
+                GetByte(ref b, 3);
                 if (b != 0x00)
                 {
-                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Clear Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Clear Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                     throw new Exception("Error waiting for Clear Program.");
                 }
-                ((TORLERIOComPort)e.COMPort).Log("Program OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+                ((TORLERIOComPort)e.COMPort).Log("Program OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             }
             else
             {
-                ((TORLERIOComPort)e.COMPort).Log("Error sending Clear Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                ((TORLERIOComPort)e.COMPort).Log("Error sending Clear Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Error sending Clear Program.");
             }
 
-            ((TORLERIOComPort)e.COMPort).Log("Loading Erase Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-            e.COMPort.Status = ComStatus.Erase;
+            ((TORLERIOComPort)e.COMPort).Log("Loading Erase Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+            e.COMPort.Status = ComStatus.LOADING_ERASE;
             this.ReportProgress(0, "Loading erase program");
             if (SendProgram(HexContainer.TIErase[0], false))
             {
                 e.COMPort.Write(wallOfText, 0, 1);
                 byte b = 0;
-                GetByte(ref b, 3000);
+                GetByte(ref b, 3);
                 if (b != 0x00)
                 {
-                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Erase Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Erase Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                     throw new Exception("Error waiting for Erase Program.");
                 }
-                ((TORLERIOComPort)e.COMPort).Log("Program OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+                ((TORLERIOComPort)e.COMPort).Log("Program OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             }
             else
             {
-                ((TORLERIOComPort)e.COMPort).Log("Error sending Erase Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                ((TORLERIOComPort)e.COMPort).Log("Error sending Erase Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Error sending Erase Program.");
             }
 
-            ((TORLERIOComPort)e.COMPort).Log("Loading Prog Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-            e.COMPort.Status = ComStatus.Prog;
+            ((TORLERIOComPort)e.COMPort).Log("Loading Prog Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+            e.COMPort.Status = ComStatus.LOADING_PROGRAMMER;
             this.ReportProgress(0, "Loading prog program");
             if (SendProgram(HexContainer.TIProgram[0], false))
             {
                 e.COMPort.Write(wallOfText, 0, 1);
                 byte b = 0;
-                GetByte(ref b, 3000);
+                GetByte(ref b, 3);
                 if (b != 0x00)
                 {
-                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Prog Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                    ((TORLERIOComPort)e.COMPort).Log("Error waiting for Prog Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                     throw new Exception("Error waiting for Prog Program.");
                 }
-                ((TORLERIOComPort)e.COMPort).Log("Program OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+                ((TORLERIOComPort)e.COMPort).Log("Program OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             }
             else
             {
-                ((TORLERIOComPort)e.COMPort).Log("Error sending Prog Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                ((TORLERIOComPort)e.COMPort).Log("Error sending Prog Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Error sending Prog Program.");
             }
 
 
-            ((TORLERIOComPort)e.COMPort).Log("Loading Firmware.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
-            e.COMPort.Status = ComStatus.Flash;
+            ((TORLERIOComPort)e.COMPort).Log("Loading Firmware.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+            e.COMPort.Status = ComStatus.FLASHING;
             for (int i = 0; i < lb.Count; i++)
             {
                 blockCnt++;
                 double done = ((double)e.COMPort.BytesSent / (double)e.COMPort.TotalBytes) * 100.0;
-                ((TORLERIOComPort)e.COMPort).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+                ((TORLERIOComPort)e.COMPort).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
                 this.ReportProgress((int)done, "Flashing");
                 if (SendProgram(lb[i], true))
                 {
@@ -390,14 +390,14 @@ namespace DorbeVex
 
                     if (error != 0)
                     {
-                        ((TORLERIOComPort)e.COMPort).Log("Error waiting for Flash block.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                        ((TORLERIOComPort)e.COMPort).Log("Error waiting for Flash block.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                         throw new Exception("Error waiting for Flash block.");
                     }
-                    ((TORLERIOComPort)e.COMPort).Log("Flash block OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Info);
+                    ((TORLERIOComPort)e.COMPort).Log("Flash block OK!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
                 }
                 else
                 {
-                    ((TORLERIOComPort)e.COMPort).Log("Error sending Flash block.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.Warning);
+                    ((TORLERIOComPort)e.COMPort).Log("Error sending Flash block.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
                     throw new Exception("Error sending Flash block.");
                 }
             }
@@ -494,7 +494,7 @@ namespace DorbeVex
                     cnt = 0;
                     blockCnt++;
                     double done = ((double)torlerioCom.BytesSent / (double)torlerioCom.TotalBytes) * 100.0;
-                    ((TORLERIOComPort)torlerioCom).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((INode)torlerioCom).Inverterinfo, Globals.LogType.Info);
+                    ((TORLERIOComPort)torlerioCom).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((INode)torlerioCom).Inverterinfo, Globals.LogType.MESSAGE);
                     this.ReportProgress((int)done, "Flashing");
 
                     // I,9F,N Switch to new frames
@@ -531,7 +531,7 @@ namespace DorbeVex
 
             if ((t >= delay) && (inBuffer.Count == 0))
             {
-                ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct.", ((INode)torlerioCom).Inverterinfo, Globals.LogType.Warning);
+                ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct.", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Time out sending.. Check if COM settings are correct.");
             }
             b = inBuffer[0];

@@ -95,11 +95,11 @@ namespace DorbeVex
         {
             // SerialPort is accessed before the null check below, so a null COMPort throws a
             // NullReferenceException instead of the explicit message.
-            if (e.COMPort.SerialPort.IsOpen) e.COMPort.Close();
             if (e.COMPort == null)
             {
                 throw new Exception("Invalid COM port specified.");
             }
+            if (e.COMPort.SerialPort.IsOpen) e.COMPort.Close();
 
             e.COMPort.ConnectForCoPFlash(BaudRate);
             // Clears leftover bytes so that the first reply lines up with the start of its mask.
@@ -116,7 +116,7 @@ namespace DorbeVex
         {
             try
             {
-                if (e.COMPort.SerialPort.IsOpen) e.COMPort.Close();
+                if (e.COMPort != null && e.COMPort.SerialPort.IsOpen) e.COMPort.Close();
 
                 Connect(e);
                 Sync(e);
@@ -129,8 +129,8 @@ namespace DorbeVex
                 e.ErrorCaption = "Flash error!";
 
                 TORLERIOComPort mCom = ((TORLERIOComPort)e.COMPort);
-                mCom.Log("Failed to detect CoProcessor sync! " + e.ErrorText, mCom.Inverterinfo, Globals.LogType.Normal);
-                mCom.Log(ex.Message, null, Globals.LogType.Exception);
+                mCom?.Log("Failed to detect CoProcessor sync! " + e.ErrorText, mCom.Inverterinfo, Globals.LogType.MESSAGE);
+                mCom?.Log(ex.Message, null, Globals.LogType.EXCEPTION);
             }
         }
 
@@ -163,13 +163,13 @@ namespace DorbeVex
             {
                 TimeSpan diff = DateTime.Now - start;
 
-                (e.COMPort as TORLERIOComPort).Log("Totalt time spent: " + diff.Minutes + ":" + diff.Seconds.ToString("00") + ":" + diff.Milliseconds.ToString("000"), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Normal);
+                (e.COMPort as TORLERIOComPort).Log("Totalt time spent: " + diff.Minutes + ":" + diff.Seconds.ToString("00") + ":" + diff.Milliseconds.ToString("000"), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.MESSAGE);
 
-                e.COMPort.Status = ComStatus.Complete;
+                e.COMPort.Status = ComStatus.DONE;
             }
             else
             {
-                e.COMPort.Status = ComStatus.Fail;
+                e.COMPort.Status = ComStatus.ERROR;
             }
         }
 
@@ -181,12 +181,12 @@ namespace DorbeVex
             bool failed = false;
             DateTime start = DateTime.Now;
 
-            e.COMPort.Status = ComStatus.Writing;
+            e.COMPort.Status = ComStatus.FLASHING;
 
             try
             {
                 torlerioCom = e.COMPort;
-                (e.COMPort as TORLERIOComPort).Log("Flashing " + Name + " on " + e.COMPort.Name + "...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Normal);
+                (e.COMPort as TORLERIOComPort).Log("Flashing " + Name + " on " + e.COMPort.Name + "...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.MESSAGE);
                 this.PreFlash(e);
                 this.DoFlash(e);
                 this.PostFlash(e);
@@ -197,15 +197,15 @@ namespace DorbeVex
                 e.ErrorText = ex.Message + "\r\nCheck log for more details.";
                 e.ErrorCaption = "Flash error!";
 
-                (e.COMPort as TORLERIOComPort).Log("CoProcessor flash FAIL!", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Error);
-                (e.COMPort as TORLERIOComPort).Log(ex.Message, null, Globals.LogType.Exception);
+                (e.COMPort as TORLERIOComPort).Log("CoProcessor flash FAIL!", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.ERROR);
+                (e.COMPort as TORLERIOComPort).Log(ex.Message, null, Globals.LogType.EXCEPTION);
                 failed = true;
             }
 
             if (!failed )
             {
                 TimeSpan diff = DateTime.Now - start;
-                (e.COMPort as TORLERIOComPort).Log("CoProcessor Flash OK!, time spent: " + diff.Minutes + ":" + diff.Seconds.ToString("00") + ":" + diff.Milliseconds.ToString("000"), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Normal);
+                (e.COMPort as TORLERIOComPort).Log("CoProcessor Flash OK!, time spent: " + diff.Minutes + ":" + diff.Seconds.ToString("00") + ":" + diff.Milliseconds.ToString("000"), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.MESSAGE);
             }            
         }
 
@@ -289,7 +289,7 @@ namespace DorbeVex
                             if (inBuffer[i] != inMask[i])
                             {
                                 //Data mismatch
-                                (torlerioCom as TORLERIOComPort).Log("Unexpected response.. aborting", torlerioCom.Inverterinfo, Globals.LogType.Error);
+                                (torlerioCom as TORLERIOComPort).Log("Unexpected response.. aborting", torlerioCom.Inverterinfo, Globals.LogType.ERROR);
                                 throw new Exception("Unexpected response.. aborting");
                             }
                         }
@@ -308,7 +308,7 @@ namespace DorbeVex
             bool failed = false;
             DateTime start = DateTime.Now;
 
-            e.COMPort.Status = ComStatus.Verifying;
+            e.COMPort.Status = ComStatus.VERIFYING;
 
             try
             {
@@ -320,7 +320,7 @@ namespace DorbeVex
                     System.Threading.Thread.Sleep(1000);
                     e.COMPort.ClearCom(); //Clear buffers and collections
                 }
-                (e.COMPort as TORLERIOComPort).Log("Verifying " + Name + " on " + e.COMPort + "...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Normal);
+                (e.COMPort as TORLERIOComPort).Log("Verifying " + Name + " on " + e.COMPort.Name + "...", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.MESSAGE);
                 this.PreVerify(e);
                 this.DoVerify(e);
                 this.PostVerify(e);
@@ -331,8 +331,8 @@ namespace DorbeVex
                 e.ErrorText = ex.Message + "\r\nCheck log for more details.";
                 e.ErrorCaption = "Verify error!";
 
-                (e.COMPort as TORLERIOComPort).Log("CoProcessor verify FAIL!", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Error);
-                (e.COMPort as TORLERIOComPort).Log(ex.Message, null, Globals.LogType.Exception);
+                (e.COMPort as TORLERIOComPort).Log("CoProcessor verify FAIL!", (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.ERROR);
+                (e.COMPort as TORLERIOComPort).Log(ex.Message, null, Globals.LogType.EXCEPTION);
                 failed = true;
             }
             
@@ -341,7 +341,7 @@ namespace DorbeVex
             {
                 TimeSpan diff = DateTime.Now - start;
 
-                (e.COMPort as TORLERIOComPort).Log("CoProcessor Verify OK!, time spent: " + diff.Minutes + ":" + diff.Seconds.ToString("00") + ":" + diff.Milliseconds.ToString("000"), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.Normal);
+                (e.COMPort as TORLERIOComPort).Log("CoProcessor Verify OK!, time spent: " + diff.Minutes + ":" + diff.Seconds.ToString("00") + ":" + diff.Milliseconds.ToString("000"), (e.COMPort as TORLERIOComPort).Inverterinfo, Globals.LogType.MESSAGE);
             }
         }
     }

@@ -14,6 +14,11 @@ namespace IntelHex
     {
         public List<byte> RawData { get; private set; } = new List<byte>();
 
+        /// <summary>
+        /// Address of RawData[0], the lowest address in the file.
+        /// </summary>
+        public int Address { get; private set; }
+
         public List<string> DataCommands { get; private set; } = new List<string>();
 
         /// <summary>
@@ -33,6 +38,7 @@ namespace IntelHex
             {
                 int first = 0;
                 foreach (int address in bytes.Keys) { first = address; break; }
+                hex.Address = first;
                 foreach (KeyValuePair<int, byte> b in bytes)
                 {
                     while (hex.RawData.Count < b.Key - first)

@@ -382,7 +382,7 @@ namespace SinusManager.ViewModel
                 G3InverterInfo Inverter = new G3InverterInfo(); // dummy inverter!!!
                 try
                 {
-                    ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.EnterToDFUMode);
+                    ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.CopFwUpdateReq);
                 }
                 catch (Exception ex)
                 {
@@ -526,12 +526,12 @@ namespace SinusManager.ViewModel
                     worker.ReportProgress(0, (string)Application.Current.FindResource("LogFlashSendGuiFw"));
                     // After this request, progress is read from the port buffer in the loop below
                     // as EINFO and EERRO entries.
-                    ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.EnterToGuiUpdated);
+                    ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.GuiFwUpdateReq);
                 }
                 else if (description.Type == JobType.DSP)
                 {
                     worker.ReportProgress(0, (string)Application.Current.FindResource("LogFlashSendDspFw"));
-                    ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.EnterToDSPUpdated);
+                    ResetHelper.ReadAndSendResetRquest(port, Inverter, ResetRequest.DspFwUpdateReq);
                 }
             }
             catch (Exception ex)
