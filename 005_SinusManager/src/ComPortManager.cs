@@ -26,12 +26,12 @@ namespace SinusManager
 {
     internal static class ComPortManager
     {
-        private static List<NFOComPort> comPorts = new List<NFOComPort>();
+        private static List<TORLERIOComPort> comPorts = new List<TORLERIOComPort>();
 
         private static ComPortPanelVM comPortPanel;
         private static Dictionary<NFOSinus, InverterInfoPanelVM> inverterInfoPanels = new Dictionary<NFOSinus, InverterInfoPanelVM>();
         private static Dictionary<NFOSinus, ParamTabBarVM> paramTabBars = new Dictionary<NFOSinus, ParamTabBarVM>();
-        private static Dictionary<NFOComPort, LogDialogVM> logDialogs = new Dictionary<NFOComPort, LogDialogVM>();
+        private static Dictionary<TORLERIOComPort, LogDialogVM> logDialogs = new Dictionary<TORLERIOComPort, LogDialogVM>();
 
         private static InverterBaseVM currentInverterVM;
 
@@ -67,7 +67,7 @@ namespace SinusManager
 
         #region Properties
 
-        public static List<NFOComPort> ComPorts
+        public static List<TORLERIOComPort> ComPorts
         {
             get { return comPorts; }
         }
@@ -89,7 +89,7 @@ namespace SinusManager
                 else return null;
             }
         }
-        public static NFOComPort CurrentLogDialog
+        public static TORLERIOComPort CurrentLogDialog
         {
             get
             {
@@ -102,7 +102,7 @@ namespace SinusManager
             }
         }
 
-        public static Dictionary<NFOComPort, LogDialogVM> LogDialogs
+        public static Dictionary<TORLERIOComPort, LogDialogVM> LogDialogs
         {
             get { return logDialogs; }
             set { logDialogs = value; }
@@ -244,11 +244,11 @@ namespace SinusManager
             dataManager = new DataManager();
 
             string[] ports = GetSerialPortNames();
-            NFOComPort[] portNames = new NFOComPort[ports.Length];
+            TORLERIOComPort[] portNames = new TORLERIOComPort[ports.Length];
 
             for (int i = 0; i < ports.Length; i++)
             {
-                portNames[i] = new NFOComPort(ports[i]);
+                portNames[i] = new TORLERIOComPort(ports[i]);
                 ComPorts.Add(portNames[i]);
             }
 
@@ -332,7 +332,7 @@ namespace SinusManager
         {
             if (ComPorts.Count == 0)
                 return null;
-            foreach (NFOComPort n in ComPorts)
+            foreach (TORLERIOComPort n in ComPorts)
             {
                 if (name == n.Name) return n;
             }
@@ -1106,7 +1106,7 @@ namespace SinusManager
             // elsewhere. The scan then stops right here, without trying the remaining IDs.
             if (!nfoCom.SerialPort.IsOpen)
             {
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
                 RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
                 a.ComSlot.IsBusy = false;
             }
@@ -1485,15 +1485,15 @@ namespace SinusManager
                 if (dspNode != null)
                     dspNode.RealValue = dsp.RealValue;
 
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogCOPVersion") + cop.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogDSPVersion") + dsp.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
-                ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingHW"), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogCOPVersion") + cop.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogDSPVersion") + dsp.RealValue.ToString(), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
+                ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingHW"), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
 
                 try
                 {
                     nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.HWConfig) as ParameterNode);
 
-                    ((NFOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingStatus"), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
+                    ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingStatus"), nfoSinus.Inverterinfo, Globals.LogType.INFORMATION);
 
                     nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.Status) as ParameterNode);
                 }
@@ -1909,20 +1909,20 @@ namespace SinusManager
             for (int j = 0; j < t.Count; j++)
             {
                 bool add = true;
-                // A port name that is not yet in comPorts gets a new NFOComPort.
-                foreach (NFOComPort n in comPorts)
+                // A port name that is not yet in comPorts gets a new TORLERIOComPort.
+                foreach (TORLERIOComPort n in comPorts)
                 {
                     if (t[j] == n.Name) add = false;
                 }
                 if (add)
                 {
-                    comPorts.Add(new NFOComPort(t[j]));
+                    comPorts.Add(new TORLERIOComPort(t[j]));
                 }
             }
 
             for (int i = 0; i < comPorts.Count; i++)
             {
-                NFOComPort n1 = comPorts[i];
+                TORLERIOComPort n1 = comPorts[i];
 
                 if (n1 == null) continue;
 

@@ -35,16 +35,16 @@ namespace SinusManager.ViewModel
 
         /// <summary>
         /// Brings ComPorts in line with the given list. Ports are matched by reference to their
-        /// NFOComPort, not by name.
+        /// TORLERIOComPort, not by name.
         /// </summary>
-        public void UpdatePanel(List<WelreLor.NFOComPort> comportNodes)
+        public void UpdatePanel(List<WelreLor.TORLERIOComPort> comportNodes)
         {
             bool remove;
             // Runs backwards so removing comPorts[i] does not shift the items still to be checked.
             for (int i = comPorts.Count - 1; i >= 0; i--)
             {
                 remove = true;
-                foreach (WelreLor.NFOComPort node in comportNodes)
+                foreach (WelreLor.TORLERIOComPort node in comportNodes)
                 {
                     if (comPorts[i].nfoComPort == node)
                     {
@@ -69,7 +69,7 @@ namespace SinusManager.ViewModel
             }
 
             bool add;
-            foreach (WelreLor.NFOComPort node in comportNodes)
+            foreach (WelreLor.TORLERIOComPort node in comportNodes)
             {
                 add = true;
                 foreach (ComPortVM port in ComPorts)

@@ -18,14 +18,14 @@ namespace SinusManager.ViewModel
         
         public ComPortVM()
         {
-            // The commands are built here so that both constructors get them; the NFOComPort
+            // The commands are built here so that both constructors get them; the TORLERIOComPort
             // overload chains to this one.
             ChangeComSettingsCmd = new RelayCommand(() => ChangeComSettings());
             CloseAllCmd = new RelayCommand(() => CloseAll());
             ScanForSlavesCmd = new RelayCommand(() => ScanForSlaves());
         }
 
-        public ComPortVM(WelreLor.NFOComPort com) : this()
+        public ComPortVM(WelreLor.TORLERIOComPort com) : this()
         {
             Status = SyncStatus.UNIDENTIFIED;
             nfoComPort = com;
@@ -110,7 +110,7 @@ namespace SinusManager.ViewModel
 
         public override string Port
         {
-            // Returns "N/A" when there is no NFOComPort, but Name above reads nfoComPort directly.
+            // Returns "N/A" when there is no TORLERIOComPort, but Name above reads nfoComPort directly.
             get
             {
                 if (nfoComPort != null)

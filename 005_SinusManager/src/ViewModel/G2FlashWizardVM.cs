@@ -44,7 +44,7 @@ namespace SinusManager.ViewModel
 
         private FlashDSPParameterArgs flashDspArg = null;
 
-        private NFOComPort nfoComPort = null;
+        private TORLERIOComPort nfoComPort = null;
 
         /// <summary>
         /// True only when a hardware Cop reset led to a successful sync.
@@ -167,7 +167,7 @@ namespace SinusManager.ViewModel
 
             if (hexValid)
             {
-                nfoComPort = (NFOComPort)ComPortManager.FindPort(comPort.Port);
+                nfoComPort = (TORLERIOComPort)ComPortManager.FindPort(comPort.Port);
                 if (Globals.LogClearBeforeStart)
                     nfoComPort.ClearLog();
                 nfoComPort.Status = ComStatus.FLASHING;

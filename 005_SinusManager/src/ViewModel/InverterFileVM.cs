@@ -34,7 +34,7 @@ namespace SinusManager.ViewModel
         }
 
         #region Bad Inheritance magic
-        public override NFOComPort nfoComPort
+        public override TORLERIOComPort nfoComPort
         {
             // A file has no serial port, so callers must handle a null port.
             get { return null; }

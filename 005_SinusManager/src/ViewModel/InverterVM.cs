@@ -193,7 +193,7 @@ namespace SinusManager.ViewModel
         {
             try
             {
-                NFOComPort nfo = (NFOComPort)ComPortManager.FindPort(Port);
+                TORLERIOComPort nfo = (TORLERIOComPort)ComPortManager.FindPort(Port);
                 BasicInverterInfo info = Globals.Default;
                 if (DataManager.ComPortData.ContainsKey(Port))
                 {
@@ -375,7 +375,7 @@ namespace SinusManager.ViewModel
             }
         }
         public ComPortVM ComPort { get; set; }
-        public override NFOComPort nfoComPort
+        public override TORLERIOComPort nfoComPort
         {
             get
             {

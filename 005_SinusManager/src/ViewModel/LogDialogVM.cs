@@ -65,7 +65,7 @@ namespace SinusManager.ViewModel
         /// </summary>
         public void Log(object sender, EventArgs eventArgs)
         {
-            if (eventArgs is NFOComPort.LogEventArgs args)
+            if (eventArgs is TORLERIOComPort.LogEventArgs args)
             {
                 IInverterInfo newInfo = args.Inverter;
                 if(newInfo != null)
@@ -109,7 +109,7 @@ namespace SinusManager.ViewModel
 
                     // Clearing happens before the add, so the entry that requests the clear is
                     // kept.
-                    if (((NFOComPort.LogEventArgs)eventArgs).ClearLog)
+                    if (((TORLERIOComPort.LogEventArgs)eventArgs).ClearLog)
                         ClearLog();
 
                     LogEntries.Add(entry);
