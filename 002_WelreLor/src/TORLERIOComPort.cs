@@ -14,7 +14,7 @@ namespace WelreLor
    {
       protected System.IO.Ports.SerialPort ComPort;
       protected ComStatus status;
-      private const int LOCKTIMEOUT = 10000000;
+      private const int LOCKTIMEOUT = 10000;
       private DorteVik.ISerialMaster _master;
       #region BaseNode
       public bool IsOpen { get { if (ComPort == null) { return false; } return ComPort.IsOpen; } }
@@ -108,8 +108,8 @@ namespace WelreLor
          {
             try
             {
-               // The port is never opened here, so these line changes apply only to the unopened
-               // object.
+               // Opened first, so the line changes reach the device.
+               ComPort.Open();
                ComPort.RtsEnable = true;
                ComPort.DtrEnable = true;
                System.Threading.Thread.Sleep(200);
@@ -142,7 +142,7 @@ namespace WelreLor
             ComPort.DataBits = 8;
             ComPort.StopBits = System.IO.Ports.StopBits.One;
          }
-         Log("Connecting: " + Description(ComPort), Inverterinfo, Globals.LogType.Bold);
+         Log("Connecting: " + Description(ComPort), Inverterinfo, Globals.LogType.MESSAGE);
          OpenCOMPort();
       }
 
@@ -184,7 +184,7 @@ namespace WelreLor
              ComPort.BaudRate = baudrate;
              ComPort.StopBits = System.IO.Ports.StopBits.One;
          }
-         Log("Connecting: " + Description(Inverterinfo), Inverterinfo, Globals.LogType.Bold);
+         Log("Connecting: " + Description(Inverterinfo), Inverterinfo, Globals.LogType.MESSAGE);
          OpenCOMPort();
       }
       public virtual void ConnectForReading(IInverterInfo info)
@@ -195,7 +195,7 @@ namespace WelreLor
          if (ComPort == null)
          {
             ComPort = new System.IO.Ports.SerialPort(this.Name, info.ComBaudRate, info.ComParity, info.ComDataBits, info.ComStopBits);
-            Log("Connecting: " + Description(info), info, Globals.LogType.Bold);
+            Log("Connecting: " + Description(info), info, Globals.LogType.MESSAGE);
          }
          else
          {
@@ -211,7 +211,7 @@ namespace WelreLor
                   // The slave ID is copied only when the line settings differ. Inverterinfo is
                   // already info at this point.
                   Inverterinfo.InverterID = info.InverterID;
-               Log("Connecting: " + Description(info), info, Globals.LogType.Bold);
+               Log("Connecting: " + Description(info), info, Globals.LogType.MESSAGE);
             }
          }
       }
@@ -239,7 +239,7 @@ namespace WelreLor
          if (ComPort.IsOpen)
          {
              ComPort.Close();
-            Log("Port closed", Inverterinfo, Globals.LogType.Bold);
+            Log("Port closed", Inverterinfo, Globals.LogType.MESSAGE);
          }
       }
 
@@ -260,11 +260,13 @@ namespace WelreLor
             // sent.
             System.Threading.Thread.Sleep(250);
             ComPort.Open();
+            try { // a pseudo-terminal has no RTS/DTR lines
              ComPort.RtsEnable = true;
             ComPort.DtrEnable = true;
+            } catch (System.IO.IOException) { }
             System.Threading.Thread.Sleep(200);
             ClearCom();
-            Log("Port opened", Inverterinfo, Globals.LogType.Bold);
+            Log("Port opened", Inverterinfo, Globals.LogType.MESSAGE);
             openErrored = false;
          }
          catch (Exception e)
@@ -280,8 +282,8 @@ namespace WelreLor
             {
                if (logError)
                {
-                  Log("Port failed to open | "+e.Message, Inverterinfo, Globals.LogType.Error);
-                  Log(e.Message, null, Globals.LogType.Hidden);
+                  Log("Port failed to open | "+e.Message, Inverterinfo, Globals.LogType.ERROR);
+                  Log(e.Message, null, Globals.LogType.EXCEPTION);
                }
             }
             openErrored = true;
@@ -302,7 +304,7 @@ namespace WelreLor
       }
       public virtual void Write(byte[] data, int start, int length)
       {
-        TORLERIOCommon.EventBus.Instance.PostEvent(new TORLERIOCommon.Events.RxTxEvent(TORLERIOCommon.Events.RxTxEvent.TransmitType.Sent, data));
+        TORLERIOCommon.EventBus.Instance.PostEvent(new TORLERIOCommon.Events.RxTxEvent(TORLERIOCommon.Events.RxTxEvent.TransmitType.Sent, new ArraySegment<byte>(data, start, length).ToArray()));
         ComPort.Write(data, start, length);
       }
       #endregion      
@@ -400,7 +402,7 @@ namespace WelreLor
                      }
                   }
                   readparameter(node1, inverter, logEvents,false);
-                  if (!string.IsNullOrEmpty(node1.nextID) && inverter.Protocol == Protocol.TORLERIO)
+                  if (!string.IsNullOrEmpty(node1.nextID) && inverter.Protocol == Protocol.TORLERIO_SERIAL)
                   {
                      ParameterNode node2 = new ParameterNode(node1.nextID, "", "", "", 0, "", false);
                      readparameter(node2, inverter,logEvents,false);
@@ -465,7 +467,7 @@ namespace WelreLor
             catch (Exception e)
             {
                status = ComStatus.ERROR;
-               Log(e.Message, monitor.Inverterinfo, Globals.LogType.Error);
+               Log(e.Message, monitor.Inverterinfo, Globals.LogType.ERROR);
             }
             finally 
             {
@@ -510,20 +512,20 @@ namespace WelreLor
                // closed or gone.
                if (ex is SlaveException || ex is TimeoutException)
                {
-                  Log(System.Windows.Application.Current.FindResource("LogComFailed")?.ToString() ?? "", Inverterinfo, Globals.LogType.Error);
+                  Log(System.Windows.Application.Current.FindResource("LogComFailed")?.ToString() ?? "", Inverterinfo, Globals.LogType.ERROR);
                   state = 1; // Port is working, but we can't talk to inverter
                }
                else if (ex is System.InvalidOperationException)
                {
-                  Log(System.Windows.Application.Current.FindResource("LogDisconnected")?.ToString() ?? "", Inverterinfo, Globals.LogType.Error);
+                  Log(System.Windows.Application.Current.FindResource("LogDisconnected")?.ToString() ?? "", Inverterinfo, Globals.LogType.ERROR);
                   state = 2; // Port closed or not available
                }
                else
                {
-                  Log(System.Windows.Application.Current.FindResource("MsgComError")?.ToString() ?? "", Inverterinfo, Globals.LogType.Error);
+                  Log(System.Windows.Application.Current.FindResource("MsgComError")?.ToString() ?? "", Inverterinfo, Globals.LogType.ERROR);
                   state = 2; // We assume port is the issue
                }
-               Log(ex.Message, null, Globals.LogType.Hidden);
+               Log(ex.Message, null, Globals.LogType.EXCEPTION);
             }
          }
          if (lockTaken) System.Threading.Monitor.Exit(_lockObj);
@@ -624,13 +626,13 @@ namespace WelreLor
           ISerialMaster master = null;
           switch (protocol)
           {
-              case Protocol.TORLERIO:
+              case Protocol.TORLERIO_SERIAL:
                   master = TORLERIOSerialMaster.Create(ComPort);
                   break;
-              case Protocol.ModbusRTU:
+              case Protocol.MODBUS_RTU:
                   master = ModbusRtuSerialMaster.Create(ComPort);
                   break;
-              case Protocol.ModbusASCII:
+              case Protocol.MODBUS_ASCII:
                   master = ModbusAsciiSerialMaster.Create(ComPort);
                   break;
           }
@@ -686,14 +688,14 @@ namespace WelreLor
                 target.Error = false;
                 target.Modified = false;
                 master.ReadParameter(target, inverter.InverterID);
-                if(logEvents) Log(LogReadParameter(target, inverter.InverterID) + " ;Data=" + master.LogDataParameter(target)+" (hex)", inverter, Globals.LogType.Regular);
+                if(logEvents) Log(LogReadParameter(target, inverter.InverterID) + " ;Data=" + master.LogDataParameter(target)+" (hex)", inverter, Globals.LogType.READWRITE);
             }
             catch (Exception ex)
             {
                 status = ComStatus.ERROR;
                 target.Error = true;
-                if (logEvents) Log(LogReadParameter(target, inverter.InverterID) + " ;FAILED", inverter, Globals.LogType.FailureRegular);
-                if (logEvents) Log(ex.Message, null, Globals.LogType.Hidden);
+                if (logEvents) Log(LogReadParameter(target, inverter.InverterID) + " ;FAILED", inverter, Globals.LogType.READWRITEWARNING);
+                if (logEvents) Log(ex.Message, null, Globals.LogType.EXCEPTION);
                 // This is a non-short-circuit OR, so both sides are always evaluated. It rethrows
                 // unless continue-on-error is set, and always rethrows when forceThrow is true.
                 if (!Globals.ContinueOnError | forceThrow)  //continue or throw Exception
@@ -704,24 +706,24 @@ namespace WelreLor
         }
       private void SetMode(SIProtocol.MODE mode,IInverterInfo inverter)
       {
-         Log("\r\nSetting mode: " + mode.ToString(), inverter,Globals.LogType.Bold);          
+         Log("\r\nSetting mode: " + mode.ToString(), inverter,Globals.LogType.MESSAGE);          
         switch (inverter.Protocol)
         {
-            case Protocol.ModbusRTU:
-            case Protocol.ModbusASCII:
+            case Protocol.MODBUS_RTU:
+            case Protocol.MODBUS_ASCII:
                 // On Modbus the mode is written as a value to holding register 660 instead of as a
                 // framed command. SetRealValue is always called with ModbusRTU, so the scaling is
                 // the same for ASCII.
-                var node = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.Holding };
-                node.SetRealValue(Protocol.ModbusRTU, (byte)mode);
+                var node = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.UINT16 };
+                node.SetRealValue(Protocol.MODBUS_RTU, (byte)mode);
                 SetParameter(node, inverter, false);
                 break;
-            case Protocol.TORLERIO:
+            case Protocol.TORLERIO_SERIAL:
                 byte[] towrite = SIProtocol.SetMode(mode, (byte)inverter.InverterID);
                 Write(towrite, 0, towrite.Length);
                 // Blocks until the exact ACK bytes arrive in inBuffer, or throws on timeout or
                 // mismatch.
-                WaitForBytes(SIProtocol.Ack((byte)inverter.InverterID), Globals.TimeOut);  //wait for 2: $00(stx)[OWN ADR]<ACK> $03(ctl)($52 STOP/$43 RUN)
+                WaitForBytes(SIProtocol.Ack((byte)inverter.InverterID), Globals.TimeOut / 1000.0);  //wait for 2: $00(stx)[OWN ADR]<ACK> $03(ctl)($52 STOP/$43 RUN)
                 break;
         }
       }
@@ -729,26 +731,26 @@ namespace WelreLor
       {
          byte[] towrite = SIProtocol.SetSMode(smode, (byte)inverter.InverterID);
          Write(towrite, 0, towrite.Length);
-         WaitForBytes(SIProtocol.Ack((byte)inverter.InverterID), Globals.TimeOut);  //wait for 2: $00(stx)[OWN ADR]<ACK> $03(ctl)($53 SMODE)
+         WaitForBytes(SIProtocol.Ack((byte)inverter.InverterID), Globals.TimeOut / 1000.0);  //wait for 2: $00(stx)[OWN ADR]<ACK> $03(ctl)($53 SMODE)
       }
       private void sendcommand(Command command, IInverterInfo inverter)
       {
          bytessent = 0;
          totalbytes = 1;
 
-         ParameterNode modenode = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.Holding };
+         ParameterNode modenode = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.UINT16 };
          ParameterNode smodenode = new ParameterNode("E00AE", "Dummy", "", "", 0, "", true);
-         ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true) { ModbusID = 676, ModbusType = ModbusType.Holding };
-         ParameterNode commandnode = new ParameterNode("E00AD", "Dummy", "", "", 0, "", false) { ModbusID = 664, ModbusType = ModbusType.Holding };
+         ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true) { ModbusID = 676, ModbusType = ModbusType.UINT16 };
+         ParameterNode commandnode = new ParameterNode("E00AD", "Dummy", "", "", 0, "", false) { ModbusID = 664, ModbusType = ModbusType.UINT16 };
          commandnode.Value = command.value;
 
-         Log("Sending command: " + command.Name + " on invID=" + inverter.InverterID.ToString(), inverter, Globals.LogType.Bold);
+         Log("Sending command: " + command.Name + " on invID=" + inverter.InverterID.ToString(), inverter, Globals.LogType.MESSAGE);
 
          switch (inverter.Protocol)
          {
-            case Protocol.ModbusRTU:
-            case Protocol.ModbusASCII:
-               commandnode.SetRealValue( Protocol.ModbusRTU,command.value);
+            case Protocol.MODBUS_RTU:
+            case Protocol.MODBUS_ASCII:
+               commandnode.SetRealValue( Protocol.MODBUS_RTU,command.value);
                readparameter(e00ac, inverter, true);
                readparameter(modenode, inverter, true);
                // Commands are accepted only in RUN mode. GoToMode goes through STOP first, and
@@ -756,7 +758,7 @@ namespace WelreLor
                if (modenode.RealValue != (double)SIProtocol.MODE.RUN) { GoToMode(inverter, SIProtocol.MODE.RUN); }
                SetParameter(commandnode, inverter, false);
                break;
-            case Protocol.TORLERIO:
+            case Protocol.TORLERIO_SERIAL:
                readparameter(e00ac, inverter, true);
                readparameter(modenode, inverter,true);
                // Mode 0 (INHIBIT) cannot be controlled serially, so this aborts. Mode 2 is cycled
@@ -765,7 +767,7 @@ namespace WelreLor
                {
                   case 0:
                      string msg = "Inverter not available for serial interface control (INHIBIT mode). For older firmware versions exiting Ext Mode (by manually pressing stop) may solve the problem.";
-                     Log(msg, inverter, Globals.LogType.Bold);
+                     Log(msg, inverter, Globals.LogType.MESSAGE);
                      throw new Exception(msg);
                   case 1:
                      SetMode(SIProtocol.MODE.RUN, inverter);
@@ -831,7 +833,7 @@ namespace WelreLor
                 }
                 if (!node.IsValueInRange)
                 {
-         	       Log("\r\nParameter " + node.Name + " has value out of range!.. skipping", inverter, Globals.LogType.FailureRegular);
+         	       Log("\r\nParameter " + node.Name + " has value out of range!.. skipping", inverter, Globals.LogType.READWRITEWARNING);
          	       continue;
                 }
                 try
@@ -840,21 +842,21 @@ namespace WelreLor
                 }
                 catch
                 {
-         	       Log("\r\n" + LogWriteParameter(node, inverter.InverterID) + " ;failed to write", inverter, Globals.LogType.FailureRegular);
-         	       Log("Access key might be required for " + node.Name, inverter, Globals.LogType.FailureRegular);
+         	       Log("\r\n" + LogWriteParameter(node, inverter.InverterID) + " ;failed to write", inverter, Globals.LogType.READWRITEWARNING);
+         	       Log("Access key might be required for " + node.Name, inverter, Globals.LogType.READWRITEWARNING);
                     // A rejected write is logged and skipped. The node keeps its Modified and
                     // Error flags, so it is not marked as saved.
                     continue; //dont save, skip and try to write next parameter
                  }
-                 if (logParameters) Log("\r\n" + LogWriteParameter(node, inverter.InverterID) + " ;Data=" + _master.LogDataParameter(node)+" (hex)", inverter, Globals.LogType.Regular);
-                 if (!string.IsNullOrEmpty(node.nextID) && inverter.Protocol == Protocol.TORLERIO)
+                 if (logParameters) Log("\r\n" + LogWriteParameter(node, inverter.InverterID) + " ;Data=" + _master.LogDataParameter(node)+" (hex)", inverter, Globals.LogType.READWRITE);
+                 if (!string.IsNullOrEmpty(node.nextID) && inverter.Protocol == Protocol.TORLERIO_SERIAL)
                  {
                    ParameterNode node2 = new ParameterNode(node.nextID, "", "", "", 0, "", false);
                    // The inverse of the packing done on read: bits 16..31 go to the second
                    // register. Example: 131071 (0x1FFFF) writes 1 here, and the low half 0xFFFF
                    // goes out through the first register.
                    node2.Value = (int)(ushort)(node.Value >> 16); //unpack value
-                   if (logParameters) Log("\r\n" + LogWriteParameter(node2, inverter.InverterID) + " ;Data=" + _master.LogDataParameter(node2) + " (hex)", inverter, Globals.LogType.Regular);
+                   if (logParameters) Log("\r\n" + LogWriteParameter(node2, inverter.InverterID) + " ;Data=" + _master.LogDataParameter(node2) + " (hex)", inverter, Globals.LogType.READWRITE);
                    _master.WriteParameter(node2, inverter.InverterID);
                    // Overwritten two lines below, so node2's error status does not survive.
                    node.Error = node2.Error;
@@ -867,7 +869,7 @@ namespace WelreLor
          catch (Exception ex)
          {
             status = ComStatus.ERROR;
-            Log(ex.Message, null, Globals.LogType.Hidden);
+            Log(ex.Message, null, Globals.LogType.EXCEPTION);
             // Failures outside the per-node write, such as mode preparation or the second-register
             // write, end the whole batch unless continue-on-error is set.
             if (!Globals.ContinueOnError) throw;
@@ -888,7 +890,7 @@ namespace WelreLor
       /// <param name="inverter">should point to inverter info where info stored</param>
       private void PrepareForWriting(List <ParameterNode> parameters, IInverterInfo inverter)
       {
-         if (!(inverter.Protocol == Protocol.TORLERIO)) return;  //only valid for TORLERIO
+         if (!(inverter.Protocol == Protocol.TORLERIO_SERIAL)) return;  //only valid for TORLERIO
          ParameterNode modenode = new ParameterNode("E0029", "Dummy", "", "", 0, "",true);
          ParameterNode smodenode = new ParameterNode("E00AE", "Dummy", "", "", 0, "", true);
          ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true);
@@ -898,7 +900,7 @@ namespace WelreLor
          {
             case 0:
                string msg = "Inverter not available for serial interface control (INHIBIT mode). For older firmware versions exiting Ext Mode (by manually pressing stop) may solve the problem.";
-               Log(msg, inverter, Globals.LogType.Bold);         
+               Log(msg, inverter, Globals.LogType.MESSAGE);         
                throw new Exception(msg);
             case 1:
                SetMode(SIProtocol.MODE.RUN, inverter);
@@ -928,7 +930,7 @@ namespace WelreLor
                }
                if(changeSMOD)
                {
-                  Log("\r\nSetting SMODE to PROG due to parameter requirement", inverter, Globals.LogType.Bold);
+                  Log("\r\nSetting SMODE to PROG due to parameter requirement", inverter, Globals.LogType.MESSAGE);
                   SetSMode(SIProtocol.SMODE.PROG, inverter);
                   SetSMode(SIProtocol.SMODE.COMM, inverter);
                }
@@ -973,7 +975,7 @@ namespace WelreLor
       #endregion
       #region Log events
       event EventHandler logEvent;
-      public void Log(string text, IInverterInfo inverter, Globals.LogType logType)
+      public void Log(string text, IInverterInfo inverter = null, Globals.LogType logType = Globals.LogType.MESSAGE)
       {
          // Line breaks are stripped, so the "\r\n" prefixes used by callers never reach listeners.
          string s = text.Replace("\n", "").Replace("\r", "");
@@ -1022,7 +1024,7 @@ namespace WelreLor
          public IInverterInfo Inverter;
          public System.Text.StringBuilder Str;
          public bool ClearLog = false;
-         public Globals.LogType logType = Globals.LogType.Bold;
+         public Globals.LogType logType = Globals.LogType.MESSAGE;
          public LogEventArgs(System.Text.StringBuilder str, IInverterInfo inverter) { Str = str; Inverter = inverter; }
          public LogEventArgs(System.Text.StringBuilder str, bool clearLog, IInverterInfo inverter) { Str = str; ClearLog = clearLog; Inverter = inverter; }
          public LogEventArgs(string str, IInverterInfo inverter) { Str = new System.Text.StringBuilder(); Str.Append(str); Inverter = inverter; }

@@ -126,7 +126,7 @@ namespace WelreLor
                 // The id is bumped before each send so every outgoing packet gets a new id.
                 current_messageid++;
                 TORLERIOPacket p = new TORLERIOPacket(mac_adress, TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA, false, current_messageid);
-                p.SetPayloadBytes(data);
+                p.SetPayloadBytes(new ArraySegment<byte>(data, start, length).ToArray());
                 client.Client.Send(p.GetPacketData());
             }
             catch

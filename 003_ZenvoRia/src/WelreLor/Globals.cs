@@ -59,6 +59,10 @@ namespace WelreLor
 		public static StopBits ComStopBits = StopBits.One;
 		public static int InverterID = 1;
 		public static string ComPort = "COM1";
+		/// <summary>
+		/// TCP port on which gateway nodes are accepted as ports.
+		/// </summary>
+		public static int GatewayPort = 5500;
         /// <summary>
         /// Builds a new object on each read, so changing the returned instance never alters these
         /// globals.
