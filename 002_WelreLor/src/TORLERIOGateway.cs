@@ -28,7 +28,7 @@ namespace WelreLor
         private void Accept(IAsyncResult result)
         {
             TcpClient client;
-            try { client = listener.EndAcceptTcpClient(result); } catch (ObjectDisposedException) { return; }
+            try { client = listener.EndAcceptTcpClient(result); } catch (Exception) { return; } // stopped
             listener.BeginAcceptTcpClient(Accept, null);
             TORLERIOConnection node = new TORLERIOConnection(client);
             node.Connect(node, (s, e) => NodeConnected?.Invoke(this, node));
