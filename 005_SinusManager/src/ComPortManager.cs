@@ -983,7 +983,7 @@ namespace SinusManager
                 // For TUNE commands the worker stays here until the status text no longer contains
                 // "Tuning", and only that case sets Success. The loop also ends without success if
                 // the serial port closes or the port is flagged as disconnected, without power, or
-                // USB-disconnected. There is no pause inside the loop. For other command types the
+                // USB-disconnected. The status is looked at every 100 ms. For other command types the
                 // loop is skipped entirely.
                 while (wait && a.CommandType == CommandType.TUNE)
                 {
@@ -1000,6 +1000,7 @@ namespace SinusManager
                             wait = false;
                         }
                     }
+                    Thread.Sleep(100);
                 }
             }
             catch (DorteVik.UnexpectedResponseException ex)

@@ -221,7 +221,7 @@ namespace SinusManager.ViewModel
                     break;
 
                 case Protocol.MODBUS_RTU:
-                    ComDataBits.Select(7);
+                    ComDataBits.Select(8);
                     Paritys.Select(Parity.Even);
                     StopBits.Select(System.IO.Ports.StopBits.One);
                     ComBaudRates.Select(9600);

@@ -1020,6 +1020,7 @@ namespace SinusManager.ViewModel
         private void Enable_Tick(object sender, EventArgs e)
         {
             NextEnabled = true;
+            enableTimer.Stop();
         }
 
         private string coPFilePath = "";

@@ -125,9 +125,9 @@ namespace SinusManager.ViewModel
             else if (hwConfig.Contains("G2") || hwConfig.Contains("IxleRa Milkpump"))
             {
                 this.InverterType = SinusManager.ViewModel.InverterType.G2;
-                // The power rating is taken as the number before "kW", which needs a space between
-                // number and unit: in "G2 5.5 kW" the scan finds "5.5".
-                int endindex = hwConfig.IndexOf("kW")-1;
+                // The power rating is taken as the number before "kW", with or without a space
+                // between number and unit: in "G2 5.5 kW" the scan finds "5.5".
+                int endindex = hwConfig.IndexOf("kW");
                 int startindex = 0;
                 // The scan starts two characters before the end index so a space just before the
                 // number is skipped.
@@ -139,9 +139,8 @@ namespace SinusManager.ViewModel
                         break;
                     }
                 }
-                // Throws if no "kW" is found or the text is no number; double.Parse also follows
-                // the current culture's decimal sign.
-                double ouptutkw = double.Parse(hwConfig.Substring(startindex, endindex-startindex));
+                // Throws if no "kW" is found or the text is no number; the decimal sign is a point.
+                double ouptutkw = double.Parse(hwConfig.Substring(startindex, endindex-startindex).Trim(), System.Globalization.CultureInfo.InvariantCulture);
                 // Ratings up to 2.2 kW use the small icon, 7.5 kW and above the big one, anything
                 // between the medium one.
                 if (ouptutkw <= 2.2)

@@ -644,6 +644,7 @@ namespace SinusManager.ViewModel
         void Enable_Tick(object sender, EventArgs e)
         {
             IsEnabled = true;
+            enableTimer.Stop();
         }
 
         #region Properties

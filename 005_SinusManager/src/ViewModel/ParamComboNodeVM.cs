@@ -147,13 +147,16 @@ namespace SinusManager.ViewModel
                 }
                 // A value with no option is shown as its own text item, added at the end so the
                 // combo box still has a selection.
+                while (ComboBoxItems.Count > (NodeM as ParameterNode).ParameterOptions.Count)
+                    ComboBoxItems.RemoveAt(ComboBoxItems.Count - 1);
+                bool undefined = i < 0;
                 if (i < 0)
                 {
                     ComboBoxItems.Add(new CmbBoxItem<object>(((NodeM as ParameterNode)).ToString()));
                     i = ComboBoxItems.Count - 1;
                 }
                 bool hasModified = (NodeM as ParameterNode).Modified;
-                (NodeM as ParameterNode).Error = i < 0;
+                (NodeM as ParameterNode).Error = undefined;
                 if (hasModified)
                 {
                     Modified = true;

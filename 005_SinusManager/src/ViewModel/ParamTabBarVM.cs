@@ -24,6 +24,7 @@ namespace SinusManager.ViewModel
         {
             ParamTabBtns = new ObservableCollection<ParamTabButtonVM>();
             ParamTabBtns.CollectionChanged += (s, e) => OnPropertyChanged(nameof(ParamTabBtns));
+            BindingOperations.EnableCollectionSynchronization(ParamTabBtns, btnsLock);
             this.inverter = inverter;
             // Clear runs after ParamTabBtns is replaced, so paramTabBtns is never null at that
             // point.
@@ -44,7 +45,7 @@ namespace SinusManager.ViewModel
                         ParamTabButtonVM temp = new ParamTabButtonVM(inverter, node.Name);
                         // This adds to an ObservableCollection from a pool thread; bindings need
                         // synchronized access to handle it.
-                        paramTabBtns.Add(temp);
+                        lock (btnsLock) paramTabBtns.Add(temp);
                         paramFrames.Add(node.Name, new ParamFrameVM(inverter, node, temp));
                     }
                 }

@@ -476,11 +476,11 @@ namespace SinusManager.ViewModel
         /// </summary>
         public RelayCommand ACChangedCmd { get; private set; }
         /// <summary>
-        /// AC gain has been changed and clears the pending flag
+        /// AC gain has been changed and flags that a new value should be entered
         /// </summary>
         private void ACChanged()
         {
-            ACPending = false;
+            ACPending = true;
         }
 
         /// <summary>
