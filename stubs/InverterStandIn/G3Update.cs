@@ -1,0 +1,66 @@
+// Part of the inverter stand-in: the firmware update of a G3 drive. A write of the reset parameter
+// that clears an update marker starts it: 0x80 (coprocessor) restarts the drive into USB DFU mode
+// (the DFU stand-in device is plugged); 0x20 (GUI) and 0x40 (DSP) make the drive take the files
+// from the G3_FW folder of its card (GUI.dfu; DSP_KERN.b00 and DSP.b00), keep the image, and
+// report progress by itself as "EINFO" frames up to 100. A missing file is reported as an "EERRO"
+// frame: error code << 8 | step (codes: 4 DSP file, 5 DSP kernel file, 6 GUI file).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using DorteVik;
+
+namespace InverterStandIn
+{
+    public class G3Update
+    {
+        public string Card;
+        public UsbDfu.DfuDevice DfuDevice = new UsbDfu.DfuDevice();
+        public byte[] GuiImage;
+        public byte[] DspImage;
+
+        /// <summary>
+        /// Called after the write of the reset parameter has been answered; send puts bytes on the
+        /// line.
+        /// </summary>
+        public void ResetWritten(ushort oldValue, ushort newValue, byte addr, Action<byte[]> send)
+        {
+            int cleared = oldValue & ~newValue;
+            if ((cleared & 0x80) != 0)
+                UsbDfu.DfuDriver.Plug(DfuDevice);
+            if ((cleared & 0x20) != 0)
+                Task.Run(() => GuiImage = Take(new[] { "GUI.dfu" }, new ushort[] { 6 }, addr, send));
+            else if ((cleared & 0x40) != 0)
+                Task.Run(() => DspImage = Take(new[] { "DSP_KERN.b00", "DSP.b00" }, new ushort[] { 5, 4 }, addr, send));
+        }
+
+        /// <summary>
+        /// Reads the files in ten steps, reporting the share done after each; returns the last
+        /// file's image, or null after an error.
+        /// </summary>
+        private byte[] Take(string[] files, ushort[] errors, byte addr, Action<byte[]> send)
+        {
+            byte[] image = null;
+            for (int f = 0; f < files.Length; f++)
+            {
+                string path = Path.Combine(Card ?? "", "G3_FW", files[f]);
+                if (!File.Exists(path))
+                {
+                    send(SIProtocol.Data("EERRO", (ushort)((errors[f] << 8) | (f + 1)), addr));
+                    return null;
+                }
+                byte[] file = File.ReadAllBytes(path);
+                image = new byte[file.Length];
+                for (int step = 1; step <= 10; step++)
+                {
+                    Thread.Sleep(10);
+                    int done = file.Length * step / 10;
+                    Array.Copy(file, image, done);
+                    send(SIProtocol.Data("EINFO", (ushort)((f * 10 + step) * 100 / (files.Length * 10)), addr));
+                }
+            }
+            return image;
+        }
+    }
+}
