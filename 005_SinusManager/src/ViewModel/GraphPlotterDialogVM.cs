@@ -10,11 +10,10 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Annotations;
-using OxyPlot.Wpf;
 
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using System.Windows.Input;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 
 using ZenvoRia;
 using WelreLor;
@@ -109,7 +108,7 @@ namespace SinusManager.ViewModel
                 if (!PlotModel.Series.Contains(GraphLineItems[i].line))
                 {
                     PlotModel.Series.Add(GraphLineItems[i].line);
-                    paramNodes[GraphLineItems[i].line].NodeM.MonitorEnabled = true;
+                    ((ParameterNode)paramNodes[GraphLineItems[i].line].NodeM).MonitorEnabled = true;
                 }
             }
 
@@ -189,7 +188,7 @@ namespace SinusManager.ViewModel
         
         public void AddParameter(ParamNodeVM node)
         {
-            ParameterNode paramNode = node.NodeM;
+            ParameterNode paramNode = (ParameterNode)node.NodeM;
 
             // At most 10 lines are drawn, one for each colour in the palette. A further request is
             // ignored with no error.
@@ -233,7 +232,7 @@ namespace SinusManager.ViewModel
             PlotModel.Series.Remove(graphLine.line);
             // This must run before paramNodes.Remove, which drops the only link from the line to
             // its node.
-            paramNodes[graphLine.line].NodeM.MonitorEnabled = false;
+            ((ParameterNode)paramNodes[graphLine.line].NodeM).MonitorEnabled = false;
             paramNodes.Remove(graphLine.line);
             
         }
@@ -288,7 +287,7 @@ namespace SinusManager.ViewModel
                 LineSeries line = (LineSeries) PlotModel.Series[i];
                 
                 double x = t3;
-                double y = paramNodes[line].NodeM.RealValue;
+                double y = ((ParameterNode)paramNodes[line].NodeM).RealValue;
                 
                 line.Points.Add(new DataPoint(OxyPlot.Axes.Axis.ToDouble(x), y));
 
@@ -348,7 +347,7 @@ namespace SinusManager.ViewModel
             {
                 string text = (string)Application.Current.FindResource("LogMonitorStart");
 
-                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.detailed);
+                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.READWRITE);
 
                 while (!Abort)
                 {
@@ -370,7 +369,7 @@ namespace SinusManager.ViewModel
                             backgroundWorker.ReportProgress(0);
                             // If the port stops transmitting, Abort ends the loop, and its setter
                             // also sets IsPaused to true.
-                            if (inverter.torlerioComPort.Status == ComStatus.NotTransmitting)
+                            if (inverter.torlerioComPort.Status == ComStatus.ERROR)
                             {
                                 Abort = true;
                             }
@@ -382,7 +381,7 @@ namespace SinusManager.ViewModel
 
                 text = (string)Application.Current.FindResource("LogMonitorEnd");
 
-                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.detailed);
+                inverter.torlerioComPort.Log(text, inverter.torlerioComPort.Inverterinfo, Globals.LogType.READWRITE);
             }
         }
 
@@ -557,7 +556,7 @@ namespace SinusManager.ViewModel
             Abort = true;
             foreach(KeyValuePair<LineSeries, ParamNodeVM> pair in paramNodes)
             {
-                pair.Value.NodeM.MonitorEnabled = false;
+                ((ParameterNode)pair.Value.NodeM).MonitorEnabled = false;
             }
 
             ClearGraph(false);
