@@ -1,11 +1,9 @@
 // Part of the inverter stand-in: the firmware update of a G3 drive. A write of the reset parameter
-// that clears an update marker starts it: 0x80 (coprocessor) restarts the drive into USB DFU mode
-// (the DFU stand-in device is plugged); 0x20 (GUI) and 0x40 (DSP) make the drive take the files
-// from the G3_FW folder of its card (GUI.dfu; DSP_KERN.b00 and DSP.b00), keep the image, and
-// report progress by itself as "EINFO" frames up to 100. A missing file is reported as an "EERRO"
+// that clears the GUI (0x20) or DSP (0x40) update marker starts it: the drive takes the files from
+// the G3_FW folder of its card (GUI.dfu; DSP_KERN.b00 and DSP.b00), keeps the image, and reports
+// progress by itself as "EINFO" frames up to 100. A missing file is reported as an "EERRO"
 // frame: error code << 8 | step (codes: 4 DSP file, 5 DSP kernel file, 6 GUI file).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,7 +14,6 @@ namespace InverterStandIn
     public class G3Update
     {
         public string Card;
-        public UsbDfu.DfuDevice DfuDevice = new UsbDfu.DfuDevice();
         public byte[] GuiImage;
         public byte[] DspImage;
 
@@ -27,8 +24,6 @@ namespace InverterStandIn
         public void ResetWritten(ushort oldValue, ushort newValue, byte addr, Action<byte[]> send)
         {
             int cleared = oldValue & ~newValue;
-            if ((cleared & 0x80) != 0)
-                UsbDfu.DfuDriver.Plug(DfuDevice);
             if ((cleared & 0x20) != 0)
                 Task.Run(() => GuiImage = Take(new[] { "GUI.dfu" }, new ushort[] { 6 }, addr, send));
             else if ((cleared & 0x40) != 0)

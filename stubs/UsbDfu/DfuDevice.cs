@@ -18,7 +18,7 @@ namespace UsbDfu
         public string InterfaceString = "@Internal Flash  /0x08000000/128*002Kg";
 
         /// <summary>
-        /// The flash; it keeps what was written to it.
+        /// The flash; it starts with an old program (0x00) in it and keeps what was written.
         /// </summary>
         public byte[] Flash = new byte[PageSize * PageCount];
 
@@ -33,7 +33,7 @@ namespace UsbDfu
 
         public DfuDevice()
         {
-            for (int i = 0; i < Flash.Length; i++) Flash[i] = 0xFF;
+            for (int i = 0; i < Flash.Length; i++) Flash[i] = 0x00;
         }
 
         internal void Download(ushort blockNum, byte[] data)
@@ -44,7 +44,7 @@ namespace UsbDfu
 
         /// <summary>
         /// Carries out the pending download as DfuSe does on GETSTATUS; returns the DFU status
-        /// code (0 OK, 3 errWRITE, 4 errERASE, 8 errADDRESS).
+        /// code (0 OK, 1 errTARGET: unknown command, 3 errWRITE: flash not erased, 8 errADDRESS).
         /// </summary>
         internal byte Execute()
         {
@@ -74,13 +74,13 @@ namespace UsbDfu
                         Array.Fill(Flash, (byte)0xFF, (int)((address - FlashAddress) / PageSize * PageSize), PageSize);
                         return 0;
                 }
-                return 3;
+                return 1;
             }
             long start = addressPointer + (long)(pendingBlock - 2) * TransferSize - FlashAddress;
             if (start < 0 || start + data.Length > Flash.Length) return 8;
             for (int i = 0; i < data.Length; i++)
             {
-                if (Flash[start + i] != 0xFF) return 4;
+                if (Flash[start + i] != 0xFF) return 3;
                 Flash[start + i] = data[i];
             }
             return 0;
