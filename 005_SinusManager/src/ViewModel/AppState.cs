@@ -1,4 +1,3 @@
-using MyNFO;
 using OpenWithSingleInstance;
 using SinusManager.Model;
 using SinusManager.View;
@@ -7,7 +6,6 @@ using System.IO.Ports;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using UtilityClasses;
 
 namespace SinusManager.ViewModel
 {

@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using WelreLor;
 using ZenvoRia;
 using ZalroRio;
@@ -46,12 +46,12 @@ namespace SinusManager.ViewModel
             isSelected = false;
             // Port-bound properties read through ComPort, so the view is told to re-read them once
             // the port is set.
-            OnPropertyChanged("nfoComPort");
+            OnPropertyChanged("torlerioComPort");
             InverterID = inverterID;
             OnPropertyChanged("Name");
         }
 
-        public void SetUpInverter(String hwConfig, NFOSinus target)
+        public void SetUpInverter(String hwConfig, TORLERIOSinus target)
         {
             Inverter = target;
             SetUpName(hwConfig, target);
@@ -62,7 +62,7 @@ namespace SinusManager.ViewModel
         /// Builds the full name and a shorter default name; "NFO Sinus G2 5.5kW" on COM3 with ID 1
         /// gives the default "G2 5.5kW (COM3-1)".
         /// </summary>
-        public String SetUpName(String hwConfig, NFOSinus target)
+        public String SetUpName(String hwConfig, TORLERIOSinus target)
         {
             int id = target.InverterID;
             // A missing port becomes an empty string so the name can still be built.
@@ -80,7 +80,7 @@ namespace SinusManager.ViewModel
         /// Reads the serial number from a model-dependent parameter and uses it to restore a stored
         /// name and file path.
         /// </summary>
-        public void SetUpSerialNumber(NFOSinus target)
+        public void SetUpSerialNumber(TORLERIOSinus target)
         {
             var hwConfig = target.GetParameter(ParameterFunction.HWConfig) == null ? "Type unknown" : target.GetParameter(ParameterFunction.HWConfig).ToString();
             string serialAddr = "E00EF";
@@ -125,9 +125,9 @@ namespace SinusManager.ViewModel
             else if (hwConfig.Contains("G2") || hwConfig.Contains("IxleRa Milkpump"))
             {
                 this.InverterType = SinusManager.ViewModel.InverterType.G2;
-                // The power rating is taken as the number before "kW", which needs a space between
-                // number and unit: in "G2 5.5 kW" the scan finds "5.5".
-                int endindex = hwConfig.IndexOf("kW")-1;
+                // The power rating is taken as the number before "kW", with or without a space
+                // between number and unit: in "G2 5.5 kW" the scan finds "5.5".
+                int endindex = hwConfig.IndexOf("kW");
                 int startindex = 0;
                 // The scan starts two characters before the end index so a space just before the
                 // number is skipped.
@@ -139,9 +139,8 @@ namespace SinusManager.ViewModel
                         break;
                     }
                 }
-                // Throws if no "kW" is found or the text is no number; double.Parse also follows
-                // the current culture's decimal sign.
-                double ouptutkw = double.Parse(hwConfig.Substring(startindex, endindex-startindex));
+                // Throws if no "kW" is found or the text is no number; the decimal sign is a point.
+                double ouptutkw = double.Parse(hwConfig.Substring(startindex, endindex-startindex).Trim(), System.Globalization.CultureInfo.InvariantCulture);
                 // Ratings up to 2.2 kW use the small icon, 7.5 kW and above the big one, anything
                 // between the medium one.
                 if (ouptutkw <= 2.2)
@@ -193,20 +192,20 @@ namespace SinusManager.ViewModel
         {
             try
             {
-                NFOComPort nfo = (NFOComPort)ComPortManager.FindPort(Port);
+                TORLERIOComPort nfo = (TORLERIOComPort)ComPortManager.FindPort(Port);
                 BasicInverterInfo info = Globals.Default;
                 if (DataManager.ComPortData.ContainsKey(Port))
                 {
                     info = DataManager.ComPortData[Port].GetBasicInverterInfo();
                 }
                 // Throws if the port has gone, which the catch reports as no device.
-                info.ComPort = nfoComPort.Name;
+                info.ComPort = torlerioComPort.Name;
                 info.InverterID = InverterID;
             }
             catch(Exception ex)
             {
-                nfoComPort.Log(ex.Message, Inverter, Globals.LogType.INVERTERERROR);
-                MessageBoxNFO.Show(Application.Current.FindResource("MsgNoDevice").ToString(), Application.Current.FindResource("TxtNoResponse").ToString(), NFOBoxButton.OK,true);
+                torlerioComPort.Log(ex.Message, Inverter, Globals.LogType.ERROR);
+                MessageBoxTORLERIO.Show(Application.Current.FindResource("MsgNoDevice").ToString(), Application.Current.FindResource("TxtNoResponse").ToString(), NFOBoxButton.OK,true);
                 return;
             }
 
@@ -214,10 +213,10 @@ namespace SinusManager.ViewModel
             // firmware takes the G2 wizard.
             if (FirmwareVersion >= 5000)
             {
-                if (Inverter.Protocol == Protocol.ModBus)
+                if (Inverter.Protocol == Protocol.MODBUS_RTU)
                     new OptimalFlashWizardVM(this);
                 else
-                    MessageBoxNFO.Show(Application.Current.FindResource("MsgFWProtocolWrong").ToString(), Application.Current.FindResource("MsgFWProtocolWrongTitle").ToString(), NFOBoxButton.OK, true);
+                    MessageBoxTORLERIO.Show(Application.Current.FindResource("MsgFWProtocolWrong").ToString(), Application.Current.FindResource("MsgFWProtocolWrongTitle").ToString(), NFOBoxButton.OK, true);
             }
             else
             {
@@ -315,8 +314,8 @@ namespace SinusManager.ViewModel
                     String str = "NULL";
                     if (Inverter != null)
                         str = Inverter.Name;
-                    else if (nfoComPort != null)
-                        str = nfoComPort.Name;
+                    else if (torlerioComPort != null)
+                        str = torlerioComPort.Name;
                     // An ID of -1 is left out of the name.
                     if (InverterID != -1)
                         str += "-" + InverterID;
@@ -375,12 +374,12 @@ namespace SinusManager.ViewModel
             }
         }
         public ComPortVM ComPort { get; set; }
-        public override NFOComPort nfoComPort
+        public override TORLERIOComPort torlerioComPort
         {
             get
             {
                 // Throws if ComPort has not been set.
-                return ComPort.nfoComPort;
+                return ComPort.torlerioComPort;
             }
         }
         public override String Port
