@@ -5,7 +5,7 @@ namespace ZenvoRia
     /// </summary>
     public enum NumberFormat
     {
-        DECIMAL, HEX, BIN, HEX8, BIN8, TIME, ASCII
+        DECIMAL, HEX, BIN, HEX8, BIN8, TIME, ASCII, APP_TYPE
     }
     public enum MonitorStatus
     {
