@@ -224,6 +224,7 @@ namespace WelreLor
                 try
                 {
                     sizereaded = client.Client.Receive(chunk);
+                    if (sizereaded == 0) { Disconnect(); return; } // the node closed the connection
                 }
                 catch
                 {

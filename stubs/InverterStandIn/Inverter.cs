@@ -245,6 +245,7 @@ namespace InverterStandIn
 
         private static ushort[] Registers(ParameterNode node)
         {
+            if (node.spec24bit) node.ModbusData = new ushort[] { 0, (ushort)(node.Value >> 24 << 8) }; // the top byte (an error code) as on the serial line
             return TORLERIOModBus.ValueToArray(node, node.Value / Math.Pow(10, node.Digits));
         }
         #endregion
