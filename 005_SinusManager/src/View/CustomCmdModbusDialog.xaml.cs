@@ -30,6 +30,12 @@ namespace SinusManager.View
             // returning false marks the input handled, which drops the typed characters.
             e.Handled = !((CustomCmdModbusVM)DataContext).ConvertString(ref text);
         }
+        private void WriteData_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            // Only typing recounts the write length; the view model's own updates do not.
+            if (((System.Windows.Controls.TextBox)sender).IsKeyboardFocused)
+                ((CustomCmdModbusVM)DataContext).hexDataChangedCmd.Execute(null);
+        }
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
         {
             // Handled is true when the regex matches, so any text that matches IntegerRegex is

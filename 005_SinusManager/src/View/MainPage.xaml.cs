@@ -32,8 +32,9 @@ namespace SinusManager.View
 
         public void ClearFrame(object sender, EventArgs e)
         {
+            // SetCurrentValue keeps the frame's binding, so the next opened tab shows again.
             if (pageFrame != null)
-                pageFrame.Content = null;
+                pageFrame.SetCurrentValue(ContentControl.ContentProperty, null);
         }
     
 

@@ -136,6 +136,16 @@ namespace SinusManager.View
 			set { SetValue(SendParameterProperty, value); }
 		}
 
+		/// <summary>
+		/// Only a choice made by the user, in the open list or by keyboard, runs ValueChanged.
+		/// </summary>
+		private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			ComboBox box = (ComboBox)sender;
+			if ((box.IsDropDownOpen || box.IsKeyboardFocusWithin) && DataContext is ParamNodeVM)
+				((ParamNodeVM)DataContext).ValueChangedCmd.Execute(null);
+		}
+
 		private void cn_Loaded(object sender, RoutedEventArgs e)
 		{
 			if (Node != null)

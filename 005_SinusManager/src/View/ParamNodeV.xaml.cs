@@ -220,6 +220,12 @@ namespace SinusManager.View
             }   
         }
 
+        private void ValueBox_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ParamNodeVM)
+                (DataContext as ParamNodeVM).LostFocusCmd.Execute(null);
+        }
+
         private void ValueFormatted()
         {
             if (this.DataContext is ParamTextNodeVM)

@@ -21,6 +21,19 @@ namespace SinusManager.View
             e.Handled = Generic.DecimalRegex.IsMatch(e.Text);
         }
 
+        // Only typing counts as a change; values read from the inverter do not.
+        private void AC_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            if (((System.Windows.Controls.TextBox)sender).IsKeyboardFocused)
+                ((VoltCalibrationDialogVM)DataContext).ACChangedCmd.Execute(null);
+        }
+
+        private void DC_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            if (((System.Windows.Controls.TextBox)sender).IsKeyboardFocused)
+                ((VoltCalibrationDialogVM)DataContext).DCChangedCmd.Execute(null);
+        }
+
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
             base.OnClosing(e);

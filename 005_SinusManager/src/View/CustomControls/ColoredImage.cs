@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SinusManager.View
+{
+    /// <summary>
+    /// A plain image used for the icons of the dialogs.
+    /// </summary>
+    public class ColoredImage : Image
+    {
+    }
+}
