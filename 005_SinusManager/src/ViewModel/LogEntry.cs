@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using static WelreLor.Globals;
 using System;
 using System.Text;
@@ -8,7 +9,7 @@ namespace SinusManager.ViewModel
     /// Log line with the serial link settings it was produced under; Message is read from the
     /// StringBuilder each time, so later appends to it show up after a Message change is raised.
     /// </summary>
-    public class LogEntry : PropertyChangedBase
+    public class LogEntry : ObservableObject
     {
         private StringBuilder str;
 
@@ -70,7 +71,7 @@ namespace SinusManager.ViewModel
                     case LogType.READWRITEWARNING: return "Read/write warning";
                     case LogType.WARNING: return "Warning";
                     case LogType.ERROR: return "Error!";
-                    case LogType.EXCEPTIONERROR: return "Exception error message";
+                    case LogType.EXCEPTION: return "Exception error message";
                     // Reached by any LogType value not listed above.
                     default: return "NULL";
                 }
