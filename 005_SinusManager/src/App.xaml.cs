@@ -7,5 +7,9 @@ namespace SinusManager
     /// </summary>
     public partial class App : Application
     {
+        private void Application_Startup(object sender, StartupEventArgs e)
+        {
+            new MainWindow().Show();
+        }
     }
 }

@@ -220,6 +220,13 @@ namespace SinusManager.View
             }   
         }
 
+        private void ValueBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            // Only typing marks the value as modified; values read from the inverter do not.
+            if (ValueBox.IsKeyboardFocused && DataContext is ParamNodeVM)
+                (DataContext as ParamNodeVM).ValueChangedCmd.Execute(null);
+        }
+
         private void ValueBox_LostFocus(object sender, RoutedEventArgs e)
         {
             if (DataContext is ParamNodeVM)
