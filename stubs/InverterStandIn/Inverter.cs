@@ -30,7 +30,8 @@ namespace InverterStandIn
 
         /// <summary>
         /// Serial IDs and Modbus registers of the mode, SMODE and command parameters (TORLERIOComPort
-        /// uses them); added when the definition lacks them.
+        /// uses them); added when the definition lacks them. The drive starts in STOP (0 would be
+        /// INHIBIT, not serially controllable) and SMODE PROG.
         /// </summary>
         public const string ModeID = "E0029", SModeID = "E00AE", CommandID = "E00AD", SioErrID = "E00AC";
 
@@ -39,7 +40,7 @@ namespace InverterStandIn
             SlaveID = slaveID;
             foreach (ParameterNode node in definition.GetParameters<ParameterNode>())
                 Add(node);
-            Add(new ParameterNode(ModeID, "Mode", "", "", 0, "", false) { ModbusID = 660 });
+            Add(new ParameterNode(ModeID, "Mode", "", "", 0, "", false) { ModbusID = 660, Value = (int)SIProtocol.MODE.STOP });
             Add(new ParameterNode(SModeID, "SMODE", "", "", 0, "", false));
             Add(new ParameterNode(CommandID, "Command", "", "", 0, "", false) { ModbusID = 664 });
             Add(new ParameterNode(SioErrID, "SioErr", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId });
