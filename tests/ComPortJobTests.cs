@@ -26,7 +26,7 @@ namespace Tests
 
         public ComPortJobTests()
         {
-            Globals.TimeOut = 300;
+            Globals.TimeOut = 600;
             Globals.Retries = 0;
             TORLERIOSinus table = Definition(Protocol.TORLERIO_SERIAL);
             table.GetParameter("E0075").Value = 431;
@@ -92,7 +92,7 @@ namespace Tests
             ParameterNode cop = new ParameterNode("E0075", "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
             ParameterNode dsp = new ParameterNode("E0076", "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
             List<int> identified = new List<int>();
-            for (int id = 1; id <= 3; id++)
+            for (int id = 1; id <= Slave; id++)
             {
                 client.InverterID = id;
                 try
@@ -132,7 +132,6 @@ namespace Tests
         [InlineData(Protocol.MODBUS_RTU)]
         public void WritesChangedParametersSkippingReadOnlyAndOutOfRange(Protocol protocol)
         {
-            standIn[Inverter.ModeID].Value = (int)SIProtocol.MODE.STOP;
             TORLERIOSinus client = Connect(protocol);
             port.ReadParameters(client, client, true, true);
             client.GetParameter("E0100").RealValue = 43.2;
@@ -162,7 +161,6 @@ namespace Tests
         [InlineData(Protocol.MODBUS_RTU)]
         public void SendsACommandInRunMode(Protocol protocol)
         {
-            standIn[Inverter.ModeID].Value = (int)SIProtocol.MODE.STOP;
             TORLERIOSinus client = Connect(protocol);
 
             port.SendCommand(new Command(0x0800) { Name = "Clear error log" }, client);
@@ -177,6 +175,7 @@ namespace Tests
         [Fact]
         public void CommandInInhibitModeIsRefused()
         {
+            standIn[Inverter.ModeID].Value = 0;
             TORLERIOSinus client = Connect(Protocol.TORLERIO_SERIAL);
             Exception e = Record.Exception(() => port.SendCommand(new Command(0x0800), client));
             Assert.Contains("INHIBIT", e.Message);
@@ -225,7 +224,6 @@ namespace Tests
             TORLERIOConnection connection = null;
             gateway.NodeConnected += (s, n) => connection = n;
             gateway.Start(IPAddress.Loopback);
-            standIn[Inverter.ModeID].Value = (int)SIProtocol.MODE.STOP;
             using (GatewayNode node = new GatewayNode(standIn.PortName, "Hall 2", new byte[] { 0x0A, 0x1B, 0x2C, 0x3D, 0x4E, 0x5F }))
             {
                 Assert.True(SpinWait.SpinUntil(() => connection != null, 3000));

@@ -40,24 +40,33 @@ namespace Tests
         private void Run()
         {
             byte[] chunk = new byte[1024];
-            int size;
-            while ((size = Receive(chunk)) > 0)
+            List<byte> received = new List<byte>();
+            for (int size; (size = Receive(chunk)) > 0;)
             {
-                TORLERIOPacket p = new TORLERIOPacket(new List<byte>(chunk[..size]));
-                if (p.MessageType != TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA) continue;
-                SerialPackets++;
-                line.Write(p.GetPayloadBytes(), 0, p.GetPayloadBytes().Length);
-                // The answer is whatever the line sends until it falls silent, in one packet.
-                List<byte> answer = new List<byte>();
-                for (DateTime end = DateTime.Now.AddMilliseconds(200); DateTime.Now < end;)
+                received.AddRange(chunk[..size]);
+                while (TORLERIOPacket.PacketReady(received))
                 {
-                    try { answer.Add((byte)line.ReadByte()); }
-                    catch (TimeoutException) { if (answer.Count > 0) break; }
+                    TORLERIOPacket p = new TORLERIOPacket(received);
+                    received.RemoveRange(0, p.GetPacketData().Length);
+                    if (p.MessageType == TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA) Relay(p);
                 }
-                TORLERIOPacket reply = new TORLERIOPacket(mac, TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA, false, ++id);
-                reply.SetPayloadBytes(answer.ToArray());
-                client.Client.Send(reply.GetPacketData());
             }
+        }
+
+        private void Relay(TORLERIOPacket p)
+        {
+            SerialPackets++;
+            line.Write(p.GetPayloadBytes(), 0, p.GetPayloadBytes().Length);
+            // The answer is whatever the line sends until it falls silent, in one packet.
+            List<byte> answer = new List<byte>();
+            for (DateTime end = DateTime.Now.AddMilliseconds(200); DateTime.Now < end;)
+            {
+                try { answer.Add((byte)line.ReadByte()); }
+                catch (TimeoutException) { if (answer.Count > 0) break; }
+            }
+            TORLERIOPacket reply = new TORLERIOPacket(mac, TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA, false, ++id);
+            reply.SetPayloadBytes(answer.ToArray());
+            client.Client.Send(reply.GetPacketData());
         }
 
         private int Receive(byte[] chunk)
