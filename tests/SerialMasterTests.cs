@@ -20,9 +20,9 @@ namespace Tests
 
         public SerialMasterTests()
         {
-            TORLERIOSinus table = ParameterModelTests.Definition();
-            table.GetParameter("E0100").Value = 123;
-            table.GetParameter("E0101").Value = -70000;
+            TORLERIOSinus table = Inverter.ShippedDefinition();
+            table.GetParameter("E0020").Value = 123;
+            table.GetParameter("E0066").Value = -70000;
             inverter = new Inverter(table, Slave);
             port = new SerialPort(inverter.PortName, 9600, Parity.Even, 7, StopBits.One);
             port.Open();
@@ -45,7 +45,7 @@ namespace Tests
 
         private static TORLERIOSinus Client(Protocol protocol)
         {
-            TORLERIOSinus client = ParameterModelTests.Definition();
+            TORLERIOSinus client = Inverter.ShippedDefinition();
             client.Protocol = protocol;
             return client;
         }
@@ -58,7 +58,7 @@ namespace Tests
         {
             ISerialMaster master = Master(protocol);
             TORLERIOSinus client = Client(protocol);
-            ParameterNode speed = client.GetParameter("E0100"), energy = client.GetParameter("E0101");
+            ParameterNode speed = client.GetParameter("E0020"), energy = client.GetParameter("E0066");
 
             master.ReadParameter(speed, Slave);
             master.ReadParameter(energy, Slave);
@@ -81,16 +81,16 @@ namespace Tests
         public void WriteIsReadBackAndABroadcastIsActedOnSilently(Protocol protocol)
         {
             ISerialMaster master = Master(protocol);
-            ParameterNode speed = Client(protocol).GetParameter("E0100");
+            ParameterNode speed = Client(protocol).GetParameter("E0020");
             speed.RealValue = 43.2;
             master.WriteParameter(speed, Slave);
-            ParameterNode readBack = Client(protocol).GetParameter("E0100");
+            ParameterNode readBack = Client(protocol).GetParameter("E0020");
             master.ReadParameter(readBack, Slave);
             Assert.Equal(43.2, readBack.RealValue);
 
             speed.RealValue = 5;
             master.WriteParameter(speed, 0);
-            Assert.True(SpinWait.SpinUntil(() => inverter["E0100"].Value == 50, 1000));
+            Assert.True(SpinWait.SpinUntil(() => inverter["E0020"].Value == 50, 1000));
             Assert.Equal(0, port.BytesToRead);
         }
 
@@ -110,7 +110,7 @@ namespace Tests
         [InlineData(Protocol.MODBUS_ASCII)]
         public void OtherSlaveIDTimesOut(Protocol protocol)
         {
-            Assert.Throws<TimeoutException>(() => Master(protocol).ReadParameter(Client(protocol).GetParameter("E0100"), Slave + 1));
+            Assert.Throws<TimeoutException>(() => Master(protocol).ReadParameter(Client(protocol).GetParameter("E0020"), Slave + 1));
         }
 
         [Fact]

@@ -3,6 +3,7 @@
 // pseudo-terminal, from a parameter table built from a TORLERIOSinus definition.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -46,6 +47,15 @@ namespace InverterStandIn
             Add(new ParameterNode(SioErrID, "SioErr", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId });
             thread = new Thread(Run) { IsBackground = true, Name = "Inverter stand-in " + PortName };
             thread.Start();
+        }
+
+        /// <summary>
+        /// The inverter definition the program ships (005_SinusManager/Inverters, copied next to
+        /// this assembly), loaded as the program loads it.
+        /// </summary>
+        public static TORLERIOSinus ShippedDefinition()
+        {
+            return TORLERIOSinus.ScanForXMLFiles(Path.Combine(AppContext.BaseDirectory, "Inverters"))[0];
         }
 
         /// <summary>
