@@ -1,30 +1,40 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.ComponentModel;
 using System.Linq;
 using DorbeVex;
+using DorbeVex.flashing;
 using IntelHex;
+using InverterStandIn;
 using TORLERIODfuse;
 using UsbDfu;
+using WelreLor;
 using Xunit;
+using ZalroRio;
+using ZenvoRia;
 
 namespace Tests
 {
     public class FlashingTests
     {
         /// <summary>
-        /// An Intel HEX file holding data at address (extended linear address records above 64 KB).
+        /// An Intel HEX file holding each region at its address; unit 2 makes record addresses
+        /// word addresses (as DSP files have them).
         /// </summary>
-        internal static string WriteHex(int address, byte[] data)
+        internal static string WriteHex(int unit, params (int Address, byte[] Data)[] regions)
         {
             var lines = new List<string>();
-            string record = ":02000004" + (address >> 16).ToString("X4");
-            lines.Add(record + IntelHEX.CalcCRC(record));
-            for (int i = 0; i < data.Length; i += 16)
+            foreach (var (address, data) in regions)
             {
-                byte[] part = data.Skip(i).Take(16).ToArray();
-                record = ":" + part.Length.ToString("X2") + ((address + i) & 0xFFFF).ToString("X4") + "00" + string.Concat(part.Select(b => b.ToString("X2")));
+                string record = ":02000004" + (address >> 16).ToString("X4");
                 lines.Add(record + IntelHEX.CalcCRC(record));
+                for (int i = 0; i < data.Length; i += 16)
+                {
+                    byte[] part = data.Skip(i).Take(16).ToArray();
+                    record = ":" + part.Length.ToString("X2") + ((address + i / unit) & 0xFFFF).ToString("X4") + "00" + string.Concat(part.Select(b => b.ToString("X2")));
+                    lines.Add(record + IntelHEX.CalcCRC(record));
+                }
             }
             lines.Add(":00000001FF");
             string path = Path.GetTempFileName();
@@ -44,7 +54,7 @@ namespace Tests
         {
             // The order of calls is the one of the Optimal wizard's coprocessor job.
             byte[] image = Image(5000, 1);
-            string hex = WriteHex(0x08000000, image);
+            string hex = WriteHex(1, (0x08000000, image));
             string dfu = Path.GetTempFileName();
             var device = new DfuDevice();
             DfuDriver.Plug(device);
@@ -73,6 +83,122 @@ namespace Tests
                 File.Delete(hex);
                 File.Delete(dfu);
             }
+        }
+
+        /// <summary>
+        /// The stand-in drive reset into a bootloader, and the program's port to it.
+        /// </summary>
+        private static (Inverter, TORLERIOComPort) Connect(Bootloader bootloader)
+        {
+            var inverter = new Inverter(ParameterModelTests.Definition(), 1) { Bootloader = bootloader };
+            var port = new TORLERIOComPort(inverter.PortName);
+            port.ConnectForReading(Globals.Default);
+            return (inverter, port);
+        }
+
+        [Theory]
+        [InlineData("SiLogC8051F581")]
+        [InlineData("P89C669")]
+        public void CopHexIsFlashedAndVerified(string copType)
+        {
+            // As the G2 wizard does it: sync, then flash, verify and start on the worker thread.
+            byte[] image = Image(300, 2);
+            string hex = WriteHex(1, (0, image));
+            RecordBootloader loader = copType == "P89C669" ? new P89C669Bootloader() : new AtmelCopBootloader();
+            var (inverter, port) = Connect(loader);
+            using (inverter)
+            {
+                var args = new FlashCopParameterArgs(port, null, false, false);
+                Factory.CreateCopFlash(copType).DoSync(args);
+                Assert.True(args.Success, args.ErrorText);
+
+                Globals.CopType = copType;
+                args.Target = IntelHEX.FromFile(hex);
+                args.Flash = args.Verify = args.StartDevice = true;
+                WorkerThreads.workThreadFlashCop_DoWork(null, new DoWorkEventArgs(args));
+                Assert.True(args.Success, args.ErrorText);
+                Assert.Equal(image, loader.Code.Take(image.Length));
+
+                loader.Code[100] ^= 0x10;
+                args.Flash = args.StartDevice = false;
+                WorkerThreads.workThreadFlashCop_DoWork(null, new DoWorkEventArgs(args));
+                Assert.False(args.Success);
+                Assert.Equal(ComStatus.ERROR, port.Status);
+                port.Close();
+            }
+            File.Delete(hex);
+        }
+
+        [Fact]
+        public void DspHexWordsLandAtTheirAddresses()
+        {
+            // 200 words (more than one 192-word frame) at 0x0040 and 3 words at 0x7000.
+            byte[] first = Image(400, 3), second = Image(6, 4);
+            string hex = WriteHex(2, (0x0040, first), (0x7000, second));
+            var loader = new DspBootloader();
+            var (inverter, port) = Connect(loader);
+            using (inverter)
+            {
+                var args = new FlashDSPParameterArgs(port, HexData.FromFile(hex));
+                WorkerThreads.workThreadFlashDSP_DoWork(null, new DoWorkEventArgs(args));
+                Assert.True(args.Success, args.ErrorText);
+            }
+            for (int i = 0; i < 200; i++)
+                Assert.Equal((first[2 * i] << 8) | first[2 * i + 1], loader.Flash[0x0040 + i]);
+            for (int i = 0; i < 3; i++)
+                Assert.Equal((second[2 * i] << 8) | second[2 * i + 1], loader.Flash[0x7000 + i]);
+            Assert.Equal(0xFFFF, loader.Flash[0x0040 + 200]);
+            File.Delete(hex);
+        }
+
+        /// <summary>
+        /// As the Optimal wizard's GUI and DSP jobs do it: the reset request on a throwaway G3
+        /// inverter, then the frames the drive sends by itself until 100 or an error.
+        /// </summary>
+        private static (List<RawParameter>, Inverter) RunG3Update(ResetRequest request, string card)
+        {
+            TORLERIOSinus definition = ParameterModelTests.Definition();
+            definition.Groups[0].Childs.Add(new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false) { ModbusID = ParameterFunction.Reset.ModbusId, ModbusType = ModbusType.UINT16, Value = 0x00E0 });
+            var info = new G3InverterInfo();
+            var frames = new List<RawParameter>();
+            using (var inverter = new Inverter(definition, info.InverterID))
+            {
+                inverter.G3Update.Card = card;
+                var port = new TORLERIOComPort(inverter.PortName);
+                port.ConnectForReading(info);
+                port.OpenCOMPort(false);
+                ResetHelper.ReadAndSendResetRquest(port, info, request);
+                do frames.Add(port.ReadParameterFromBuffer());
+                while (frames.Last().Value != 100 && frames.Last().ID != "EERRO");
+                port.Close();
+                return (frames, inverter);
+            }
+        }
+
+        [Fact]
+        public void G3GuiUpdateRunsTo100()
+        {
+            string card = Directory.CreateTempSubdirectory().FullName;
+            Directory.CreateDirectory(Path.Combine(card, "G3_FW"));
+            byte[] gui = Image(1000, 5);
+            File.WriteAllBytes(Path.Combine(card, "G3_FW", "GUI.dfu"), gui);
+
+            var (frames, inverter) = RunG3Update(ResetRequest.GuiFwUpdateReq, card);
+
+            Assert.All(frames, f => Assert.Equal("EINFO", f.ID));
+            Assert.Equal(100, frames.Last().Value);
+            Assert.Equal(gui, inverter.G3Update.GuiImage);
+            Directory.Delete(card, true);
+        }
+
+        [Fact]
+        public void G3DspUpdateEndsOnAnErrorFrame()
+        {
+            var (frames, _) = RunG3Update(ResetRequest.DspFwUpdateReq, Directory.CreateTempSubdirectory().FullName);
+
+            Assert.Equal("EERRO", frames.Last().ID);
+            Assert.Equal(FirmwareError.DspKernelFile, (FirmwareError)(frames.Last().Value >> 8));
+            Assert.DoesNotContain(frames, f => f.Value == 100);
         }
     }
 }

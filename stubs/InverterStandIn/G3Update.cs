@@ -18,35 +18,36 @@ namespace InverterStandIn
         public byte[] DspImage;
 
         /// <summary>
-        /// Called after the write of the reset parameter has been answered; send puts bytes on the
-        /// line.
+        /// Called when the reset parameter is written; send puts bytes on the line. The update
+        /// starts a moment later, after the write has been answered.
         /// </summary>
         public void ResetWritten(ushort oldValue, ushort newValue, byte addr, Action<byte[]> send)
         {
             int cleared = oldValue & ~newValue;
             if ((cleared & 0x20) != 0)
-                Task.Run(() => GuiImage = Take(new[] { "GUI.dfu" }, new ushort[] { 6 }, addr, send));
+                Task.Run(() => Take(new[] { "GUI.dfu" }, new ushort[] { 6 }, addr, send, image => GuiImage = image));
             else if ((cleared & 0x40) != 0)
-                Task.Run(() => DspImage = Take(new[] { "DSP_KERN.b00", "DSP.b00" }, new ushort[] { 5, 4 }, addr, send));
+                Task.Run(() => Take(new[] { "DSP_KERN.b00", "DSP.b00" }, new ushort[] { 5, 4 }, addr, send, image => DspImage = image));
         }
 
         /// <summary>
-        /// Reads the files in ten steps, reporting the share done after each; returns the last
-        /// file's image, or null after an error.
+        /// Reads the files in ten steps, reporting the share done after each; the image of the
+        /// last file is kept.
         /// </summary>
-        private byte[] Take(string[] files, ushort[] errors, byte addr, Action<byte[]> send)
+        private void Take(string[] files, ushort[] errors, byte addr, Action<byte[]> send, Action<byte[]> keep)
         {
-            byte[] image = null;
+            Thread.Sleep(100);
             for (int f = 0; f < files.Length; f++)
             {
                 string path = Path.Combine(Card ?? "", "G3_FW", files[f]);
                 if (!File.Exists(path))
                 {
                     send(SIProtocol.Data("EERRO", (ushort)((errors[f] << 8) | (f + 1)), addr));
-                    return null;
+                    return;
                 }
                 byte[] file = File.ReadAllBytes(path);
-                image = new byte[file.Length];
+                byte[] image = new byte[file.Length];
+                keep(image);
                 for (int step = 1; step <= 10; step++)
                 {
                     Thread.Sleep(10);
@@ -55,7 +56,6 @@ namespace InverterStandIn
                     send(SIProtocol.Data("EINFO", (ushort)((f * 10 + step) * 100 / (files.Length * 10)), addr));
                 }
             }
-            return image;
         }
     }
 }
