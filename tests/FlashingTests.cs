@@ -16,6 +16,7 @@ using ZenvoRia;
 
 namespace Tests
 {
+    [Collection("Serial line")]
     public class FlashingTests
     {
         /// <summary>
@@ -159,7 +160,9 @@ namespace Tests
         {
             TORLERIOSinus definition = ParameterModelTests.Definition();
             definition.Groups[0].Childs.Add(new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false) { ModbusID = ParameterFunction.Reset.ModbusId, ModbusType = ModbusType.UINT16, Value = 0x00E0 });
-            var info = new G3InverterInfo();
+            // The wizard's throwaway G3 inverter has slave ID 0, which the stand-in takes as a
+            // broadcast it never answers; the drive here is slave 1.
+            var info = new G3InverterInfo() { InverterID = 1 };
             var frames = new List<RawParameter>();
             using (var inverter = new Inverter(definition, info.InverterID))
             {

@@ -12,6 +12,7 @@ namespace Tests
     /// <summary>
     /// The three DorteVik masters against the inverter stand-in (slave 3) over a pseudo-terminal.
     /// </summary>
+    [Collection("Serial line")]
     public class SerialMasterTests : IDisposable
     {
         private const int Slave = 3;

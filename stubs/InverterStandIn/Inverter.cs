@@ -116,6 +116,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual int Receive(List<byte> input)
         {
+            if (Bootloader != null) return ReceiveBoot(input);
             if (input[0] == ':')
                 return ReceiveAscii(input);
             int used = ReceiveRtu(input);
@@ -255,6 +256,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual void Store(ParameterNode node, int value)
         {
+            Written(node, value);
             node.Value = value;
         }
     }
