@@ -53,7 +53,7 @@ namespace DorbeVex
             e.COMPort.Status = ComStatus.FLASHING;
             // Index of the last 128-byte block, also used as the progress denominator. Example:
             // 300 bytes gives ceil(2.34) - 1 = 2, so blocks 0, 1 and 2. Exactly 128 bytes gives 0,
-            // and the progress division below becomes 0/0.
+            // so the progress division below keeps its divisor at 1 or more.
             int maxAddr = (int)Math.Ceiling(e.Target.RawData.Count / 128.0) - 1;
             e.COMPort.TotalBytes = maxAddr;
 

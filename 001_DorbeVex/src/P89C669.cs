@@ -118,7 +118,7 @@ namespace DorbeVex
 
             int lastBlock = -1;
             // Progress is i*100/total, so for n records the last record reports 100%. With a
-            // single record total is 0 and that division throws.
+            // single record total is 0, so the divisor is kept at 1 or more.
             int total = e.Target.DataCommands.Count - 1; 
             e.COMPort.TotalBytes = total;
 
@@ -146,8 +146,8 @@ namespace DorbeVex
 
                 e.COMPort.BytesSent = i;
 
-                // Records are sent from sDataCommands, while the loop bound and progress count use
-                // DataCommands.
+                // Records are sent from DataCommands, which also gives the loop bound and progress
+                // count.
                 Send(e.Target.DataCommands[i], e.Target.DataCommands[i] + "xxx", 2.0);
                 this.ReportProgress((i * 100)/Math.Max(total, 1), "Flashing");
             }

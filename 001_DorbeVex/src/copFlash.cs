@@ -93,8 +93,8 @@ namespace DorbeVex
         /// </summary>
         protected virtual void Connect(FlashCopParameterArgs e)
         {
-            // SerialPort is accessed before the null check below, so a null COMPort throws a
-            // NullReferenceException instead of the explicit message.
+            // The null check comes before SerialPort is accessed, so a null COMPort gets the
+            // explicit message.
             if (e.COMPort == null)
             {
                 throw new Exception("Invalid COM port specified.");
