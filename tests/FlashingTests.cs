@@ -203,5 +203,24 @@ namespace Tests
             Assert.Equal(FirmwareError.DspKernelFile, (FirmwareError)(frames.Last().Value >> 8));
             Assert.DoesNotContain(frames, f => f.Value == 100);
         }
+
+        [Fact]
+        public void HexFileWithABadChecksumIsRejected()
+        {
+            // The wizards take a throwing FromFile as "invalid hex file".
+            string path = Path.GetTempFileName();
+            File.WriteAllLines(path, new[] { ":0400000001020304F1", ":00000001FF" });
+            Assert.Throws<FormatException>(() => IntelHEX.FromFile(path));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void CopSyncWithoutAPortFailsWithItsMessage()
+        {
+            var args = new FlashCopParameterArgs(null, null, false, false);
+            Factory.CreateCopFlash("SiLogC8051F581").DoSync(args);
+            Assert.False(args.Success);
+            Assert.Equal("Invalid COM port specified.", args.ErrorText);
+        }
     }
 }
