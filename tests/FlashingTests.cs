@@ -91,7 +91,7 @@ namespace Tests
         /// </summary>
         private static (Inverter, TORLERIOComPort) Connect(Bootloader bootloader)
         {
-            var inverter = new Inverter(ParameterModelTests.Definition(), 1) { Bootloader = bootloader };
+            var inverter = new Inverter(Inverter.ShippedDefinition(), 1) { Bootloader = bootloader };
             var port = new TORLERIOComPort(inverter.PortName);
             port.ConnectForReading(Globals.Default);
             return (inverter, port);
@@ -158,8 +158,8 @@ namespace Tests
         /// </summary>
         private static (List<RawParameter>, Inverter) RunG3Update(ResetRequest request, string card)
         {
-            TORLERIOSinus definition = ParameterModelTests.Definition();
-            definition.Groups[0].Childs.Add(new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false) { ModbusID = ParameterFunction.Reset.ModbusId, ModbusType = ModbusType.UINT16, Value = 0x00E0 });
+            TORLERIOSinus definition = Inverter.ShippedDefinition();
+            definition.GetParameter(ParameterFunction.Reset).Value = 0x00E0;
             // The wizard's throwaway G3 inverter has slave ID 0, which the stand-in takes as a
             // broadcast it never answers; the drive here is slave 1.
             var info = new G3InverterInfo() { InverterID = 1 };
