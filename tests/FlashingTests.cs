@@ -160,11 +160,9 @@ namespace Tests
         {
             TORLERIOSinus definition = ParameterModelTests.Definition();
             definition.Groups[0].Childs.Add(new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false) { ModbusID = ParameterFunction.Reset.ModbusId, ModbusType = ModbusType.UINT16, Value = 0x00E0 });
-            // The wizard's throwaway G3 inverter has slave ID 0, which the stand-in takes as a
-            // broadcast it never answers; the drive here is slave 1.
-            var info = new G3InverterInfo() { InverterID = 1 };
+            var info = new G3InverterInfo();
             var frames = new List<RawParameter>();
-            using (var inverter = new Inverter(definition, info.InverterID))
+            using (var inverter = new Inverter(definition, 1))
             {
                 inverter.G3Update.Card = card;
                 var port = new TORLERIOComPort(inverter.PortName);

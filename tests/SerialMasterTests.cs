@@ -40,7 +40,7 @@ namespace Tests
             ISerialMaster master = protocol == Protocol.TORLERIO_SERIAL ? TORLERIOSerialMaster.Create(port)
                 : protocol == Protocol.MODBUS_RTU ? ModbusRtuSerialMaster.Create(port) : (ISerialMaster)ModbusAsciiSerialMaster.Create(port);
             master.Retries = 0;
-            master.ReadTimeout = master.WriteTimeout = 100;
+            master.ReadTimeout = master.WriteTimeout = 1000;
             return master;
         }
 

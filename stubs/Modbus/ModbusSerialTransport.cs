@@ -24,8 +24,8 @@ namespace Modbus.Device
         public int WriteTimeout { get; set; }
 
         /// <summary>
-        /// Sends slave + pdu and returns the answer's pdu; a broadcast (slave 0) returns null at
-        /// once. Timeouts and garbled answers are retried, an exception reply is not.
+        /// Sends slave + pdu and returns the answer's pdu; a broadcast write (slave 0) returns null at
+        /// once; a read at slave 0 awaits the one drive on the line. Timeouts and garbled answers are retried, an exception reply is not.
         /// </summary>
         internal byte[] UnicastMessage(byte slave, byte[] pdu)
         {
@@ -35,7 +35,7 @@ namespace Modbus.Device
                 SerialPort.WriteTimeout = WriteTimeout;
                 byte[] frame = BuildFrame(slave, pdu);
                 SerialPort.Write(frame, 0, frame.Length);
-                if (slave == 0) return null;
+                if (slave == 0 && pdu[0] != 3) return null;
                 SerialPort.ReadTimeout = ReadTimeout;
                 try
                 {
