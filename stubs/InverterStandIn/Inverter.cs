@@ -3,6 +3,7 @@
 // pseudo-terminal, from a parameter table built from a TORLERIOSinus definition.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -30,7 +31,8 @@ namespace InverterStandIn
 
         /// <summary>
         /// Serial IDs and Modbus registers of the mode, SMODE and command parameters (TORLERIOComPort
-        /// uses them); added when the definition lacks them.
+        /// uses them); added when the definition lacks them. The drive starts in STOP (0 would be
+        /// INHIBIT, not serially controllable) and SMODE PROG.
         /// </summary>
         public const string ModeID = "E0029", SModeID = "E00AE", CommandID = "E00AD", SioErrID = "E00AC";
 
@@ -39,12 +41,21 @@ namespace InverterStandIn
             SlaveID = slaveID;
             foreach (ParameterNode node in definition.GetParameters<ParameterNode>())
                 Add(node);
-            Add(new ParameterNode(ModeID, "Mode", "", "", 0, "", false) { ModbusID = 660 });
+            Add(new ParameterNode(ModeID, "Mode", "", "", 0, "", false) { ModbusID = 660, Value = (int)SIProtocol.MODE.STOP });
             Add(new ParameterNode(SModeID, "SMODE", "", "", 0, "", false));
             Add(new ParameterNode(CommandID, "Command", "", "", 0, "", false) { ModbusID = 664 });
             Add(new ParameterNode(SioErrID, "SioErr", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId });
             thread = new Thread(Run) { IsBackground = true, Name = "Inverter stand-in " + PortName };
             thread.Start();
+        }
+
+        /// <summary>
+        /// The inverter definition the program ships (005_SinusManager/Inverters, copied next to
+        /// this assembly), loaded as the program loads it.
+        /// </summary>
+        public static TORLERIOSinus ShippedDefinition()
+        {
+            return TORLERIOSinus.ScanForXMLFiles(Path.Combine(AppContext.BaseDirectory, "Inverters"))[0];
         }
 
         /// <summary>
@@ -115,6 +126,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual int Receive(List<byte> input)
         {
+            if (Bootloader != null) return ReceiveBoot(input);
             if (input[0] == ':')
                 return ReceiveAscii(input);
             int used = ReceiveRtu(input);
@@ -254,6 +266,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual void Store(ParameterNode node, int value)
         {
+            Written(node, value);
             node.Value = value;
         }
     }
