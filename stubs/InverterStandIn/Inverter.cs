@@ -3,6 +3,7 @@
 // pseudo-terminal, from a parameter table built from a TORLERIOSinus definition.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -17,7 +18,7 @@ namespace InverterStandIn
     /// A simulated drive at SlaveID. Every parameter keeps its value in its node's Value (the
     /// serial representation; a nextID names its high 16 bits); a Modbus register is that value
     /// encoded by TORLERIOModBus. Writes are kept, an unknown ID or register is refused, slave 0 is
-    /// a broadcast (acted on, never answered), other slave IDs are ignored. Partial class: more
+    /// a broadcast (acted on, answered only to a read), other slave IDs are ignored. Partial class: more
     /// behaviour (e.g. bootloaders) goes in further files.
     /// </summary>
     public partial class Inverter : IDisposable
@@ -46,6 +47,15 @@ namespace InverterStandIn
             Add(new ParameterNode(SioErrID, "SioErr", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId });
             thread = new Thread(Run) { IsBackground = true, Name = "Inverter stand-in " + PortName };
             thread.Start();
+        }
+
+        /// <summary>
+        /// The inverter definition the program ships (005_SinusManager/Inverters, copied next to
+        /// this assembly), loaded as the program loads it.
+        /// </summary>
+        public static TORLERIOSinus ShippedDefinition()
+        {
+            return TORLERIOSinus.ScanForXMLFiles(Path.Combine(AppContext.BaseDirectory, "Inverters"))[0];
         }
 
         /// <summary>
@@ -116,6 +126,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual int Receive(List<byte> input)
         {
+            if (Bootloader != null) return ReceiveBoot(input);
             if (input[0] == ':')
                 return ReceiveAscii(input);
             int used = ReceiveRtu(input);
@@ -141,7 +152,7 @@ namespace InverterStandIn
             byte addr = frame[1];
             if (addr != SlaveID && addr != 0) return length;
             byte[] answer = AnswerTORLERIO(frame, addr);
-            if (addr != 0) Send(answer);
+            if (addr != 0 || frame[2] == SIProtocol.READ) Send(answer);
             return length;
         }
 
@@ -241,7 +252,7 @@ namespace InverterStandIn
             else
                 answer = new byte[] { slave, (byte)(function | 0x80), 1 };
             answer[0] = slave;
-            return slave == 0 ? null : answer;
+            return slave == 0 && function != 3 ? null : answer;
         }
 
         private static ushort[] Registers(ParameterNode node)
@@ -256,6 +267,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual void Store(ParameterNode node, int value)
         {
+            Written(node, value);
             node.Value = value;
         }
     }
