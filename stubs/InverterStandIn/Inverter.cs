@@ -3,6 +3,7 @@
 // pseudo-terminal, from a parameter table built from a TORLERIOSinus definition.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -46,6 +47,15 @@ namespace InverterStandIn
             Add(new ParameterNode(SioErrID, "SioErr", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId });
             thread = new Thread(Run) { IsBackground = true, Name = "Inverter stand-in " + PortName };
             thread.Start();
+        }
+
+        /// <summary>
+        /// The inverter definition the program ships (005_SinusManager/Inverters, copied next to
+        /// this assembly), loaded as the program loads it.
+        /// </summary>
+        public static TORLERIOSinus ShippedDefinition()
+        {
+            return TORLERIOSinus.ScanForXMLFiles(Path.Combine(AppContext.BaseDirectory, "Inverters"))[0];
         }
 
         /// <summary>
@@ -116,6 +126,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual int Receive(List<byte> input)
         {
+            if (Bootloader != null) return ReceiveBoot(input);
             if (input[0] == ':')
                 return ReceiveAscii(input);
             int used = ReceiveRtu(input);
@@ -255,6 +266,7 @@ namespace InverterStandIn
         /// </summary>
         protected virtual void Store(ParameterNode node, int value)
         {
+            Written(node, value);
             node.Value = value;
         }
     }
