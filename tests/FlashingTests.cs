@@ -160,11 +160,9 @@ namespace Tests
         {
             TORLERIOSinus definition = ParameterModelTests.Definition();
             definition.Groups[0].Childs.Add(new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", false) { ModbusID = ParameterFunction.Reset.ModbusId, ModbusType = ModbusType.UINT16, Value = 0x00E0 });
-            // The wizard's throwaway G3 inverter has slave ID 0, which the stand-in takes as a
-            // broadcast it never answers; the drive here is slave 1.
-            var info = new G3InverterInfo() { InverterID = 1 };
+            var info = new G3InverterInfo();
             var frames = new List<RawParameter>();
-            using (var inverter = new Inverter(definition, info.InverterID))
+            using (var inverter = new Inverter(definition, 1))
             {
                 inverter.G3Update.Card = card;
                 var port = new TORLERIOComPort(inverter.PortName);
@@ -202,6 +200,25 @@ namespace Tests
             Assert.Equal("EERRO", frames.Last().ID);
             Assert.Equal(FirmwareError.DspKernelFile, (FirmwareError)(frames.Last().Value >> 8));
             Assert.DoesNotContain(frames, f => f.Value == 100);
+        }
+
+        [Fact]
+        public void HexFileWithABadChecksumIsRejected()
+        {
+            // The wizards take a throwing FromFile as "invalid hex file".
+            string path = Path.GetTempFileName();
+            File.WriteAllLines(path, new[] { ":0400000001020304F1", ":00000001FF" });
+            Assert.Throws<FormatException>(() => IntelHEX.FromFile(path));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void CopSyncWithoutAPortFailsWithItsMessage()
+        {
+            var args = new FlashCopParameterArgs(null, null, false, false);
+            Factory.CreateCopFlash("SiLogC8051F581").DoSync(args);
+            Assert.False(args.Success);
+            Assert.Equal("Invalid COM port specified.", args.ErrorText);
         }
     }
 }
