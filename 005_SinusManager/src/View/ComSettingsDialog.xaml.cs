@@ -43,8 +43,7 @@ namespace SinusManager.View
 
         private void CancelChangeSetting(object sender, RoutedEventArgs e)
         {
-            // Cancel reverts the edits through Default before closing.
-            ComPortData.Default();
+            // Cancel drops the edited copy; the port's saved settings stay as they are.
             this.Close();
         }
 
