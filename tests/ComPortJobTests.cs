@@ -209,8 +209,10 @@ namespace Tests
             Assert.Equal(42, raw.Value);
         }
 
-        [Fact]
-        public void AGatewayNodeCarriesAModeChangeInSerialDataPackets()
+        [Theory]
+        [InlineData(Protocol.TORLERIO_SERIAL)]
+        [InlineData(Protocol.MODBUS_RTU)]
+        public void AGatewayNodeCarriesAParameterReadInSerialDataPackets(Protocol protocol)
         {
             // A node holds two pool threads (reader, keep-alive) for its lifetime; without spare
             // ones the greeting waits for the pool to grow.
@@ -229,12 +231,13 @@ namespace Tests
                 Assert.True(SpinWait.SpinUntil(() => connection != null, 3000));
                 Assert.Equal("Hall 2", connection.Name);
                 Assert.Equal("0A:1B:2C:3D:4E:5F", connection.MAC_Adress);
+                TORLERIOSinus client = Definition(protocol);
 
-                connection.GoToMode(Definition(Protocol.TORLERIO_SERIAL), SIProtocol.MODE.RUN);
+                connection.ReadParameters(client.Groups[1], client, true, false);
 
                 Assert.Equal(ComStatus.DONE, connection.Status);
-                Assert.Equal((int)SIProtocol.MODE.RUN, standIn[Inverter.ModeID].Value);
-                Assert.Equal(2, node.SerialPackets);
+                Assert.Equal(new[] { 431, 212, 1500, 80 }, client.Groups[1].GetParameters<ParameterNode>(false, false).ConvertAll(p => p.Value));
+                Assert.Equal(4, node.SerialPackets);
                 connection.Disconnect();
             }
             gateway.Stop();

@@ -627,13 +627,13 @@ namespace WelreLor
           switch (protocol)
           {
               case Protocol.TORLERIO_SERIAL:
-                  master = TORLERIOSerialMaster.Create(ComPort);
+                  master = TORLERIOSerialMaster.Create(StreamResource);
                   break;
               case Protocol.MODBUS_RTU:
-                  master = ModbusRtuSerialMaster.Create(ComPort);
+                  master = ModbusRtuSerialMaster.Create(StreamResource);
                   break;
               case Protocol.MODBUS_ASCII:
-                  master = ModbusAsciiSerialMaster.Create(ComPort);
+                  master = ModbusAsciiSerialMaster.Create(StreamResource);
                   break;
           }
           return master;
@@ -648,7 +648,7 @@ namespace WelreLor
          {
             try
             {
-                var master = TORLERIOSerialMaster.Create(ComPort);
+                var master = TORLERIOSerialMaster.Create(StreamResource);
                master.Retries = Globals.Retries;
                master.ReadTimeout = Globals.TimeOut;
                var data = master.ReadRawParameter();
@@ -672,7 +672,7 @@ namespace WelreLor
             if (target.Ignore) return;
          // While the port is closed, for example during firmware flashing, logging is turned off
          // so failures don't flood the log.
-         if(!SerialPort.IsOpen) logEvents = false; //suppres loging if port is no longer open, we are prob flashing
+         if(SerialPort?.IsOpen == false) logEvents = false; //suppres loging if port is no longer open, we are prob flashing
          // Reads of the StatusNoAck register are never logged.
          if (target.ModbusID == ParameterFunction.StatusNoAck.ModbusId)
          {
@@ -790,7 +790,7 @@ namespace WelreLor
                      SetSMode(SIProtocol.SMODE.CTRL, inverter);
                      break;
                }
-               ISerialMaster serialmaster = TORLERIOSerialMaster.Create(ComPort);
+               ISerialMaster serialmaster = TORLERIOSerialMaster.Create(StreamResource);
                // The command write gets a fixed 3000 timeout instead of Globals.TimeOut.
                serialmaster.WriteTimeout = 3000;
                serialmaster.WriteParameter(commandnode, inverter.InverterID);
@@ -996,6 +996,10 @@ namespace WelreLor
       public int TotalBytes { get { return totalbytes; } set { totalbytes = value; } }
       public int BytesSent { get { return bytessent; } set { bytessent = value; } }
       public System.IO.Ports.SerialPort SerialPort { get { return ComPort; } set { ComPort = value; } }
+      /// <summary>
+      /// The line the protocol masters talk over; a gateway connection has no serial port.
+      /// </summary>
+      protected virtual Modbus.IO.IStreamResource StreamResource { get { return new Modbus.IO.SerialPortAdapter(ComPort); } }
       #endregion
 
 

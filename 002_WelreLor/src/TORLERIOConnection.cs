@@ -11,7 +11,7 @@ namespace WelreLor
     /// Wraps one accepted TCP client as a drive com port; the reader and keep-alive workers start
     /// in the constructor, before the greeting is handled.
     /// </summary>
-    public class TORLERIOConnection : TORLERIOComPort
+    public class TORLERIOConnection : TORLERIOComPort, Modbus.IO.IStreamResource
     {
         private TcpClient client;
         private List<WelreLor.TORLERIOPacket> packetbuffer = new List<TORLERIOPacket>();
@@ -133,6 +133,30 @@ namespace WelreLor
             {
                 Disconnect();
             }
+        }
+
+        protected override Modbus.IO.IStreamResource StreamResource { get { return this; } }
+        public int ReadTimeout { get; set; }
+        public int WriteTimeout { get; set; }
+
+        public void DiscardInBuffer()
+        {
+            lock (inBuffer) inBuffer.Clear();
+        }
+
+        /// <summary>
+        /// Takes up to count bytes the node relayed from its line, waiting up to ReadTimeout for the first.
+        /// </summary>
+        public int Read(byte[] buffer, int offset, int count)
+        {
+            if (!System.Threading.SpinWait.SpinUntil(() => inBuffer.Count > 0, ReadTimeout)) throw new TimeoutException("No answer through gateway node " + Name);
+            lock (inBuffer)
+            {
+                count = Math.Min(count, inBuffer.Count);
+                inBuffer.CopyTo(0, buffer, offset, count);
+                inBuffer.RemoveRange(0, count);
+            }
+            return count;
         }
 
         public override void ReadBuffer(List<byte> target)

@@ -3,6 +3,7 @@
 // WriteMultipleRegisters).
 using System.IO;
 using System.IO.Ports;
+using Modbus.IO;
 
 namespace Modbus.Device
 {
@@ -24,12 +25,22 @@ namespace Modbus.Device
 
         public static ModbusSerialMaster CreateRtu(SerialPort serialPort)
         {
-            return new ModbusSerialMaster(new ModbusRtuTransport(serialPort));
+            return CreateRtu(new SerialPortAdapter(serialPort));
+        }
+
+        public static ModbusSerialMaster CreateRtu(IStreamResource streamResource)
+        {
+            return new ModbusSerialMaster(new ModbusRtuTransport(streamResource));
         }
 
         public static ModbusSerialMaster CreateAscii(SerialPort serialPort)
         {
-            return new ModbusSerialMaster(new ModbusAsciiTransport(serialPort));
+            return CreateAscii(new SerialPortAdapter(serialPort));
+        }
+
+        public static ModbusSerialMaster CreateAscii(IStreamResource streamResource)
+        {
+            return new ModbusSerialMaster(new ModbusAsciiTransport(streamResource));
         }
 
         public ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)

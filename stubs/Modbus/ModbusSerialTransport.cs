@@ -2,23 +2,23 @@
 // with LRC) behind ModbusSerialMaster.
 using System;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using Modbus.IO;
 
 namespace Modbus.Device
 {
     public abstract class ModbusSerialTransport
     {
-        protected ModbusSerialTransport(SerialPort serialPort)
+        protected ModbusSerialTransport(IStreamResource streamResource)
         {
-            SerialPort = serialPort;
+            StreamResource = streamResource;
             Retries = 3;
             ReadTimeout = 1000;
             WriteTimeout = 1000;
         }
 
-        protected SerialPort SerialPort { get; private set; }
+        protected IStreamResource StreamResource { get; private set; }
         public int Retries { get; set; }
         public int ReadTimeout { get; set; }
         public int WriteTimeout { get; set; }
@@ -31,12 +31,12 @@ namespace Modbus.Device
         {
             for (int attempt = 0; ; attempt++)
             {
-                SerialPort.DiscardInBuffer();
-                SerialPort.WriteTimeout = WriteTimeout;
+                StreamResource.DiscardInBuffer();
+                StreamResource.WriteTimeout = WriteTimeout;
                 byte[] frame = BuildFrame(slave, pdu);
-                SerialPort.Write(frame, 0, frame.Length);
+                StreamResource.Write(frame, 0, frame.Length);
                 if (slave == 0 && pdu[0] != 3) return null;
-                SerialPort.ReadTimeout = ReadTimeout;
+                StreamResource.ReadTimeout = ReadTimeout;
                 try
                 {
                     byte[] answer = ReadAnswer();
@@ -73,14 +73,14 @@ namespace Modbus.Device
         {
             byte[] buffer = new byte[count];
             for (int read = 0; read < count;)
-                read += SerialPort.Read(buffer, read, count - read);
+                read += StreamResource.Read(buffer, read, count - read);
             return buffer;
         }
     }
 
     public class ModbusRtuTransport : ModbusSerialTransport
     {
-        public ModbusRtuTransport(SerialPort serialPort) : base(serialPort) { }
+        public ModbusRtuTransport(IStreamResource streamResource) : base(streamResource) { }
 
         public static ushort Crc(byte[] data, int count)
         {
@@ -118,7 +118,7 @@ namespace Modbus.Device
 
     public class ModbusAsciiTransport : ModbusSerialTransport
     {
-        public ModbusAsciiTransport(SerialPort serialPort) : base(serialPort) { }
+        public ModbusAsciiTransport(IStreamResource streamResource) : base(streamResource) { }
 
         public static byte Lrc(byte[] data, int count)
         {

@@ -1,5 +1,6 @@
 using System;
 using Modbus.Device;
+using Modbus.IO;
 using ZalroRio;
 
 namespace DorteVik
@@ -49,9 +50,14 @@ namespace DorteVik
 
     public class ModbusRtuSerialMaster : ModbusParameterMaster
     {
-        private ModbusRtuSerialMaster(System.IO.Ports.SerialPort port) : base(ModbusSerialMaster.CreateRtu(port)) { }
+        private ModbusRtuSerialMaster(IStreamResource port) : base(ModbusSerialMaster.CreateRtu(port)) { }
 
         public static ModbusRtuSerialMaster Create(System.IO.Ports.SerialPort port)
+        {
+            return new ModbusRtuSerialMaster(new SerialPortAdapter(port));
+        }
+
+        public static ModbusRtuSerialMaster Create(IStreamResource port)
         {
             return new ModbusRtuSerialMaster(port);
         }
@@ -59,9 +65,14 @@ namespace DorteVik
 
     public class ModbusAsciiSerialMaster : ModbusParameterMaster
     {
-        private ModbusAsciiSerialMaster(System.IO.Ports.SerialPort port) : base(ModbusSerialMaster.CreateAscii(port)) { }
+        private ModbusAsciiSerialMaster(IStreamResource port) : base(ModbusSerialMaster.CreateAscii(port)) { }
 
         public static ModbusAsciiSerialMaster Create(System.IO.Ports.SerialPort port)
+        {
+            return new ModbusAsciiSerialMaster(new SerialPortAdapter(port));
+        }
+
+        public static ModbusAsciiSerialMaster Create(IStreamResource port)
         {
             return new ModbusAsciiSerialMaster(port);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Text;
+using Modbus.IO;
 using ZalroRio;
 
 namespace DorteVik
@@ -10,9 +11,9 @@ namespace DorteVik
     /// </summary>
     public class TORLERIOSerialMaster : ISerialMaster
     {
-        private readonly SerialPort port;
+        private readonly IStreamResource port;
 
-        private TORLERIOSerialMaster(SerialPort port)
+        private TORLERIOSerialMaster(IStreamResource port)
         {
             this.port = port;
             Retries = 3;
@@ -21,6 +22,11 @@ namespace DorteVik
         }
 
         public static TORLERIOSerialMaster Create(SerialPort port)
+        {
+            return new TORLERIOSerialMaster(new SerialPortAdapter(port));
+        }
+
+        public static TORLERIOSerialMaster Create(IStreamResource port)
         {
             return new TORLERIOSerialMaster(port);
         }
