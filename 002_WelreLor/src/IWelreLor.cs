@@ -32,6 +32,7 @@ namespace WelreLor
     public interface IWelreLor : ZenvoRia.INode
     {
         System.IO.Ports.SerialPort SerialPort { get; set; }
+        bool IsOpen { get; }
 
         /// <summary>
         /// TotalBytes and BytesSent let a transfer report progress as BytesSent out of TotalBytes.

@@ -17,7 +17,7 @@ namespace WelreLor
       private const int LOCKTIMEOUT = 10000;
       private DorteVik.ISerialMaster _master;
       #region BaseNode
-      public bool IsOpen { get { if (ComPort == null) { return false; } return ComPort.IsOpen; } }
+      public virtual bool IsOpen { get { if (ComPort == null) { return false; } return ComPort.IsOpen; } }
       public virtual string NodeName { get { return Name; } }
       public bool MonitorStatus { get; set; }
       public ComStatus Status { get { return status; } set { status = value; } }
@@ -672,7 +672,7 @@ namespace WelreLor
             if (target.Ignore) return;
          // While the port is closed, for example during firmware flashing, logging is turned off
          // so failures don't flood the log.
-         if(SerialPort?.IsOpen == false) logEvents = false; //suppres loging if port is no longer open, we are prob flashing
+         if(!IsOpen) logEvents = false; //suppres loging if port is no longer open, we are prob flashing
          // Reads of the StatusNoAck register are never logged.
          if (target.ModbusID == ParameterFunction.StatusNoAck.ModbusId)
          {

@@ -24,6 +24,10 @@ namespace WelreLor
         
         public bool IsBusy { get; set; }
         public bool Remove { get { return disconnect; } }
+        /// <summary>
+        /// Open while the node is connected; the port scan drops the port once it is not.
+        /// </summary>
+        public override bool IsOpen { get { return !disconnect; } }
 
         /// <summary>
         /// Formats the six bytes as upper-case hex pairs joined by colons, e.g. 0A:1B:2C:3D:4E:5F.

@@ -69,6 +69,7 @@ namespace SinusManager
         {
             get { return comPorts; }
         }
+        public static TORLERIOGateway Gateway { get; } = new TORLERIOGateway();
         public static Dictionary<TORLERIOSinus, ParamTabBarVM> ParamTabBars 
         { 
             get { return paramTabBars; } 
@@ -251,6 +252,13 @@ namespace SinusManager
             }
 
             comPortPanel.UpdatePanel(ComPorts);
+            // Each gateway node that connects joins the panel as a port.
+            Gateway.NodeConnected += (s, node) => Application.Current.Dispatcher.Invoke(delegate
+            {
+                ComPorts.Add(node);
+                comPortPanel.UpdatePanel(ComPorts);
+            });
+            try { Gateway.Start(System.Net.IPAddress.Any); } catch (System.Net.Sockets.SocketException) { } // port taken: no gateway nodes
             scanTimer.Tick += Scan_Tick;
             scanTimer.Interval = TimeSpan.FromMilliseconds(Globals.ScanInterval);
             scanTimer.Start();
@@ -987,7 +995,7 @@ namespace SinusManager
                 // loop is skipped entirely.
                 while (wait && a.CommandType == CommandType.TUNE)
                 {
-                    if (!(a.ComSlot.torlerioComPort.SerialPort.IsOpen && !comPort.HasDisconnected && !comPort.NoPower) || comPort.UsbDisconnected)
+                    if (!(a.ComSlot.torlerioComPort.IsOpen && !comPort.HasDisconnected && !comPort.NoPower) || comPort.UsbDisconnected)
                     {
                         wait = false;
                     }
@@ -1070,12 +1078,12 @@ namespace SinusManager
                 AddWorkerRunning("BackgroundIdentifyPort_DoWork", (NFOArgs)e.Argument, a.ComSlot);
             }
 
-            if (nfoCom.SerialPort == null || !nfoCom.SerialPort.IsOpen)
+            if (!nfoCom.IsOpen)
             {
                 nfoCom.ConnectForReading(a.InverterInfo);
                 nfoCom.OpenCOMPort(true);
             }
-            if (nfoCom.SerialPort.IsOpen)
+            if (nfoCom.IsOpen)
             {
                 // These temporary nodes carry only the Modbus IDs of the firmware fields, so
                 // versions can be read before any parameter set is loaded.
@@ -1103,7 +1111,7 @@ namespace SinusManager
             }
             // If the port still is not open after trying to connect, it is taken to be in use
             // elsewhere. The scan then stops right here, without trying the remaining IDs.
-            if (!nfoCom.SerialPort.IsOpen)
+            if (!nfoCom.IsOpen)
             {
                 ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
                 RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
@@ -1332,7 +1340,7 @@ namespace SinusManager
             {
                 if (a.ComSlot.torlerioComPort != null)
                 {
-                    if (!a.ComSlot.torlerioComPort.SerialPort.IsOpen)
+                    if (!a.ComSlot.torlerioComPort.IsOpen)
                     {
                         a.ComSlot.torlerioComPort.OpenCOMPort(false);
                     }
@@ -1416,7 +1424,7 @@ namespace SinusManager
             {
                 if (a.ComSlot.torlerioComPort != null)
                 {
-                    if(!a.ComSlot.torlerioComPort.SerialPort.IsOpen)
+                    if(!a.ComSlot.torlerioComPort.IsOpen)
                     {
                         a.ComSlot.torlerioComPort.OpenCOMPort(false);
                     }
@@ -1637,7 +1645,7 @@ namespace SinusManager
                             {
                                 if (invV.torlerioComPort != null)
                                 {
-                                    if (!invV.torlerioComPort.SerialPort.IsOpen)
+                                    if (!invV.torlerioComPort.IsOpen)
                                     {
                                         invV.torlerioComPort.OpenCOMPort(false);
                                         // After a port is reopened for an inverter already known

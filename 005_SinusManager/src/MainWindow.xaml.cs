@@ -71,6 +71,7 @@ namespace SinusManager
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             MainViewModel.instance.SettingsVM.SaveWindowSettings();
+            ComPortManager.Gateway.Stop();
         }
     }
 }
