@@ -53,6 +53,8 @@ namespace Tests
             }
             Assert.NotNull(inverter.GetNodeByName<ParameterGroup>("Motor"));
             Assert.NotNull(inverter.GetNodeByName<ParameterGroup>("Counters"));
+            // The log is a group of its own inside the "Error" tab (the view keeps it as the inverter's ELog).
+            Assert.Contains(inverter.GetNodeByName<ParameterGroup>("Error").Groups, g => g.Name == "E-logg");
             List<ParameterNode> elog = inverter.GetNodeByName<ParameterGroup>("E-logg").Childs;
             Assert.Contains(elog, n => n.ID.StartsWith("E02") && n.spec24bit);
             Assert.Contains(elog, n => n.ID.StartsWith("E04") && n.Name.EndsWith("-info"));
