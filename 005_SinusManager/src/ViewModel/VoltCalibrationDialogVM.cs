@@ -82,7 +82,7 @@ namespace SinusManager.ViewModel
 
                 // All reads below need an open serial port. Any failure here goes to the error
                 // box.
-                if (nfoCom == null || nfoCom.SerialPort == null || !nfoCom.SerialPort.IsOpen)
+                if (nfoCom == null || !nfoCom.IsOpen)
                 {
                     throw new Exception("Error, port not connected");
                 }
