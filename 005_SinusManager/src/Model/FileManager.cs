@@ -91,12 +91,13 @@ namespace SinusManager.Model
         }
 
         /// <summary>
-        /// Asks whether to save a modified inverter file first. True when it may be closed: nothing
-        /// to save, saved, or the user chose not to save.
+        /// Asks whether to save a modified inverter or inverter file first (a fully read inverter
+        /// counts as unsaved). True when it may be closed: nothing to save, saved, or the user chose
+        /// not to save.
         /// </summary>
         public static bool CloseInverterFile(InverterBaseVM inverterVM)
         {
-            if (!(inverterVM is InverterFileVM) || !inverterVM.Inverter.Modified)
+            if (!inverterVM.Inverter.Modified)
                 return true;
             MessageBoxResult answer = MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("DiaWantToSave"), inverterVM.Name, NFOBoxButton.YesNoCancel);
             if (answer == MessageBoxResult.Yes)
@@ -130,6 +131,8 @@ namespace SinusManager.Model
                 inverter.Saved();
                 ((InverterFileVM)inverterVM).Saved();
             }
+            else
+                inverter.Modified = false;
             ComPortManager.GetInverterInfoPanel(inverter)?.UpdateFileInfo();
             DataManager.AddRecentFile(path, inverter.Fw, false);
             return true;
