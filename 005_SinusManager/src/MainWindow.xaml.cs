@@ -23,10 +23,11 @@ namespace SinusManager
             // The pages read MainViewModel.instance in their constructors, so it is built before
             // InitializeComponent creates them.
             new MainViewModel();
-            MainViewModel.instance.Load();
             // Loads the shipped inverter definitions; this fills TORLERIOSinus.Versions.
             FileManager.ReadSinusXml();
             InitializeComponent();
+            // After InitializeComponent, whose Width and Height would replace the saved size.
+            MainViewModel.instance.Load();
             DataContext = MainViewModel.instance;
             MainViewModel.instance.ClearParamPageEvent += mainPage.ClearFrame;
             MainViewModel.instance.GoToMainPageEvent += GoToMainPage;
