@@ -112,6 +112,9 @@ namespace SinusManager.Model
         private static bool Save(InverterBaseVM inverterVM, string path)
         {
             TORLERIOSinus inverter = inverterVM.Inverter;
+            // A file's pages put their edited values into its model when saved, so before writing.
+            if (inverterVM is InverterFileVM)
+                ((InverterFileVM)inverterVM).Saved();
             try
             {
                 inverter.SaveDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
@@ -129,7 +132,6 @@ namespace SinusManager.Model
             if (inverterVM is InverterFileVM)
             {
                 inverter.Saved();
-                ((InverterFileVM)inverterVM).Saved();
             }
             else
                 inverter.Modified = false;
