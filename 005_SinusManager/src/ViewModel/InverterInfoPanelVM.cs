@@ -477,9 +477,10 @@ namespace SinusManager.ViewModel
 
         public void OpenChangeFWDialog()
         {
-            if (Inverter is InverterVM)
+            // Files too: ChangeFW, which the dialog runs, changes only files.
+            if (Inverter != null)
             {
-                ((InverterVM)Inverter).OpenChangeFWDialog();
+                Inverter.OpenChangeFWDialog();
                 // Refresh runs after the dialog returns, so the panel reflects any firmware change
                 // made in it.
                 MainViewModel.instance.RefreshInverter();

@@ -176,7 +176,7 @@ namespace SinusManager.ViewModel
 
             // The added item for an unknown value is not an option, so it leaves Modified as it
             // was.
-            if (!(SelectedItem.Value is ParameterOption)) //undefined
+            if (!(SelectedItem?.Value is ParameterOption)) //undefined
             {
                 return;
             }
