@@ -130,6 +130,7 @@ namespace SinusManager.ViewModel
 
         public ComSettingsVM(ComSettingsVM comSettingsVM) : this()
         {
+            port = comSettingsVM.port;
             Paritys.Selection = comSettingsVM.Paritys.Selection;
             StopBits.Selection = comSettingsVM.StopBits.Selection;
             ComDataBits.Selection = comSettingsVM.ComDataBits.Selection;
