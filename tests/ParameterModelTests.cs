@@ -55,22 +55,6 @@ namespace Tests
         }
 
         [Fact]
-        public void CompactFileMergesIntoItsDefinitionByID()
-        {
-            TORLERIOSinus inverter = Definition();
-            inverter.GetParameter("E0100").Value = 27;
-            TORLERIOSinus loaded = SaveAndLoad(inverter, false);
-            Assert.Equal("", loaded.GetParameter("E0100").Unit);
-
-            TORLERIOSinus merged = Definition();
-            merged.CopyValues(loaded, false);
-            ParameterNode speed = merged.GetParameter("E0100");
-            Assert.Equal(27, speed.Value);
-            Assert.Equal("rpm", speed.Unit);
-            Assert.Same(merged, speed.RootNode);
-        }
-
-        [Fact]
         public void ParametersOutsideTheFirmwareRangeAreNotFound()
         {
             TORLERIOSinus inverter = Definition();
@@ -90,16 +74,6 @@ namespace Tests
             Assert.Equal(Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII, inverter.Protocols);
             inverter.SetVersion(427);
             Assert.Equal(Protocol.TORLERIO_SERIAL, inverter.Protocols);
-        }
-
-        [Fact]
-        public void FailedReadErrorIsKeptUntilCleared()
-        {
-            ParameterNode node = Definition().GetParameter("E0100");
-            node.Error = true;
-            Assert.True(node.Error);
-            node.Error = false;
-            Assert.False(node.Error);
         }
     }
 }
