@@ -18,7 +18,7 @@ namespace InverterStandIn
     /// A simulated drive at SlaveID. Every parameter keeps its value in its node's Value (the
     /// serial representation; a nextID names its high 16 bits); a Modbus register is that value
     /// encoded by TORLERIOModBus. Writes are kept, an unknown ID or register is refused, slave 0 is
-    /// a broadcast (acted on, answered only to a read), other slave IDs are ignored. Partial class: more
+    /// a broadcast (acted on, answered only to a Modbus read), other slave IDs are ignored. Partial class: more
     /// behaviour (e.g. bootloaders) goes in further files.
     /// </summary>
     public partial class Inverter : IDisposable
@@ -152,7 +152,7 @@ namespace InverterStandIn
             byte addr = frame[1];
             if (addr != SlaveID && addr != 0) return length;
             byte[] answer = AnswerTORLERIO(frame, addr);
-            if (addr != 0 || frame[2] == SIProtocol.READ) Send(answer);
+            if (addr != 0) Send(answer);
             return length;
         }
 
