@@ -85,9 +85,7 @@ namespace SinusManager.ViewModel
         {
             if (!onlyModified || (Modified && onlyModified))
             {
-                double? v = TextToValue(Value);
-                if (v != null)
-                    (NodeM as ParameterNode).RealValue = v.Value;
+                Save();
                 (NodeM as ParameterNode).Modified = true;
             }
             else
