@@ -847,7 +847,7 @@ namespace SinusManager
             if (MessageBoxTORLERIO.Show(MainWindow.instance,
                 String.Format((String)Application.Current.FindResource("MsgFactoryResetText"),
                     inverter.Name, inverter.Port, inverter.InverterID),
-                (String)Application.Current.FindResource("MsgFactoryReset"), NFOBoxButton.YesNo, false) == MessageBoxResult.No) return;
+                (String)Application.Current.FindResource("MsgFactoryReset"), NFOBoxButton.YesNo, false) != MessageBoxResult.Yes) return;
             if (inverter.Inverter == null) return;
             ParameterNode reset = inverter.Inverter.GetParameter(ParameterFunction.Reset);
             if (reset == null) return;
@@ -983,13 +983,15 @@ namespace SinusManager
             try
             {
                 SendCommand(a, nfoCom);
+                // A command sent without an exception is a success; a tune succeeds only when it ends.
+                a.Success = a.CommandType != CommandType.TUNE;
 
                 // This gives the drive time to enter the tuning state before the loop checks for
                 // "Tuning". Otherwise the loop could see the old status and end at once.
                 Thread.Sleep(500);
                 bool wait = true;
                 // For TUNE commands the worker stays here until the status text no longer contains
-                // "Tuning", and only that case sets Success. The loop also ends without success if
+                // "Tuning", which sets Success. The loop also ends without success if
                 // the serial port closes or the port is flagged as disconnected, without power, or
                 // USB-disconnected. The status is looked at every 100 ms. For other command types the
                 // loop is skipped entirely.
@@ -1657,8 +1659,8 @@ namespace SinusManager
                                 }
                             }
                             // One MonitorNode per inverter is built lazily and cached for the life
-                            // of the loop. It holds only the status node plus the copied
-                            // connection settings.
+                            // of the loop. It holds only the status node plus the connection
+                            // settings, copied again on every pass so changed settings are used.
                             if (!MonitorNodes.ContainsKey(inverterInfoPanel.Key))
                             {
                                 if (inverterInfoPanel.Value.StatusNode != null)
@@ -1667,7 +1669,6 @@ namespace SinusManager
                                     m.Fw = inverterInfoPanel.Key.Fw;
                                     m.Parameters.Clear();
                                     m.Parameters.Add(inverterInfoPanel.Value.StatusNode);
-                                    BasicInverterInfo.CopySettings(inverterInfoPanel.Key, m);
                                     MonitorNodes.Add(inverterInfoPanel.Key, m);
                                 }
                             }
@@ -1681,6 +1682,7 @@ namespace SinusManager
                             {
                                 continue;
                             }
+                            BasicInverterInfo.CopySettings(inverterInfoPanel.Key, MonitorNodes[inverterInfoPanel.Key]);
                             int newStatus = invV.torlerioComPort.MonitoringStatus(MonitorNodes[inverterInfoPanel.Key], oldStatus);
                             // The flags are touched only when the code changes. State 0 clears all
                             // three disconnect flags and drops the inverter from the disconnected
@@ -1763,6 +1765,8 @@ namespace SinusManager
                                     else prevVal = p.HighValue;
                                 }
                             }
+                            // The log was read again after the clear; its rows show the emptied log.
+                            ((InverterBaseVM)a.ComSlot).UpdateErrorLog();
                         }
                     }
                 }

@@ -85,17 +85,18 @@ namespace SinusManager.ViewModel
 
         /// <summary>
         /// Writes the edited copy back into the shared data and pushes it to the drives. It then
-        /// saves and tells the port to reapply its settings. FindComPortVM is not null-checked
-        /// here, unlike in Default.
+        /// saves and tells the port, if it is plugged in, to reapply its settings.
         /// </summary>
         public void Confirm()
         {
             if (DataManager.ComPortData.ContainsKey(Port))
                 DataManager.ComPortData[Port].ComSettings = ComSettings;
 
-            ComSettings.ApplySettings();
+            ComSettings.ApplySettings(Port);
             ComPortManager.dataManager.SaveComSettingsFile();
-            ComPortManager.FindComPortVM(port).ConfirmCOMSettingsChange();
+            ComPortVM comPort = ComPortManager.FindComPortVM(port);
+            if (comPort != null)
+                comPort.ConfirmCOMSettingsChange();
         }
 
         public void Default()
@@ -113,7 +114,7 @@ namespace SinusManager.ViewModel
             ComSettings.Protocols.Select(info.Protocol);
 
             // Save changes
-            ComSettings.ApplySettings();
+            ComSettings.ApplySettings(Port);
             if (comPort != null)
                 comPort.ConfirmCOMSettingsChange();
 

@@ -130,7 +130,6 @@ namespace SinusManager.ViewModel
 
         public ComSettingsVM(ComSettingsVM comSettingsVM) : this()
         {
-            port = comSettingsVM.port;
             Paritys.Selection = comSettingsVM.Paritys.Selection;
             StopBits.Selection = comSettingsVM.StopBits.Selection;
             ComDataBits.Selection = comSettingsVM.ComDataBits.Selection;
@@ -155,16 +154,16 @@ namespace SinusManager.ViewModel
         }
 
         /// <summary>
-        /// Pushes the selections to every drive found on this port. It does nothing for the default
-        /// settings or for a port with no drives.
+        /// Pushes the selections to every drive found on the named port. It does nothing for a
+        /// port with no drives.
         /// </summary>
-        public void ApplySettings()
+        public void ApplySettings(string portName)
         {
-            if (port != null)
+            if (portName != null)
             {
-                if (ComPortManager.ComPortPanel.PortGroup.ContainsKey(port.Port))
+                if (ComPortManager.ComPortPanel.PortGroup.ContainsKey(portName))
                 {
-                    foreach (InverterVM inverter in ComPortManager.ComPortPanel.PortGroup[port.Port])
+                    foreach (InverterVM inverter in ComPortManager.ComPortPanel.PortGroup[portName])
                     {
                         inverter.Inverter.ComDataBits = ComDataBits.Value;
                         inverter.Inverter.ComBaudRate = ComBaudRates.Value;
