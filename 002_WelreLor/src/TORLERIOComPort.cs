@@ -999,7 +999,7 @@ namespace WelreLor
       /// <summary>
       /// The line the protocol masters talk over; a gateway connection has no serial port.
       /// </summary>
-      protected virtual Modbus.IO.IStreamResource StreamResource { get { return new Modbus.IO.SerialPortAdapter(ComPort); } }
+      public virtual Modbus.IO.IStreamResource StreamResource { get { return new Modbus.IO.SerialPortAdapter(ComPort); } }
       #endregion
 
 

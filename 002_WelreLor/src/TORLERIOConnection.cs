@@ -139,7 +139,7 @@ namespace WelreLor
             }
         }
 
-        protected override Modbus.IO.IStreamResource StreamResource { get { return this; } }
+        public override Modbus.IO.IStreamResource StreamResource { get { return this; } }
         public int ReadTimeout { get; set; }
         public int WriteTimeout { get; set; }
 

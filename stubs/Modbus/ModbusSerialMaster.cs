@@ -2,7 +2,6 @@
 // members the program calls (CreateRtu, CreateAscii, Transport, ReadHoldingRegisters,
 // WriteMultipleRegisters).
 using System.IO;
-using System.IO.Ports;
 using Modbus.IO;
 
 namespace Modbus.Device
@@ -23,19 +22,9 @@ namespace Modbus.Device
 
         public ModbusSerialTransport Transport { get; private set; }
 
-        public static ModbusSerialMaster CreateRtu(SerialPort serialPort)
-        {
-            return CreateRtu(new SerialPortAdapter(serialPort));
-        }
-
         public static ModbusSerialMaster CreateRtu(IStreamResource streamResource)
         {
             return new ModbusSerialMaster(new ModbusRtuTransport(streamResource));
-        }
-
-        public static ModbusSerialMaster CreateAscii(SerialPort serialPort)
-        {
-            return CreateAscii(new SerialPortAdapter(serialPort));
         }
 
         public static ModbusSerialMaster CreateAscii(IStreamResource streamResource)

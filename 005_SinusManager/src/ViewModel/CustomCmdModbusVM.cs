@@ -375,9 +375,9 @@ namespace SinusManager.ViewModel
                 {
                     IModbusSerialMaster master;
                     if (args.InverterInfo.Protocol == Protocol.MODBUS_ASCII)
-                        master = ModbusSerialMaster.CreateAscii(infoCom.SerialPort);
+                        master = ModbusSerialMaster.CreateAscii(((TORLERIOComPort)infoCom).StreamResource);
                     else
-                        master = ModbusSerialMaster.CreateRtu(infoCom.SerialPort);
+                        master = ModbusSerialMaster.CreateRtu(((TORLERIOComPort)infoCom).StreamResource);
                     // With no retries, every timeout or exception surfaces at once as a single
                     // failed exchange in the log.
                     master.Transport.ReadTimeout = Globals.TimeOut;
