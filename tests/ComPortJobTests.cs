@@ -186,15 +186,20 @@ namespace Tests
         [Theory]
         [InlineData(Protocol.TORLERIO_SERIAL)]
         [InlineData(Protocol.MODBUS_RTU)]
-        public void MonitoringReadsTheMonitoredValues(Protocol protocol)
+        public void MonitoringReadsTheMonitoredValuesAndRecoversFromAFailedPass(Protocol protocol)
         {
             Connect(protocol);
-            MonitorNode monitor = new MonitorNode { InverterID = Slave, Protocol = protocol };
+            MonitorNode monitor = new MonitorNode { InverterID = Slave + 1, Protocol = protocol };
             monitor.Parameters.Add(new ParameterNode("E0094", "SpdAct", "", "", 0, "", true) { ModbusID = 612, ModbusType = ModbusType.SINT16, MonitorEnabled = true });
             monitor.Parameters.Add(new ParameterNode("E0097", "TrqAct", "", "", 0, "", true) { ModbusID = 1036 });
+            port.Monitoring(monitor);
+            Assert.Equal(ComStatus.ERROR, port.Status);
+            monitor.InverterID = Slave;
 
             port.Monitoring(monitor);
 
+            // A good pass after a failed one clears the error, so the graph goes on sampling.
+            Assert.Equal(ComStatus.DONE, port.Status);
             Assert.Equal(1500, monitor.Parameters[0].Value);
             Assert.Equal(0, monitor.Parameters[1].Value);
         }

@@ -458,6 +458,7 @@ namespace WelreLor
                      readparameter(node, monitor, false, false);
                   }
                }
+               status = ComStatus.DONE;
                // The lock is released here and lockTaken is cleared so the finally block does not
                // exit twice. If a read throws, the finally block releases it instead.
                System.Threading.Monitor.Exit(_lockObj);
