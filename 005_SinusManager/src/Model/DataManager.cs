@@ -478,15 +478,15 @@ namespace SinusManager.Model
         public static Dictionary<string, ComPortData> ComPortData => comPortData;
 
         /// <summary>
-        /// Ports without stored data get a new entry from the defaults, which is not added to the
-        /// dictionary.
+        /// Ports without stored settings get a new entry from the defaults, which is not added to
+        /// the dictionary.
         /// </summary>
         public static ComPortData GetComPortData(string Port)
         {
             ComPortData comPort = null;
             if (ComPortData.ContainsKey(Port))
                 comPort = ComPortData[Port];
-            if (comPort == null)
+            if (comPort == null || comPort.ComSettings == null)
             {
                 comPort = new ComPortData(Port, DefaultComSettings);
             }
