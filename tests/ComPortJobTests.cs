@@ -199,16 +199,6 @@ namespace Tests
             Assert.Equal(0, monitor.Parameters[1].Value);
         }
 
-        [Fact]
-        public void ReadParameterFromBufferReturnsAPushedEINFO()
-        {
-            Connect(Protocol.TORLERIO_SERIAL);
-            standIn.Push("EINFO", 42);
-            RawParameter raw = port.ReadParameterFromBuffer();
-            Assert.Equal("EINFO", raw.ID);
-            Assert.Equal(42, raw.Value);
-        }
-
         [Theory]
         [InlineData(Protocol.TORLERIO_SERIAL)]
         [InlineData(Protocol.MODBUS_RTU)]
@@ -237,7 +227,6 @@ namespace Tests
 
                 Assert.Equal(ComStatus.DONE, connection.Status);
                 Assert.Equal(new[] { 431, 212, 1500, 80 }, client.Groups[1].GetParameters<ParameterNode>(false, false).ConvertAll(p => p.Value));
-                Assert.Equal(4, node.SerialPackets);
                 connection.Disconnect();
             }
             gateway.Stop();

@@ -19,11 +19,6 @@ namespace Tests
         private readonly Thread thread;
         private int id = 100;
 
-        /// <summary>
-        /// SERIALDATA packets received from the program.
-        /// </summary>
-        public int SerialPackets;
-
         public GatewayNode(string linePort, string name, byte[] mac)
         {
             this.mac = mac;
@@ -55,7 +50,6 @@ namespace Tests
 
         private void Relay(TORLERIOPacket p)
         {
-            SerialPackets++;
             line.Write(p.GetPayloadBytes(), 0, p.GetPayloadBytes().Length);
             // The answer is whatever the line sends until it falls silent, in one packet.
             List<byte> answer = new List<byte>();

@@ -92,6 +92,7 @@ namespace Tests
             merged.CopyValues(loaded, false);
             Assert.Equal(inverter.GetAllParameters<ParameterNode>().Select(n => (n.ID, n.Value, n.RealValue)),
                 merged.GetAllParameters<ParameterNode>().Select(n => (n.ID, n.Value, n.RealValue)));
+            Assert.All(merged.GetAllParameters<ParameterNode>(), n => Assert.Same(merged, n.RootNode));
         }
     }
 }

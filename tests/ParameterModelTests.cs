@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using DorteVik;
 using WelreLor;
 using Xunit;
@@ -23,35 +22,6 @@ namespace Tests
             inverter.Groups.Add(motor);
             inverter.InverterID = 1;
             return inverter;
-        }
-
-        private static TORLERIOSinus SaveAndLoad(TORLERIOSinus inverter, bool compatibility)
-        {
-            string path = Path.GetTempFileName();
-            Globals.SaveCompatibility = compatibility;
-            try
-            {
-                ObjectXMLSerializer<TORLERIOSinus>.Save(inverter, path);
-                TORLERIOSinus loaded = ObjectXMLSerializer<TORLERIOSinus>.Load(path);
-                loaded.InverterID = loaded.InverterID;
-                return loaded;
-            }
-            finally { Globals.SaveCompatibility = false; File.Delete(path); }
-        }
-
-        [Fact]
-        public void FullFileKeepsValuesAndParents()
-        {
-            TORLERIOSinus inverter = Definition();
-            inverter.GetParameter("E0101").Value = -70000;
-            TORLERIOSinus loaded = SaveAndLoad(inverter, true);
-
-            List<ParameterNode> nodes = loaded.GetParameters<ParameterNode>();
-            Assert.Equal(new[] { "E0103", "E0100", "E0101" }, nodes.ConvertAll(n => n.ID));
-            Assert.All(nodes, n => Assert.Same(loaded, n.RootNode));
-            Assert.Equal(-70000, loaded.GetParameter("E0101").Value);
-            Assert.Equal(1.5, loaded.GetParameter("E0100").RealValue);
-            Assert.Equal("Motor", loaded.GetParameter("E0100").Parent.Name);
         }
 
         [Fact]

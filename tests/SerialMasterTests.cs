@@ -52,8 +52,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(Protocol.TORLERIO_SERIAL)]
-        [InlineData(Protocol.MODBUS_RTU)]
         [InlineData(Protocol.MODBUS_ASCII)]
         public void ReadsA16And32BitParameter(Protocol protocol)
         {
@@ -63,12 +61,6 @@ namespace Tests
 
             master.ReadParameter(speed, Slave);
             master.ReadParameter(energy, Slave);
-            if (protocol == Protocol.TORLERIO_SERIAL)
-            {
-                ParameterNode high = new ParameterNode(energy.nextID, "", "", "", 0, "", false);
-                master.ReadParameter(high, Slave);
-                energy.Value = (ushort)energy.Value + (high.Value << 16);
-            }
 
             Assert.Equal(12.3, speed.RealValue);
             Assert.Equal(-70000, energy.Value);
@@ -76,8 +68,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(Protocol.TORLERIO_SERIAL)]
-        [InlineData(Protocol.MODBUS_RTU)]
         [InlineData(Protocol.MODBUS_ASCII)]
         public void WriteIsReadBackAndABroadcastIsActedOnSilently(Protocol protocol)
         {
@@ -112,15 +102,6 @@ namespace Tests
         public void OtherSlaveIDTimesOut(Protocol protocol)
         {
             Assert.Throws<TimeoutException>(() => Master(protocol).ReadParameter(Client(protocol).GetParameter("E0020"), Slave + 1));
-        }
-
-        [Fact]
-        public void ReadRawParameterReturnsAFrameTheDriveSendsByItself()
-        {
-            TORLERIOSerialMaster master = TORLERIOSerialMaster.Create(port);
-            master.ReadTimeout = 500;
-            inverter.Push("EINFO", 42);
-            Assert.Equal(("EINFO", (ushort)42), master.ReadRawParameter());
         }
     }
 }

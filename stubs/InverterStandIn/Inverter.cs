@@ -70,14 +70,6 @@ namespace InverterStandIn
         /// </summary>
         public ParameterNode this[string id] { get { return byID.TryGetValue(id, out var entry) ? entry.Node : null; } }
 
-        /// <summary>
-        /// Sends a frame by itself, as a drive does with EINFO (progress) and EERRO (error).
-        /// </summary>
-        public void Push(string id, ushort value)
-        {
-            Send(SIProtocol.Data(id, value, (byte)SlaveID));
-        }
-
         public void Dispose()
         {
             running = false;
