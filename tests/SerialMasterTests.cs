@@ -37,8 +37,9 @@ namespace Tests
 
         private ISerialMaster Master(Protocol protocol)
         {
-            ISerialMaster master = protocol == Protocol.TORLERIO_SERIAL ? TORLERIOSerialMaster.Create(port)
-                : protocol == Protocol.MODBUS_RTU ? ModbusRtuSerialMaster.Create(port) : (ISerialMaster)ModbusAsciiSerialMaster.Create(port);
+            var stream = new Modbus.IO.SerialPortAdapter(port);
+            ISerialMaster master = protocol == Protocol.TORLERIO_SERIAL ? TORLERIOSerialMaster.Create(stream)
+                : protocol == Protocol.MODBUS_RTU ? ModbusRtuSerialMaster.Create(stream) : (ISerialMaster)ModbusAsciiSerialMaster.Create(stream);
             master.Retries = 0;
             master.ReadTimeout = master.WriteTimeout = 1000;
             return master;

@@ -52,11 +52,6 @@ namespace DorteVik
     {
         private ModbusRtuSerialMaster(IStreamResource port) : base(ModbusSerialMaster.CreateRtu(port)) { }
 
-        public static ModbusRtuSerialMaster Create(System.IO.Ports.SerialPort port)
-        {
-            return new ModbusRtuSerialMaster(new SerialPortAdapter(port));
-        }
-
         public static ModbusRtuSerialMaster Create(IStreamResource port)
         {
             return new ModbusRtuSerialMaster(port);
@@ -66,11 +61,6 @@ namespace DorteVik
     public class ModbusAsciiSerialMaster : ModbusParameterMaster
     {
         private ModbusAsciiSerialMaster(IStreamResource port) : base(ModbusSerialMaster.CreateAscii(port)) { }
-
-        public static ModbusAsciiSerialMaster Create(System.IO.Ports.SerialPort port)
-        {
-            return new ModbusAsciiSerialMaster(new SerialPortAdapter(port));
-        }
 
         public static ModbusAsciiSerialMaster Create(IStreamResource port)
         {

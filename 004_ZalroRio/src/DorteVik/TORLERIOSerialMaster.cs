@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 using System.Text;
 using Modbus.IO;
 using ZalroRio;
@@ -19,11 +18,6 @@ namespace DorteVik
             Retries = 3;
             ReadTimeout = 1000;
             WriteTimeout = 1000;
-        }
-
-        public static TORLERIOSerialMaster Create(SerialPort port)
-        {
-            return new TORLERIOSerialMaster(new SerialPortAdapter(port));
         }
 
         public static TORLERIOSerialMaster Create(IStreamResource port)
