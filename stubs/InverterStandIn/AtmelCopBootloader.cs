@@ -21,8 +21,6 @@ namespace InverterStandIn
             { 8, new Dictionary<int, byte>() { { 0, 0xFF } } }
         };
 
-        public bool Started;
-
         private int space;
         private int page;
 
@@ -40,7 +38,6 @@ namespace InverterStandIn
                     for (int i = 0; i < r[0]; i++) Write(address + i, r[4 + i]);
                     break;
                 case 0x01:
-                    Started = true;
                     return new byte[0];
                 case 0x02:
                     page = ((r[4] << 8) | r[5]) << 4;

@@ -1,7 +1,7 @@
 // Part of the inverter stand-in: the serial loader of the TI DSP. 0x0D locks the baud rate and is
 // answered 0xAA. Then programs come as blocks: destination low, high, (size-1) low, high, and size
 // words low byte first, every byte echoed; 0xEE ends a block and is answered 0x00. The first four
-// programs are the helpers (kernel, clear, erase, programmer) and go to RAM; clear sets the flash
+// programs are the helpers (kernel, clear, erase, programmer), run from RAM; clear sets the flash
 // to 0x0000, erase to 0xFFFF. After that every block goes to flash (writing can only clear bits)
 // and its 0xEE is followed by two line bytes that are echoed.
 using System.Collections.Generic;
@@ -14,8 +14,6 @@ namespace InverterStandIn
         /// Flash by word address; it starts with an old program (0x1234) in it.
         /// </summary>
         public ushort[] Flash = new ushort[0x10000];
-
-        public Dictionary<int, ushort> Ram = new Dictionary<int, ushort>();
 
         private bool synced;
         private int programs;
@@ -51,8 +49,7 @@ namespace InverterStandIn
             for (int i = 0; i < size; i++)
             {
                 ushort word = (ushort)((block[5 + 2 * i] << 8) | block[4 + 2 * i]);
-                if (programs < 4) Ram[(destination + i) & 0xFFFF] = word;
-                else Flash[(destination + i) & 0xFFFF] &= word;
+                if (programs >= 4) Flash[(destination + i) & 0xFFFF] &= word;
             }
             if (programs == 1) System.Array.Fill(Flash, (ushort)0x0000);
             if (programs == 2) System.Array.Fill(Flash, (ushort)0xFFFF);

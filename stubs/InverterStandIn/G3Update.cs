@@ -1,6 +1,6 @@
 // Part of the inverter stand-in: the firmware update of a G3 drive. A write of the reset parameter
 // that clears the GUI (0x20) or DSP (0x40) update marker starts it: the drive takes the files from
-// the G3_FW folder of its card (GUI.dfu; DSP_KERN.b00 and DSP.b00), keeps the image, and reports
+// the G3_FW folder of its card (GUI.dfu; DSP_KERN.b00 and DSP.b00), keeps the GUI image, and reports
 // progress by itself as "EINFO" frames up to 100. A missing file is reported as an "EERRO"
 // frame: error code << 8 | step (codes: 4 DSP file, 5 DSP kernel file, 6 GUI file).
 using System;
@@ -15,7 +15,6 @@ namespace InverterStandIn
     {
         public string Card;
         public byte[] GuiImage;
-        public byte[] DspImage;
 
         /// <summary>
         /// Called when the reset parameter is written; send puts bytes on the line. The update
@@ -27,12 +26,12 @@ namespace InverterStandIn
             if ((cleared & 0x20) != 0)
                 Task.Run(() => Take(new[] { "GUI.dfu" }, new ushort[] { 6 }, addr, send, image => GuiImage = image));
             else if ((cleared & 0x40) != 0)
-                Task.Run(() => Take(new[] { "DSP_KERN.b00", "DSP.b00" }, new ushort[] { 5, 4 }, addr, send, image => DspImage = image));
+                Task.Run(() => Take(new[] { "DSP_KERN.b00", "DSP.b00" }, new ushort[] { 5, 4 }, addr, send, image => { }));
         }
 
         /// <summary>
-        /// Reads the files in ten steps, reporting the share done after each; the image of the
-        /// last file is kept.
+        /// Reads the files in ten steps, reporting the share done after each; each file's image
+        /// is handed to keep as it fills.
         /// </summary>
         private void Take(string[] files, ushort[] errors, byte addr, Action<byte[]> send, Action<byte[]> keep)
         {

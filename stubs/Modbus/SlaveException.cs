@@ -9,13 +9,6 @@ namespace Modbus
         public SlaveException(byte slaveAddress, byte functionCode, byte slaveExceptionCode)
             : base("Slave " + slaveAddress + " answered function " + functionCode + " with exception code " + slaveExceptionCode)
         {
-            SlaveAddress = slaveAddress;
-            FunctionCode = functionCode;
-            SlaveExceptionCode = slaveExceptionCode;
         }
-
-        public byte SlaveAddress { get; private set; }
-        public byte FunctionCode { get; private set; }
-        public byte SlaveExceptionCode { get; private set; }
     }
 }

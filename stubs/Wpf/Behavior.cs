@@ -6,19 +6,7 @@ namespace Microsoft.Xaml.Behaviors
 {
     public abstract class Behavior<T> : DependencyObject where T : DependencyObject
     {
-        protected T AssociatedObject { get; private set; }
-
-        public void Attach(DependencyObject associatedObject)
-        {
-            AssociatedObject = (T)associatedObject;
-            OnAttached();
-        }
-
-        public void Detach()
-        {
-            OnDetaching();
-            AssociatedObject = null;
-        }
+        protected T AssociatedObject { get; }
 
         protected virtual void OnAttached() { }
         protected virtual void OnDetaching() { }
