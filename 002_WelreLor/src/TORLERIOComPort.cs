@@ -372,8 +372,8 @@ namespace WelreLor
       public virtual void ReadParameters(List<ParameterNode> parameterlist, IInverterInfo inverter, INode node,bool logEvents=true)
       {
          // Every transaction takes _lockObj so request/response pairs on the shared port never
-         // interleave. LOCKTIMEOUT is in milliseconds, so a busy port can block the caller for a
-         // long time. If the lock is not taken the read is silently skipped.
+         // interleave. A busy port blocks the caller for up to LOCKTIMEOUT (10 s). If the lock is
+         // not taken the read is silently skipped.
          if (System.Threading.Monitor.TryEnter(_lockObj, LOCKTIMEOUT))
          {
             try

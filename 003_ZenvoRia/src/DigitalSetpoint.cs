@@ -24,7 +24,6 @@ namespace ZenvoRia
                     sourceSetpoint = inverter.GetParameter<ParameterRef>(ParameterFunction.FrqSet);
                     break;
                 case ControlMode.PIREG:
-                    // PIREG alone skips the early unit copy; the unit is still copied below.
                     sourceSetpoint = inverter.GetParameter<ParameterRef>(ParameterFunction.RegSet);
                     break;
                 case ControlMode.SPEED:

@@ -33,7 +33,7 @@ namespace SinusManager.View
         public static bool LogFilter(object item)
         {
             LogEntry logItem = (LogEntry)item;
-            if ((logItem.LogType == Globals.LogType.READWRITE || logItem.LogType == Globals.LogType.READWRITE) && Globals.HideReadWrite)
+            if (logItem.LogType == Globals.LogType.READWRITE && Globals.HideReadWrite)
             {
                 return false;
             }
