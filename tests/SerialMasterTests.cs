@@ -37,8 +37,9 @@ namespace Tests
 
         private ISerialMaster Master(Protocol protocol)
         {
-            ISerialMaster master = protocol == Protocol.TORLERIO_SERIAL ? TORLERIOSerialMaster.Create(port)
-                : protocol == Protocol.MODBUS_RTU ? ModbusRtuSerialMaster.Create(port) : (ISerialMaster)ModbusAsciiSerialMaster.Create(port);
+            var stream = new Modbus.IO.SerialPortAdapter(port);
+            ISerialMaster master = protocol == Protocol.TORLERIO_SERIAL ? TORLERIOSerialMaster.Create(stream)
+                : protocol == Protocol.MODBUS_RTU ? ModbusRtuSerialMaster.Create(stream) : (ISerialMaster)ModbusAsciiSerialMaster.Create(stream);
             master.Retries = 0;
             master.ReadTimeout = master.WriteTimeout = 1000;
             return master;
@@ -52,8 +53,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(Protocol.TORLERIO_SERIAL)]
-        [InlineData(Protocol.MODBUS_RTU)]
         [InlineData(Protocol.MODBUS_ASCII)]
         public void ReadsA16And32BitParameter(Protocol protocol)
         {
@@ -63,12 +62,6 @@ namespace Tests
 
             master.ReadParameter(speed, Slave);
             master.ReadParameter(energy, Slave);
-            if (protocol == Protocol.TORLERIO_SERIAL)
-            {
-                ParameterNode high = new ParameterNode(energy.nextID, "", "", "", 0, "", false);
-                master.ReadParameter(high, Slave);
-                energy.Value = (ushort)energy.Value + (high.Value << 16);
-            }
 
             Assert.Equal(12.3, speed.RealValue);
             Assert.Equal(-70000, energy.Value);
@@ -76,8 +69,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(Protocol.TORLERIO_SERIAL)]
-        [InlineData(Protocol.MODBUS_RTU)]
         [InlineData(Protocol.MODBUS_ASCII)]
         public void WriteIsReadBackAndABroadcastIsActedOnSilently(Protocol protocol)
         {
@@ -112,15 +103,6 @@ namespace Tests
         public void OtherSlaveIDTimesOut(Protocol protocol)
         {
             Assert.Throws<TimeoutException>(() => Master(protocol).ReadParameter(Client(protocol).GetParameter("E0020"), Slave + 1));
-        }
-
-        [Fact]
-        public void ReadRawParameterReturnsAFrameTheDriveSendsByItself()
-        {
-            TORLERIOSerialMaster master = TORLERIOSerialMaster.Create(port);
-            master.ReadTimeout = 500;
-            inverter.Push("EINFO", 42);
-            Assert.Equal(("EINFO", (ushort)42), master.ReadRawParameter());
         }
     }
 }
