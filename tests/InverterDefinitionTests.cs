@@ -48,7 +48,7 @@ namespace Tests
                     ParameterNode node = inverter.GetParameter(function);
                     Assert.True(node?.ID == function.TORLERIOSerialID && node.ModbusID == function.ModbusId, function.FunctionName);
                 }
-                foreach (string id in new[] { "E0081", "E0116", "E0117", "E0118", "E00E6", "E00EF" })
+                foreach (string id in new[] { "E0081", "E0116", "E0117", "E0118", "E00E6" })
                     Assert.NotNull(inverter.GetParameter(id));
             }
             Assert.NotNull(inverter.GetNodeByName<ParameterGroup>("Motor"));
@@ -58,10 +58,13 @@ namespace Tests
             List<ParameterNode> elog = inverter.GetNodeByName<ParameterGroup>("E-logg").Childs;
             Assert.Contains(elog, n => n.ID.StartsWith("E02") && n.spec24bit);
             Assert.Contains(elog, n => n.ID.StartsWith("E04") && n.Name.EndsWith("-info"));
-            // A serial number is an ASCII parameter whose characters are the parameters of the same Function.
+            // A serial number is an ASCII parameter whose characters are the parameters of the same
+            // Function; Optimal firmware (5100 on) has its own (E00EF).
             ParameterNode serial = inverter.GetParameter("E00E6");
             Assert.Equal(NumberFormat.ASCII, serial.Format);
             Assert.Equal(6, inverter.GetAllParameters<ParameterNode>().Count(n => n.Function == serial.Function));
+            inverter.Fw = 5100;
+            Assert.NotNull(inverter.GetParameter("E00EF"));
             Assert.True(inverter.Commands.Count >= 2 && inverter.StopCommands.Count >= 1);
             Assert.Contains(inverter.TuneCommands, c => c.value == (int)Commands.DigitalSetpoint);
         }
