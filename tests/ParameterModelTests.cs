@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using DorteVik;
+using InverterStandIn;
+using SinusManager.ViewModel;
 using WelreLor;
 using Xunit;
 using ZalroRio;
@@ -74,6 +76,22 @@ namespace Tests
             Assert.Equal(Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII, inverter.Protocols);
             inverter.SetVersion(427);
             Assert.Equal(Protocol.TORLERIO_SERIAL, inverter.Protocols);
+        }
+
+        [Fact]
+        public void ARowTakesBackTheTextItShowsInEachFormat()
+        {
+            // Send, Save and a copy put the row's text into the parameter (ConfirmParameter).
+            ParameterNode node = Inverter.ShippedDefinition().GetParameter("E00E5");
+            foreach (NumberFormat format in new[] { NumberFormat.HEX, NumberFormat.BIN, NumberFormat.TIME })
+            {
+                node.Format = format;
+                node.Value = 0xA5A5;
+                var row = new ParamTextNodeVM(node, null);
+                node.Value = 0;
+                row.ConfirmParameter(false);
+                Assert.Equal(0xA5A5, node.Value);
+            }
         }
     }
 }

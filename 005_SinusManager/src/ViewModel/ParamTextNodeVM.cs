@@ -55,12 +55,30 @@ namespace SinusManager.ViewModel
         }
 
         /// <summary>
-        /// The typed text as a value (decimal, ',' or '.'), or null when it is no number or out of range.
+        /// The typed text as a value, read in the format ValueToText writes (decimal with ',' or '.',
+        /// hex with or without "0x", binary digits, a date), or null when it is no such value or out of range.
         /// </summary>
         private double? TextToValue(string text)
         {
-            if (!double.TryParse((text ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
-                return null;
+            text = text ?? "";
+            double v;
+            switch ((NodeM as ParameterNode).Format)
+            {
+                case NumberFormat.HEX:
+                case NumberFormat.HEX8:
+                    if (!long.TryParse(text.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long hex)) return null;
+                    v = hex; break;
+                case NumberFormat.BIN:
+                case NumberFormat.BIN8:
+                    if (!long.TryParse(text, NumberStyles.BinaryNumber, CultureInfo.InvariantCulture, out long bin)) return null;
+                    v = bin; break;
+                case NumberFormat.TIME:
+                    if (!DateTime.TryParse(text, out DateTime time)) return null;
+                    v = new DateTimeOffset(time).ToUnixTimeSeconds(); break;
+                default:
+                    if (!double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return null;
+                    break;
+            }
             if (v < MinValue || v > MaxValue)
                 return null;
             return v;
