@@ -1277,8 +1277,10 @@ namespace SinusManager
             if (from != null)
             {
                 Dictionary<string, ParamNodeVM> nodesFrom = new Dictionary<string, ParamNodeVM>();
+                // Keyed as in the copy of a whole inverter below: parameters by ID, other nodes
+                // (the Error tab's log group) by name.
                 foreach (ParamNodeVM i in from.Nodes)
-                    nodesFrom[((ParameterNode)(i.NodeM)).ID] = i;
+                    nodesFrom[i.NodeM is ParameterNode ? ((ParameterNode)(i.NodeM)).ID : i.Name] = i;
 
                 foreach (KeyValuePair<string, ParamFrameVM> i in ParamTabBars[to.Inverter].ParamFrames)
                 {
