@@ -757,6 +757,8 @@ namespace SinusManager
             if (!(inverter is InverterFileVM)) return;
             TORLERIOSinus oldInverter = inverter.Inverter;
             TORLERIOSinus newInverter = FileManager.GetNFOSinus("", "", vers);
+            // The file's values go over to the new definition, as when a file is opened.
+            newInverter.CopyValues(oldInverter, false);
             inverter.Inverter = newInverter;
             ((BaseNode)inverter.Inverter).Modified = true;
             CurrentInverterVM = inverter;

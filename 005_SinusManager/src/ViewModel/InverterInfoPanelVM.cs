@@ -287,6 +287,7 @@ namespace SinusManager.ViewModel
 
         public void UpdateFileInfo()
         {
+            OnPropertyChanged(nameof(Location));
             OnPropertyChanged(nameof(SaveDate));
             OnPropertyChanged(nameof(AppVersion));
         }
@@ -431,6 +432,8 @@ namespace SinusManager.ViewModel
             if (!setup && (Inverter is InverterFileVM))
             {
                 ComPortManager.ChangeFW(Inverter, FWVersions.Value);
+                // The changed file has a panel of its own, which the main page then shows.
+                MainViewModel.instance.RefreshInverter();
             }
         }
 
