@@ -100,11 +100,12 @@ namespace Tests
         [Theory]
         [InlineData("SiLogC8051F581")]
         [InlineData("P89C669")]
-        public void CopHexIsFlashedAndVerified(string copType)
+        public void CopHexIsFlashedAtItsAddressAndVerified(string copType)
         {
             // As the G2 wizard does it: sync, then flash, verify and start on the worker thread.
+            // The image starts at 0x0100, not at 0.
             byte[] image = Image(300, 2);
-            string hex = WriteHex(1, (0, image));
+            string hex = WriteHex(1, (0x0100, image));
             RecordBootloader loader = copType == "P89C669" ? new P89C669Bootloader() : new AtmelCopBootloader();
             var (inverter, port) = Connect(loader);
             using (inverter)
@@ -118,9 +119,9 @@ namespace Tests
                 args.Flash = args.Verify = args.StartDevice = true;
                 WorkerThreads.workThreadFlashCop_DoWork(null, new DoWorkEventArgs(args));
                 Assert.True(args.Success, args.ErrorText);
-                Assert.Equal(image, loader.Code.Take(image.Length));
+                Assert.Equal(image, loader.Code.Skip(0x0100).Take(image.Length));
 
-                loader.Code[100] ^= 0x10;
+                loader.Code[0x0100 + 100] ^= 0x10;
                 args.Flash = args.StartDevice = false;
                 WorkerThreads.workThreadFlashCop_DoWork(null, new DoWorkEventArgs(args));
                 Assert.False(args.Success);

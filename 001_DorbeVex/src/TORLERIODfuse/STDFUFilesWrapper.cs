@@ -15,15 +15,16 @@ namespace TORLERIODfuse
         public static void ConvertHexToDfu(string hexFile, string dfuFile)
         {
             IntelHEX hex = IntelHEX.FromFile(hexFile);
+            List<byte> image = hex.RawData.GetRange(hex.Address & 0xFFFF, hex.RawData.Count - (hex.Address & 0xFFFF));
 
             List<byte> target = new List<byte>();
             target.AddRange(Encoding.ASCII.GetBytes("Target"));
             target.AddRange(new byte[1 + 4 + 255]);
-            target.AddRange(BitConverter.GetBytes(8 + hex.RawData.Count));
+            target.AddRange(BitConverter.GetBytes(8 + image.Count));
             target.AddRange(BitConverter.GetBytes(1));
             target.AddRange(BitConverter.GetBytes((uint)hex.Address));
-            target.AddRange(BitConverter.GetBytes(hex.RawData.Count));
-            target.AddRange(hex.RawData);
+            target.AddRange(BitConverter.GetBytes(image.Count));
+            target.AddRange(image);
 
             List<byte> file = new List<byte>();
             file.AddRange(Encoding.ASCII.GetBytes("DfuSe"));

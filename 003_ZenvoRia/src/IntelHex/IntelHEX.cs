@@ -6,16 +6,18 @@ using System.Text;
 namespace IntelHex
 {
     /// <summary>
-    /// An Intel HEX file as one image: RawData starts at the lowest address in the file and gaps
-    /// are 0xFF. DataCommands holds the same image again as data records of 16 bytes, in address
-    /// order, ready to be sent as text to a loader.
+    /// An Intel HEX file as one image: RawData holds each byte at its own address (the serial
+    /// loaders take the index as the chip address), counted from the 64 KB page of the lowest
+    /// address, so an image high up (an STM32's at 0x08000000) does not hold the space below it;
+    /// gaps are 0xFF. DataCommands holds the same image again as data records of 16 bytes, in
+    /// address order, ready to be sent as text to a loader.
     /// </summary>
     public class IntelHEX
     {
         public List<byte> RawData { get; private set; } = new List<byte>();
 
         /// <summary>
-        /// Address of RawData[0], the lowest address in the file.
+        /// The lowest address in the file; its byte is RawData[Address &amp; 0xFFFF].
         /// </summary>
         public int Address { get; private set; }
 
@@ -39,6 +41,7 @@ namespace IntelHex
                 int first = 0;
                 foreach (int address in bytes.Keys) { first = address; break; }
                 hex.Address = first;
+                first &= ~0xFFFF;
                 foreach (KeyValuePair<int, byte> b in bytes)
                 {
                     while (hex.RawData.Count < b.Key - first)
