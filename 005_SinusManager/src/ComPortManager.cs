@@ -757,6 +757,8 @@ namespace SinusManager
             if (!(inverter is InverterFileVM)) return;
             TORLERIOSinus oldInverter = inverter.Inverter;
             TORLERIOSinus newInverter = FileManager.GetNFOSinus("", "", vers);
+            // The file's values go over to the new definition, as when a file is opened.
+            newInverter.CopyValues(oldInverter, false);
             inverter.Inverter = newInverter;
             ((BaseNode)inverter.Inverter).Modified = true;
             CurrentInverterVM = inverter;
@@ -1279,8 +1281,10 @@ namespace SinusManager
             if (from != null)
             {
                 Dictionary<string, ParamNodeVM> nodesFrom = new Dictionary<string, ParamNodeVM>();
+                // Keyed as in the copy of a whole inverter below: parameters by ID, other nodes
+                // (the Error tab's log group) by name.
                 foreach (ParamNodeVM i in from.Nodes)
-                    nodesFrom[((ParameterNode)(i.NodeM)).ID] = i;
+                    nodesFrom[i.NodeM is ParameterNode ? ((ParameterNode)(i.NodeM)).ID : i.Name] = i;
 
                 foreach (KeyValuePair<string, ParamFrameVM> i in ParamTabBars[to.Inverter].ParamFrames)
                 {
