@@ -15,8 +15,6 @@ namespace SinusManager.ViewModel
 {
     public class ComSettingsVM : ObservableObject
     {
-        private ComPortVM port;
-
         private Protocol selectableProtocols;
 
         private ComboBoxVM<Parity> paritys;
@@ -102,8 +100,6 @@ namespace SinusManager.ViewModel
 
         public ComSettingsVM(ComPortVM port) : this()
         {
-            this.port = port;
-
             //New comPort
             if (port == null)
             {
