@@ -214,12 +214,21 @@ namespace Tests
         }
 
         [Fact]
-        public void CopSyncWithoutAPortFailsWithItsMessage()
+        public void SyncAndFlashWithoutAPortFailWithTheirMessage()
         {
             var args = new FlashCopParameterArgs(null, null, false, false);
             Factory.CreateCopFlash("SiLogC8051F581").DoSync(args);
             Assert.False(args.Success);
             Assert.Equal("Invalid COM port specified.", args.ErrorText);
+
+            var dspArgs = new FlashDSPParameterArgs(null, null);
+            new TexasDSP().DoSync(dspArgs);
+            Assert.False(dspArgs.Success);
+            Assert.StartsWith("Invalid COM port specified", dspArgs.ErrorText);
+            dspArgs.ErrorText = "";
+            new TexasDSP().DoWork(null, dspArgs);
+            Assert.False(dspArgs.Success);
+            Assert.StartsWith("Invalid COM port specified", dspArgs.ErrorText);
         }
     }
 }

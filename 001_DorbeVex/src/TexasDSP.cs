@@ -47,8 +47,8 @@ namespace DorbeVex
           e.Success = false;
           e.ErrorText = exc.Message+"\r\nCheck log for more details.";
           e.ErrorCaption = "Flash error!";
-          ((TORLERIOComPort)e.COMPort).Log("Failed to detect DSP sync!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
-          ((TORLERIOComPort)e.COMPort).Log(exc.Message, null, Globals.LogType.ERROR);
+          ((TORLERIOComPort)e.COMPort)?.Log("Failed to detect DSP sync!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+          ((TORLERIOComPort)e.COMPort)?.Log(exc.Message, null, Globals.LogType.ERROR);
         }
       }
 
@@ -65,7 +65,7 @@ namespace DorbeVex
           if (!HexContainer.Loaded)
           {
             e.Success = false;
-            ((TORLERIOComPort)e.COMPort).Log("One or more files needed for flashing the DSP is missing from the hex\\required folder. Please correct and restart program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
+            ((TORLERIOComPort)e.COMPort)?.Log("One or more files needed for flashing the DSP is missing from the hex\\required folder. Please correct and restart program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
           }
           else
           {
@@ -84,13 +84,13 @@ namespace DorbeVex
             catch (Exception exc)
             {
               // The port is closed on failure as well, so a later run can open it again.
-              e.COMPort.Close();
+              e.COMPort?.Close();
               e.Success = false;
               e.ErrorText = exc.Message+"\r\nCheck log for more details.";
               e.ErrorCaption = "Flash error!";
-              ((TORLERIOComPort)e.COMPort).Log("DSP Processor flash FAIL!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
-              ((TORLERIOComPort)e.COMPort).Log(exc.Message, null, Globals.LogType.ERROR);
-              e.COMPort.Status = ComStatus.ERROR;
+              ((TORLERIOComPort)e.COMPort)?.Log("DSP Processor flash FAIL!", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.WARNING);
+              ((TORLERIOComPort)e.COMPort)?.Log(exc.Message, null, Globals.LogType.ERROR);
+              e.COMPort?.Status = ComStatus.ERROR;
             }
         }
       }
