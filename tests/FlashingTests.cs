@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading.Tasks;
 using DorbeVex;
 using DorbeVex.flashing;
 using IntelHex;
@@ -229,6 +230,22 @@ namespace Tests
             new TexasDSP().DoWork(null, dspArgs);
             Assert.False(dspArgs.Success);
             Assert.StartsWith("Invalid COM port specified", dspArgs.ErrorText);
+        }
+
+        [Fact]
+        public void WaitForAnUpdateStatusBitThatStaysClearEndsAtTheTimeout()
+        {
+            // The drive answers every read, but FwUpdStatus stays 0.
+            using (var inverter = new Inverter(Inverter.ShippedDefinition(), 1))
+            {
+                var port = new TORLERIOComPort(inverter.PortName);
+                port.ConnectForReading(Globals.Default);
+                port.OpenCOMPort(false);
+                var wait = Task.Run(() => ResetHelper.WaitForFirmwareUpdateStatus(port, Globals.Default, FwImgStatus.StatusCopImgRcvdOk, 1));
+                Assert.True(wait.Wait(10000));
+                Assert.False(wait.Result);
+                port.Close();
+            }
         }
     }
 }

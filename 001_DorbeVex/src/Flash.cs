@@ -48,10 +48,6 @@ namespace DorbeVex
           try
           {
             torlerioCom.ReadParameters(psOkToDisconnect, info);
-            // The timer restarts on every successful read, so timeout only counts time since the
-            // last good read; while reads keep working and the bit stays clear, the loop never
-            // ends.
-            now = DateTime.Now;
 
             if ((psOkToDisconnect.Value & (int)status) > 0)
               return true;
