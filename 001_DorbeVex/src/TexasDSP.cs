@@ -191,8 +191,8 @@ namespace DorbeVex
 
         // Maximum of 20 tries.
       PerformanceCounter pc = new PerformanceCounter();
-      // cc starts at 0 and the loop runs while cc<=20, so there are 21 writes before cc>20 reports
-      // failure.
+      // cc starts at 0 and the loop runs while cc<=20, so there are 21 writes before failure is
+      // reported; an answer to the last of them still counts.
       while ((cc <= 20)  && (inBuffer.Count == 0))
       {
           ++cc;
@@ -216,7 +216,7 @@ namespace DorbeVex
               break;
       }
       
-      if (cc > 20)
+      if (inBuffer.Count == 0)
       {
           ((TORLERIOComPort)e.COMPort).Log("No response from DSP.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
           e.COMPort.Status = ComStatus.ERROR;
