@@ -102,9 +102,7 @@ namespace DorbeVex
             {
                 thread.ReportProgress(percent, state);
             }
-            // Prints the last stored percentage field, not the percent argument. The two can
-            // differ.
-            Console.WriteLine(string.Format("{0}% : {1}", percentage, state));
+            Console.WriteLine(string.Format("{0}% : {1}", percent, state));
         }
 
         protected virtual void Connect(FlashG3ParameterArgs e)
@@ -303,9 +301,9 @@ namespace DorbeVex
                 {
                     // Uses only the first ready, removable, FAT-formatted drive. Copying stops
                     // after that drive, even if some files are skipped.
-                    if (pathList[index].DriveFormat.StartsWith("FAT") &&
+                    if (pathList[index].IsReady &&
                         pathList[index].DriveType == DriveType.Removable &&
-                        pathList[index].IsReady)
+                        pathList[index].DriveFormat.StartsWith("FAT"))
                     {
                         var savePath = pathList[index].Name + "G3_FW\\";
 
@@ -346,8 +344,7 @@ namespace DorbeVex
             }
             catch
             {
-                // Any I/O error, including one from a drive that is not ready, is replaced with a
-                // generic message and the cause is lost.
+                // Any I/O error is replaced with a generic message and the cause is lost.
                 throw new Exception("Failed to copy FW files to target");
             }
 
