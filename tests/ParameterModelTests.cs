@@ -49,6 +49,28 @@ namespace Tests
         }
 
         [Fact]
+        public void A24BitValueKeepsItsHighByteWhenLoadedAndCopied()
+        {
+            // A file's HighValue is merged into bits 24-31 when the value is read.
+            var entry = new ParameterNode("E0200", "E-log-1", "", "", 1, "h", true) { spec24bit = true, OldHighValue = 2, Value = 5 };
+            Assert.Equal(2, entry.HighValue);
+            Assert.Equal(0.5, entry.RealValue);
+            var copy = new ParameterNode(entry);
+            Assert.Equal("E-log-1", copy.Name);
+            Assert.Equal(0.5, copy.RealValue);
+        }
+
+        [Fact]
+        public void ModbusStepsStopAtTheRegisterLimit()
+        {
+            var node = new ParameterNode("E0104", "Torque", "", "", 0, "%", false) { ModbusID = 0x104, ModbusDecimals = 1 };
+            node.Inverterinfo = new BasicInverterInfo { Protocol = Protocol.MODBUS_RTU };
+            node.RealValue = 6553.5;
+            node.Increase();
+            Assert.Equal(6553.5, node.RealValue);
+        }
+
+        [Fact]
         public void ARowTakesBackTheTextItShowsInEachFormat()
         {
             // Send, Save and a copy put the row's text into the parameter (ConfirmParameter).

@@ -193,12 +193,12 @@ namespace ZenvoRia
              }
              set 
              {
-                 // The pending high part is added from bit 16 up and then cleared, so it is merged
-                 // only once. OldHighValue 2 with value 5 gives 5 + 131072 = 131077.
+                 // The pending high part is added at bits 24-31, where HighValue reads it, and then
+                 // cleared, so it is merged only once. OldHighValue 2 with value 5 gives 0x02000005.
                  this.value = value;
                  if (OldHighValue > 0)
                  {
-                     this.value += OldHighValue << 16;
+                     this.value += OldHighValue << 24;
                      //The param value is now updated, remove the old value.
                      OldHighValue = 0;
                  }
@@ -253,6 +253,11 @@ namespace ZenvoRia
 
             ParameterNode node = f as ParameterNode;
             this.ID = node.ID;
+            this.Name = node.Name;
+            this.nextID = node.nextID;
+            this.spec24bit = node.spec24bit;
+            this.PROG = node.PROG;
+            this.Range = node.Range;
             this.Digits = node.Digits;
             this.Unit = node.Unit;
             this.Description = node.Description;
@@ -317,7 +322,7 @@ namespace ZenvoRia
         /// Copies only members of other that differ from their defaults, so a default in other (for
         /// example Step 1 or Value 0) never overwrites a value here. The options list is shared by
         /// reference. OldHighValue is copied before Value so the setter merges it: high 1 with
-        /// value 10 gives 65546.
+        /// value 10 gives 0x0100000A.
         /// </summary>
         public void CopyValues(ParameterNode other)
         {
@@ -569,8 +574,9 @@ namespace ZenvoRia
         {
             get
             {
-                // Min -32768 with Digits 2 gives -327.68.
-                return Min / Math.Pow(10, Digits);
+                // Scaled by the current protocol's decimals, as the value is: Min -32768 with 2
+                // gives -327.68.
+                return Min / Math.Pow(10, RealDigits);
             }
         }
         [XmlIgnore]
@@ -578,7 +584,7 @@ namespace ZenvoRia
         {
             get
             {
-                return Max / Math.Pow(10, Digits);
+                return Max / Math.Pow(10, RealDigits);
             }
         }
 
