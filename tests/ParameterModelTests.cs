@@ -27,18 +27,24 @@ namespace Tests
         }
 
         [Fact]
-        public void ParametersOutsideTheFirmwareRangeAreNotFound()
+        public void ParametersOutsideTheFirmwareRangeOrHiddenAreNotFound()
         {
             TORLERIOSinus inverter = Definition();
             inverter.Fw = 300;
             Assert.Null(inverter.GetParameters<ParameterNode>().Find(n => n.ID == "E0103"));
             Assert.NotNull(inverter.GetParameter("E0100"));
+            inverter.Fw = 430;
+            inverter.GetParameter("E0103").Hidden = true;
+            Assert.Null(inverter.GetParameters<ParameterNode>(true, true).Find(n => n.ID == "E0103"));
         }
 
         [Fact]
         public void SetVersionPicksAKnownVersionElseFallsBackByFirmware()
         {
             TORLERIOSinus inverter = Definition();
+            TORLERIOSinus.Versions = null;
+            inverter.SetVersion(427);
+            Assert.Equal(Protocol.TORLERIO_SERIAL, inverter.Protocols);
             inverter.SelectableVersion = new List<ZenvoRia.Version> { new ZenvoRia.Version { Fw = 420, Protocols = Protocol.MODBUS_RTU } };
             inverter.SetVersion(420);
             Assert.Equal(Protocol.MODBUS_RTU, inverter.Protocols);

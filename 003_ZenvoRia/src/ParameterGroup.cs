@@ -141,8 +141,7 @@ namespace ZenvoRia
 
         /// <summary>
         /// Returns matching groups as well as parameters. A hidden group is skipped along with its
-        /// whole subtree. Nested levels are queried with excludeHidden false, so Hidden is checked
-        /// only at this level.
+        /// whole subtree. Nested levels are queried with the same excludeHidden.
         /// </summary>
         public override List<T> GetParameters<T>(bool excludeHidden, bool includeErrorLog)
         {
@@ -156,7 +155,7 @@ namespace ZenvoRia
                     if (group is T)
                         list.Add((T)(object)group);
 
-                    list.AddRange(group.GetParameters<T>(false, includeErrorLog));
+                    list.AddRange(group.GetParameters<T>(excludeHidden, includeErrorLog));
                 }
             }
 

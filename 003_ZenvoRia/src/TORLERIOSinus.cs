@@ -181,7 +181,7 @@ namespace ZenvoRia
         /// </summary>
         public void SetVersion(int fw)
         {
-            foreach (Version v in SelectableVersion) if (v.Fw == fw) { SelectedVersion = v; return; }
+            if (SelectableVersion != null) foreach (Version v in SelectableVersion) if (v.Fw == fw) { SelectedVersion = v; return; }
 
             SelectedVersion = new Version() { Fw = fw, Protocols = (fw >= 428 ? Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII : Protocol.TORLERIO_SERIAL) };
         }
@@ -236,13 +236,13 @@ namespace ZenvoRia
 			}
 		}
 		/// <summary>
-		/// Orders by MinCopVersion, descending. It never returns 0, and obj must be a TORLERIOSinus
+		/// Orders by MinCopVersion, descending; equal versions give 0. obj must be a TORLERIOSinus
 		/// or a null dereference follows.
 		/// </summary>
 		int IComparable.CompareTo(Object obj)
 		{
 			TORLERIOSinus dec = obj as TORLERIOSinus;
-			if (MinCopVersion < dec.MinCopVersion) return 1; else return -1;
+			return dec.MinCopVersion.CompareTo(MinCopVersion);
 
 		}
 		#region Implement interface INode
