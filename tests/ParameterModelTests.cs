@@ -27,18 +27,24 @@ namespace Tests
         }
 
         [Fact]
-        public void ParametersOutsideTheFirmwareRangeAreNotFound()
+        public void ParametersOutsideTheFirmwareRangeOrHiddenAreNotFound()
         {
             TORLERIOSinus inverter = Definition();
             inverter.Fw = 300;
             Assert.Null(inverter.GetParameters<ParameterNode>().Find(n => n.ID == "E0103"));
             Assert.NotNull(inverter.GetParameter("E0100"));
+            inverter.Fw = 430;
+            inverter.GetParameter("E0103").Hidden = true;
+            Assert.Null(inverter.GetParameters<ParameterNode>(true, true).Find(n => n.ID == "E0103"));
         }
 
         [Fact]
         public void SetVersionPicksAKnownVersionElseFallsBackByFirmware()
         {
             TORLERIOSinus inverter = Definition();
+            TORLERIOSinus.Versions = null;
+            inverter.SetVersion(427);
+            Assert.Equal(Protocol.TORLERIO_SERIAL, inverter.Protocols);
             inverter.SelectableVersion = new List<ZenvoRia.Version> { new ZenvoRia.Version { Fw = 420, Protocols = Protocol.MODBUS_RTU } };
             inverter.SetVersion(420);
             Assert.Equal(Protocol.MODBUS_RTU, inverter.Protocols);
@@ -46,6 +52,28 @@ namespace Tests
             Assert.Equal(Protocol.TORLERIO_SERIAL | Protocol.MODBUS_RTU | Protocol.MODBUS_ASCII, inverter.Protocols);
             inverter.SetVersion(427);
             Assert.Equal(Protocol.TORLERIO_SERIAL, inverter.Protocols);
+        }
+
+        [Fact]
+        public void A24BitValueKeepsItsHighByteWhenLoadedAndCopied()
+        {
+            // A file's HighValue is merged into bits 24-31 when the value is read.
+            var entry = new ParameterNode("E0200", "E-log-1", "", "", 1, "h", true) { spec24bit = true, OldHighValue = 2, Value = 5 };
+            Assert.Equal(2, entry.HighValue);
+            Assert.Equal(0.5, entry.RealValue);
+            var copy = new ParameterNode(entry);
+            Assert.Equal("E-log-1", copy.Name);
+            Assert.Equal(0.5, copy.RealValue);
+        }
+
+        [Fact]
+        public void ModbusStepsStopAtTheRegisterLimit()
+        {
+            var node = new ParameterNode("E0104", "Torque", "", "", 0, "%", false) { ModbusID = 0x104, ModbusDecimals = 1 };
+            node.Inverterinfo = new BasicInverterInfo { Protocol = Protocol.MODBUS_RTU };
+            node.RealValue = 6553.5;
+            node.Increase();
+            Assert.Equal(6553.5, node.RealValue);
         }
 
         [Fact]
