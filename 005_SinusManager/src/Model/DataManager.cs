@@ -184,7 +184,7 @@ namespace SinusManager.Model
                     SaveRecentFileList();
                 }
                 var reader = new XmlSerializer(typeof(RecentFilesXML));
-                FileStream file = new FileStream(RecentFileListPath, FileMode.Open);
+                using FileStream file = new FileStream(RecentFileListPath, FileMode.Open);
                 var fileList = (RecentFilesXML)reader.Deserialize(file);
                 // An empty list serializes with Array null; the file is rewritten and read again,
                 // and the second pass sees the same null, so this branch recurses while the list
@@ -400,7 +400,7 @@ namespace SinusManager.Model
                     SaveInverterNames();
                 }
                 var reader = new XmlSerializer(typeof(FileInverterNamesXML));
-                FileStream file = new FileStream(InverterNamesPath, FileMode.Open);
+                using FileStream file = new FileStream(InverterNamesPath, FileMode.Open);
                 var fileList = (FileInverterNamesXML)reader.Deserialize(file);
                 if (fileList.Array != null)
                 {
@@ -508,7 +508,7 @@ namespace SinusManager.Model
                 while (isSaving)//fixes file still beeing accessed
                     Thread.Sleep(50);
                 var reader = new XmlSerializer(typeof(FileComSettingsXML));
-                FileStream file = new FileStream(ComPortSettingsPath, FileMode.Open);
+                using FileStream file = new FileStream(ComPortSettingsPath, FileMode.Open);
                 var fileList = (FileComSettingsXML)reader.Deserialize(file);
                 if (fileList.Array != null)
                 {
