@@ -196,7 +196,7 @@ namespace SinusManager.ViewModel
                     Status = SyncStatus.NOPOWER;
                     HasDisconnected = true;
                 }
-                else if(!HasDisconnected)
+                else if(!UsbDisconnected)
                 {
                     HasDisconnected = false;
                 }

@@ -390,6 +390,7 @@ namespace SinusManager.ViewModel
             OnPropertyChanged("MonitorLength");
             OnPropertyChanged("AppVersion");
             OnPropertyChanged("StatusRefreshRate");
+            OnPropertyChanged("RefreshStatus");
             OnPropertyChanged("CopVerifyData");
             OnPropertyChanged("CopSendExtra");
             OnPropertyChanged("KeepParamGroup");
