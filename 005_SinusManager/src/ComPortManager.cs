@@ -1353,7 +1353,7 @@ namespace SinusManager
                 }
             }
             if (a.ComSlot != null && a.SetBusy) a.ComSlot.IsBusy = true;
-            if (Globals.LogClearBeforeStart)
+            if (Globals.LogClearBeforeStart && nfoCom != null)
             {
                 nfoCom.ClearLog();
             }
@@ -1363,6 +1363,7 @@ namespace SinusManager
 
             if (CheckPort(a, nfoCom))
             {
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
             if (a.Target == null)
@@ -1437,13 +1438,14 @@ namespace SinusManager
                 }
             }
             if (a.ComSlot != null && a.SetBusy) a.ComSlot.IsBusy = true;
-            if (Globals.LogClearBeforeStart)
+            if (Globals.LogClearBeforeStart && nfoCom != null)
             {
                 nfoCom.ClearLog();
             }
             Globals.LogClearBeforeStart = false;
             if (CheckPort(a, nfoCom))
             {
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
@@ -1849,7 +1851,7 @@ namespace SinusManager
 
                     args.ParamNodeVM.GetFromInverter(args.OnlyUnmodified);
                 }
-                else if(ParamTabBars[(TORLERIOSinus)args.InverterInfo] != null)
+                else if(ParamTabBars.GetValueOrDefault((TORLERIOSinus)args.InverterInfo) != null)
                 {
                     ParamTabBars[(TORLERIOSinus)args.InverterInfo].GetAllFromInverter();
                 }
