@@ -1463,6 +1463,7 @@ namespace SinusManager
                 cop.InverterID = 0;
                 a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
                 a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
             dsp.InverterID = cop.InverterID;
@@ -1476,6 +1477,7 @@ namespace SinusManager
             {
                 a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgIdentifyFailed"), a.InverterInfo, Globals.LogType.ERROR);
                 a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
@@ -1516,6 +1518,7 @@ namespace SinusManager
                 {
                     a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
                     a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
+                    Globals.LogClearBeforeStart = clearLog;
                     return;
                 }
 
@@ -1533,6 +1536,7 @@ namespace SinusManager
             {
                 a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgFoundNoMatchSett") + a.InverterInfo.InverterID.ToString()
                     + ".\r\n" + (String)Application.Current.FindResource("MsgIfRecentlyFlashed"), a.InverterInfo, Globals.LogType.ERROR);
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
