@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using DorteVik;
 using InverterStandIn;
+using SinusManager.ViewModel;
 using WelreLor;
 using Xunit;
 using ZalroRio;
@@ -202,6 +203,17 @@ namespace Tests
             Assert.Equal(ComStatus.DONE, port.Status);
             Assert.Equal(1500, monitor.Parameters[0].Value);
             Assert.Equal(0, monitor.Parameters[1].Value);
+        }
+
+        [Fact]
+        public void CustomModbusBoxClearedByTheUserReadsAsZero()
+        {
+            ComboBoxVM<string> dataBase = new ComboBoxVM<string>(new List<string> { "Hexadecimal", "Decimal" });
+            dataBase.Select("Hexadecimal");
+            CustomCmdModbusVM.HexTextBox box = new CustomCmdModbusVM.HexTextBox(dataBase);
+            box.Text = "";
+            box.Format();
+            Assert.Equal(0, box.Dec);
         }
 
         [Theory]

@@ -28,7 +28,7 @@ namespace SinusManager.ViewModel
         private CustomCmdModbusDialog dialog;
         private StringBuilder stringBuilder;
         private ComPortVM comPort;
-        public static ComboBoxVM<string> dataBase;
+        private ComboBoxVM<string> dataBase;
         private HexTextBox writeAdrBox;
         private HexTextBox readAdrBox;
         private HexTextBox writeLengthBox;
@@ -56,18 +56,17 @@ namespace SinusManager.ViewModel
             WriteCmd = new RelayCommand(() => Write());
             readCmd = new RelayCommand(() => Read());
 
-            // The shared combo box is replaced and reset to hexadecimal, which affects every
-            // HexTextBox already bound to it.
+            // Each dialog has its own number base, starting at hexadecimal; its boxes follow it.
             DataBase = new ComboBoxVM<string>(dataBaseOptions);
             DataBase.Select("Hexadecimal");
 
             stringBuilder = new StringBuilder();
 
-            ReadAdrBox = new HexTextBox();
-            WriteAdrBox = new HexTextBox();
-            ReadLengthBox = new HexTextBox();
-            WriteLengthBox = new HexTextBox();
-            WriteDataBox = new HexTextBox();
+            ReadAdrBox = new HexTextBox(DataBase);
+            WriteAdrBox = new HexTextBox(DataBase);
+            ReadLengthBox = new HexTextBox(DataBase);
+            WriteLengthBox = new HexTextBox(DataBase);
+            WriteDataBox = new HexTextBox(DataBase);
 
             // The boxes start with one register at address 0 and data 0, so Write and Read have
             // values they can parse right away.
@@ -95,8 +94,8 @@ namespace SinusManager.ViewModel
             else
             {
                 MessageBoxTORLERIO.Show(MainWindow.instance, (string)Application.Current.FindResource("MsgModbusWinCouldNotOpen"), (string)Application.Current.FindResource("MsgInitError"), NFOBoxButton.OK, true);
-                // Close is called before the dialog exists, because Open assigns dialog only after
-                // the constructor returns.
+                // Open assigns dialog only after the constructor returns, so Close finds none, and
+                // Open then shows none.
                 Close();
             }
         }
@@ -201,7 +200,7 @@ namespace SinusManager.ViewModel
         public RelayCommand closeCmd { get; private set; }
         private void Close()
         {
-            dialog.Close();
+            dialog?.Close();
         }
 
         public static void Open(ComSlotVM comSlot)
@@ -226,6 +225,8 @@ namespace SinusManager.ViewModel
             if (!dialogVMs.ContainsKey(comPort))
             {
                 CustomCmdModbusVM dialogVM = new CustomCmdModbusVM(comPort);
+                if (ComPortManager.FindPort(comPort.Port) == null)
+                    return;
                 dialogVM.InverterID = inverterID;
                 if (dialogVM.InverterID < 1)
                     dialogVM.InverterID = 1;
@@ -340,8 +341,10 @@ namespace SinusManager.ViewModel
         public RelayCommand clearLogCmd { get; private set; }
         private void ClearLog()
         {
-            stringBuilder.Clear();
-            Log = stringBuilder.ToString();
+            // A new builder rather than Clear, since a running exchange appends to the log on
+            // the worker thread.
+            stringBuilder = new StringBuilder();
+            Log = "";
         }
 
         public RelayCommand hexDataChangedCmd { get; private set; }
@@ -613,9 +616,11 @@ namespace SinusManager.ViewModel
         {
             string decText;
             string hexText;
+            ComboBoxVM<string> dataBase;
 
-            public HexTextBox()
+            public HexTextBox(ComboBoxVM<string> dataBase)
             {
+                this.dataBase = dataBase;
                 textChangedCmd = new RelayCommand(() => TextChanged()); 
                 Text = "0";
             }
@@ -634,8 +639,7 @@ namespace SinusManager.ViewModel
             {
                 get
                 {
-                    // Reads the static dataBase, so every HexTextBox in every open dialog follows
-                    // the number base of the most recently created view model.
+                    // Follows the number base of the dialog this box belongs to.
                     if (dataBase.Value == "Decimal")
                     {
                         return decText;
@@ -720,9 +724,8 @@ namespace SinusManager.ViewModel
             {
                 get
                 {
-                    // Throws if decText is empty. The Text setter can clear it with an empty
-                    // value, and Write and Read read Dec without guarding against that.
-                    return int.Parse(decText);
+                    // A box the user cleared (the Text setter empties decText) reads as 0.
+                    return String.IsNullOrEmpty(decText) ? 0 : int.Parse(decText);
                 }
                 set
                 {
