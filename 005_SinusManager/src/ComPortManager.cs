@@ -1353,7 +1353,7 @@ namespace SinusManager
                 }
             }
             if (a.ComSlot != null && a.SetBusy) a.ComSlot.IsBusy = true;
-            if (Globals.LogClearBeforeStart)
+            if (Globals.LogClearBeforeStart && nfoCom != null)
             {
                 nfoCom.ClearLog();
             }
@@ -1363,6 +1363,7 @@ namespace SinusManager
 
             if (CheckPort(a, nfoCom))
             {
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
             if (a.Target == null)
@@ -1437,13 +1438,14 @@ namespace SinusManager
                 }
             }
             if (a.ComSlot != null && a.SetBusy) a.ComSlot.IsBusy = true;
-            if (Globals.LogClearBeforeStart)
+            if (Globals.LogClearBeforeStart && nfoCom != null)
             {
                 nfoCom.ClearLog();
             }
             Globals.LogClearBeforeStart = false;
             if (CheckPort(a, nfoCom))
             {
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
@@ -1461,6 +1463,7 @@ namespace SinusManager
                 cop.InverterID = 0;
                 a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
                 a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
             dsp.InverterID = cop.InverterID;
@@ -1474,6 +1477,7 @@ namespace SinusManager
             {
                 a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgIdentifyFailed"), a.InverterInfo, Globals.LogType.ERROR);
                 a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
@@ -1514,6 +1518,7 @@ namespace SinusManager
                 {
                     a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("LogNoInvertResp"), a.InverterInfo, Globals.LogType.ERROR);
                     a.ComSlot.torlerioComPort.Log(ex.Message, null, Globals.LogType.MESSAGE);
+                    Globals.LogClearBeforeStart = clearLog;
                     return;
                 }
 
@@ -1531,6 +1536,7 @@ namespace SinusManager
             {
                 a.ComSlot.torlerioComPort.Log((String)Application.Current.FindResource("MsgFoundNoMatchSett") + a.InverterInfo.InverterID.ToString()
                     + ".\r\n" + (String)Application.Current.FindResource("MsgIfRecentlyFlashed"), a.InverterInfo, Globals.LogType.ERROR);
+                Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
@@ -1849,7 +1855,7 @@ namespace SinusManager
 
                     args.ParamNodeVM.GetFromInverter(args.OnlyUnmodified);
                 }
-                else if(ParamTabBars[(TORLERIOSinus)args.InverterInfo] != null)
+                else if(ParamTabBars.GetValueOrDefault((TORLERIOSinus)args.InverterInfo) != null)
                 {
                     ParamTabBars[(TORLERIOSinus)args.InverterInfo].GetAllFromInverter();
                 }
