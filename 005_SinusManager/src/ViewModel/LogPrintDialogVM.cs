@@ -82,21 +82,15 @@ namespace SinusManager.ViewModel
                 List<LogEntry> entries = new List<LogEntry>();
                 for (int lineCnt = 0, i = loopStart; i >= 0; i--)
                 {
-                    if (i == 0)
-                    {
-                        // Reaching the oldest entry forces the loop below to end after this page,
-                        // however many pages were requested.
-                        pageCount = 10000;//there is a bug on the last page not printing all lines
-                    }
                     // Entries hidden by the log view's filter are skipped and take no lines.
                     if (View.LogDialog.LogFilter(logDialog.LogEntries[i]))
                     {
 
                         int tmp = GetLineCount(logDialog.LogEntries[i]);
                         // An entry that does not fit starts the next page, which resumes at this
-                        // same index. A single entry taller than a page never fits, and that page
-                        // stays empty.
-                        if ((lineCnt + tmp) >= LINESPERPAGE)
+                        // same index. An entry taller than a page goes on an empty page of its
+                        // own.
+                        if (lineCnt > 0 && (lineCnt + tmp) >= LINESPERPAGE)
                         {
                             loopStart = i;
                             i = 0;
@@ -107,6 +101,12 @@ namespace SinusManager.ViewModel
                             lineCnt += tmp;
                             entries.Add(logDialog.LogEntries[i]);
                         }
+                    }
+                    if (i == 0)
+                    {
+                        // Placing or skipping the oldest entry forces the loop below to end after
+                        // this page, however many pages were requested.
+                        pageCount = 10000;
                     }
                 }
                 Application.Current.Dispatcher.Invoke(new Action(() =>
