@@ -24,7 +24,7 @@ namespace SinusManager.ViewModel
         {
             bool includeElog = true;
             // Yes keeps the error log, No leaves it out, and Cancel aborts the report entirely.
-            MessageBoxResult mbr = MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgIncludeErrorLog"), (string)Application.Current.FindResource("MsgIncludeErrorLogTitle"), NFOBoxButton.YesNo, false);
+            MessageBoxResult mbr = MessageBoxTORLERIO.Show((string)Application.Current.FindResource("MsgIncludeErrorLog"), (string)Application.Current.FindResource("MsgIncludeErrorLogTitle"), NFOBoxButton.YesNoCancel, false);
             if (mbr == MessageBoxResult.No) includeElog = false;
             else if (mbr == MessageBoxResult.Cancel) return;
 
@@ -47,13 +47,12 @@ namespace SinusManager.ViewModel
         public void Initialize(ParamTabBarVM paramTabBar, bool includeElog)
         {
             this.paramTabBar = paramTabBar;
-            Mouse.OverrideCursor = Cursors.Wait;
 
             inverterInfoPanel = ComPortManager.GetInverterInfoPanel(paramTabBar.Inverter);
 
-            // Without an info panel no report is built. The wait cursor set just above is then
-            // left in place.
+            // Without an info panel no report is built, and the cursor is left as it was.
             if (inverterInfoPanel == null) return;
+            Mouse.OverrideCursor = Cursors.Wait;
 
             // Leaving out the error log also leaves out the Hidden group.
             if (!includeElog)
