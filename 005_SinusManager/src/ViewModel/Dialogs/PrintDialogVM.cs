@@ -80,11 +80,18 @@ namespace SinusManager.ViewModel.Dialogs
                         filename = saveFileDialog.FileName;
 
                     XpsDocument xpsDocument = new XpsDocument(filename, FileAccess.Write, CompressionOption.Maximum);
-                    XpsDocumentWriter xpsWriter = XpsDocument.CreateXpsDocumentWriter(xpsDocument);
-                    xpsWriter.Write(fixedDoc);
-                    // The package must be closed before the converter reads the file, so that the
-                    // written pages are flushed and the file is released.
-                    xpsDocument.Close();
+                    try
+                    {
+                        XpsDocumentWriter xpsWriter = XpsDocument.CreateXpsDocumentWriter(xpsDocument);
+                        xpsWriter.Write(fixedDoc);
+                    }
+                    finally
+                    {
+                        // The package must be closed before the converter reads the file, so that
+                        // the written pages are flushed and the file is released, also when
+                        // writing fails.
+                        xpsDocument.Close();
+                    }
 
                     if (exportPDF)
                     {
