@@ -131,9 +131,12 @@ namespace SinusManager.ViewModel
             if (dialogs.ContainsKey(inverter) == false)
             {
                 VoltCalibrationDialogVM dialogVM = new VoltCalibrationDialogVM(inverter);
+                // A failed constructor has shown its error and read no nodes: nothing is shown.
+                if (dialogVM.paramNodes.Count == 0)
+                    return;
 
                 // The constructor never assigns dialog, so this branch always runs and registers
-                // the view model, even after a failed constructor.
+                // the view model.
                 if (dialogVM.dialog == null)
                 {
                     dialogVM.dialog = new VoltCalibrationDialog();
@@ -174,8 +177,8 @@ namespace SinusManager.ViewModel
         /// </summary>
         private void Close()
         {
-            // Closing only acts while a run is active: it asks for confirmation, requests
-            // cancellation, then closes the window. When no run is active nothing happens here.
+            // While a run is active closing asks for confirmation, requests cancellation, then
+            // closes the window. When no run is active the window (if there is one yet) closes.
             if (backgroundWorker.IsBusy)
             {
                 if (MessageBoxTORLERIO.Show(
@@ -188,6 +191,8 @@ namespace SinusManager.ViewModel
                     dialog.Close();
                 }
             }
+            else
+                dialog?.Close();
         }
         /// <summary>
         /// Closes a dialog
@@ -199,9 +204,10 @@ namespace SinusManager.ViewModel
             {
                 dialogs[inverter].Close();
 
-                // The entry is removed whatever the answer to the confirmation prompt, so the next
-                // Open builds a new view model.
-                dialogs.Remove(inverter);
+                // The entry is removed once its window has closed, so the next Open builds a new
+                // view model; after No to the prompt the next Open shows the running dialog.
+                if (dialogs[inverter].dialog.IsClosed)
+                    dialogs.Remove(inverter);
             }
         }
 
