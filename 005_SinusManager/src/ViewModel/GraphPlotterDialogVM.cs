@@ -473,6 +473,9 @@ namespace SinusManager.ViewModel
         {
             double min = verticalAxis.DataMinimum;
             double max = verticalAxis.DataMaximum;
+            // Without data points both are NaN; the range then centres on 0.
+            if (double.IsNaN(min))
+                min = max = 0;
             double range = max - min;
             if (range <= 0)
                 range = 200;
