@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using DorteVik;
 using InverterStandIn;
+using SinusManager.ViewModel;
 using WelreLor;
 using Xunit;
 using ZalroRio;
@@ -235,6 +236,25 @@ namespace Tests
                 connection.Disconnect();
             }
             gateway.Stop();
+        }
+
+        [Fact]
+        public void ParameterRowsTakeShortIDsAndSendAnUnlistedOptionValueAsItIs()
+        {
+            // A Modbus parameter with a one-character ID gets its row; an option parameter whose
+            // value matches no option keeps that value when a send confirms it.
+            ParameterGroup misc = new ParameterGroup("Misc");
+            ParameterNode mode = new ParameterNode("M", "Mode", "", "", 0, "", false) { ModbusID = 0x300, ModbusData = new ushort[] { 0x0700 } };
+            mode.ParameterOptions.Add(new ParameterOption { Info = "Off", Value = 0 });
+            misc.Childs.Add(mode);
+            TORLERIOSinus inverter = Definition(Protocol.MODBUS_RTU);
+            inverter.Groups.Add(misc);
+            inverter.InverterID = Slave;
+
+            ParamComboNodeVM row = (ParamComboNodeVM)Assert.Single(ParamNodeVM.CreateParamNodes(null, misc, null).Result);
+            row.ConfirmParameter(false);
+
+            Assert.Equal(7, mode.RealValue);
         }
     }
 }

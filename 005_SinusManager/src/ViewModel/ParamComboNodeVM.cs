@@ -113,7 +113,9 @@ namespace SinusManager.ViewModel
         {
             if (!onlyModified || (Modified && onlyModified))
             {
-                (NodeM as ParameterNode).RealValue = ((ParameterOption)SelectedItem.Value).Value;
+                // A value with no matching option is sent back as the inverter gave it.
+                if (SelectedItem.Value is ParameterOption)
+                    (NodeM as ParameterNode).RealValue = ((ParameterOption)SelectedItem.Value).Value;
                 (NodeM as ParameterNode).Modified = true;
             }
             else

@@ -467,7 +467,7 @@ namespace SinusManager.ViewModel
 
                     ParamNodeVM newNode;
                     // Parameters whose ID starts with "E02" are treated as error-log entries.
-                    if (!string.IsNullOrEmpty(n.ID) && n.ID.Substring(0, 3) == "E02")
+                    if (!string.IsNullOrEmpty(n.ID) && n.ID.StartsWith("E02"))
                     {
                         // OPTIMAL drives get one header row, built with no model and no status,
                         // before the first error entry.
