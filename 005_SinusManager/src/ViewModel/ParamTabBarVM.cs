@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZenvoRia;
 using WelreLor;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
@@ -14,7 +15,8 @@ namespace SinusManager.ViewModel
     /// </summary>
     public class ParamTabBarVM : ObservableObject
     {
-        private Dictionary<string, ParamFrameVM> paramFrames = new Dictionary<string, ParamFrameVM>();
+        // Filled on a pool thread while the UI thread looks frames up, so it is a concurrent one.
+        private ConcurrentDictionary<string, ParamFrameVM> paramFrames = new ConcurrentDictionary<string, ParamFrameVM>();
         private ObservableCollection<ParamTabButtonVM> paramTabBtns;
         private object btnsLock = new object();
         private string currentTab = "";
@@ -46,7 +48,7 @@ namespace SinusManager.ViewModel
                         // This adds to an ObservableCollection from a pool thread; bindings need
                         // synchronized access to handle it.
                         lock (btnsLock) paramTabBtns.Add(temp);
-                        paramFrames.Add(node.Name, new ParamFrameVM(inverter, node, temp));
+                        ((IDictionary<string, ParamFrameVM>)paramFrames).Add(node.Name, new ParamFrameVM(inverter, node, temp));
                     }
                 }
             });
@@ -96,7 +98,7 @@ namespace SinusManager.ViewModel
             }
 
             // For an empty name no button matches, so the existing selection stays as it was.
-            foreach (ParamTabButtonVM temp in paramTabBtns)
+            lock (btnsLock) foreach (ParamTabButtonVM temp in paramTabBtns)
             {
                 if (temp.Name == name)
                 {
@@ -128,7 +130,7 @@ namespace SinusManager.ViewModel
 
         public void UnselectAll()
         {
-            foreach (var btn in paramTabBtns)
+            lock (btnsLock) foreach (var btn in paramTabBtns)
             {
                 btn.IsSelected = false;
             }
@@ -192,7 +194,7 @@ namespace SinusManager.ViewModel
             }
         }
 
-        public Dictionary<string, ParamFrameVM> ParamFrames
+        public ConcurrentDictionary<string, ParamFrameVM> ParamFrames
         {
             get { return paramFrames; }
         }
