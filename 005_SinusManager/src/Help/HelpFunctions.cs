@@ -15,7 +15,7 @@ namespace SinusManager.Help
             Rect bounds = element.TransformToAncestor(container).TransformBounds(new Rect(0.0, 0.0, element.ActualWidth, element.ActualHeight));
             // Only margin.Left and margin.Right narrow the area; the top and bottom margins are
             // not used.
-            Rect visibleArea = new Rect(margin.Left, 0, container.ActualWidth - margin.Right, container.ActualHeight);
+            Rect visibleArea = new Rect(margin.Left, 0, container.ActualWidth - margin.Left - margin.Right, container.ActualHeight);
 
             // An item counts as visible if either its top-left or its bottom-right corner lies in
             // the area, so partly shown items are included.
@@ -28,7 +28,8 @@ namespace SinusManager.Help
 
             foreach (var item in itemsControl.Items)
             {
-                if (((FrameworkElement)itemsControl.ItemContainerGenerator.ContainerFromItem(item)).IsUserVisible(container, margin))
+                // An item without a generated container (virtualized away) counts as hidden.
+                if (itemsControl.ItemContainerGenerator.ContainerFromItem(item) is FrameworkElement element && element.IsUserVisible(container, margin))
                 {
                     items.Add(item);
                 }

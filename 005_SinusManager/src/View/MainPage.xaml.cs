@@ -79,8 +79,8 @@ namespace SinusManager.View
                 for (int i = 0; i < PortTabs.Items.Count; i++)
                 {
                     // Sums the rendered height of every port tab container; a container that is
-                    // not generated yet would make this cast fail.
-                    realHeight += (int)((FrameworkElement)PortTabs.ItemContainerGenerator.ContainerFromIndex(i)).ActualHeight;
+                    // not generated yet (a port just added) counts as 0.
+                    realHeight += (int)((PortTabs.ItemContainerGenerator.ContainerFromIndex(i) as FrameworkElement)?.ActualHeight ?? 0);
                 }
             }
         }

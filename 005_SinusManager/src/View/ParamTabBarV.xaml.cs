@@ -59,13 +59,13 @@ namespace SinusManager.View
         {
             List<Object> visibleItems = HelpFunctions.GetVisibleItems(TabButtons, scrollViewer, 
                 new Thickness(12,0,0,0));
-            // The last partly visible tab is scrolled into view, so each click reveals it fully
-            // rather than stepping one tab further.
+            // The tab after the last visible one is scrolled into view, so each click steps one
+            // tab further.
             int lastVisibleIndex = TabButtons.Items.IndexOf(visibleItems[visibleItems.Count-1]);
-            if (lastVisibleIndex < TabButtons.Items.Count)
+            if (lastVisibleIndex < TabButtons.Items.Count - 1)
             {
                 DependencyObject container = TabButtons.ItemContainerGenerator.ContainerFromItem(
-                    TabButtons.Items[lastVisibleIndex]);
+                    TabButtons.Items[lastVisibleIndex + 1]);
                 ((FrameworkElement)container).BringIntoView();
             }
         }
