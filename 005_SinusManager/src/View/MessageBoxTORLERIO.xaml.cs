@@ -46,13 +46,13 @@ namespace SinusManager.View
         }
 
         /// <summary>
-        /// MiniumWidth was already computed in the parameterless constructor with all three buttons
-        /// active, before this layout is applied.
+        /// MiniumWidth is computed again once the layout has set which buttons are active.
         /// </summary>
         public MessageBoxTORLERIO(string text, string title, NFOBoxButton buttonLayout, bool isError = false) : this(text, title)
         {
             ApplyButtonLayout(buttonLayout);
             IsError = isError;
+            UpdateWidth();
         }
 
 		// This is a static method that can be used to create a MessageBoxTORLERIO instance and show it as a dialog

@@ -182,10 +182,9 @@ namespace SinusManager.ViewModel
         }
 
         public string Name { 
-            // The getter ignores the field the setter writes, so setting Name has no visible
-            // effect.
-            get { return baseNode.Name; }
-            set { name = value; OnPropertyChanged(nameof(name)); }
+            // A name set here is shown instead of the group's name.
+            get { return name ?? baseNode.Name; }
+            set { name = value; OnPropertyChanged(nameof(Name)); }
         }
 
         public void OpenPage()

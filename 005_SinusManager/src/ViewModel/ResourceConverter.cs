@@ -9,8 +9,8 @@ namespace SinusManager.ViewModel
     {
         public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture)
         {
-            // A null value throws here; an empty name or unknown resource key yields null.
-            string resourceName = value.ToString();
+            // A null value, an empty name or an unknown resource key yields null.
+            string resourceName = value?.ToString();
             if (!string.IsNullOrEmpty(resourceName))
             {
                 object myResource = Application.Current.TryFindResource(resourceName);
