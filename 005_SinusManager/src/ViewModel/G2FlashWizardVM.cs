@@ -667,9 +667,14 @@ namespace SinusManager.ViewModel
             CancelEnabled = true;
 
             // Reconnect runs on a task and takes _lockObj. The page change below takes the same
-            // lock, so the two never overlap, and whichever locks first runs first. 1000000 ms is
-            // about 16.7 minutes; if TryEnter times out, no page change happens.
-            Task.Factory.StartNew(() => Reconnect());
+            // lock, so the two never overlap, and whichever locks first runs first. After a
+            // successful Both flash it runs here first instead, so it cannot close and reopen the
+            // port in the middle of the DSP flash. 1000000 ms is about 16.7 minutes; if TryEnter
+            // times out, no page change happens.
+            if (args.Success && Selection == ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP)
+                Reconnect();
+            else
+                Task.Factory.StartNew(() => Reconnect());
             if (Monitor.TryEnter(_lockObj, 1000000))
             {
                 try
@@ -910,7 +915,7 @@ namespace SinusManager.ViewModel
         /// Restores the constructor's slave ID on the saved info, the VM and the port's info. It
         /// then closes and reopens the port in reading mode with savedInfo. Both waits poll every
         /// 50 ms with no timeout, and the extra 2 s passes before IsBusy is cleared. Exceptions are
-        /// logged, not rethrown, because nothing observes this task.
+        /// logged, not rethrown, because nothing observes the task it mostly runs on.
         /// </summary>
         private void Reconnect()
         {
