@@ -289,8 +289,6 @@ namespace SinusManager.ViewModel
 
             //Copy Info
             IInverterInfo info = comPort.Inverter;
-            // Kept for Reconnect, which reopens the port with this info after the Cop flash.
-            savedInfo = info;
             TORLERIOSinus sinus = comPort.Inverter;
             // With no connected inverter, the default info and the reset parameter from the XML
             // definition are used instead.
@@ -299,6 +297,8 @@ namespace SinusManager.ViewModel
                 info = Globals.Default;
                 sinus = SinusManager.Model.FileManager.ReadSinusXml();
             }
+            // Kept for Reconnect, which reopens the port with this info after the Cop flash.
+            savedInfo = info;
 
             SinusManager.Model.ReadParameterArgs args = new SinusManager.Model.ReadParameterArgs(info, (ComSlotVM)comPort, (INode)sinus.GetParameter(ParameterFunction.Reset), false, false);
             worker.RunWorkerAsync(args);
@@ -941,7 +941,7 @@ namespace SinusManager.ViewModel
                     Thread.Sleep(2000);
                     comPort.IsBusy = false;
 
-                    InverterInfoPanelVM vm = ComPortManager.GetInverterInfoPanel(comPort.Inverter);
+                    InverterInfoPanelVM vm = comPort.Inverter == null ? null : ComPortManager.GetInverterInfoPanel(comPort.Inverter);
                     if (vm != null)
                         vm.UpdateFW();
                 }
