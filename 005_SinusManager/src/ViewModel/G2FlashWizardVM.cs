@@ -283,7 +283,13 @@ namespace SinusManager.ViewModel
             {
                 WorkerReportsProgress = true
             };
-            worker.DoWork += WorkThreadSoftwareReset_DoWork;
+            // A serial error in the reset is logged and ends it as unsuccessful, like a failed sync,
+            // so the completion still gets the args and shows the manual reset page.
+            worker.DoWork += (s, e) =>
+            {
+                try { WorkThreadSoftwareReset_DoWork(s, e); }
+                catch (Exception ex) { torlerioComPort.Log(ex.Message, torlerioComPort.Inverterinfo, Globals.LogType.ERROR); }
+            };
             worker.RunWorkerCompleted += WorkThreadSoftwareReset_RunWorkerCompleted;
             worker.ProgressChanged += WorkThreadSoftwareReset_ProgressChanged;
 
