@@ -127,8 +127,6 @@ namespace SinusManager.ViewModel
         /// </summary>
         private void Install()
         {
-            comPort.IsBusy = true;
-
             bool hexValid = true;
             if (Selection == SmartFlashJobs.ONLY_COP || Selection == SmartFlashJobs.BOTH_COP_AND_DSP)
             {
@@ -167,6 +165,7 @@ namespace SinusManager.ViewModel
 
             if (hexValid)
             {
+                comPort.IsBusy = true;
                 torlerioComPort = (TORLERIOComPort)ComPortManager.FindPort(comPort.Port);
                 if (Globals.LogClearBeforeStart)
                     torlerioComPort.ClearLog();
