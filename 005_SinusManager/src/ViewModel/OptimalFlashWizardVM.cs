@@ -441,10 +441,10 @@ namespace SinusManager.ViewModel
 
             foreach (DfuDataChunk chunk in dfudatafile.Data)
             {
-                // Runs ElementSize / maxWriteBlockSize + 1 times. Skip/Take hands the last pass
+                // Runs once per block counted in totalPackages. Skip/Take hands the last pass
                 // whatever bytes remain, so 1000 bytes with a 256-byte block size give blocks of
                 // 256, 256, 256 and 232.
-                for (uint i = 0; i <= (chunk.ElementSize / (uint)maxWriteBlockSize); i++)
+                for (uint i = 0; i * maxWriteBlockSize < chunk.ElementSize; i++)
                 {
                     byte[] block = chunk.ElementData.Skip((int)maxWriteBlockSize * (int)i).Take((int)maxWriteBlockSize).ToArray();
                     // The product is computed as a long so 100 * packageProceeded cannot overflow
