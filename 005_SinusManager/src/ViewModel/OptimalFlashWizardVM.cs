@@ -536,7 +536,10 @@ namespace SinusManager.ViewModel
             }
             catch (Exception ex)
             {
-                // The port is closed before the error is passed on to RunWorkerCompleted.
+                // The timeout and retries are restored and the port is closed before the error is
+                // passed on to RunWorkerCompleted.
+                Globals.TimeOut = oldTimeOut;
+                Globals.Retries = oldRetries;
                 port.Close();
                 throw ex;
             }
