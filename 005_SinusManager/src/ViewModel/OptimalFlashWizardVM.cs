@@ -640,6 +640,7 @@ namespace SinusManager.ViewModel
             MessageBoxTORLERIO.Show(MainWindow.instance, error, Application.Current.FindResource("MsgError") as string, NFOBoxButton.OK);
             isFinished = false;
             IsInstalling = false;
+            comPort.IsBusy = false;
             Cancel();
         }
         #endregion Background Worker
