@@ -22,12 +22,11 @@ namespace SinusManager.View
 
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Put the caret on the last character so the newest text stays in view; Max keeps the
-            // index at 0 instead of -1 when the box is empty.
-            fileBox.CaretIndex = System.Math.Max(0, fileBox.Text.Length - 1);
+            // Put the caret after the last character so the newest text stays in view.
+            fileBox.CaretIndex = fileBox.Text.Length;
             Rect a = fileBox.GetRectFromCharacterIndex(fileBox.CaretIndex);
-            // Scroll horizontally to the right edge of that character, so the end of a long
-            // single-line path stays visible.
+            // Scroll horizontally to the caret, the right edge of the last character, so the end
+            // of a long single-line path stays visible.
             fileBox.ScrollToHorizontalOffset(a.Right);
         }
         private void LogBox_TextChanged(object sender, TextChangedEventArgs e)
