@@ -127,8 +127,6 @@ namespace SinusManager.ViewModel
         /// </summary>
         private void Install()
         {
-            comPort.IsBusy = true;
-
             bool hexValid = true;
             if (Selection == SmartFlashJobs.ONLY_COP || Selection == SmartFlashJobs.BOTH_COP_AND_DSP)
             {
@@ -167,6 +165,7 @@ namespace SinusManager.ViewModel
 
             if (hexValid)
             {
+                comPort.IsBusy = true;
                 torlerioComPort = (TORLERIOComPort)ComPortManager.FindPort(comPort.Port);
                 if (Globals.LogClearBeforeStart)
                     torlerioComPort.ClearLog();
@@ -283,14 +282,18 @@ namespace SinusManager.ViewModel
             {
                 WorkerReportsProgress = true
             };
-            worker.DoWork += WorkThreadSoftwareReset_DoWork;
+            // A serial error in the reset is logged and ends it as unsuccessful, like a failed sync,
+            // so the completion still gets the args and shows the manual reset page.
+            worker.DoWork += (s, e) =>
+            {
+                try { WorkThreadSoftwareReset_DoWork(s, e); }
+                catch (Exception ex) { torlerioComPort.Log(ex.Message, torlerioComPort.Inverterinfo, Globals.LogType.ERROR); }
+            };
             worker.RunWorkerCompleted += WorkThreadSoftwareReset_RunWorkerCompleted;
             worker.ProgressChanged += WorkThreadSoftwareReset_ProgressChanged;
 
             //Copy Info
             IInverterInfo info = comPort.Inverter;
-            // Kept for Reconnect, which reopens the port with this info after the Cop flash.
-            savedInfo = info;
             TORLERIOSinus sinus = comPort.Inverter;
             // With no connected inverter, the default info and the reset parameter from the XML
             // definition are used instead.
@@ -299,6 +302,8 @@ namespace SinusManager.ViewModel
                 info = Globals.Default;
                 sinus = SinusManager.Model.FileManager.ReadSinusXml();
             }
+            // Kept for Reconnect, which reopens the port with this info after the Cop flash.
+            savedInfo = info;
 
             SinusManager.Model.ReadParameterArgs args = new SinusManager.Model.ReadParameterArgs(info, (ComSlotVM)comPort, (INode)sinus.GetParameter(ParameterFunction.Reset), false, false);
             worker.RunWorkerAsync(args);
@@ -667,9 +672,14 @@ namespace SinusManager.ViewModel
             CancelEnabled = true;
 
             // Reconnect runs on a task and takes _lockObj. The page change below takes the same
-            // lock, so the two never overlap, and whichever locks first runs first. 1000000 ms is
-            // about 16.7 minutes; if TryEnter times out, no page change happens.
-            Task.Factory.StartNew(() => Reconnect());
+            // lock, so the two never overlap, and whichever locks first runs first. After a
+            // successful Both flash it runs here first instead, so it cannot close and reopen the
+            // port in the middle of the DSP flash. 1000000 ms is about 16.7 minutes; if TryEnter
+            // times out, no page change happens.
+            if (args.Success && Selection == ZenvoRia.SmartFlashJobs.BOTH_COP_AND_DSP)
+                Reconnect();
+            else
+                Task.Factory.StartNew(() => Reconnect());
             if (Monitor.TryEnter(_lockObj, 1000000))
             {
                 try
@@ -910,7 +920,7 @@ namespace SinusManager.ViewModel
         /// Restores the constructor's slave ID on the saved info, the VM and the port's info. It
         /// then closes and reopens the port in reading mode with savedInfo. Both waits poll every
         /// 50 ms with no timeout, and the extra 2 s passes before IsBusy is cleared. Exceptions are
-        /// logged, not rethrown, because nothing observes this task.
+        /// logged, not rethrown, because nothing observes the task it mostly runs on.
         /// </summary>
         private void Reconnect()
         {
@@ -936,7 +946,7 @@ namespace SinusManager.ViewModel
                     Thread.Sleep(2000);
                     comPort.IsBusy = false;
 
-                    InverterInfoPanelVM vm = ComPortManager.GetInverterInfoPanel(comPort.Inverter);
+                    InverterInfoPanelVM vm = comPort.Inverter == null ? null : ComPortManager.GetInverterInfoPanel(comPort.Inverter);
                     if (vm != null)
                         vm.UpdateFW();
                 }

@@ -441,10 +441,10 @@ namespace SinusManager.ViewModel
 
             foreach (DfuDataChunk chunk in dfudatafile.Data)
             {
-                // Runs ElementSize / maxWriteBlockSize + 1 times. Skip/Take hands the last pass
+                // Runs once per block counted in totalPackages. Skip/Take hands the last pass
                 // whatever bytes remain, so 1000 bytes with a 256-byte block size give blocks of
                 // 256, 256, 256 and 232.
-                for (uint i = 0; i <= (chunk.ElementSize / (uint)maxWriteBlockSize); i++)
+                for (uint i = 0; i * maxWriteBlockSize < chunk.ElementSize; i++)
                 {
                     byte[] block = chunk.ElementData.Skip((int)maxWriteBlockSize * (int)i).Take((int)maxWriteBlockSize).ToArray();
                     // The product is computed as a long so 100 * packageProceeded cannot overflow
@@ -536,7 +536,10 @@ namespace SinusManager.ViewModel
             }
             catch (Exception ex)
             {
-                // The port is closed before the error is passed on to RunWorkerCompleted.
+                // The timeout and retries are restored and the port is closed before the error is
+                // passed on to RunWorkerCompleted.
+                Globals.TimeOut = oldTimeOut;
+                Globals.Retries = oldRetries;
                 port.Close();
                 throw ex;
             }
@@ -637,6 +640,7 @@ namespace SinusManager.ViewModel
             MessageBoxTORLERIO.Show(MainWindow.instance, error, Application.Current.FindResource("MsgError") as string, NFOBoxButton.OK);
             isFinished = false;
             IsInstalling = false;
+            comPort.IsBusy = false;
             Cancel();
         }
         #endregion Background Worker
