@@ -17,16 +17,16 @@ namespace SinusManager.View
 
         private void DSPBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Same as the CoP box: clamp to 0 for empty text, then scroll to the last character's
-            // right edge so the end of the text stays visible.
-            dspBox.CaretIndex = System.Math.Max(0, dspBox.Text.Length - 1);
+            // Same as the CoP box: put the caret after the last character, then scroll to it so
+            // the end of the text stays visible.
+            dspBox.CaretIndex = dspBox.Text.Length;
             Rect a = dspBox.GetRectFromCharacterIndex(dspBox.CaretIndex);
             dspBox.ScrollToHorizontalOffset(a.Right);
         }
 
         private void CoPBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            copBox.CaretIndex = System.Math.Max(0, copBox.Text.Length - 1);
+            copBox.CaretIndex = copBox.Text.Length;
             Rect a = copBox.GetRectFromCharacterIndex(copBox.CaretIndex);
             copBox.ScrollToHorizontalOffset(a.Right);
         }
