@@ -84,6 +84,15 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData(0)]
+        [InlineData(57600)]
+        public void AFlashConnectOpensAPortNeverConnectedBefore(int copBaudRate)
+        {
+            if (copBaudRate == 0) port.ConnectForDspFlash(); else port.ConnectForCoPFlash(copBaudRate);
+            Assert.True(port.IsOpen);
+        }
+
+        [Theory]
         [InlineData(Protocol.TORLERIO_SERIAL)]
         [InlineData(Protocol.MODBUS_RTU)]
         public void FindsTheDriveByScanningSlaveIDs(Protocol protocol)

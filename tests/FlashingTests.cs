@@ -92,9 +92,7 @@ namespace Tests
         private static (Inverter, TORLERIOComPort) Connect(Bootloader bootloader)
         {
             var inverter = new Inverter(Inverter.ShippedDefinition(), 1) { Bootloader = bootloader };
-            var port = new TORLERIOComPort(inverter.PortName);
-            port.ConnectForReading(Globals.Default);
-            return (inverter, port);
+            return (inverter, new TORLERIOComPort(inverter.PortName));
         }
 
         [Theory]

@@ -93,13 +93,13 @@ namespace DorbeVex
         /// </summary>
         protected virtual void Connect(FlashCopParameterArgs e)
         {
-            // The null check comes before SerialPort is accessed, so a null COMPort gets the
+            // The null check comes before the port is used, so a null COMPort gets the
             // explicit message.
             if (e.COMPort == null)
             {
                 throw new Exception("Invalid COM port specified.");
             }
-            if (e.COMPort.SerialPort.IsOpen) e.COMPort.Close();
+            if (e.COMPort.IsOpen) e.COMPort.Close();
 
             e.COMPort.ConnectForCoPFlash(BaudRate);
             // Clears leftover bytes so that the first reply lines up with the start of its mask.
@@ -116,7 +116,7 @@ namespace DorbeVex
         {
             try
             {
-                if (e.COMPort != null && e.COMPort.SerialPort.IsOpen) e.COMPort.Close();
+                if (e.COMPort != null && e.COMPort.IsOpen) e.COMPort.Close();
 
                 Connect(e);
                 Sync(e);

@@ -126,9 +126,7 @@ namespace WelreLor
     
       public virtual void ConnectForDspFlash()
       {
-         // Uses the SerialPort property, which is ComPort, so this throws if no port has been
-         // created yet.
-         if (SerialPort.IsOpen)
+         if (IsOpen)
          {
             Close();
          }
@@ -148,7 +146,7 @@ namespace WelreLor
 
       public virtual void ConnectForCoPFlash(int  baudrate)
       {
-         if (SerialPort.IsOpen)
+         if (IsOpen)
          {
              Close();
          }
