@@ -93,6 +93,18 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AHardwareResetClosesThePortOpenForReading(bool cop)
+        {
+            Connect(Protocol.TORLERIO_SERIAL);
+            System.IO.Ports.SerialPort reading = port.SerialPort;
+            // A pseudo-terminal has no RTS/DTR lines to pulse.
+            Assert.Throws<System.IO.IOException>(cop ? port.HardwareCopReset : port.HardwareReset);
+            Assert.False(reading.IsOpen);
+        }
+
+        [Theory]
         [InlineData(Protocol.TORLERIO_SERIAL)]
         [InlineData(Protocol.MODBUS_RTU)]
         public void FindsTheDriveByScanningSlaveIDs(Protocol protocol)

@@ -75,6 +75,7 @@ namespace WelreLor
       {
          // Assigning the using variable to ComPort means the field is left holding a disposed port
          // after this returns. The next Connect call reuses that object.
+         ComPort?.Close();
          using (ComPort = new System.IO.Ports.SerialPort(this.Name, 38400, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One))
          {
             try
@@ -104,6 +105,7 @@ namespace WelreLor
       }
       public void HardwareReset()
       {
+         ComPort?.Close();
          using (ComPort = new System.IO.Ports.SerialPort(this.Name, 38400, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One))
          {
             try
