@@ -51,16 +51,23 @@ namespace Tests
         private void Relay(TORLERIOPacket p)
         {
             line.Write(p.GetPayloadBytes(), 0, p.GetPayloadBytes().Length);
-            // The answer is whatever the line sends until it falls silent, in one packet.
-            List<byte> answer = new List<byte>();
+            // The answer is whatever the line sends until it falls silent, in two packets sent as
+            // TCP may deliver them: the first cut in its header, its rest joined to the second.
+            List<byte> answer = new List<byte>(), packets = new List<byte>();
             for (DateTime end = DateTime.Now.AddMilliseconds(200); DateTime.Now < end;)
             {
                 try { answer.Add((byte)line.ReadByte()); }
                 catch (TimeoutException) { if (answer.Count > 0) break; }
             }
-            TORLERIOPacket reply = new TORLERIOPacket(mac, TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA, false, ++id);
-            reply.SetPayloadBytes(answer.ToArray());
-            client.Client.Send(reply.GetPacketData());
+            foreach (List<byte> half in new[] { answer.GetRange(0, answer.Count / 2), answer.GetRange(answer.Count / 2, answer.Count - answer.Count / 2) })
+            {
+                TORLERIOPacket reply = new TORLERIOPacket(mac, TORLERIOMessageTypes.MSG_TORLERIO_SERIALDATA, false, ++id);
+                reply.SetPayloadBytes(half.ToArray());
+                packets.AddRange(reply.GetPacketData());
+            }
+            client.Client.Send(packets.GetRange(0, 10).ToArray());
+            Thread.Sleep(50);
+            client.Client.Send(packets.GetRange(10, packets.Count - 10).ToArray());
         }
 
         private int Receive(byte[] chunk)

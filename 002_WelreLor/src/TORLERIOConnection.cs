@@ -239,15 +239,15 @@ namespace WelreLor
         }
 
         /// <summary>
-        /// Each Receive result is checked as one packet; bytes that don't form a ready packet on
-        /// their own are dropped, since the buffer is renewed every pass.
+        /// Received bytes gather in one buffer across passes; each whole packet at its front is
+        /// taken off and handled, and a partial one waits for the rest.
         /// </summary>
         private void ConnectionReader_DoWork(object sender, DoWorkEventArgs e)
         {
+            List<byte> buffer = new List<byte>();
             while (!disconnect)
             {
                 byte[] chunk = new byte[1024];
-                List<byte> buffer = new List<byte>();
                 int sizereaded = 0;
                 try
                 {
@@ -265,9 +265,10 @@ namespace WelreLor
                     buffer.Add(chunk[i]);
                 }
 
-                if (TORLERIOPacket.PacketReady(buffer))
+                while (TORLERIOPacket.PacketReady(buffer))
                 {
                     TORLERIOPacket p = new TORLERIOPacket(buffer);
+                    buffer.RemoveRange(0, p.GetPacketData().Length);
                     // Moving the counter up to the highest id seen keeps the next outgoing ids
                     // above the ones the node has used.
                     if (p.MessageID > current_messageid) current_messageid = p.MessageID;
