@@ -22,8 +22,9 @@ namespace WelreLor
         /// </summary>
         public double UpdateDeltaTime()
         {
-            TimeSpan ts = DateTime.Now - startTime;
-            startTime = DateTime.Now;
+            DateTime now = DateTime.Now;
+            TimeSpan ts = now - startTime;
+            startTime = now;
             return ts.TotalMilliseconds / 1000.0;
         }
 
