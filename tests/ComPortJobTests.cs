@@ -85,6 +85,27 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData(0)]
+        [InlineData(57600)]
+        public void AFlashConnectOpensAPortNeverConnectedBefore(int copBaudRate)
+        {
+            if (copBaudRate == 0) port.ConnectForDspFlash(); else port.ConnectForCoPFlash(copBaudRate);
+            Assert.True(port.IsOpen);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AHardwareResetClosesThePortOpenForReading(bool cop)
+        {
+            Connect(Protocol.TORLERIO_SERIAL);
+            System.IO.Ports.SerialPort reading = port.SerialPort;
+            // A pseudo-terminal has no RTS/DTR lines to pulse.
+            Assert.Throws<System.IO.IOException>(cop ? port.HardwareCopReset : port.HardwareReset);
+            Assert.False(reading.IsOpen);
+        }
+
+        [Theory]
         [InlineData(Protocol.TORLERIO_SERIAL)]
         [InlineData(Protocol.MODBUS_RTU)]
         public void FindsTheDriveByScanningSlaveIDs(Protocol protocol)
