@@ -11,7 +11,7 @@ using ZenvoRia;
 namespace Tests
 {
     /// <summary>
-    /// The inverter definition shipped next to the program (005_SinusManager/Inverters), loaded the
+    /// The inverter definition shipped next to the program (SinusManager/Inverters), loaded the
     /// way FileManager.ReadSinusXml and GetNFOSinus load it.
     /// </summary>
     [Collection("Globals")]

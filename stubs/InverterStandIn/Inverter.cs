@@ -50,7 +50,7 @@ namespace InverterStandIn
         }
 
         /// <summary>
-        /// The inverter definition the program ships (005_SinusManager/Inverters, copied next to
+        /// The inverter definition the program ships (SinusManager/Inverters, copied next to
         /// this assembly), loaded as the program loads it.
         /// </summary>
         public static TORLERIOSinus ShippedDefinition()
