@@ -741,7 +741,7 @@ namespace WelreLor
 
          ParameterNode modenode = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.UINT16 };
          ParameterNode smodenode = new ParameterNode("E00AE", "Dummy", "", "", 0, "", true);
-         ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true) { ModbusID = 676, ModbusType = ModbusType.UINT16 };
+         ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId, ModbusType = ModbusType.UINT16 };
          ParameterNode commandnode = new ParameterNode("E00AD", "Dummy", "", "", 0, "", false) { ModbusID = 664, ModbusType = ModbusType.UINT16 };
          commandnode.Value = command.value;
 
