@@ -856,7 +856,7 @@ namespace WelreLor
                    // The inverse of the packing done on read: bits 16..31 go to the second
                    // register. Example: 131071 (0x1FFFF) writes 1 here, and the low half 0xFFFF
                    // goes out through the first register.
-                   node2.Value = (int)(ushort)(node.Value >> 16); //unpack value
+                   node2.Value = (ushort)(node.Value >> 16); //unpack value
                    if (logParameters) Log("\r\n" + LogWriteParameter(node2, inverter.InverterID) + " ;Data=" + _master.LogDataParameter(node2) + " (hex)", inverter, Globals.LogType.READWRITE);
                    _master.WriteParameter(node2, inverter.InverterID);
                    // Overwritten two lines below, so node2's error status does not survive.

@@ -323,7 +323,7 @@ namespace WelreLor
                 TORLERIOPacket p = packetbuffer[0];
                 if (p.MessageType == TORLERIOMessageTypes.MSG_TORLERIO_APPLVALID)
                 {
-                    Name = (string)p.Payload.TrimEnd('\0');
+                    Name = p.Payload.TrimEnd('\0');
                     for (int i = 0; i < 6; i++) mac_adress[i] = p.MAC_Adress_From[i];
                     Log("Got connection from " + client.Client.RemoteEndPoint.ToString() + "\r\nMAC:" + MAC_Adress + "\r\n\r\n");
                     TORLERIOPacket send = new TORLERIOPacket(mac_adress, TORLERIOMessageTypes.MSG_TORLERIO_APPLVALID, true, p.MessageID);
