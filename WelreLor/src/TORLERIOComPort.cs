@@ -441,12 +441,12 @@ namespace WelreLor
          }
       }
 
-      public void Monitoring(MonitorNode monitor, int timelockout=0, bool forceRead=false)
+      public void Monitoring(MonitorNode monitor, int lockTimeout=0, bool forceRead=false)
       {
          bool lockTaken = false;
          // The caller can pass a shorter wait so a periodic poll gives up quickly when another
          // transaction holds the port. Zero or a negative value falls back to LOCKTIMEOUT.
-         if (System.Threading.Monitor.TryEnter(_lockObj, timelockout>0?timelockout:LOCKTIMEOUT))   //Wait our turn, different transactions must not overlap
+         if (System.Threading.Monitor.TryEnter(_lockObj, lockTimeout>0?lockTimeout:LOCKTIMEOUT))   //Wait our turn, different transactions must not overlap
          {
             try
             {
