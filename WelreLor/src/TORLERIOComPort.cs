@@ -741,7 +741,7 @@ namespace WelreLor
 
          ParameterNode modenode = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.UINT16 };
          ParameterNode smodenode = new ParameterNode("E00AE", "Dummy", "", "", 0, "", true);
-         ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId, ModbusType = ModbusType.UINT16 };
+         ParameterNode sioerrnode = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true) { ModbusID = ParameterFunction.SioErr.ModbusId, ModbusType = ModbusType.UINT16 };
          ParameterNode commandnode = new ParameterNode("E00AD", "Dummy", "", "", 0, "", false) { ModbusID = 664, ModbusType = ModbusType.UINT16 };
          commandnode.Value = command.value;
 
@@ -752,7 +752,7 @@ namespace WelreLor
             case Protocol.MODBUS_RTU:
             case Protocol.MODBUS_ASCII:
                commandnode.SetRealValue( Protocol.MODBUS_RTU,command.value);
-               readparameter(e00ac, inverter, true);
+               readparameter(sioerrnode, inverter, true);
                readparameter(modenode, inverter, true);
                // Commands are accepted only in RUN mode. GoToMode goes through STOP first, and
                // this thread already holds the lock.
@@ -760,7 +760,7 @@ namespace WelreLor
                SetParameter(commandnode, inverter, false);
                break;
             case Protocol.TORLERIO_SERIAL:
-               readparameter(e00ac, inverter, true);
+               readparameter(sioerrnode, inverter, true);
                readparameter(modenode, inverter,true);
                // Mode 0 (INHIBIT) cannot be controlled serially, so this aborts. Mode 2 is cycled
                // through STOP before RUN. Any other value is left as it is.
@@ -894,8 +894,8 @@ namespace WelreLor
          if (!(inverter.Protocol == Protocol.TORLERIO_SERIAL)) return;  //only valid for TORLERIO
          ParameterNode modenode = new ParameterNode("E0029", "Dummy", "", "", 0, "",true);
          ParameterNode smodenode = new ParameterNode("E00AE", "Dummy", "", "", 0, "", true);
-         ParameterNode e00ac = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true);
-         readparameter(e00ac, inverter, true);
+         ParameterNode sioerrnode = new ParameterNode("E00AC", "Dummy", "", "", 0, "", true);
+         readparameter(sioerrnode, inverter, true);
          readparameter(modenode, inverter, true);
          switch (modenode.Value)
          {
