@@ -185,12 +185,12 @@ namespace WelreLor
         /// </summary>
         private void BackgroundSender_DoWork(object sender, DoWorkEventArgs e)
         {
-            PerformanceCounter ch = new PerformanceCounter();
+            PerformanceCounter pc = new PerformanceCounter();
             double t = 0.0;
             while (!disconnect)
             {
                 System.Threading.Thread.Sleep(100);
-                t += ch.UpdateDeltaTime();
+                t += pc.UpdateDeltaTime();
                 if (t > 5.0)
                 {
                     // Locking on this keeps the keep-alive and rename sends from interleaving on
