@@ -139,19 +139,19 @@ namespace SinusManager.View
         /// Runs once only. It copies the measured column widths of the row grid onto the header
         /// template grid so that header and rows line up.
         /// </summary>
-        private void Temp_Loaded(object sender, RoutedEventArgs e)
+        private void RowGrid_Loaded(object sender, RoutedEventArgs e)
         {
             if (!loaded)
             {
                 scrollViewer.ScrollToBottom();
 
-                Grid test = (Grid)(HeaderButton.Template.FindName("TestGrid", HeaderButton));
+                Grid headerGrid = (Grid)(HeaderButton.Template.FindName("HeaderGrid", HeaderButton));
                 headerA = ((Grid)sender).ColumnDefinitions[0].ActualWidth;
                 headerB = ((Grid)sender).ColumnDefinitions[1].ActualWidth;
                 headerC = ((Grid)sender).ColumnDefinitions[2].ActualWidth;
-                test.ColumnDefinitions[0].Width = new GridLength(headerA);
-                test.ColumnDefinitions[1].Width = new GridLength(headerB);
-                test.ColumnDefinitions[2].Width = new GridLength(headerC);
+                headerGrid.ColumnDefinitions[0].Width = new GridLength(headerA);
+                headerGrid.ColumnDefinitions[1].Width = new GridLength(headerB);
+                headerGrid.ColumnDefinitions[2].Width = new GridLength(headerC);
                 loaded = true;
 
                 if (DataContext != null)
