@@ -131,9 +131,9 @@ namespace SinusManager.View
             set { SetValue(SubtractWidthProperty, value); }
         }
         private bool loaded = false;
-        private double headerA = 0;
-        private double headerB = 0;
-        private double headerC = 0;
+        private double timeColumnWidth = 0;
+        private double typeColumnWidth = 0;
+        private double messageColumnWidth = 0;
 
         /// <summary>
         /// Runs once only. It copies the measured column widths of the row grid onto the header
@@ -146,12 +146,12 @@ namespace SinusManager.View
                 scrollViewer.ScrollToBottom();
 
                 Grid headerGrid = (Grid)(HeaderButton.Template.FindName("HeaderGrid", HeaderButton));
-                headerA = ((Grid)sender).ColumnDefinitions[0].ActualWidth;
-                headerB = ((Grid)sender).ColumnDefinitions[1].ActualWidth;
-                headerC = ((Grid)sender).ColumnDefinitions[2].ActualWidth;
-                headerGrid.ColumnDefinitions[0].Width = new GridLength(headerA);
-                headerGrid.ColumnDefinitions[1].Width = new GridLength(headerB);
-                headerGrid.ColumnDefinitions[2].Width = new GridLength(headerC);
+                timeColumnWidth = ((Grid)sender).ColumnDefinitions[0].ActualWidth;
+                typeColumnWidth = ((Grid)sender).ColumnDefinitions[1].ActualWidth;
+                messageColumnWidth = ((Grid)sender).ColumnDefinitions[2].ActualWidth;
+                headerGrid.ColumnDefinitions[0].Width = new GridLength(timeColumnWidth);
+                headerGrid.ColumnDefinitions[1].Width = new GridLength(typeColumnWidth);
+                headerGrid.ColumnDefinitions[2].Width = new GridLength(messageColumnWidth);
                 loaded = true;
 
                 if (DataContext != null)
@@ -162,14 +162,14 @@ namespace SinusManager.View
                     viewModel.ToggleTimeHeaderEvent += ToggleTimeHeader;
                 }
                 // The 17 is added to the subtracted header widths. With the time column hidden,
-                // only column 1 is subtracted; for example, headerB = 80 gives 97.
+                // only column 1 is subtracted; for example, typeColumnWidth = 80 gives 97.
                 if (((LogDialogVM)DataContext).HideTime)
                 {
-                    SubtractWidth = headerB + 17;
+                    SubtractWidth = typeColumnWidth + 17;
                 }
                 else
                 {
-                    SubtractWidth = headerA + headerB + 17;
+                    SubtractWidth = timeColumnWidth + typeColumnWidth + 17;
                 }
             }
         }
@@ -178,11 +178,11 @@ namespace SinusManager.View
         {
             if (((LogDialogVM)DataContext).HideTime)
             {
-                SubtractWidth = headerB + 17;
+                SubtractWidth = typeColumnWidth + 17;
             }
             else
             {
-                SubtractWidth = headerA + headerB + 17;
+                SubtractWidth = timeColumnWidth + typeColumnWidth + 17;
             }
         }
 
