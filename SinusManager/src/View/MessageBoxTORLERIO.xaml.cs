@@ -181,13 +181,13 @@ namespace SinusManager.View
         /// </summary>
         public void UpdateWidth()
         {
-            int option = 0;
+            int activeButtons = 0;
 
-            if (NoActive) option++;
-            if (YesActive) option++;
-            if (CancelActive) option++;
+            if (NoActive) activeButtons++;
+            if (YesActive) activeButtons++;
+            if (CancelActive) activeButtons++;
 
-            switch (option)
+            switch (activeButtons)
             {
                 case 1:
                     MiniumWidth = 175;
