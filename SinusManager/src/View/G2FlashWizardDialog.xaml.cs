@@ -20,15 +20,15 @@ namespace SinusManager.View
             // Same as the CoP box: put the caret after the last character, then scroll to it so
             // the end of the text stays visible.
             dspBox.CaretIndex = dspBox.Text.Length;
-            Rect a = dspBox.GetRectFromCharacterIndex(dspBox.CaretIndex);
-            dspBox.ScrollToHorizontalOffset(a.Right);
+            Rect caretRect = dspBox.GetRectFromCharacterIndex(dspBox.CaretIndex);
+            dspBox.ScrollToHorizontalOffset(caretRect.Right);
         }
 
         private void CoPBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             copBox.CaretIndex = copBox.Text.Length;
-            Rect a = copBox.GetRectFromCharacterIndex(copBox.CaretIndex);
-            copBox.ScrollToHorizontalOffset(a.Right);
+            Rect caretRect = copBox.GetRectFromCharacterIndex(copBox.CaretIndex);
+            copBox.ScrollToHorizontalOffset(caretRect.Right);
         }
 
         /// <summary>

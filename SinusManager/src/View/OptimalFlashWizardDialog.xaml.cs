@@ -24,10 +24,10 @@ namespace SinusManager.View
         {
             // Put the caret after the last character so the newest text stays in view.
             fileBox.CaretIndex = fileBox.Text.Length;
-            Rect a = fileBox.GetRectFromCharacterIndex(fileBox.CaretIndex);
+            Rect caretRect = fileBox.GetRectFromCharacterIndex(fileBox.CaretIndex);
             // Scroll horizontally to the caret, the right edge of the last character, so the end
             // of a long single-line path stays visible.
-            fileBox.ScrollToHorizontalOffset(a.Right);
+            fileBox.ScrollToHorizontalOffset(caretRect.Right);
         }
         private void LogBox_TextChanged(object sender, TextChangedEventArgs e)
         {
