@@ -12,15 +12,15 @@ namespace SinusManager.View
         public CustomCmdModbusDialog()
         {
             InitializeComponent();
-            this.Width = (double)Globals.CustomCommandDialogSize.Width;
-            this.Height = (double)Globals.CustomCommandDialogSize.Height;
+            this.Width = Globals.CustomCommandDialogSize.Width;
+            this.Height = Globals.CustomCommandDialogSize.Height;
             // A stored point of (0,0) means no position has been saved yet, so the window keeps
             // its default placement; a window really placed at the top-left corner is treated the
             // same way.
             if (Globals.CustomCommandDialogPoint.X != 0 || Globals.CustomCommandDialogPoint.Y != 0)
             {
-                this.Left = (double)Globals.CustomCommandDialogPoint.X;
-                this.Top = (double)Globals.CustomCommandDialogPoint.Y;
+                this.Left = Globals.CustomCommandDialogPoint.X;
+                this.Top = Globals.CustomCommandDialogPoint.Y;
             }
         }
         private void DataValidationTextBox(object sender, TextCompositionEventArgs e)

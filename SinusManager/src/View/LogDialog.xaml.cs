@@ -16,12 +16,12 @@ namespace SinusManager.View
         public LogDialog()
         {
             InitializeComponent();
-            this.Width = (double)Globals.LogDialogSize.Width;
-            this.Height = (double)Globals.LogDialogSize.Height;
+            this.Width = Globals.LogDialogSize.Width;
+            this.Height = Globals.LogDialogSize.Height;
             if (Globals.LogDialogPoint.X != 0 || Globals.LogDialogPoint.Y != 0)
             {
-                this.Left = (double)Globals.LogDialogPoint.X;
-                this.Top = (double)Globals.LogDialogPoint.Y;
+                this.Left = Globals.LogDialogPoint.X;
+                this.Top = Globals.LogDialogPoint.Y;
             }
         }
 

@@ -12,12 +12,12 @@ namespace SinusManager.View
         public PrintDialogV()
         {
             InitializeComponent();
-            this.Width = (double)Globals.PrintDialogSize.Width;
-            this.Height = (double)Globals.PrintDialogSize.Height;
+            this.Width = Globals.PrintDialogSize.Width;
+            this.Height = Globals.PrintDialogSize.Height;
             if (Globals.PrintDialogPoint.X != 0 || Globals.PrintDialogPoint.Y != 0)
             {
-                this.Left = (double)Globals.PrintDialogPoint.X;
-                this.Top = (double)Globals.PrintDialogPoint.Y;
+                this.Left = Globals.PrintDialogPoint.X;
+                this.Top = Globals.PrintDialogPoint.Y;
             }
         }
 
