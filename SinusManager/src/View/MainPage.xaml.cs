@@ -21,7 +21,7 @@ namespace SinusManager.View
             UpPortTabCmd = new RelayCommand(() => UpPortTab());
             DownPortTabCmd = new RelayCommand(() => DownPortTab());
             ((INotifyCollectionChanged)PortTabs.Items).CollectionChanged += 
-                new NotifyCollectionChangedEventHandler(PortTabScroll_CollectionChanged);
+                new NotifyCollectionChangedEventHandler(PortTabs_CollectionChanged);
         }
 
         private void BackHomeBTN_Click(object sender, RoutedEventArgs e)
@@ -99,7 +99,7 @@ namespace SinusManager.View
         /// Adding or removing ports changes the total tab height, so it is measured again before
         /// the arrows are adjusted.
         /// </summary>
-        private void PortTabScroll_CollectionChanged(object sender,NotifyCollectionChangedEventArgs e)
+        private void PortTabs_CollectionChanged(object sender,NotifyCollectionChangedEventArgs e)
         {
             CalculateRealHeight();
             AdjustScrollButtons();
