@@ -16,12 +16,12 @@ namespace SinusManager.View
         public LogDialog()
         {
             InitializeComponent();
-            this.Width = (double)Globals.LogDialogSize.Width;
-            this.Height = (double)Globals.LogDialogSize.Height;
+            this.Width = Globals.LogDialogSize.Width;
+            this.Height = Globals.LogDialogSize.Height;
             if (Globals.LogDialogPoint.X != 0 || Globals.LogDialogPoint.Y != 0)
             {
-                this.Left = (double)Globals.LogDialogPoint.X;
-                this.Top = (double)Globals.LogDialogPoint.Y;
+                this.Left = Globals.LogDialogPoint.X;
+                this.Top = Globals.LogDialogPoint.Y;
             }
         }
 
@@ -131,27 +131,27 @@ namespace SinusManager.View
             set { SetValue(SubtractWidthProperty, value); }
         }
         private bool loaded = false;
-        private double headerA = 0;
-        private double headerB = 0;
-        private double headerC = 0;
+        private double timeColumnWidth = 0;
+        private double typeColumnWidth = 0;
+        private double messageColumnWidth = 0;
 
         /// <summary>
         /// Runs once only. It copies the measured column widths of the row grid onto the header
         /// template grid so that header and rows line up.
         /// </summary>
-        private void Temp_Loaded(object sender, RoutedEventArgs e)
+        private void RowGrid_Loaded(object sender, RoutedEventArgs e)
         {
             if (!loaded)
             {
                 scrollViewer.ScrollToBottom();
 
-                Grid test = (Grid)(HeaderButton.Template.FindName("TestGrid", HeaderButton));
-                headerA = ((Grid)sender).ColumnDefinitions[0].ActualWidth;
-                headerB = ((Grid)sender).ColumnDefinitions[1].ActualWidth;
-                headerC = ((Grid)sender).ColumnDefinitions[2].ActualWidth;
-                test.ColumnDefinitions[0].Width = new GridLength(headerA);
-                test.ColumnDefinitions[1].Width = new GridLength(headerB);
-                test.ColumnDefinitions[2].Width = new GridLength(headerC);
+                Grid headerGrid = (Grid)(HeaderButton.Template.FindName("HeaderGrid", HeaderButton));
+                timeColumnWidth = ((Grid)sender).ColumnDefinitions[0].ActualWidth;
+                typeColumnWidth = ((Grid)sender).ColumnDefinitions[1].ActualWidth;
+                messageColumnWidth = ((Grid)sender).ColumnDefinitions[2].ActualWidth;
+                headerGrid.ColumnDefinitions[0].Width = new GridLength(timeColumnWidth);
+                headerGrid.ColumnDefinitions[1].Width = new GridLength(typeColumnWidth);
+                headerGrid.ColumnDefinitions[2].Width = new GridLength(messageColumnWidth);
                 loaded = true;
 
                 if (DataContext != null)
@@ -162,14 +162,14 @@ namespace SinusManager.View
                     viewModel.ToggleTimeHeaderEvent += ToggleTimeHeader;
                 }
                 // The 17 is added to the subtracted header widths. With the time column hidden,
-                // only column 1 is subtracted; for example, headerB = 80 gives 97.
+                // only column 1 is subtracted; for example, typeColumnWidth = 80 gives 97.
                 if (((LogDialogVM)DataContext).HideTime)
                 {
-                    SubtractWidth = headerB + 17;
+                    SubtractWidth = typeColumnWidth + 17;
                 }
                 else
                 {
-                    SubtractWidth = headerA + headerB + 17;
+                    SubtractWidth = timeColumnWidth + typeColumnWidth + 17;
                 }
             }
         }
@@ -178,11 +178,11 @@ namespace SinusManager.View
         {
             if (((LogDialogVM)DataContext).HideTime)
             {
-                SubtractWidth = headerB + 17;
+                SubtractWidth = typeColumnWidth + 17;
             }
             else
             {
-                SubtractWidth = headerA + headerB + 17;
+                SubtractWidth = timeColumnWidth + typeColumnWidth + 17;
             }
         }
 
