@@ -85,10 +85,10 @@ namespace ZenvoRia
         /// Get all parameters
         /// </summary>
         /// <typeparam name="T">INode</typeparam>
-        /// <param name="excludeHiddenn">exclude hidden nodes</param>
+        /// <param name="excludeHidden">exclude hidden nodes</param>
         /// <param name="includeErrorLog">include error log data</param>
         /// <returns>All nodes with specified type</returns>
-        List<T> GetParameters<T>(bool excludeHiddenn, bool includeErrorLog) where T : INode;
+        List<T> GetParameters<T>(bool excludeHidden, bool includeErrorLog) where T : INode;
 
         /// <summary>
         /// Find node by function, exclude refs to error log data
