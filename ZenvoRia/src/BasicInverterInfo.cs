@@ -53,7 +53,6 @@ namespace ZenvoRia
             System.Reflection.PropertyInfo[] piarray = typeof(ZalroRio.IInverterInfo).GetProperties();
             foreach (PropertyInfo pi in piarray)
             {
-                string pname = pi.Name;
                 target.GetType().GetProperty(pi.Name).SetValue(target, pi.GetValue(source, null), null);
             }
         }
