@@ -46,7 +46,7 @@ namespace ZenvoRia
         [XmlIgnore()]
         public INode Parent { get { return null; } set { throw new NotImplementedException(); } }
         [XmlIgnore]
-        public INode RootNode { get { return this as INode; } }
+        public INode RootNode { get { return this; } }
         [XmlIgnore()]
         public INode NextNode { get { return this; } }
         [XmlIgnore()]

@@ -111,7 +111,7 @@ namespace ZenvoRia
         [XmlIgnore]
         public override INode RootNode
         {
-            get { return Parent != null ? Parent.RootNode : (INode)this; }
+            get { return Parent != null ? Parent.RootNode : this; }
         }
 
         /// <summary>

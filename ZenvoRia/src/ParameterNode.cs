@@ -685,7 +685,7 @@ namespace ZenvoRia
         [XmlIgnore]
         public override INode RootNode
         {
-            get { return Parent != null ? Parent.RootNode : (INode)this; }
+            get { return Parent != null ? Parent.RootNode : this; }
         }
 
         public override List<T> GetParameters<T>(bool excludeHidden, bool includeErrorLog)

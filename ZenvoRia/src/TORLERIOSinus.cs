@@ -251,7 +251,7 @@ namespace ZenvoRia
         [XmlIgnore()]
         public override INode Parent { get; set; }
         [XmlIgnore]
-        public override INode RootNode { get { return this as INode; } }
+        public override INode RootNode { get { return this; } }
         #endregion
 
         #region Most overrideden
