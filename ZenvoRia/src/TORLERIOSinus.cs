@@ -241,8 +241,8 @@ namespace ZenvoRia
 		/// </summary>
 		int IComparable.CompareTo(Object obj)
 		{
-			TORLERIOSinus dec = obj as TORLERIOSinus;
-			return dec.MinCopVersion.CompareTo(MinCopVersion);
+			TORLERIOSinus other = obj as TORLERIOSinus;
+			return other.MinCopVersion.CompareTo(MinCopVersion);
 
 		}
 		#region Implement interface INode
