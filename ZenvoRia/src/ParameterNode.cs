@@ -244,14 +244,14 @@ namespace ZenvoRia
             this.Unit = Unit;
             this.ReadOnly = ReadOnly;
         }
-        public ParameterNode(INode f)
+        public ParameterNode(INode source)
             : this()
         {
             // For null or a node of another type, the defaults are kept.
-            if (f == null || !(f is ParameterNode))
+            if (source == null || !(source is ParameterNode))
                 return;
 
-            ParameterNode node = f as ParameterNode;
+            ParameterNode node = source as ParameterNode;
             this.ID = node.ID;
             this.Name = node.Name;
             this.nextID = node.nextID;
