@@ -39,7 +39,7 @@ namespace ZenvoRia
                         if (Format != NumberFormat.DECIMAL)
                             return 0;
                         else
-                            return string.IsNullOrEmpty(nextID) ? -32768 : int.MinValue;
+                            return string.IsNullOrEmpty(nextID) ? short.MinValue : int.MinValue;
                     }
                     else
                         return TORLERIOModBus.Min(this, Format != NumberFormat.DECIMAL);
@@ -66,7 +66,7 @@ namespace ZenvoRia
                     if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                     {
                         if (Format == NumberFormat.DECIMAL)
-                            return string.IsNullOrEmpty(nextID) ? 32767 : int.MaxValue;
+                            return string.IsNullOrEmpty(nextID) ? short.MaxValue : int.MaxValue;
                         else
                             return (uint)(string.IsNullOrEmpty(nextID) ? 0xFFFF : -1);
                     }
