@@ -39,7 +39,7 @@ namespace ZenvoRia
                         if (Format != NumberFormat.DECIMAL)
                             return 0;
                         else
-                            return string.IsNullOrEmpty(nextID) ? -32768 : int.MinValue;
+                            return string.IsNullOrEmpty(nextID) ? short.MinValue : int.MinValue;
                     }
                     else
                         return TORLERIOModBus.Min(this, Format != NumberFormat.DECIMAL);
@@ -66,7 +66,7 @@ namespace ZenvoRia
                     if (Inverterinfo.Protocol == Protocol.TORLERIO_SERIAL)
                     {
                         if (Format == NumberFormat.DECIMAL)
-                            return string.IsNullOrEmpty(nextID) ? 32767 : int.MaxValue;
+                            return string.IsNullOrEmpty(nextID) ? short.MaxValue : int.MaxValue;
                         else
                             return (uint)(string.IsNullOrEmpty(nextID) ? 0xFFFF : -1);
                     }
@@ -244,14 +244,14 @@ namespace ZenvoRia
             this.Unit = Unit;
             this.ReadOnly = ReadOnly;
         }
-        public ParameterNode(INode f)
+        public ParameterNode(INode source)
             : this()
         {
             // For null or a node of another type, the defaults are kept.
-            if (f == null || !(f is ParameterNode))
+            if (source == null || !(source is ParameterNode))
                 return;
 
-            ParameterNode node = f as ParameterNode;
+            ParameterNode node = source as ParameterNode;
             this.ID = node.ID;
             this.Name = node.Name;
             this.nextID = node.nextID;
@@ -685,7 +685,7 @@ namespace ZenvoRia
         [XmlIgnore]
         public override INode RootNode
         {
-            get { return Parent != null ? Parent.RootNode : (INode)this; }
+            get { return Parent != null ? Parent.RootNode : this; }
         }
 
         public override List<T> GetParameters<T>(bool excludeHidden, bool includeErrorLog)

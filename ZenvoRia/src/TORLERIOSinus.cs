@@ -241,8 +241,8 @@ namespace ZenvoRia
 		/// </summary>
 		int IComparable.CompareTo(Object obj)
 		{
-			TORLERIOSinus dec = obj as TORLERIOSinus;
-			return dec.MinCopVersion.CompareTo(MinCopVersion);
+			TORLERIOSinus other = obj as TORLERIOSinus;
+			return other.MinCopVersion.CompareTo(MinCopVersion);
 
 		}
 		#region Implement interface INode
@@ -251,7 +251,7 @@ namespace ZenvoRia
         [XmlIgnore()]
         public override INode Parent { get; set; }
         [XmlIgnore]
-        public override INode RootNode { get { return this as INode; } }
+        public override INode RootNode { get { return this; } }
         #endregion
 
         #region Most overrideden
