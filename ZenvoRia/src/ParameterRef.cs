@@ -32,7 +32,7 @@ namespace ZenvoRia
             }
             set
             {
-                // Writes both Modbus and Nuri so the source stays the same whichever protocol is
+                // Writes both Modbus and TORLERIO serial so the source stays the same whichever protocol is
                 // active later. This happens only when the current protocol is supported;
                 // otherwise the value is ignored.
                 if (Supported(Inverterinfo.Protocol))
