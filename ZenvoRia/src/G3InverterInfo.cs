@@ -4,7 +4,7 @@ using DorteVik;
 namespace ZenvoRia
 {
     /// <summary>
-    /// Defaults for this family: RS485 at 19200 baud, 8 data bits, even parity and 1 stop bit.
+    /// Defaults for this family: Modbus RTU at 19200 baud, 8 data bits, even parity and 1 stop bit.
     /// </summary>
     public class G3InverterInfo:BasicInverterInfo
     {

@@ -29,7 +29,7 @@ namespace ZenvoRia
             get
             {
                 // A MinXML value from the file wins. Otherwise the limit comes from the protocol.
-                // For TORLERIO1, non-decimal formats start at 0. A decimal parameter is 16-bit
+                // For TORLERIO serial, non-decimal formats start at 0. A decimal parameter is 16-bit
                 // signed, or 32-bit when nextID names a second word. long.Parse throws on
                 // non-numeric text.
                 if(string.IsNullOrEmpty(MinXML))
@@ -59,7 +59,7 @@ namespace ZenvoRia
         {
             get
             {
-                // Non-decimal TORLERIO1 limits: 0xFFFF = 65535 for 16 bits. For 32 bits, -1 cast
+                // Non-decimal TORLERIO serial limits: 0xFFFF = 65535 for 16 bits. For 32 bits, -1 cast
                 // to uint gives 4294967295.
                 if (string.IsNullOrEmpty(MaxXML))
                 {
@@ -163,7 +163,7 @@ namespace ZenvoRia
         {
             get
             {
-                // Top byte of a 24-bit value. For TORLERIO1 it is bits 24-31 of Value: 0x12345678
+                // Top byte of a 24-bit value. For TORLERIO serial it is bits 24-31 of Value: 0x12345678
                 // gives 0x12. For Modbus it is the high byte of the second register.
                 if(!spec24bit)
                     return 0;
@@ -743,7 +743,7 @@ namespace ZenvoRia
             {
                 case Protocol.MODBUS_RTU:
                 case Protocol.MODBUS_ASCII:
-                    // Modbus needs a positive register ID, and TORLERIO1 needs a five-character
+                    // Modbus needs a positive register ID, and TORLERIO serial needs a five-character
                     // ID. Any other protocol reports unsupported.
                     valid = ModbusID > 0;
                     break;
@@ -794,7 +794,7 @@ namespace ZenvoRia
         }
         public override void SetRealValue(Protocol protocol, double value)
         {
-            // The guard reads Inverterinfo.Protocol, not the protocol argument. Under TORLERIO1,
+            // The guard reads Inverterinfo.Protocol, not the protocol argument. Under TORLERIO serial,
             // "E02" IDs are therefore skipped for both representations. ID must not be null.
             if (!ID.StartsWith("E02") || Inverterinfo.Protocol != Protocol.TORLERIO_SERIAL) //Don't modify ELG-values
             {
@@ -813,7 +813,7 @@ namespace ZenvoRia
 
         public int GetRawValue(double val)
         {
-            // Same scaling as the TORLERIO1 path, but without the 24-bit masking.
+            // Same scaling as the TORLERIO serial path, but without the 24-bit masking.
             return (int)Math.Round(val * Math.Pow(10, Digits));
         }
 

@@ -176,8 +176,8 @@ namespace ZenvoRia
 			return true;
 		}
         /// <summary>
-        /// Prefers a matching known version. Otherwise firmware 428 or later gets HW plus both
-        /// RS485 variants, and anything older gets HW only.
+        /// Prefers a matching known version. Otherwise firmware 428 or later gets TORLERIO serial plus both
+        /// Modbus variants, and anything older gets TORLERIO serial only.
         /// </summary>
         public void SetVersion(int fw)
         {

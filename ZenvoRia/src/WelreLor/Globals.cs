@@ -26,7 +26,7 @@ namespace WelreLor
 		}
 
         /// <summary>
-        /// True for either RS485 protocol variant; HW and any other protocol count as non-Modbus.
+        /// True for either Modbus protocol variant; TORLERIO serial and any other protocol count as non-Modbus.
         /// </summary>
         public static bool UsingModbus { get { return Protocol == DorteVik.Protocol.MODBUS_RTU || Protocol == DorteVik.Protocol.MODBUS_ASCII; } }
 		public static string OptimalCopFile;
