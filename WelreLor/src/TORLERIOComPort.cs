@@ -713,7 +713,7 @@ namespace WelreLor
             case Protocol.MODBUS_RTU:
             case Protocol.MODBUS_ASCII:
                 // On Modbus the mode is written as a value to holding register 660 instead of as a
-                // framed command. SetRealValue is always called with ModbusRTU, so the scaling is
+                // framed command. SetRealValue is always called with MODBUS_RTU, so the scaling is
                 // the same for ASCII.
                 var node = new ParameterNode("E0029", "Dummy", "", "", 0, "", false) { ModbusID = 660, ModbusType = ModbusType.UINT16 };
                 node.SetRealValue(Protocol.MODBUS_RTU, (byte)mode);
