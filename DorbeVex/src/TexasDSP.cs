@@ -113,7 +113,7 @@ namespace DorbeVex
 
       if (t >= delay)
       {
-        ((TORLERIOComPort)torlerioCom).Log("Time out waiting.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+        ((TORLERIOComPort)torlerioCom).Log("Time out waiting.. Check if COM settings are correct. ", torlerioCom.Inverterinfo, Globals.LogType.WARNING);
         throw new Exception("Time out waiting.. Check if COM settings are correct.");
       }
 
@@ -123,7 +123,7 @@ namespace DorbeVex
       {
         if (inBuffer[i] != b[i])
         {
-          ((TORLERIOComPort)torlerioCom).Log("Transmission error got: " + inBuffer[i] + "\r\nShould be:" + b[i], ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+          ((TORLERIOComPort)torlerioCom).Log("Transmission error got: " + inBuffer[i] + "\r\nShould be:" + b[i], torlerioCom.Inverterinfo, Globals.LogType.WARNING);
           throw new Exception("Transmission error");
         }
       }
@@ -149,7 +149,7 @@ namespace DorbeVex
 
       if ((t >= delay) && (inBuffer.Count == 0))
       {
-        ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+        ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct. ", torlerioCom.Inverterinfo, Globals.LogType.WARNING);
         return false;
       }
 
@@ -160,7 +160,7 @@ namespace DorbeVex
       }
 
       byte error = inBuffer[0];
-      ((TORLERIOComPort)torlerioCom).Log("Transmission error, didn't get echo.. got:" + error.ToString("X").PadLeft(2, '0') + "\r\nShould be:" + b.ToString("X").PadLeft(2, '0'), ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+      ((TORLERIOComPort)torlerioCom).Log("Transmission error, didn't get echo.. got:" + error.ToString("X").PadLeft(2, '0') + "\r\nShould be:" + b.ToString("X").PadLeft(2, '0'), torlerioCom.Inverterinfo, Globals.LogType.WARNING);
       return false;
     }
 
@@ -176,7 +176,7 @@ namespace DorbeVex
     {
       if (e.Synced)
       {
-        ((TORLERIOComPort)e.COMPort).Log("DSP already synced sync. Skipping sync process.", ((INode)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+        ((TORLERIOComPort)e.COMPort).Log("DSP already synced sync. Skipping sync process.", e.COMPort.Inverterinfo, Globals.LogType.MESSAGE);
         return;
       }
 
@@ -494,7 +494,7 @@ namespace DorbeVex
                     cnt = 0;
                     blockCnt++;
                     double done = ((double)torlerioCom.BytesSent / (double)torlerioCom.TotalBytes) * 100.0;
-                    ((TORLERIOComPort)torlerioCom).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((INode)torlerioCom).Inverterinfo, Globals.LogType.MESSAGE);
+                    ((TORLERIOComPort)torlerioCom).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", torlerioCom.Inverterinfo, Globals.LogType.MESSAGE);
                     this.ReportProgress((int)done, "Flashing");
 
                     // I,9F,N Switch to new frames
@@ -531,7 +531,7 @@ namespace DorbeVex
 
             if ((t >= delay) && (inBuffer.Count == 0))
             {
-                ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct.", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+                ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct.", torlerioCom.Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Time out sending.. Check if COM settings are correct.");
             }
             b = inBuffer[0];
