@@ -416,19 +416,19 @@ namespace DorbeVex
                                       (byte)((size - 1) >> 8)};
 
             torlerioCom.Write(dss, 0, 1);
-            if (!WaitForByte((byte)dss[0], 5))
+            if (!WaitForByte(dss[0], 5))
                 ++error;
 
             torlerioCom.Write(dss, 1, 1);
-            if (!WaitForByte((byte)dss[1], 5))
+            if (!WaitForByte(dss[1], 5))
                 ++error;
 
             torlerioCom.Write(dss, 2, 1);
-            if (!WaitForByte((byte)dss[2], 5))
+            if (!WaitForByte(dss[2], 5))
                 ++error;
 
             torlerioCom.Write(dss, 3, 1);
-            if (!WaitForByte((byte)dss[3], 5))
+            if (!WaitForByte(dss[3], 5))
                 ++error;
 
             if (error != 0)
