@@ -38,7 +38,7 @@ namespace DorbeVex
       ///<returns>true == ok, false == fail</returns> 
       public static bool WaitForFirmwareUpdateStatus(IWelreLor torlerioCom, IInverterInfo info, FwImgStatus status, int timeout = 10) //timeout should be enough, but just in casse. Since we have a new inverter fw running
       {
-        ParameterNode psOkToDisconnect = new ParameterNode("E0122", "FwUpdStatus", "", "", 0, "", true);
+        ParameterNode psOkToDisconnect = new ParameterNode(ParameterFunction.FwUpdStatus.TORLERIOSerialID, "FwUpdStatus", "", "", 0, "", true);
         psOkToDisconnect.ModbusID = ParameterFunction.FwUpdStatus.ModbusId;
 
         DateTime now = DateTime.Now;
