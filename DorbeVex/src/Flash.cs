@@ -41,7 +41,7 @@ namespace DorbeVex
         ParameterNode psOkToDisconnect = new ParameterNode(ParameterFunction.FwUpdStatus.TORLERIOSerialID, "FwUpdStatus", "", "", 0, "", true);
         psOkToDisconnect.ModbusID = ParameterFunction.FwUpdStatus.ModbusId;
 
-        DateTime now = DateTime.Now;
+        DateTime start = DateTime.Now;
 
         while (true)
         {
@@ -54,8 +54,8 @@ namespace DorbeVex
           }
           catch { }
 
-          TimeSpan ttl = (DateTime.Now - now);
-          if (ttl.TotalSeconds >= timeout)
+          TimeSpan elapsed = (DateTime.Now - start);
+          if (elapsed.TotalSeconds >= timeout)
             return false;
         }
       }
