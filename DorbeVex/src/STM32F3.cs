@@ -175,7 +175,7 @@ namespace DorbeVex
         private void FlashingDsp(FlashG3ParameterArgs e)
         {
             var dspTimeout = 0;
-            var dspPercentage = false;
+            var dspDone = false;
             var dspErrorCount = 0;
             e.flashState = G3FlashState.FLASHSTATE_DSP;
 
@@ -183,7 +183,7 @@ namespace DorbeVex
 
             // Polls once per second, up to 100 times, until the reported progress reaches 100.
             // Read errors are counted but do not end the loop.
-            while (!dspPercentage && dspTimeout < DspProgrammingTimeout)
+            while (!dspDone && dspTimeout < DspProgrammingTimeout)
             {
                 dspTimeout++;
                 var readDspProgressFunctionNode = new ParameterNode(ParameterFunction.FwDspProgress.TORLERIOSerialID,
@@ -201,7 +201,7 @@ namespace DorbeVex
                     percentage = (int)readDspProgressFunctionNode.GetRealValue(inverter.Protocol);
 
                     ReportProgress(percentage, "Flashing DSP program");
-                    dspPercentage = percentage >= DspProgrammingTimeout;
+                    dspDone = percentage >= DspProgrammingTimeout;
                 }
                 catch
                 {
@@ -211,7 +211,7 @@ namespace DorbeVex
                 Thread.Sleep(1000);
             }
 
-            if (dspPercentage)
+            if (dspDone)
             {
                 ReportProgress(percentage, "Flash DSP Succeeded");
                 Thread.Sleep(1000);
@@ -231,7 +231,7 @@ namespace DorbeVex
         private void FlashingGui(FlashG3ParameterArgs e)
         {
             var guiTimeout = 0;
-            var guiPercentage = false;
+            var guiDone = false;
 
             var guiTimeoutLimit = 20;
             var guiErrorCount = 0;
@@ -240,7 +240,7 @@ namespace DorbeVex
             ReportProgress(0, "Flashing GUI program");
 
             // Same polling as FlashingDsp, but gives up after 20 reads.
-            while (!guiPercentage && guiTimeout < guiTimeoutLimit)
+            while (!guiDone && guiTimeout < guiTimeoutLimit)
             {
                 guiTimeout++;
                 var readGUIProgressFunctionNode = new ParameterNode(ParameterFunction.FwGuiProgress.TORLERIOSerialID, "FwGuiProgress", "", "", 0,
@@ -260,7 +260,7 @@ namespace DorbeVex
                     percentage = (short)readGUIProgressFunctionNode.GetRealValue(inverter.Protocol);
                     ReportProgress(percentage, "Flashing GUI program");
 
-                    guiPercentage = percentage >= DspProgrammingTimeout;
+                    guiDone = percentage >= DspProgrammingTimeout;
                 }
                 catch
                 {
@@ -270,7 +270,7 @@ namespace DorbeVex
                 Thread.Sleep(1000);
             }
 
-            if (guiPercentage)
+            if (guiDone)
             {
                 ReportProgress(percentage, "Flash GUI Succeeded");
                 Thread.Sleep(1000);
