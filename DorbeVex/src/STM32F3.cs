@@ -24,13 +24,13 @@ namespace DorbeVex
         /// <summary>
         /// USB vendor id used with HID_PID to find the device already in firmware update mode.
         /// </summary>
-        public const ushort HID_VID = 0x483;
+        public const ushort HID_VID = FirmwareUpdate.VendorId;
 
         #endregion
 
         #region private fields
 
-        public ushort HID_PID = 0xDF11;
+        public ushort HID_PID = FirmwareUpdate.ProductId;
         private IInverterInfo inverter;
         private TORLERIOComPort torlerioCom;
         private int percentage;
