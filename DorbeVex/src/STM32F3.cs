@@ -22,15 +22,15 @@ namespace DorbeVex
         /// </summary>
         public const int DspProgrammingTimeout = 100; // < DO NOT CHANGE
         /// <summary>
-        /// USB vendor id used with HID_PID to find the device already in firmware update mode.
+        /// USB vendor id used with DFU_PID to find the device already in firmware update mode.
         /// </summary>
-        public const ushort HID_VID = FirmwareUpdate.VendorId;
+        public const ushort DFU_VID = FirmwareUpdate.VendorId;
 
         #endregion
 
         #region private fields
 
-        public ushort HID_PID = FirmwareUpdate.ProductId;
+        public ushort DFU_PID = FirmwareUpdate.ProductId;
         private IInverterInfo inverter;
         private TORLERIOComPort torlerioCom;
         private int percentage;
@@ -66,7 +66,7 @@ namespace DorbeVex
             {
                 // If the device is already enumerated in update mode, the inverter reset request
                 // is skipped and the flash starts straight away.
-                if (firmwareUpdate.FindDevice(HID_VID, HID_PID))
+                if (firmwareUpdate.FindDevice(DFU_VID, DFU_PID))
                 {
                     e.flashState = G3FlashState.FLASHSTATE_COP;
                     ReportProgress(0, "Flashing CoProcessor program");
