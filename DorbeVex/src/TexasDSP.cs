@@ -262,7 +262,7 @@ namespace DorbeVex
 
             // 0xEE ends a program. The DSP answers 0x00 when the program is done, followed by 0x0D
             // echoes for each carriage return.
-            byte[] wallOfText = new byte[] { 0xEE };
+            byte[] endOfBlock = new byte[] { 0xEE };
             byte[] carriage = new byte[] { 0x0D };
             byte[] carriages = new byte[1];
 
@@ -271,7 +271,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading kernel program");
             if (SendProgram(HexContainer.TIKernel[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -292,7 +292,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading clear program");
             if (SendProgram(HexContainer.TIClear[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -313,7 +313,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading erase program");
             if (SendProgram(HexContainer.TIErase[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -334,7 +334,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading prog program");
             if (SendProgram(HexContainer.TIProgram[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -362,7 +362,7 @@ namespace DorbeVex
                 if (SendProgram(lb[i], true))
                 {
                     int error = 0;
-                    e.COMPort.Write(wallOfText, 0, 1);
+                    e.COMPort.Write(endOfBlock, 0, 1);
                     // The firmware block end waits up to 20 for the completion byte and 80 for
                     // each carriage echo.
                     if (!WaitForByte(0x00, 20))
@@ -438,11 +438,11 @@ namespace DorbeVex
 
         private bool SendNewFrame()
         {
-            byte[] wallOfText = new byte[] { 0xEE };
+            byte[] endOfBlock = new byte[] { 0xEE };
             byte[] carriage = new byte[] { 0x0D };
             int error = 0;
 
-            torlerioCom.Write(wallOfText, 0, 1);
+            torlerioCom.Write(endOfBlock, 0, 1);
             if (!WaitForByte(0, 10))
                 ++error;
             torlerioCom.Write(carriage, 0, 1);
