@@ -264,7 +264,7 @@ namespace DorbeVex
             // echoes for each carriage return.
             byte[] endOfBlock = new byte[] { 0xEE };
             byte[] carriage = new byte[] { 0x0D };
-            byte[] carriages = new byte[1];
+            byte[] zeroByte = new byte[1];
 
             ((TORLERIOComPort)e.COMPort).Log("Loading Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.Status = ComStatus.LOADING_KERNEL;
@@ -371,10 +371,10 @@ namespace DorbeVex
                     // expected echo is zero.
                     if (i == (lb.Count - 1))
                     {
-                        e.COMPort.Write(carriages, 0, 1);
+                        e.COMPort.Write(zeroByte, 0, 1);
                         if (!WaitForByte(0, 80))
                             ++error;
-                        e.COMPort.Write(carriages, 0, 1);
+                        e.COMPort.Write(zeroByte, 0, 1);
                         if (!WaitForByte(0, 80))
                             ++error;
                     }
