@@ -241,7 +241,7 @@ namespace DorbeVex
 
         protected void ProgramDSPProcessor(FlashDSPParameterArgs e)
         {
-            List<HexData> lb = e.Target;
+            List<HexData> blocks = e.Target;
             ((TORLERIOComPort)e.COMPort).Log("Start flashing DSP on " + e.COMPort.Name + "...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.BytesSent = 0;
             blockCnt = 0;
@@ -253,9 +253,9 @@ namespace DorbeVex
             total += HexContainer.TIKernel[0].DataBuffer.Length;
             total += HexContainer.TIProgram[0].DataBuffer.Length;
             
-            for (int i = 0; i < lb.Count; i++)
+            for (int i = 0; i < blocks.Count; i++)
             {
-                total += lb[i].DataBuffer.Length;
+                total += blocks[i].DataBuffer.Length;
             }
 
             e.COMPort.TotalBytes = total;
@@ -353,13 +353,13 @@ namespace DorbeVex
 
             ((TORLERIOComPort)e.COMPort).Log("Loading Firmware.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.Status = ComStatus.FLASHING;
-            for (int i = 0; i < lb.Count; i++)
+            for (int i = 0; i < blocks.Count; i++)
             {
                 blockCnt++;
                 double done = ((double)e.COMPort.BytesSent / (double)e.COMPort.TotalBytes) * 100.0;
                 ((TORLERIOComPort)e.COMPort).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
                 this.ReportProgress((int)done, "Flashing");
-                if (SendProgram(lb[i], true))
+                if (SendProgram(blocks[i], true))
                 {
                     int error = 0;
                     e.COMPort.Write(endOfBlock, 0, 1);
@@ -369,7 +369,7 @@ namespace DorbeVex
                         ++error;
                     // After the last block a zero byte is sent twice instead of 0x0D, and the
                     // expected echo is zero.
-                    if (i == (lb.Count - 1))
+                    if (i == (blocks.Count - 1))
                     {
                         e.COMPort.Write(zeroByte, 0, 1);
                         if (!WaitForByte(0, 80))
