@@ -187,21 +187,21 @@ namespace DorbeVex
       ((TORLERIOComPort)e.COMPort).Log("Waiting for 0xAA from DSP...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
 
       byte[] syncByte = new byte[] { 13 };
-      int cc = 0;
+      int tries = 0;
 
         // Maximum of 20 tries.
       PerformanceCounter pc = new PerformanceCounter();
-      // cc starts at 0 and the loop runs while cc<=20, so there are 21 writes before failure is
+      // tries starts at 0 and the loop runs while tries<=20, so there are 21 writes before failure is
       // reported; an answer to the last of them still counts.
-      while ((cc <= 20)  && (inBuffer.Count == 0))
+      while ((tries <= 20)  && (inBuffer.Count == 0))
       {
-          ++cc;
+          ++tries;
           e.COMPort.Write(syncByte, 0, syncByte.Length);
           
           double t = 0;
 
-          if ((cc & 1) == 0)
-            this.ReportProgress((cc*100)/20, "Syncing");
+          if ((tries & 1) == 0)
+            this.ReportProgress((tries*100)/20, "Syncing");
 
           while ((t < 0.4) && (inBuffer.Count == 0))
           {
@@ -223,7 +223,7 @@ namespace DorbeVex
           throw new Exception("No response from DSP.");
       }
 
-      ((TORLERIOComPort)e.COMPort).Log("\r\nLocked Baud rate at " + cc + "th byte.\r\n\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+      ((TORLERIOComPort)e.COMPort).Log("\r\nLocked Baud rate at " + tries + "th byte.\r\n\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
       // The pause lets late sync bytes arrive so they can be cleared and are not taken as the
       // first echo.
       System.Threading.Thread.Sleep(100);
