@@ -38,10 +38,10 @@ namespace DorbeVex
       ///<returns>true == ok, false == fail</returns> 
       public static bool WaitForFirmwareUpdateStatus(IWelreLor torlerioCom, IInverterInfo info, FwImgStatus status, int timeout = 10) //timeout should be enough, but just in casse. Since we have a new inverter fw running
       {
-        ParameterNode psOkToDisconnect = new ParameterNode("E0122", "FwUpdStatus", "", "", 0, "", true);
+        ParameterNode psOkToDisconnect = new ParameterNode(ParameterFunction.FwUpdStatus.TORLERIOSerialID, "FwUpdStatus", "", "", 0, "", true);
         psOkToDisconnect.ModbusID = ParameterFunction.FwUpdStatus.ModbusId;
 
-        DateTime now = DateTime.Now;
+        DateTime start = DateTime.Now;
 
         while (true)
         {
@@ -54,8 +54,8 @@ namespace DorbeVex
           }
           catch { }
 
-          TimeSpan ttl = (DateTime.Now - now);
-          if (ttl.TotalSeconds >= timeout)
+          TimeSpan elapsed = (DateTime.Now - start);
+          if (elapsed.TotalSeconds >= timeout)
             return false;
         }
       }

@@ -22,15 +22,15 @@ namespace DorbeVex
         /// </summary>
         public const int DspProgrammingTimeout = 100; // < DO NOT CHANGE
         /// <summary>
-        /// USB vendor id used with HID_PID to find the device already in firmware update mode.
+        /// USB vendor id used with DFU_PID to find the device already in firmware update mode.
         /// </summary>
-        public const ushort HID_VID = 0x483;
+        public const ushort DFU_VID = FirmwareUpdate.VendorId;
 
         #endregion
 
         #region private fields
 
-        public ushort HID_PID = 0xDF11;
+        public ushort DFU_PID = FirmwareUpdate.ProductId;
         private IInverterInfo inverter;
         private TORLERIOComPort torlerioCom;
         private int percentage;
@@ -66,7 +66,7 @@ namespace DorbeVex
             {
                 // If the device is already enumerated in update mode, the inverter reset request
                 // is skipped and the flash starts straight away.
-                if (firmwareUpdate.FindDevice(HID_VID, HID_PID))
+                if (firmwareUpdate.FindDevice(DFU_VID, DFU_PID))
                 {
                     e.flashState = G3FlashState.FLASHSTATE_COP;
                     ReportProgress(0, "Flashing CoProcessor program");
@@ -175,7 +175,7 @@ namespace DorbeVex
         private void FlashingDsp(FlashG3ParameterArgs e)
         {
             var dspTimeout = 0;
-            var dspPercentage = false;
+            var dspDone = false;
             var dspErrorCount = 0;
             e.flashState = G3FlashState.FLASHSTATE_DSP;
 
@@ -183,7 +183,7 @@ namespace DorbeVex
 
             // Polls once per second, up to 100 times, until the reported progress reaches 100.
             // Read errors are counted but do not end the loop.
-            while (!dspPercentage && dspTimeout < DspProgrammingTimeout)
+            while (!dspDone && dspTimeout < DspProgrammingTimeout)
             {
                 dspTimeout++;
                 var readDspProgressFunctionNode = new ParameterNode(ParameterFunction.FwDspProgress.TORLERIOSerialID,
@@ -201,7 +201,7 @@ namespace DorbeVex
                     percentage = (int)readDspProgressFunctionNode.GetRealValue(inverter.Protocol);
 
                     ReportProgress(percentage, "Flashing DSP program");
-                    dspPercentage = percentage >= DspProgrammingTimeout;
+                    dspDone = percentage >= DspProgrammingTimeout;
                 }
                 catch
                 {
@@ -211,7 +211,7 @@ namespace DorbeVex
                 Thread.Sleep(1000);
             }
 
-            if (dspPercentage)
+            if (dspDone)
             {
                 ReportProgress(percentage, "Flash DSP Succeeded");
                 Thread.Sleep(1000);
@@ -231,7 +231,7 @@ namespace DorbeVex
         private void FlashingGui(FlashG3ParameterArgs e)
         {
             var guiTimeout = 0;
-            var guiPercentage = false;
+            var guiDone = false;
 
             var guiTimeoutLimit = 20;
             var guiErrorCount = 0;
@@ -240,7 +240,7 @@ namespace DorbeVex
             ReportProgress(0, "Flashing GUI program");
 
             // Same polling as FlashingDsp, but gives up after 20 reads.
-            while (!guiPercentage && guiTimeout < guiTimeoutLimit)
+            while (!guiDone && guiTimeout < guiTimeoutLimit)
             {
                 guiTimeout++;
                 var readGUIProgressFunctionNode = new ParameterNode(ParameterFunction.FwGuiProgress.TORLERIOSerialID, "FwGuiProgress", "", "", 0,
@@ -260,7 +260,7 @@ namespace DorbeVex
                     percentage = (short)readGUIProgressFunctionNode.GetRealValue(inverter.Protocol);
                     ReportProgress(percentage, "Flashing GUI program");
 
-                    guiPercentage = percentage >= DspProgrammingTimeout;
+                    guiDone = percentage >= DspProgrammingTimeout;
                 }
                 catch
                 {
@@ -270,7 +270,7 @@ namespace DorbeVex
                 Thread.Sleep(1000);
             }
 
-            if (guiPercentage)
+            if (guiDone)
             {
                 ReportProgress(percentage, "Flash GUI Succeeded");
                 Thread.Sleep(1000);

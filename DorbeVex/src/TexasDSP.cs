@@ -113,7 +113,7 @@ namespace DorbeVex
 
       if (t >= delay)
       {
-        ((TORLERIOComPort)torlerioCom).Log("Time out waiting.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+        ((TORLERIOComPort)torlerioCom).Log("Time out waiting.. Check if COM settings are correct. ", torlerioCom.Inverterinfo, Globals.LogType.WARNING);
         throw new Exception("Time out waiting.. Check if COM settings are correct.");
       }
 
@@ -123,7 +123,7 @@ namespace DorbeVex
       {
         if (inBuffer[i] != b[i])
         {
-          ((TORLERIOComPort)torlerioCom).Log("Transmission error got: " + inBuffer[i] + "\r\nShould be:" + b[i], ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+          ((TORLERIOComPort)torlerioCom).Log("Transmission error got: " + inBuffer[i] + "\r\nShould be:" + b[i], torlerioCom.Inverterinfo, Globals.LogType.WARNING);
           throw new Exception("Transmission error");
         }
       }
@@ -149,7 +149,7 @@ namespace DorbeVex
 
       if ((t >= delay) && (inBuffer.Count == 0))
       {
-        ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct. ", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+        ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct. ", torlerioCom.Inverterinfo, Globals.LogType.WARNING);
         return false;
       }
 
@@ -160,7 +160,7 @@ namespace DorbeVex
       }
 
       byte error = inBuffer[0];
-      ((TORLERIOComPort)torlerioCom).Log("Transmission error, didn't get echo.. got:" + error.ToString("X").PadLeft(2, '0') + "\r\nShould be:" + b.ToString("X").PadLeft(2, '0'), ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+      ((TORLERIOComPort)torlerioCom).Log("Transmission error, didn't get echo.. got:" + error.ToString("X").PadLeft(2, '0') + "\r\nShould be:" + b.ToString("X").PadLeft(2, '0'), torlerioCom.Inverterinfo, Globals.LogType.WARNING);
       return false;
     }
 
@@ -176,7 +176,7 @@ namespace DorbeVex
     {
       if (e.Synced)
       {
-        ((TORLERIOComPort)e.COMPort).Log("DSP already synced sync. Skipping sync process.", ((INode)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+        ((TORLERIOComPort)e.COMPort).Log("DSP already synced sync. Skipping sync process.", e.COMPort.Inverterinfo, Globals.LogType.MESSAGE);
         return;
       }
 
@@ -187,21 +187,21 @@ namespace DorbeVex
       ((TORLERIOComPort)e.COMPort).Log("Waiting for 0xAA from DSP...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
 
       byte[] syncByte = new byte[] { 13 };
-      int cc = 0;
+      int tries = 0;
 
         // Maximum of 20 tries.
       PerformanceCounter pc = new PerformanceCounter();
-      // cc starts at 0 and the loop runs while cc<=20, so there are 21 writes before failure is
+      // tries starts at 0 and the loop runs while tries<=20, so there are 21 writes before failure is
       // reported; an answer to the last of them still counts.
-      while ((cc <= 20)  && (inBuffer.Count == 0))
+      while ((tries <= 20)  && (inBuffer.Count == 0))
       {
-          ++cc;
+          ++tries;
           e.COMPort.Write(syncByte, 0, syncByte.Length);
           
           double t = 0;
 
-          if ((cc & 1) == 0)
-            this.ReportProgress((cc*100)/20, "Syncing");
+          if ((tries & 1) == 0)
+            this.ReportProgress((tries*100)/20, "Syncing");
 
           while ((t < 0.4) && (inBuffer.Count == 0))
           {
@@ -223,7 +223,7 @@ namespace DorbeVex
           throw new Exception("No response from DSP.");
       }
 
-      ((TORLERIOComPort)e.COMPort).Log("\r\nLocked Baud rate at " + cc + "th byte.\r\n\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
+      ((TORLERIOComPort)e.COMPort).Log("\r\nLocked Baud rate at " + tries + "th byte.\r\n\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
       // The pause lets late sync bytes arrive so they can be cleared and are not taken as the
       // first echo.
       System.Threading.Thread.Sleep(100);
@@ -241,7 +241,7 @@ namespace DorbeVex
 
         protected void ProgramDSPProcessor(FlashDSPParameterArgs e)
         {
-            List<HexData> lb = e.Target;
+            List<HexData> blocks = e.Target;
             ((TORLERIOComPort)e.COMPort).Log("Start flashing DSP on " + e.COMPort.Name + "...", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.BytesSent = 0;
             blockCnt = 0;
@@ -253,25 +253,25 @@ namespace DorbeVex
             total += HexContainer.TIKernel[0].DataBuffer.Length;
             total += HexContainer.TIProgram[0].DataBuffer.Length;
             
-            for (int i = 0; i < lb.Count; i++)
+            for (int i = 0; i < blocks.Count; i++)
             {
-                total += lb[i].DataBuffer.Length;
+                total += blocks[i].DataBuffer.Length;
             }
 
             e.COMPort.TotalBytes = total;
 
             // 0xEE ends a program. The DSP answers 0x00 when the program is done, followed by 0x0D
             // echoes for each carriage return.
-            byte[] wallOfText = new byte[] { 0xEE };
+            byte[] endOfBlock = new byte[] { 0xEE };
             byte[] carriage = new byte[] { 0x0D };
-            byte[] carriages = new byte[1];
+            byte[] zeroByte = new byte[1];
 
             ((TORLERIOComPort)e.COMPort).Log("Loading Kernel Program.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.Status = ComStatus.LOADING_KERNEL;
             this.ReportProgress(0, "Loading kernel program");
             if (SendProgram(HexContainer.TIKernel[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -292,7 +292,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading clear program");
             if (SendProgram(HexContainer.TIClear[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -313,7 +313,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading erase program");
             if (SendProgram(HexContainer.TIErase[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -334,7 +334,7 @@ namespace DorbeVex
             this.ReportProgress(0, "Loading prog program");
             if (SendProgram(HexContainer.TIProgram[0], false))
             {
-                e.COMPort.Write(wallOfText, 0, 1);
+                e.COMPort.Write(endOfBlock, 0, 1);
                 byte b = 0;
                 GetByte(ref b, 3);
                 if (b != 0x00)
@@ -353,28 +353,28 @@ namespace DorbeVex
 
             ((TORLERIOComPort)e.COMPort).Log("Loading Firmware.", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
             e.COMPort.Status = ComStatus.FLASHING;
-            for (int i = 0; i < lb.Count; i++)
+            for (int i = 0; i < blocks.Count; i++)
             {
                 blockCnt++;
                 double done = ((double)e.COMPort.BytesSent / (double)e.COMPort.TotalBytes) * 100.0;
                 ((TORLERIOComPort)e.COMPort).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((TORLERIOComPort)e.COMPort).Inverterinfo, Globals.LogType.MESSAGE);
                 this.ReportProgress((int)done, "Flashing");
-                if (SendProgram(lb[i], true))
+                if (SendProgram(blocks[i], true))
                 {
                     int error = 0;
-                    e.COMPort.Write(wallOfText, 0, 1);
+                    e.COMPort.Write(endOfBlock, 0, 1);
                     // The firmware block end waits up to 20 for the completion byte and 80 for
                     // each carriage echo.
                     if (!WaitForByte(0x00, 20))
                         ++error;
                     // After the last block a zero byte is sent twice instead of 0x0D, and the
                     // expected echo is zero.
-                    if (i == (lb.Count - 1))
+                    if (i == (blocks.Count - 1))
                     {
-                        e.COMPort.Write(carriages, 0, 1);
+                        e.COMPort.Write(zeroByte, 0, 1);
                         if (!WaitForByte(0, 80))
                             ++error;
-                        e.COMPort.Write(carriages, 0, 1);
+                        e.COMPort.Write(zeroByte, 0, 1);
                         if (!WaitForByte(0, 80))
                             ++error;
                     }
@@ -416,19 +416,19 @@ namespace DorbeVex
                                       (byte)((size - 1) >> 8)};
 
             torlerioCom.Write(dss, 0, 1);
-            if (!WaitForByte((byte)dss[0], 5))
+            if (!WaitForByte(dss[0], 5))
                 ++error;
 
             torlerioCom.Write(dss, 1, 1);
-            if (!WaitForByte((byte)dss[1], 5))
+            if (!WaitForByte(dss[1], 5))
                 ++error;
 
             torlerioCom.Write(dss, 2, 1);
-            if (!WaitForByte((byte)dss[2], 5))
+            if (!WaitForByte(dss[2], 5))
                 ++error;
 
             torlerioCom.Write(dss, 3, 1);
-            if (!WaitForByte((byte)dss[3], 5))
+            if (!WaitForByte(dss[3], 5))
                 ++error;
 
             if (error != 0)
@@ -438,11 +438,11 @@ namespace DorbeVex
 
         private bool SendNewFrame()
         {
-            byte[] wallOfText = new byte[] { 0xEE };
+            byte[] endOfBlock = new byte[] { 0xEE };
             byte[] carriage = new byte[] { 0x0D };
             int error = 0;
 
-            torlerioCom.Write(wallOfText, 0, 1);
+            torlerioCom.Write(endOfBlock, 0, 1);
             if (!WaitForByte(0, 10))
                 ++error;
             torlerioCom.Write(carriage, 0, 1);
@@ -494,7 +494,7 @@ namespace DorbeVex
                     cnt = 0;
                     blockCnt++;
                     double done = ((double)torlerioCom.BytesSent / (double)torlerioCom.TotalBytes) * 100.0;
-                    ((TORLERIOComPort)torlerioCom).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", ((INode)torlerioCom).Inverterinfo, Globals.LogType.MESSAGE);
+                    ((TORLERIOComPort)torlerioCom).Log(done.ToString("0.00") + "% done\r\n Loading block " + blockCnt + "...\r\n", torlerioCom.Inverterinfo, Globals.LogType.MESSAGE);
                     this.ReportProgress((int)done, "Flashing");
 
                     // I,9F,N Switch to new frames
@@ -531,7 +531,7 @@ namespace DorbeVex
 
             if ((t >= delay) && (inBuffer.Count == 0))
             {
-                ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct.", ((INode)torlerioCom).Inverterinfo, Globals.LogType.WARNING);
+                ((TORLERIOComPort)torlerioCom).Log("Time out sending.. Check if COM settings are correct.", torlerioCom.Inverterinfo, Globals.LogType.WARNING);
                 throw new Exception("Time out sending.. Check if COM settings are correct.");
             }
             b = inBuffer[0];
