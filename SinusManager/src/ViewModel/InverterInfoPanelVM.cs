@@ -847,7 +847,7 @@ namespace SinusManager.ViewModel
 
         void EraseElog()
         {
-            ComPortManager.StartCommandThread(new SendCommandArgs((InverterVM)Inverter, new Command(0x800), CommandType.OTHER));
+            ComPortManager.StartCommandThread(new SendCommandArgs((InverterVM)Inverter, new Command((int)Commands.EraseElogg), CommandType.OTHER));
         }
 
         RelayCommand externModeCmd;

@@ -167,7 +167,7 @@ namespace SinusManager.ViewModel
         {
             // The command code selects the operation on the drive; false is passed to the command
             // thread as with the other resets.
-            ComPortManager.StartCommandThread(new SendCommandArgs(this, new Command(0x0800), CommandType.OTHER), false);
+            ComPortManager.StartCommandThread(new SendCommandArgs(this, new Command((int)Commands.EraseElogg), CommandType.OTHER), false);
         }
 
         public override RelayCommand ResetEoutCmd { get; protected set; }
