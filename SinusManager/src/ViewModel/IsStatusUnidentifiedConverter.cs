@@ -9,7 +9,7 @@ namespace SinusManager.ViewModel
         public object Convert(object status, Type targetType, object parameter, CultureInfo culture)
         {
             // Only status 3 gives true; a non-int value throws on the cast.
-            if ((int)status == 3)
+            if ((int)status == (int)SyncStatus.UNIDENTIFIED)
             {
                 return true;
             }
