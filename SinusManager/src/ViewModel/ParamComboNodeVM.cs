@@ -34,7 +34,7 @@ namespace SinusManager.ViewModel
             Modified = false;
             Status = SyncStatus.OK;
             // Parameter E000A on a Sinus inverter gets an extra binding to the inverter's unit.
-            if ((node as ParameterNode).ID == "E000A" && node.Inverterinfo is TORLERIOSinus)
+            if ((node as ParameterNode).ID == ParameterFunction.Unit.TORLERIOSerialID && node.Inverterinfo is TORLERIOSinus)
             {
                 BindingManager.CreateRegUnitBinding(this, (TORLERIOSinus)node.Inverterinfo);
             }
