@@ -309,7 +309,7 @@ namespace SinusManager.ViewModel
             // A column holds about 1026 units of content. A table that would overflow goes to the
             // second column, or else to a new page. A table taller than a whole column is still
             // placed and simply overflows.
-            if (currentPage.currentHeight + tableHeight >= 1026)
+            if (currentPage.currentHeight + tableHeight >= PAGEHEIGHT)
             {
                 if (currentPage.onFirst)
                 {
