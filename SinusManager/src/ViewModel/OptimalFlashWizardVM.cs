@@ -507,9 +507,9 @@ namespace SinusManager.ViewModel
                 worker.ReportProgress(0, (string)Application.Current.FindResource("LogStartDSPUpgrade")+"\r\n");
             }
 
-            ParameterNode p = new ParameterNode("E0075", "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
-            ParameterNode q = new ParameterNode("E0076", "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
-            ParameterNode r = new ParameterNode("E00E5", "Reset", "", "", 0, "", true) { ModbusID = ParameterFunction.Reset.ModbusId };
+            ParameterNode p = new ParameterNode(ParameterFunction.FWCop.TORLERIOSerialID, "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
+            ParameterNode q = new ParameterNode(ParameterFunction.FWDsp.TORLERIOSerialID, "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
+            ParameterNode r = new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", true) { ModbusID = ParameterFunction.Reset.ModbusId };
 
             worker.ReportProgress(0, (string)Application.Current.FindResource("LogReadFWVersions") + q.Value.ToString());
             try
