@@ -507,20 +507,20 @@ namespace SinusManager.ViewModel
                 worker.ReportProgress(0, (string)Application.Current.FindResource("LogStartDSPUpgrade")+"\r\n");
             }
 
-            ParameterNode p = new ParameterNode(ParameterFunction.FWCop.TORLERIOSerialID, "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
-            ParameterNode q = new ParameterNode(ParameterFunction.FWDsp.TORLERIOSerialID, "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
-            ParameterNode r = new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", true) { ModbusID = ParameterFunction.Reset.ModbusId };
+            ParameterNode copVersion = new ParameterNode(ParameterFunction.FWCop.TORLERIOSerialID, "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
+            ParameterNode dspVersion = new ParameterNode(ParameterFunction.FWDsp.TORLERIOSerialID, "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
+            ParameterNode reset = new ParameterNode(ParameterFunction.Reset.TORLERIOSerialID, "Reset", "", "", 0, "", true) { ModbusID = ParameterFunction.Reset.ModbusId };
 
-            worker.ReportProgress(0, (string)Application.Current.FindResource("LogReadFWVersions") + q.Value.ToString());
+            worker.ReportProgress(0, (string)Application.Current.FindResource("LogReadFWVersions") + dspVersion.Value.ToString());
             try
             {
-                port.ReadParameters(p, Inverter);
+                port.ReadParameters(copVersion, Inverter);
 
-                worker.ReportProgress(0, (string)Application.Current.FindResource("LogCOPVersion") + ((ushort)p.Value).ToString());
-                port.ReadParameters(q, Inverter);
-                worker.ReportProgress(0, (string)Application.Current.FindResource("LogDSPVersion") + q.Value.ToString());
-                port.ReadParameters(r, Inverter);
-                worker.ReportProgress(0, (string)Application.Current.FindResource("LogReset") + ((ushort)r.Value).ToString("X"));
+                worker.ReportProgress(0, (string)Application.Current.FindResource("LogCOPVersion") + ((ushort)copVersion.Value).ToString());
+                port.ReadParameters(dspVersion, Inverter);
+                worker.ReportProgress(0, (string)Application.Current.FindResource("LogDSPVersion") + dspVersion.Value.ToString());
+                port.ReadParameters(reset, Inverter);
+                worker.ReportProgress(0, (string)Application.Current.FindResource("LogReset") + ((ushort)reset.Value).ToString("X"));
                 if (description.Type == JobType.FlashCopGui)
                 {
                     worker.ReportProgress(0, (string)Application.Current.FindResource("LogFlashSendGuiFw"));
