@@ -405,7 +405,7 @@ namespace SinusManager.ViewModel
                             stringBuilder.Append("\r\n" + (string)Application.Current.FindResource("LogModbusWrite") + startAddress.ToString("X").PadLeft(4, '0') + " (" + ToDec(startAddress).ToString() + ") ");
                             // The sent data is logged before WriteMultipleRegisters, so it appears
                             // even when the write fails.
-                            stringBuilder.Append(", sent: 0x" + TORLERIOModBus.DataToString(args.Data, (ushort)255) + " (" + ToDec(args.Data).ToString() + ") ");
+                            stringBuilder.Append(", sent: 0x" + TORLERIOModBus.DataToString(args.Data, 255) + " (" + ToDec(args.Data).ToString() + ") ");
                             master.WriteMultipleRegisters(slaveID, startAddress, args.Data);
                             break;
                     }

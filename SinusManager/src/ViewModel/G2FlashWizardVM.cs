@@ -305,7 +305,7 @@ namespace SinusManager.ViewModel
             // Kept for Reconnect, which reopens the port with this info after the Cop flash.
             savedInfo = info;
 
-            SinusManager.Model.ReadParameterArgs args = new SinusManager.Model.ReadParameterArgs(info, (ComSlotVM)comPort, (INode)sinus.GetParameter(ParameterFunction.Reset), false, false);
+            SinusManager.Model.ReadParameterArgs args = new SinusManager.Model.ReadParameterArgs(info, comPort, sinus.GetParameter(ParameterFunction.Reset), false, false);
             worker.RunWorkerAsync(args);
         }
 

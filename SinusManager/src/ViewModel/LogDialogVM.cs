@@ -109,7 +109,7 @@ namespace SinusManager.ViewModel
 
                     // Clearing happens before the add, so the entry that requests the clear is
                     // kept.
-                    if (((TORLERIOComPort.LogEventArgs)eventArgs).ClearLog)
+                    if (args.ClearLog)
                         ClearLog();
 
                     LogEntries.Add(entry);

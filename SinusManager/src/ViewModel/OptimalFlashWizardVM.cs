@@ -79,7 +79,7 @@ namespace SinusManager.ViewModel
             statusMonitor = new MonitorNode();
             statusMonitor.Fw = comPort.FirmwareVersion;
             statusMonitor.Parameters.Clear();
-            statusMonitor.Parameters.Add(((BaseNode)comPort.Inverter).GetParameter(ParameterFunction.Status));
+            statusMonitor.Parameters.Add(comPort.Inverter.GetParameter(ParameterFunction.Status));
             BasicInverterInfo.CopySettings(comPort.Inverter, statusMonitor);
         }
 

@@ -92,7 +92,7 @@ namespace SinusManager.ViewModel
         {
             var conversion = text.ToCharArray();
             List<ushort> list = new List<ushort>();
-            ushort lo_mask = (ushort)0xFF;
+            ushort lo_mask = 0xFF;
             int i;
             for (i = 0; i < conversion.Length; i += 2)
             {

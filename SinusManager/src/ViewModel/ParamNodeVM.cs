@@ -487,8 +487,8 @@ namespace SinusManager.ViewModel
                         // The error text is the name of the Status parameter option that matches
                         // the entry's HighValue. It stays empty when no option matches.
                         ParameterNode inverterStatus = (n.Inverterinfo as TORLERIOSinus).GetParameter(ZalroRio.ParameterFunction.Status);
-                        if (inverterStatus.FindOption((int)n.HighValue) != null)
-                            ErrorText = inverterStatus.FindOption((int)n.HighValue).ToString();
+                        if (inverterStatus.FindOption(n.HighValue) != null)
+                            ErrorText = inverterStatus.FindOption(n.HighValue).ToString();
 
                         if (n.HighValue == 0 || n.Value == 0)
                         {
