@@ -249,8 +249,7 @@ namespace SinusManager.ViewModel
             }
 
             dlg.Filter = "HEX Files (*.hex)|*.hex";
-            Nullable<bool> result = dlg.ShowDialog();
-            if (result == true)
+            if (dlg.ShowDialog() == true)
             {
                 path = dlg.FileName;
             }

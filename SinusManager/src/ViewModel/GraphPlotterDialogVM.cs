@@ -513,7 +513,6 @@ namespace SinusManager.ViewModel
             }
             else if (!IsPaused && !Abort)
             {
-                var pauseTime2 = pauseTime;
                 prevTime = DateTime.Now;
                 pauseTimeSpan += DateTime.Now - pauseTime;
             }
@@ -720,8 +719,7 @@ namespace SinusManager.ViewModel
             {
                 // A new brush is built on each read from the line's RGB values. Alpha is not
                 // copied, so the brush is always fully opaque.
-                var color = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(line.Color.R, line.Color.G, line.Color.B));
-                return color;
+                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(line.Color.R, line.Color.G, line.Color.B));
             }
         }
 

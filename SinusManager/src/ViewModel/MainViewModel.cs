@@ -314,8 +314,7 @@ namespace SinusManager.ViewModel
                     }
                     if (isUnique)
                     {
-                        RecentFileVM temp = new RecentFileVM(recentFile);
-                        RecentFiles.Add(temp);
+                        RecentFiles.Add(new RecentFileVM(recentFile));
                     }
                 }
                 OnPropertyChanged(nameof(RecentFiles));

@@ -40,8 +40,7 @@ namespace SinusManager.ViewModel
         /// </summary>
         public async void Initialize(ParameterGroup node, ISyncer syncParent)
         {
-            var taskNodes = ParamNodeVM.CreateParamNodes(inverter, node, syncParent);
-            nodes = await taskNodes;
+            nodes = await ParamNodeVM.CreateParamNodes(inverter, node, syncParent);
 
             baseNode = new ParamNodeVM(node, syncParent, nodes);
             // The view is a WPF control, so it has to be created on the UI thread even when this

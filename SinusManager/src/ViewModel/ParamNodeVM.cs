@@ -269,8 +269,7 @@ namespace SinusManager.ViewModel
         {
             get
             {
-                ISyncer Root = StatusSyncer.Root;
-                if (Root is InverterFileVM)
+                if (StatusSyncer.Root is InverterFileVM)
                     return true;
                 else
                     return false;

@@ -35,7 +35,6 @@ namespace SinusManager.ViewModel
             IsSelected = false;
             Name = name;
             OpenTabCmd = new RelayCommand(() => OpenTab());
-            var parent = statusSyncer.Parent;
         }
 
         /// <summary>

@@ -184,8 +184,6 @@ namespace SinusManager.ViewModel
         }
         public void LoadWindowSettings()
         {
-            var test = Settings.Default.WindowLocation;
-            var test2 = Settings.Default.WindowSize;
             // A saved location of 0,0 together with a size of 300x300 is treated as never saved,
             // and the window keeps its current bounds. For example, a stored 0,0 with 800x600 is
             // still applied.
