@@ -221,7 +221,7 @@ namespace SinusManager.ViewModel
             GraphLineItems.Remove(graphLine);
             if (alertComPort)
             {
-                inverter.RemoveParamToGraph(paramNodes[graphLine.line]);
+                inverter.RemoveParamFromGraph(paramNodes[graphLine.line]);
             }
 
             // The line's colour goes back to the end of the pool, so a line added later reuses the

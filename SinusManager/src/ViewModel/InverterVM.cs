@@ -266,7 +266,7 @@ namespace SinusManager.ViewModel
         /// Monitoring is switched off first so the node stops being polled even when no graph is
         /// open.
         /// </summary>
-        public void RemoveParamToGraph(ParamNodeVM node)
+        public void RemoveParamFromGraph(ParamNodeVM node)
         {
             node.IsMonitoring = false;
             if (graphNodes.Contains(node))

@@ -134,7 +134,7 @@ namespace SinusManager.ViewModel
                 }
                 else
                 {
-                    (ComPortManager.CurrentInverterVM as InverterVM).RemoveParamToGraph(this);
+                    (ComPortManager.CurrentInverterVM as InverterVM).RemoveParamFromGraph(this);
                     IsMonitoring = false;
                 }
         }
