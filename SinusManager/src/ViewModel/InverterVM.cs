@@ -140,14 +140,14 @@ namespace SinusManager.ViewModel
                     }
                 }
                 // Throws if no "kW" is found or the text is no number; the decimal sign is a point.
-                double ouptutkw = double.Parse(hwConfig.Substring(startindex, endindex-startindex).Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                double outputKW = double.Parse(hwConfig.Substring(startindex, endindex-startindex).Trim(), System.Globalization.CultureInfo.InvariantCulture);
                 // Ratings up to 2.2 kW use the small icon, 7.5 kW and above the big one, anything
                 // between the medium one.
-                if (ouptutkw <= 2.2)
+                if (outputKW <= 2.2)
                 {
                     Image = (System.Windows.Media.Imaging.BitmapImage)Application.Current.Resources["G2SmallIcon"];
                 }
-                else if (ouptutkw >= 7.5)
+                else if (outputKW >= 7.5)
                 {
                     Image = (System.Windows.Media.Imaging.BitmapImage)Application.Current.Resources["G2BigIcon"];
                 }
