@@ -31,12 +31,12 @@ namespace SinusManager.ViewModel {
         #region CloseCmd
         public override RelayCommand CloseCmd { get; protected set; }
         private void Close() {
-			// An incomplete unit is closed with the force flag cleared. The result of
+			// An incomplete unit is closed with askForSave cleared. The result of
 			// CloseInverter decides whether the dialogs below are closed as well.
-			bool foreClose = true;
+			bool askForSave = true;
 			if(!IsComplete) 
-				foreClose = false;
-			if(ComPortManager.CloseInverter(this, foreClose))
+				askForSave = false;
+			if(ComPortManager.CloseInverter(this, askForSave))
 				if(this is InverterVM) {
 					VoltCalibrationDialogVM.Close((InverterVM)this);
 					GraphPlotterDialogVM.Stop((InverterVM)this);
