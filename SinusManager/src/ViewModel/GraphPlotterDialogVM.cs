@@ -146,22 +146,22 @@ namespace SinusManager.ViewModel
             // reopened window keeps its lines and settings.
             if (!graphs.ContainsKey(inverter))
             {
-                var dialog = new GraphPlotterDialogVM(inverter);
+                var dialogVM = new GraphPlotterDialogVM(inverter);
 
-                if (dialog.dialog == null)
+                if (dialogVM.dialog == null)
                 {
-                    dialog.dialog = new GraphPlotterDialog();
+                    dialogVM.dialog = new GraphPlotterDialog();
                 }
 
                 // The owner is set only while Show runs, so the window opens over the main window
                 // and then moves independently of it.
-                dialog.dialog.Owner = MainWindow.instance;
-                dialog.dialog.DataContext = dialog;
-                dialog.dialog.Show();
-                dialog.dialog.Owner = null;
+                dialogVM.dialog.Owner = MainWindow.instance;
+                dialogVM.dialog.DataContext = dialogVM;
+                dialogVM.dialog.Show();
+                dialogVM.dialog.Owner = null;
 
-                graphs.Add(inverter, dialog);
-                return dialog;
+                graphs.Add(inverter, dialogVM);
+                return dialogVM;
             }
             else
             {
