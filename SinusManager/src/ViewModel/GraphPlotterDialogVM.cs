@@ -272,13 +272,13 @@ namespace SinusManager.ViewModel
         {
             DateTime now = DateTime.Now;
 
-            var diff = now.Subtract(prevTime);
-            double t2 = diff.TotalSeconds;
+            var step = now.Subtract(prevTime);
+            double stepSeconds = step.TotalSeconds;
 
             // Elapsed time is counted from startTime. Time spent paused still counts, because
             // pauseTimeSpan is not subtracted here.
-            var diff2 = now.Subtract(startTime);
-            double t3 = diff2.TotalSeconds;
+            var elapsed = now.Subtract(startTime);
+            double elapsedSeconds = elapsed.TotalSeconds;
             
             int direction = 1;
             
@@ -286,7 +286,7 @@ namespace SinusManager.ViewModel
             {
                 LineSeries line = (LineSeries) PlotModel.Series[i];
                 
-                double x = t3;
+                double x = elapsedSeconds;
                 double y = ((ParameterNode)paramNodes[line].NodeM).RealValue;
                 
                 line.Points.Add(new DataPoint(OxyPlot.Axes.Axis.ToDouble(x), y));
@@ -315,7 +315,7 @@ namespace SinusManager.ViewModel
             
             // The axis pans left by the time since the last update, so the newest data stays at
             // the same screen position. The pan depends on wall-clock time, not on sample count.
-            var offset = horizontalAxis.Transform(-t2 * direction + horizontalAxis.Offset);
+            var offset = horizontalAxis.Transform(-stepSeconds * direction + horizontalAxis.Offset);
             horizontalAxis.Pan(offset);
             horizontalAxis.Zoom(Zoom);
             
