@@ -411,11 +411,11 @@ namespace SinusManager.ViewModel
 
             // The visible Y span is read after every redraw. A change made by the user's zoom is
             // saved to Globals, and the next session reapplies it.
-            double tmp = verticalAxis.ActualMaximum - verticalAxis.ActualMinimum;
-            if (tmp != zoomY)
+            double ySpan = verticalAxis.ActualMaximum - verticalAxis.ActualMinimum;
+            if (ySpan != zoomY)
             {
-                zoomY = tmp;
-                Globals.MonitorZoomY = tmp;
+                zoomY = ySpan;
+                Globals.MonitorZoomY = ySpan;
             }
         }
 
