@@ -86,11 +86,11 @@ namespace SinusManager.ViewModel
                     if (View.LogDialog.LogFilter(logDialog.LogEntries[i]))
                     {
 
-                        int tmp = GetLineCount(logDialog.LogEntries[i]);
+                        int entryLines = GetLineCount(logDialog.LogEntries[i]);
                         // An entry that does not fit starts the next page, which resumes at this
                         // same index. An entry taller than a page goes on an empty page of its
                         // own.
-                        if (lineCnt > 0 && (lineCnt + tmp) >= LINESPERPAGE)
+                        if (lineCnt > 0 && (lineCnt + entryLines) >= LINESPERPAGE)
                         {
                             loopStart = i;
                             i = 0;
@@ -98,7 +98,7 @@ namespace SinusManager.ViewModel
                         }
                         else
                         {
-                            lineCnt += tmp;
+                            lineCnt += entryLines;
                             entries.Add(logDialog.LogEntries[i]);
                         }
                     }
