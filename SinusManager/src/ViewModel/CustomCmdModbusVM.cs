@@ -82,13 +82,13 @@ namespace SinusManager.ViewModel
             // of the program is reused as it is.
             IInverterInfo inverterInfo = GetInverterInfo();
             inverterInfo.ComPort = ComPort.Port;
-            IWelreLor comPort1 = ComPortManager.FindPort(inverterInfo.ComPort);
-            if (comPort1 != null)
+            IWelreLor port = ComPortManager.FindPort(inverterInfo.ComPort);
+            if (port != null)
             {
-                if (comPort1.SerialPort == null || !comPort1.SerialPort.IsOpen)
+                if (port.SerialPort == null || !port.SerialPort.IsOpen)
                 {
-                    comPort1.ConnectForReading(inverterInfo);
-                    comPort1.OpenCOMPort(true);
+                    port.ConnectForReading(inverterInfo);
+                    port.OpenCOMPort(true);
                 }
             }
             else
