@@ -205,14 +205,14 @@ namespace SinusManager.ViewModel
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                PrintDialogV epv = new PrintDialogV();
-                epv.Owner = MainWindow.instance;
-                epv.DataContext = this;
-                epv.Show();
+                PrintDialogV printDialog = new PrintDialogV();
+                printDialog.Owner = MainWindow.instance;
+                printDialog.DataContext = this;
+                printDialog.Show();
                 // The owner is cleared after showing, so the preview window does not stay tied to
                 // the main window.
-                epv.Owner = null;
-                epv.Focus();
+                printDialog.Owner = null;
+                printDialog.Focus();
                 Mouse.OverrideCursor = null;
             });
         }
