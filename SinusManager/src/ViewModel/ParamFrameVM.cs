@@ -59,22 +59,22 @@ namespace SinusManager.ViewModel
         public RelayCommand CopyToCmd { get; private set; }
         public void CopyTo()
         {
-            InverterBaseVM InverterBaseVM = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupTo"), Name), inverter, this);
-            if (InverterBaseVM != null)
+            InverterBaseVM target = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupTo"), Name), inverter, this);
+            if (target != null)
             {
-                ComPortManager.CopyTo(this, InverterBaseVM);
+                ComPortManager.CopyTo(this, target);
             }
         }
 
         public void CopyFrom()
         {
-            InverterBaseVM InverterBaseVM = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupFrom"), Name), inverter, this);
-            if (InverterBaseVM != null)
+            InverterBaseVM source = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupFrom"), Name), inverter, this);
+            if (source != null)
             {
                 // The copy runs from the same-named frame of the chosen inverter into the current
                 // inverter; that inverter must have a frame with this group name, or the
                 // dictionary lookup throws.
-                ComPortManager.CopyTo(ComPortManager.ParamTabBars[InverterBaseVM.Inverter].ParamFrames[Name], ComPortManager.CurrentInverterVM);
+                ComPortManager.CopyTo(ComPortManager.ParamTabBars[source.Inverter].ParamFrames[Name], ComPortManager.CurrentInverterVM);
             }
         }
 
