@@ -138,9 +138,9 @@ namespace SinusManager.ViewModel
             // Runs before the state changes, so pending settings are offered for saving first.
             if (SettingsVM != null)
                 SettingsVM.AskForSave();
-            foreach(var temp in IdentifiedPorts)
+            foreach(var inverter in IdentifiedPorts)
             {
-                temp.RefreshCanFWUpdate();
+                inverter.RefreshCanFWUpdate();
             }
             StartState = StartState.START;
             GoToStartEvent?.Invoke(this, null);
