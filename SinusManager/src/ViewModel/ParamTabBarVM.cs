@@ -44,11 +44,11 @@ namespace SinusManager.ViewModel
                     // Hidden groups appear only when ShowHiddenParameters is on.
                     if ((node.Hidden && Globals.ShowHiddenParameters) || !node.Hidden)
                     {
-                        ParamTabButtonVM temp = new ParamTabButtonVM(inverter, node.Name);
+                        ParamTabButtonVM tabButton = new ParamTabButtonVM(inverter, node.Name);
                         // This adds to an ObservableCollection from a pool thread; bindings need
                         // synchronized access to handle it.
-                        lock (btnsLock) paramTabBtns.Add(temp);
-                        ((IDictionary<string, ParamFrameVM>)paramFrames).Add(node.Name, new ParamFrameVM(inverter, node, temp));
+                        lock (btnsLock) paramTabBtns.Add(tabButton);
+                        ((IDictionary<string, ParamFrameVM>)paramFrames).Add(node.Name, new ParamFrameVM(inverter, node, tabButton));
                     }
                 }
             });
@@ -98,11 +98,11 @@ namespace SinusManager.ViewModel
             }
 
             // For an empty name no button matches, so the existing selection stays as it was.
-            lock (btnsLock) foreach (ParamTabButtonVM temp in paramTabBtns)
+            lock (btnsLock) foreach (ParamTabButtonVM btn in paramTabBtns)
             {
-                if (temp.Name == name)
+                if (btn.Name == name)
                 {
-                    temp.IsSelected = true;
+                    btn.IsSelected = true;
                 }
             }
         }
@@ -160,17 +160,17 @@ namespace SinusManager.ViewModel
 
         public void GetAllFromInverter()
         {
-            foreach(KeyValuePair<string, ParamFrameVM> temp in paramFrames)
+            foreach(KeyValuePair<string, ParamFrameVM> pair in paramFrames)
             {
-                temp.Value.GetFromInverter();
+                pair.Value.GetFromInverter();
             }
         }
 
         public void Saved()
         {
-            foreach (KeyValuePair<string, ParamFrameVM> temp in paramFrames)
+            foreach (KeyValuePair<string, ParamFrameVM> pair in paramFrames)
             {
-                temp.Value.Saved();
+                pair.Value.Saved();
             }
         }
 
@@ -178,9 +178,9 @@ namespace SinusManager.ViewModel
         public ParamNodeVM GetNodeByID(string ID)
         {
             if (!string.IsNullOrEmpty(ID))
-                foreach (KeyValuePair<string, ParamFrameVM> temp in ParamFrames)
+                foreach (KeyValuePair<string, ParamFrameVM> pair in ParamFrames)
                 {
-                    ParamNodeVM node = temp.Value.GetNodeByID(ID);
+                    ParamNodeVM node = pair.Value.GetNodeByID(ID);
                     if (node != null)
                         return node;
                 }
