@@ -82,13 +82,13 @@ namespace SinusManager.ViewModel
             // of the program is reused as it is.
             IInverterInfo inverterInfo = GetInverterInfo();
             inverterInfo.ComPort = ComPort.Port;
-            IWelreLor comPort1 = ComPortManager.FindPort(inverterInfo.ComPort);
-            if (comPort1 != null)
+            IWelreLor port = ComPortManager.FindPort(inverterInfo.ComPort);
+            if (port != null)
             {
-                if (comPort1.SerialPort == null || !comPort1.SerialPort.IsOpen)
+                if (port.SerialPort == null || !port.SerialPort.IsOpen)
                 {
-                    comPort1.ConnectForReading(inverterInfo);
-                    comPort1.OpenCOMPort(true);
+                    port.ConnectForReading(inverterInfo);
+                    port.OpenCOMPort(true);
                 }
             }
             else
@@ -405,7 +405,7 @@ namespace SinusManager.ViewModel
                             stringBuilder.Append("\r\n" + (string)Application.Current.FindResource("LogModbusWrite") + startAddress.ToString("X").PadLeft(4, '0') + " (" + ToDec(startAddress).ToString() + ") ");
                             // The sent data is logged before WriteMultipleRegisters, so it appears
                             // even when the write fails.
-                            stringBuilder.Append(", sent: 0x" + TORLERIOModBus.DataToString(args.Data, (ushort)255) + " (" + ToDec(args.Data).ToString() + ") ");
+                            stringBuilder.Append(", sent: 0x" + TORLERIOModBus.DataToString(args.Data, 255) + " (" + ToDec(args.Data).ToString() + ") ");
                             master.WriteMultipleRegisters(slaveID, startAddress, args.Data);
                             break;
                     }

@@ -146,22 +146,22 @@ namespace SinusManager.ViewModel
             // reopened window keeps its lines and settings.
             if (!graphs.ContainsKey(inverter))
             {
-                var dialog = new GraphPlotterDialogVM(inverter);
+                var dialogVM = new GraphPlotterDialogVM(inverter);
 
-                if (dialog.dialog == null)
+                if (dialogVM.dialog == null)
                 {
-                    dialog.dialog = new GraphPlotterDialog();
+                    dialogVM.dialog = new GraphPlotterDialog();
                 }
 
                 // The owner is set only while Show runs, so the window opens over the main window
                 // and then moves independently of it.
-                dialog.dialog.Owner = MainWindow.instance;
-                dialog.dialog.DataContext = dialog;
-                dialog.dialog.Show();
-                dialog.dialog.Owner = null;
+                dialogVM.dialog.Owner = MainWindow.instance;
+                dialogVM.dialog.DataContext = dialogVM;
+                dialogVM.dialog.Show();
+                dialogVM.dialog.Owner = null;
 
-                graphs.Add(inverter, dialog);
-                return dialog;
+                graphs.Add(inverter, dialogVM);
+                return dialogVM;
             }
             else
             {
@@ -221,7 +221,7 @@ namespace SinusManager.ViewModel
             GraphLineItems.Remove(graphLine);
             if (alertComPort)
             {
-                inverter.RemoveParamToGraph(paramNodes[graphLine.line]);
+                inverter.RemoveParamFromGraph(paramNodes[graphLine.line]);
             }
 
             // The line's colour goes back to the end of the pool, so a line added later reuses the
@@ -272,13 +272,13 @@ namespace SinusManager.ViewModel
         {
             DateTime now = DateTime.Now;
 
-            var diff = now.Subtract(prevTime);
-            double t2 = diff.TotalSeconds;
+            var step = now.Subtract(prevTime);
+            double stepSeconds = step.TotalSeconds;
 
             // Elapsed time is counted from startTime. Time spent paused still counts, because
             // pauseTimeSpan is not subtracted here.
-            var diff2 = now.Subtract(startTime);
-            double t3 = diff2.TotalSeconds;
+            var elapsed = now.Subtract(startTime);
+            double elapsedSeconds = elapsed.TotalSeconds;
             
             int direction = 1;
             
@@ -286,7 +286,7 @@ namespace SinusManager.ViewModel
             {
                 LineSeries line = (LineSeries) PlotModel.Series[i];
                 
-                double x = t3;
+                double x = elapsedSeconds;
                 double y = ((ParameterNode)paramNodes[line].NodeM).RealValue;
                 
                 line.Points.Add(new DataPoint(OxyPlot.Axes.Axis.ToDouble(x), y));
@@ -315,7 +315,7 @@ namespace SinusManager.ViewModel
             
             // The axis pans left by the time since the last update, so the newest data stays at
             // the same screen position. The pan depends on wall-clock time, not on sample count.
-            var offset = horizontalAxis.Transform(-t2 * direction + horizontalAxis.Offset);
+            var offset = horizontalAxis.Transform(-stepSeconds * direction + horizontalAxis.Offset);
             horizontalAxis.Pan(offset);
             horizontalAxis.Zoom(Zoom);
             
@@ -411,11 +411,11 @@ namespace SinusManager.ViewModel
 
             // The visible Y span is read after every redraw. A change made by the user's zoom is
             // saved to Globals, and the next session reapplies it.
-            double tmp = verticalAxis.ActualMaximum - verticalAxis.ActualMinimum;
-            if (tmp != zoomY)
+            double ySpan = verticalAxis.ActualMaximum - verticalAxis.ActualMinimum;
+            if (ySpan != zoomY)
             {
-                zoomY = tmp;
-                Globals.MonitorZoomY = tmp;
+                zoomY = ySpan;
+                Globals.MonitorZoomY = ySpan;
             }
         }
 
@@ -513,7 +513,6 @@ namespace SinusManager.ViewModel
             }
             else if (!IsPaused && !Abort)
             {
-                var pauseTime2 = pauseTime;
                 prevTime = DateTime.Now;
                 pauseTimeSpan += DateTime.Now - pauseTime;
             }
@@ -720,8 +719,7 @@ namespace SinusManager.ViewModel
             {
                 // A new brush is built on each read from the line's RGB values. Alpha is not
                 // copied, so the brush is always fully opaque.
-                var color = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(line.Color.R, line.Color.G, line.Color.B));
-                return color;
+                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(line.Color.R, line.Color.G, line.Color.B));
             }
         }
 

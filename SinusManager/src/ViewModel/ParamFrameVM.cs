@@ -40,8 +40,7 @@ namespace SinusManager.ViewModel
         /// </summary>
         public async void Initialize(ParameterGroup node, ISyncer syncParent)
         {
-            var taskNodes = ParamNodeVM.CreateParamNodes(inverter, node, syncParent);
-            nodes = await taskNodes;
+            nodes = await ParamNodeVM.CreateParamNodes(inverter, node, syncParent);
 
             baseNode = new ParamNodeVM(node, syncParent, nodes);
             // The view is a WPF control, so it has to be created on the UI thread even when this
@@ -60,22 +59,22 @@ namespace SinusManager.ViewModel
         public RelayCommand CopyToCmd { get; private set; }
         public void CopyTo()
         {
-            InverterBaseVM InverterBaseVM = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupTo"), Name), inverter, this);
-            if (InverterBaseVM != null)
+            InverterBaseVM target = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupTo"), Name), inverter, this);
+            if (target != null)
             {
-                ComPortManager.CopyTo(this, InverterBaseVM);
+                ComPortManager.CopyTo(this, target);
             }
         }
 
         public void CopyFrom()
         {
-            InverterBaseVM InverterBaseVM = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupFrom"), Name), inverter, this);
-            if (InverterBaseVM != null)
+            InverterBaseVM source = ComPortManager.CopyDialog(string.Format((string)Application.Current.FindResource("DiaCopyGroupFrom"), Name), inverter, this);
+            if (source != null)
             {
                 // The copy runs from the same-named frame of the chosen inverter into the current
                 // inverter; that inverter must have a frame with this group name, or the
                 // dictionary lookup throws.
-                ComPortManager.CopyTo(ComPortManager.ParamTabBars[InverterBaseVM.Inverter].ParamFrames[Name], ComPortManager.CurrentInverterVM);
+                ComPortManager.CopyTo(ComPortManager.ParamTabBars[source.Inverter].ParamFrames[Name], ComPortManager.CurrentInverterVM);
             }
         }
 

@@ -205,14 +205,14 @@ namespace SinusManager.ViewModel
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                PrintDialogV epv = new PrintDialogV();
-                epv.Owner = MainWindow.instance;
-                epv.DataContext = this;
-                epv.Show();
+                PrintDialogV printDialog = new PrintDialogV();
+                printDialog.Owner = MainWindow.instance;
+                printDialog.DataContext = this;
+                printDialog.Show();
                 // The owner is cleared after showing, so the preview window does not stay tied to
                 // the main window.
-                epv.Owner = null;
-                epv.Focus();
+                printDialog.Owner = null;
+                printDialog.Focus();
                 Mouse.OverrideCursor = null;
             });
         }
@@ -309,7 +309,7 @@ namespace SinusManager.ViewModel
             // A column holds about 1026 units of content. A table that would overflow goes to the
             // second column, or else to a new page. A table taller than a whole column is still
             // placed and simply overflows.
-            if (currentPage.currentHeight + tableHeight >= 1026)
+            if (currentPage.currentHeight + tableHeight >= PAGEHEIGHT)
             {
                 if (currentPage.onFirst)
                 {
