@@ -8,10 +8,7 @@ namespace SinusManager.Model
         public string FilePath { get; set; }
         public int FW { get; set; }
         public DateTime DateTime { get; set; }
-        /// <summary>
-        /// 75 matches DataManager.MAXFILEPATHDISPLAYLENGTH; the two are not linked.
-        /// </summary>
-        public string DisplayPath => DataManager.ShortenPathName(FilePath, 75);
+        public string DisplayPath => DataManager.ShortenPathName(FilePath, DataManager.MAXFILEPATHDISPLAYLENGTH);
         public string Name => Path.GetFileNameWithoutExtension(FilePath);
         public bool Pinned { get; set; } = false;
 
@@ -34,7 +31,7 @@ namespace SinusManager.Model
 
         string GetDisplayText()
         {
-            return DataManager.ShortenPathName(FilePath, 75);
+            return DataManager.ShortenPathName(FilePath, DataManager.MAXFILEPATHDISPLAYLENGTH);
         }
     }
 }
