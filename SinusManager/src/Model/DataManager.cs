@@ -140,13 +140,9 @@ namespace SinusManager.Model
 
         private readonly static List<RecentFile> recentFiles = new List<RecentFile>();
 
-        /// <summary>
-        /// The path constants above hold the same segments; changing one without the other splits
-        /// where files are created and read.
-        /// </summary>
-        private readonly static string RecentFileListPath = specialFolder + "/SinusManager3/Data/RecentFiles.xml";
-        private readonly static string InverterNamesPath = specialFolder + "/SinusManager3/Data/InverterNames.xml";
-        private readonly static string ComPortSettingsPath = specialFolder + "/SinusManager3/Data/ComPortSettings.xml";
+        private readonly static string RecentFileListPath = specialFolder + APPFOLDER + DATAFOLDER + RECENTFILELISTFILENAME;
+        private readonly static string InverterNamesPath = specialFolder + APPFOLDER + DATAFOLDER + INVERTERNAMESFILENAME;
+        private readonly static string ComPortSettingsPath = specialFolder + APPFOLDER + DATAFOLDER + COMPORTSETTINGSFILENAME;
 
         private readonly static Dictionary<string, InvNameStruct> inverterNames = new Dictionary<string, InvNameStruct>();
         private readonly static Dictionary<string, ComPortData> comPortData = new Dictionary<string, ComPortData>();
@@ -164,7 +160,7 @@ namespace SinusManager.Model
             comSaveTimer.Interval = TimeSpan.FromMilliseconds(COMSAVEDELAY);
             // Must run before the loads, since each load writes its file first when missing and
             // File.Create fails if the folder is absent.
-            Directory.CreateDirectory(specialFolder + "/SinusManager3/Data");
+            Directory.CreateDirectory(specialFolder + APPFOLDER + DATAFOLDER);
             LoadInverterNames();
             LoadRecentFileList();
             LoadComSettings();
