@@ -949,7 +949,7 @@ namespace SinusManager
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
 
             e.Result = a;
-            AddWorkerRunning("BackgroundParameterWriter_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+            AddWorkerRunning("BackgroundParameterWriter_DoWork", e.Argument, a.ComSlot);
             if (CheckPort(a, nfoCom))
             {
                 return;
@@ -977,7 +977,7 @@ namespace SinusManager
 
             InverterVM inverter = a.ComSlot as InverterVM;
             ComPortVM comPort = inverter.ComPort;
-            AddWorkerRunning("BackgroundCommandSender_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+            AddWorkerRunning("BackgroundCommandSender_DoWork", e.Argument, a.ComSlot);
             if (CheckPort(a, nfoCom))
             {
                 return;
@@ -1036,7 +1036,7 @@ namespace SinusManager
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
 
             e.Result = a;
-            AddWorkerRunning("BackgroundExtMode_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+            AddWorkerRunning("BackgroundExtMode_DoWork", e.Argument, a.ComSlot);
             if (CheckPort(a, nfoCom))
             {
                 return;
@@ -1079,7 +1079,7 @@ namespace SinusManager
             // scan. The later recursive passes carry the same object and must not count it again.
             if (a.ID == Globals.IdentifyStart)
             {
-                AddWorkerRunning("BackgroundIdentifyPort_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+                AddWorkerRunning("BackgroundIdentifyPort_DoWork", e.Argument, a.ComSlot);
             }
 
             if (!nfoCom.IsOpen)
@@ -1118,7 +1118,7 @@ namespace SinusManager
             if (!nfoCom.IsOpen)
             {
                 ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
-                RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
+                RemoveWorkerRunning(e.Result);
                 a.ComSlot.IsBusy = false;
             }
             else
@@ -1228,7 +1228,7 @@ namespace SinusManager
                         a.ComSlot.torlerioComPort.Log(String.Format((String)Application.Current.FindResource("LogNoInverters"), Globals.IdentifyStart, Globals.IdentifyStop), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.ERROR);
                     }
                     a.ComSlot.IsBusy = false;
-                    RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
+                    RemoveWorkerRunning(e.Result);
                 }
                 else
                 {
@@ -1277,7 +1277,7 @@ namespace SinusManager
             ParamFrameVM from = a.FromFrame;
             InverterBaseVM to = a.To;
             InverterBaseVM fromIn = a.From;
-            AddWorkerRunning("BackgroundCopyParameters_DoWork", (NFOArgs)e.Argument, to);
+            AddWorkerRunning("BackgroundCopyParameters_DoWork", e.Argument, to);
             if (from != null)
             {
                 Dictionary<string, ParamNodeVM> nodesFrom = new Dictionary<string, ParamNodeVM>();
@@ -1337,7 +1337,7 @@ namespace SinusManager
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
             // Reads with OnlyUnmodified set, such as auto refresh, do not start the wait-cursor
             // timer.
-            AddWorkerRunning("BackgroundParameterReader_DoWork", (NFOArgs)e.Argument, a.ComSlot, !a.OnlyUnmodified);
+            AddWorkerRunning("BackgroundParameterReader_DoWork", e.Argument, a.ComSlot, !a.OnlyUnmodified);
 
             e.Result = a;
             bool clearLog = Globals.LogClearBeforeStart;
@@ -1419,7 +1419,7 @@ namespace SinusManager
         {
             ReadParameterArgs a = (ReadParameterArgs)e.Argument;
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
-            AddWorkerRunning("BackgroundNewInverter_DoWork", (NFOArgs)e.Argument, a.ComSlot, !a.OnlyUnmodified);
+            AddWorkerRunning("BackgroundNewInverter_DoWork", e.Argument, a.ComSlot, !a.OnlyUnmodified);
             e.Result = a;
             // The log-clear setting is saved here because the nested reader also clears and
             // restores it.
@@ -1584,7 +1584,7 @@ namespace SinusManager
         {
             ReadParameterArgs a = (ReadParameterArgs)e.Argument;
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
-            AddWorkerRunning("BackgroundResetInverter_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+            AddWorkerRunning("BackgroundResetInverter_DoWork", e.Argument, a.ComSlot);
             e.Result = a;
             if (nfoCom == null)
             {
@@ -1743,7 +1743,7 @@ namespace SinusManager
                 loadingDialog.Close();
                 loadingDialog = null;
             }
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             if (e != null)
             {
                 SendCommandArgs a = (SendCommandArgs)e.Result;
@@ -1784,21 +1784,21 @@ namespace SinusManager
         }
         private static void BackgroundNewInverter_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             ReadParameterArgs args = (ReadParameterArgs)e.Result;
             // This releases the busy flag that the new-inverter worker kept set.
             if (args.ComSlot != null) args.ComSlot.IsBusy = false;
         }
         private static void FactoryReset_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             ReadParameterArgs args = (ReadParameterArgs)e.Result;
             // All parameters are read again after a reset to show the defaults of the drive.
             GetAllParameters();
         }
         private static void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             ReadParameterArgs args = (ReadParameterArgs)e.Result;
             if (args.ComSlot != null) args.ComSlot.IsBusy = false;
             if (args.Success)
@@ -1865,7 +1865,7 @@ namespace SinusManager
 
         private static void Generic_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
         }
 
         // ### THIS IS WHERE THE BACKGROUND STUFF ENDS. ###
