@@ -446,11 +446,11 @@ namespace SinusManager
                     p.Modified = true;
                     p.RealValue = p.DefaultValue;
                 }
-                foreach (ParameterNode p in ((BaseNode)inverter).GetParameters<ParameterNode>())
+                foreach (ParameterNode p in inverter.GetParameters<ParameterNode>())
                     p.RealValue = p.DefaultValue;
-                ((BaseNode)inverter).GetParameter(ParameterFunction.FWCop).Value = inverter.SelectableVersion[0].Fw; //Default
-                ((BaseNode)inverter).Name = name;
-                ((BaseNode)inverter).Modified = true;
+                inverter.GetParameter(ParameterFunction.FWCop).Value = inverter.SelectableVersion[0].Fw; //Default
+                inverter.Name = name;
+                inverter.Modified = true;
 
                 inverterFile = ComPortPanel.AddSimulatedPort(inverter, null);
                 SetUpInverter(inverterFile);
@@ -760,7 +760,7 @@ namespace SinusManager
             // The file's values go over to the new definition, as when a file is opened.
             newInverter.CopyValues(oldInverter, false);
             inverter.Inverter = newInverter;
-            ((BaseNode)inverter.Inverter).Modified = true;
+            inverter.Inverter.Modified = true;
             CurrentInverterVM = inverter;
             inverterInfoPanels.Remove(oldInverter);
             paramTabBars.Remove(oldInverter);
@@ -1553,8 +1553,8 @@ namespace SinusManager
                 // model marked as an unsaved, modified inverter under the slot name.
                 i.SetVersion(a.InverterInfo.Fw);
                 i.FileName = "";
-                ((BaseNode)i).Modified = true;
-                ((BaseNode)i).Name = inverter.Name;
+                i.Modified = true;
+                i.Name = inverter.Name;
                 inverter.SetUpSerialNumber(i);
 
                 if (!inverterInfoPanels.ContainsKey(inverter.Inverter))
@@ -1756,7 +1756,7 @@ namespace SinusManager
                 {
                     if (a.CommandToSend.value == (int)Commands.EraseElogg)
                     {
-                        BaseNode b = a.Inverter as BaseNode;
+                        BaseNode b = a.Inverter;
                         var node = b.GetNodeByName<ParameterGroup>("E-logg");
                         if (node != null)
                         {
