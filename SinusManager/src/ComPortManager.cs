@@ -696,7 +696,7 @@ namespace SinusManager
             n.SendCommand(a.CommandToSend, a.InverterInfo);
             // The short pause lets the drive act on the command before its status is read back.
             Thread.Sleep(200);
-            n.ReadParameters(a.Inverter.GetParameter(ParameterFunction.Status) as ParameterNode, a.InverterInfo, false, true, true);
+            n.ReadParameters(a.Inverter.GetParameter(ParameterFunction.Status), a.InverterInfo, false, true, true);
             // After an E-logg clear, the error log group is read again so the view shows that it
             // was emptied.
             if (a.CommandToSend.value == (int)Commands.EraseElogg)
@@ -1508,11 +1508,11 @@ namespace SinusManager
 
                 try
                 {
-                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.HWConfig) as ParameterNode);
+                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.HWConfig));
 
                     ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingStatus"), nfoSinus.Inverterinfo, Globals.LogType.MESSAGE);
 
-                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.Status) as ParameterNode);
+                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.Status));
                 }
                 catch (Exception ex)
                 {
