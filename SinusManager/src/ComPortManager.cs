@@ -1372,10 +1372,10 @@ namespace SinusManager
             }
             try
             {
-                bool data = (a.Identify || Globals.ShowHiddenParameters);
+                bool includeHidden = (a.Identify || Globals.ShowHiddenParameters);
                 // Hidden parameters are included when identifying or when the user chose to show
                 // them. Reads of only unmodified values pass false for the last two flags.
-                nfoCom.ReadParameters(a.Target, a.InverterInfo, data, !a.OnlyUnmodified, !a.OnlyUnmodified);
+                nfoCom.ReadParameters(a.Target, a.InverterInfo, includeHidden, !a.OnlyUnmodified, !a.OnlyUnmodified);
                 nfoCom.Status = ComStatus.DONE;
                 a.Success = true;
             }
