@@ -407,19 +407,19 @@ namespace SinusManager
             List<String> cleanedPorts = new List<string>();
             foreach (String s in ports)
             {
-                // Here skip = true means the name is new and will be added. A name that repeats
+                // Here add = true means the name is new and will be added. A name that repeats
                 // after cleanup is traced and dropped.
-                bool skip = true;
+                bool add = true;
                 foreach (String cp in cleanedPorts)
                 {
                     if (cp == s)
                     {
                         Trace.WriteLine("DUPLICATE | " + cp);
-                        skip = false;
+                        add = false;
                         break;
                     }
                 }
-                if (skip)
+                if (add)
                 {
                     cleanedPorts.Add(s);
                 }
