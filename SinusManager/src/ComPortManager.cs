@@ -243,12 +243,12 @@ namespace SinusManager
             dataManager = new DataManager();
 
             string[] ports = GetSerialPortNames();
-            TORLERIOComPort[] portNames = new TORLERIOComPort[ports.Length];
+            TORLERIOComPort[] torlerioComPorts = new TORLERIOComPort[ports.Length];
 
             for (int i = 0; i < ports.Length; i++)
             {
-                portNames[i] = new TORLERIOComPort(ports[i]);
-                ComPorts.Add(portNames[i]);
+                torlerioComPorts[i] = new TORLERIOComPort(ports[i]);
+                ComPorts.Add(torlerioComPorts[i]);
             }
 
             comPortPanel.UpdatePanel(ComPorts);
