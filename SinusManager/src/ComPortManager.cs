@@ -1924,20 +1924,20 @@ namespace SinusManager
             // The interval is reread on every tick so that changes to ScanInterval take effect
             // without a restart.
             scanTimer.Interval = TimeSpan.FromMilliseconds(Globals.ScanInterval);
-            List<String> t = GetRealSerialPortNames();
+            List<String> portNames = GetRealSerialPortNames();
             // Sorting puts new ports into the list in name order.
-            t.Sort();
-            for (int j = 0; j < t.Count; j++)
+            portNames.Sort();
+            for (int j = 0; j < portNames.Count; j++)
             {
                 bool add = true;
                 // A port name that is not yet in comPorts gets a new TORLERIOComPort.
                 foreach (TORLERIOComPort n in comPorts)
                 {
-                    if (t[j] == n.Name) add = false;
+                    if (portNames[j] == n.Name) add = false;
                 }
                 if (add)
                 {
-                    comPorts.Add(new TORLERIOComPort(t[j]));
+                    comPorts.Add(new TORLERIOComPort(portNames[j]));
                 }
             }
 
@@ -1952,7 +1952,7 @@ namespace SinusManager
                 if (!n1.IsOpen)
                 {
                     bool r = true;
-                    foreach (string s in t)
+                    foreach (string s in portNames)
                     {
                         if (s == n1.Name)
                         {
