@@ -88,7 +88,7 @@ namespace SinusManager
                 else return null;
             }
         }
-        public static TORLERIOComPort CurrentLogDialog
+        public static TORLERIOComPort CurrentComPort
         {
             get
             {
