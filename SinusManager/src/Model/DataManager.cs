@@ -400,14 +400,14 @@ namespace SinusManager.Model
                 var fileList = (FileInverterNamesXML)reader.Deserialize(file);
                 if (fileList.Array != null)
                 {
-                    foreach (InverterNameXML fileInvNameList in fileList.Array)
+                    foreach (InverterNameXML inverterNameXML in fileList.Array)
                     {
                         // Add throws on a duplicate serial in the file, which lands in the catch
                         // and stops loading the rest.
-                        InverterNames.Add(fileInvNameList.serial, new InvNameStruct()
+                        InverterNames.Add(inverterNameXML.serial, new InvNameStruct()
                         {
-                            name = fileInvNameList.name,
-                            filepath = fileInvNameList.filepath
+                            name = inverterNameXML.name,
+                            filepath = inverterNameXML.filepath
                         });
                     }
                     file.Close();
@@ -508,11 +508,11 @@ namespace SinusManager.Model
                 var fileList = (FileComSettingsXML)reader.Deserialize(file);
                 if (fileList.Array != null)
                 {
-                    foreach (ComSettingsXML fileComSettingsList in fileList.Array)
+                    foreach (ComSettingsXML comSettingsXML in fileList.Array)
                     {
-                        ComPortData newComPortDat = new ComPortData(fileComSettingsList);
+                        ComPortData newComPortDat = new ComPortData(comSettingsXML);
                         // Add throws on a duplicate port, ending the load through the catch.
-                        ComPortData.Add(fileComSettingsList.port, newComPortDat);
+                        ComPortData.Add(comSettingsXML.port, newComPortDat);
                     }
                     MainViewModel.instance.UpdateComPortData();
                     file.Close();
