@@ -1792,7 +1792,6 @@ namespace SinusManager
         private static void FactoryReset_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             RemoveWorkerRunning(e.Result);
-            ReadParameterArgs args = (ReadParameterArgs)e.Result;
             // All parameters are read again after a reset to show the defaults of the drive.
             GetAllParameters();
         }
