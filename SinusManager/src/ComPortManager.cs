@@ -817,7 +817,7 @@ namespace SinusManager
             return success;
         }
 
-        private static bool CheckPort(NFOArgs a, IWelreLor n)
+        private static bool IsPortMissing(NFOArgs a, IWelreLor n)
         {
             if (n == null)
             {
@@ -950,7 +950,7 @@ namespace SinusManager
 
             e.Result = a;
             AddWorkerRunning("BackgroundParameterWriter_DoWork", e.Argument, a.ComSlot);
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -978,7 +978,7 @@ namespace SinusManager
             InverterVM inverter = a.ComSlot as InverterVM;
             ComPortVM comPort = inverter.ComPort;
             AddWorkerRunning("BackgroundCommandSender_DoWork", e.Argument, a.ComSlot);
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -1037,7 +1037,7 @@ namespace SinusManager
 
             e.Result = a;
             AddWorkerRunning("BackgroundExtMode_DoWork", e.Argument, a.ComSlot);
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -1070,7 +1070,7 @@ namespace SinusManager
             e.Result = a;
             a.ComSlot.IsBusy = true;
 
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -1361,7 +1361,7 @@ namespace SinusManager
             // clear the log again. It is restored from clearLog at the end.
             Globals.LogClearBeforeStart = false;
 
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 Globals.LogClearBeforeStart = clearLog;
                 return;
@@ -1443,7 +1443,7 @@ namespace SinusManager
                 nfoCom.ClearLog();
             }
             Globals.LogClearBeforeStart = false;
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 Globals.LogClearBeforeStart = clearLog;
                 return;
