@@ -88,7 +88,7 @@ namespace SinusManager
                 else return null;
             }
         }
-        public static TORLERIOComPort CurrentLogDialog
+        public static TORLERIOComPort CurrentComPort
         {
             get
             {
@@ -243,12 +243,12 @@ namespace SinusManager
             dataManager = new DataManager();
 
             string[] ports = GetSerialPortNames();
-            TORLERIOComPort[] portNames = new TORLERIOComPort[ports.Length];
+            TORLERIOComPort[] torlerioComPorts = new TORLERIOComPort[ports.Length];
 
             for (int i = 0; i < ports.Length; i++)
             {
-                portNames[i] = new TORLERIOComPort(ports[i]);
-                ComPorts.Add(portNames[i]);
+                torlerioComPorts[i] = new TORLERIOComPort(ports[i]);
+                ComPorts.Add(torlerioComPorts[i]);
             }
 
             comPortPanel.UpdatePanel(ComPorts);
@@ -407,19 +407,19 @@ namespace SinusManager
             List<String> cleanedPorts = new List<string>();
             foreach (String s in ports)
             {
-                // Here skip = true means the name is new and will be added. A name that repeats
+                // Here add = true means the name is new and will be added. A name that repeats
                 // after cleanup is traced and dropped.
-                bool skip = true;
+                bool add = true;
                 foreach (String cp in cleanedPorts)
                 {
                     if (cp == s)
                     {
                         Trace.WriteLine("DUPLICATE | " + cp);
-                        skip = false;
+                        add = false;
                         break;
                     }
                 }
-                if (skip)
+                if (add)
                 {
                     cleanedPorts.Add(s);
                 }
@@ -446,11 +446,11 @@ namespace SinusManager
                     p.Modified = true;
                     p.RealValue = p.DefaultValue;
                 }
-                foreach (ParameterNode p in ((BaseNode)inverter).GetParameters<ParameterNode>())
+                foreach (ParameterNode p in inverter.GetParameters<ParameterNode>())
                     p.RealValue = p.DefaultValue;
-                ((BaseNode)inverter).GetParameter(ParameterFunction.FWCop).Value = inverter.SelectableVersion[0].Fw; //Default
-                ((BaseNode)inverter).Name = name;
-                ((BaseNode)inverter).Modified = true;
+                inverter.GetParameter(ParameterFunction.FWCop).Value = inverter.SelectableVersion[0].Fw; //Default
+                inverter.Name = name;
+                inverter.Modified = true;
 
                 inverterFile = ComPortPanel.AddSimulatedPort(inverter, null);
                 SetUpInverter(inverterFile);
@@ -696,7 +696,7 @@ namespace SinusManager
             n.SendCommand(a.CommandToSend, a.InverterInfo);
             // The short pause lets the drive act on the command before its status is read back.
             Thread.Sleep(200);
-            n.ReadParameters(a.Inverter.GetParameter(ParameterFunction.Status) as ParameterNode, a.InverterInfo, false, true, true);
+            n.ReadParameters(a.Inverter.GetParameter(ParameterFunction.Status), a.InverterInfo, false, true, true);
             // After an E-logg clear, the error log group is read again so the view shows that it
             // was emptied.
             if (a.CommandToSend.value == (int)Commands.EraseElogg)
@@ -760,7 +760,7 @@ namespace SinusManager
             // The file's values go over to the new definition, as when a file is opened.
             newInverter.CopyValues(oldInverter, false);
             inverter.Inverter = newInverter;
-            ((BaseNode)inverter.Inverter).Modified = true;
+            inverter.Inverter.Modified = true;
             CurrentInverterVM = inverter;
             inverterInfoPanels.Remove(oldInverter);
             paramTabBars.Remove(oldInverter);
@@ -817,7 +817,7 @@ namespace SinusManager
             return success;
         }
 
-        private static bool CheckPort(NFOArgs a, IWelreLor n)
+        private static bool IsPortMissing(NFOArgs a, IWelreLor n)
         {
             if (n == null)
             {
@@ -949,8 +949,8 @@ namespace SinusManager
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
 
             e.Result = a;
-            AddWorkerRunning("BackgroundParameterWriter_DoWork", (NFOArgs)e.Argument, a.ComSlot);
-            if (CheckPort(a, nfoCom))
+            AddWorkerRunning("BackgroundParameterWriter_DoWork", e.Argument, a.ComSlot);
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -977,8 +977,8 @@ namespace SinusManager
 
             InverterVM inverter = a.ComSlot as InverterVM;
             ComPortVM comPort = inverter.ComPort;
-            AddWorkerRunning("BackgroundCommandSender_DoWork", (NFOArgs)e.Argument, a.ComSlot);
-            if (CheckPort(a, nfoCom))
+            AddWorkerRunning("BackgroundCommandSender_DoWork", e.Argument, a.ComSlot);
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -1036,8 +1036,8 @@ namespace SinusManager
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
 
             e.Result = a;
-            AddWorkerRunning("BackgroundExtMode_DoWork", (NFOArgs)e.Argument, a.ComSlot);
-            if (CheckPort(a, nfoCom))
+            AddWorkerRunning("BackgroundExtMode_DoWork", e.Argument, a.ComSlot);
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -1070,7 +1070,7 @@ namespace SinusManager
             e.Result = a;
             a.ComSlot.IsBusy = true;
 
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 return;
             }
@@ -1079,7 +1079,7 @@ namespace SinusManager
             // scan. The later recursive passes carry the same object and must not count it again.
             if (a.ID == Globals.IdentifyStart)
             {
-                AddWorkerRunning("BackgroundIdentifyPort_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+                AddWorkerRunning("BackgroundIdentifyPort_DoWork", e.Argument, a.ComSlot);
             }
 
             if (!nfoCom.IsOpen)
@@ -1091,8 +1091,8 @@ namespace SinusManager
             {
                 // These temporary nodes carry only the Modbus IDs of the firmware fields, so
                 // versions can be read before any parameter set is loaded.
-                a.COPVersion = new ParameterNode("E0075", "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
-                a.DSPVersion = new ParameterNode("E0076", "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
+                a.COPVersion = new ParameterNode(ParameterFunction.FWCop.TORLERIOSerialID, "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
+                a.DSPVersion = new ParameterNode(ParameterFunction.FWDsp.TORLERIOSerialID, "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
 
                 a.InverterInfo.InverterID = a.ID;
                 try
@@ -1118,7 +1118,7 @@ namespace SinusManager
             if (!nfoCom.IsOpen)
             {
                 ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogBusyPort"), null, Globals.LogType.DEBUG);
-                RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
+                RemoveWorkerRunning(e.Result);
                 a.ComSlot.IsBusy = false;
             }
             else
@@ -1228,7 +1228,7 @@ namespace SinusManager
                         a.ComSlot.torlerioComPort.Log(String.Format((String)Application.Current.FindResource("LogNoInverters"), Globals.IdentifyStart, Globals.IdentifyStop), a.ComSlot is InverterVM ? ((InverterVM)a.ComSlot).Inverter : null, Globals.LogType.ERROR);
                     }
                     a.ComSlot.IsBusy = false;
-                    RemoveWorkerRunning(((SinusManager.Model.NFOArgs)e.Result));
+                    RemoveWorkerRunning(e.Result);
                 }
                 else
                 {
@@ -1277,7 +1277,7 @@ namespace SinusManager
             ParamFrameVM from = a.FromFrame;
             InverterBaseVM to = a.To;
             InverterBaseVM fromIn = a.From;
-            AddWorkerRunning("BackgroundCopyParameters_DoWork", (NFOArgs)e.Argument, to);
+            AddWorkerRunning("BackgroundCopyParameters_DoWork", e.Argument, to);
             if (from != null)
             {
                 Dictionary<string, ParamNodeVM> nodesFrom = new Dictionary<string, ParamNodeVM>();
@@ -1337,7 +1337,7 @@ namespace SinusManager
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
             // Reads with OnlyUnmodified set, such as auto refresh, do not start the wait-cursor
             // timer.
-            AddWorkerRunning("BackgroundParameterReader_DoWork", (NFOArgs)e.Argument, a.ComSlot, !a.OnlyUnmodified);
+            AddWorkerRunning("BackgroundParameterReader_DoWork", e.Argument, a.ComSlot, !a.OnlyUnmodified);
 
             e.Result = a;
             bool clearLog = Globals.LogClearBeforeStart;
@@ -1361,7 +1361,7 @@ namespace SinusManager
             // clear the log again. It is restored from clearLog at the end.
             Globals.LogClearBeforeStart = false;
 
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 Globals.LogClearBeforeStart = clearLog;
                 return;
@@ -1372,10 +1372,10 @@ namespace SinusManager
             }
             try
             {
-                bool data = (a.Identify || Globals.ShowHiddenParameters);
+                bool includeHidden = (a.Identify || Globals.ShowHiddenParameters);
                 // Hidden parameters are included when identifying or when the user chose to show
                 // them. Reads of only unmodified values pass false for the last two flags.
-                nfoCom.ReadParameters(a.Target, a.InverterInfo, data, !a.OnlyUnmodified, !a.OnlyUnmodified);
+                nfoCom.ReadParameters(a.Target, a.InverterInfo, includeHidden, !a.OnlyUnmodified, !a.OnlyUnmodified);
                 nfoCom.Status = ComStatus.DONE;
                 a.Success = true;
             }
@@ -1419,7 +1419,7 @@ namespace SinusManager
         {
             ReadParameterArgs a = (ReadParameterArgs)e.Argument;
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
-            AddWorkerRunning("BackgroundNewInverter_DoWork", (NFOArgs)e.Argument, a.ComSlot, !a.OnlyUnmodified);
+            AddWorkerRunning("BackgroundNewInverter_DoWork", e.Argument, a.ComSlot, !a.OnlyUnmodified);
             e.Result = a;
             // The log-clear setting is saved here because the nested reader also clears and
             // restores it.
@@ -1443,14 +1443,14 @@ namespace SinusManager
                 nfoCom.ClearLog();
             }
             Globals.LogClearBeforeStart = false;
-            if (CheckPort(a, nfoCom))
+            if (IsPortMissing(a, nfoCom))
             {
                 Globals.LogClearBeforeStart = clearLog;
                 return;
             }
 
-            ParameterNode cop = new ParameterNode("E0075", "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
-            ParameterNode dsp = new ParameterNode("E0076", "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
+            ParameterNode cop = new ParameterNode(ParameterFunction.FWCop.TORLERIOSerialID, "Cop Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWCop.ModbusId };
+            ParameterNode dsp = new ParameterNode(ParameterFunction.FWDsp.TORLERIOSerialID, "DSP Version", "", "", 0, "", true) { ModbusID = ParameterFunction.FWDsp.ModbusId };
 
             //Fetch COP
             try
@@ -1508,11 +1508,11 @@ namespace SinusManager
 
                 try
                 {
-                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.HWConfig) as ParameterNode);
+                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.HWConfig));
 
                     ((TORLERIOComPort)nfoCom).Log((String)Application.Current.FindResource("LogReadingStatus"), nfoSinus.Inverterinfo, Globals.LogType.MESSAGE);
 
-                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.Status) as ParameterNode);
+                    nfoCom.ReadParameters(nfoSinus.GetParameter(ParameterFunction.Status));
                 }
                 catch (Exception ex)
                 {
@@ -1553,8 +1553,8 @@ namespace SinusManager
                 // model marked as an unsaved, modified inverter under the slot name.
                 i.SetVersion(a.InverterInfo.Fw);
                 i.FileName = "";
-                ((BaseNode)i).Modified = true;
-                ((BaseNode)i).Name = inverter.Name;
+                i.Modified = true;
+                i.Name = inverter.Name;
                 inverter.SetUpSerialNumber(i);
 
                 if (!inverterInfoPanels.ContainsKey(inverter.Inverter))
@@ -1584,7 +1584,7 @@ namespace SinusManager
         {
             ReadParameterArgs a = (ReadParameterArgs)e.Argument;
             IWelreLor nfoCom = FindPort(a.InverterInfo.ComPort);
-            AddWorkerRunning("BackgroundResetInverter_DoWork", (NFOArgs)e.Argument, a.ComSlot);
+            AddWorkerRunning("BackgroundResetInverter_DoWork", e.Argument, a.ComSlot);
             e.Result = a;
             if (nfoCom == null)
             {
@@ -1743,7 +1743,7 @@ namespace SinusManager
                 loadingDialog.Close();
                 loadingDialog = null;
             }
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             if (e != null)
             {
                 SendCommandArgs a = (SendCommandArgs)e.Result;
@@ -1756,7 +1756,7 @@ namespace SinusManager
                 {
                     if (a.CommandToSend.value == (int)Commands.EraseElogg)
                     {
-                        BaseNode b = a.Inverter as BaseNode;
+                        BaseNode b = a.Inverter;
                         var node = b.GetNodeByName<ParameterGroup>("E-logg");
                         if (node != null)
                         {
@@ -1784,21 +1784,20 @@ namespace SinusManager
         }
         private static void BackgroundNewInverter_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             ReadParameterArgs args = (ReadParameterArgs)e.Result;
             // This releases the busy flag that the new-inverter worker kept set.
             if (args.ComSlot != null) args.ComSlot.IsBusy = false;
         }
         private static void FactoryReset_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
-            ReadParameterArgs args = (ReadParameterArgs)e.Result;
+            RemoveWorkerRunning(e.Result);
             // All parameters are read again after a reset to show the defaults of the drive.
             GetAllParameters();
         }
         private static void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
             ReadParameterArgs args = (ReadParameterArgs)e.Result;
             if (args.ComSlot != null) args.ComSlot.IsBusy = false;
             if (args.Success)
@@ -1865,7 +1864,7 @@ namespace SinusManager
 
         private static void Generic_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            RemoveWorkerRunning((NFOArgs)e.Result);
+            RemoveWorkerRunning(e.Result);
         }
 
         // ### THIS IS WHERE THE BACKGROUND STUFF ENDS. ###
@@ -1924,20 +1923,20 @@ namespace SinusManager
             // The interval is reread on every tick so that changes to ScanInterval take effect
             // without a restart.
             scanTimer.Interval = TimeSpan.FromMilliseconds(Globals.ScanInterval);
-            List<String> t = GetRealSerialPortNames();
+            List<String> portNames = GetRealSerialPortNames();
             // Sorting puts new ports into the list in name order.
-            t.Sort();
-            for (int j = 0; j < t.Count; j++)
+            portNames.Sort();
+            for (int j = 0; j < portNames.Count; j++)
             {
                 bool add = true;
                 // A port name that is not yet in comPorts gets a new TORLERIOComPort.
                 foreach (TORLERIOComPort n in comPorts)
                 {
-                    if (t[j] == n.Name) add = false;
+                    if (portNames[j] == n.Name) add = false;
                 }
                 if (add)
                 {
-                    comPorts.Add(new TORLERIOComPort(t[j]));
+                    comPorts.Add(new TORLERIOComPort(portNames[j]));
                 }
             }
 
@@ -1952,7 +1951,7 @@ namespace SinusManager
                 if (!n1.IsOpen)
                 {
                     bool r = true;
-                    foreach (string s in t)
+                    foreach (string s in portNames)
                     {
                         if (s == n1.Name)
                         {
