@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZenvoRia;
 using WelreLor;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
@@ -15,8 +14,10 @@ namespace SinusManager.ViewModel
     /// </summary>
     public class ParamTabBarVM : ObservableObject
     {
-        // Filled on a pool thread while the UI thread looks frames up, so it is a concurrent one.
-        private ConcurrentDictionary<string, ParamFrameVM> paramFrames = new ConcurrentDictionary<string, ParamFrameVM>();
+        // Filled on a pool thread while the UI thread looks frames up, so each add publishes a new
+        // copy and no reader sees a half-written one; as nothing is removed, it enumerates in the
+        // order the frames were added, which is the tab order.
+        private Dictionary<string, ParamFrameVM> paramFrames = new Dictionary<string, ParamFrameVM>();
         private ObservableCollection<ParamTabButtonVM> paramTabBtns;
         private object btnsLock = new object();
         private string currentTab = "";
@@ -48,7 +49,7 @@ namespace SinusManager.ViewModel
                         // This adds to an ObservableCollection from a pool thread; bindings need
                         // synchronized access to handle it.
                         lock (btnsLock) paramTabBtns.Add(tabButton);
-                        ((IDictionary<string, ParamFrameVM>)paramFrames).Add(node.Name, new ParamFrameVM(inverter, node, tabButton));
+                        paramFrames = new Dictionary<string, ParamFrameVM>(paramFrames) { { node.Name, new ParamFrameVM(inverter, node, tabButton) } };
                     }
                 }
             });
@@ -194,7 +195,7 @@ namespace SinusManager.ViewModel
             }
         }
 
-        public ConcurrentDictionary<string, ParamFrameVM> ParamFrames
+        public Dictionary<string, ParamFrameVM> ParamFrames
         {
             get { return paramFrames; }
         }
