@@ -78,9 +78,10 @@ namespace Tests
 
         public void Dispose()
         {
+            // The reader ends on the shutdown; closing first would take the socket from under it.
             client.Client.Shutdown(SocketShutdown.Both);
-            client.Close();
             thread.Join();
+            client.Close();
             line.Close();
         }
     }
